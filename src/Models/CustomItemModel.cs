@@ -1,0 +1,18 @@
+using System.Collections.ObjectModel;
+using CommunityToolkit.Mvvm.ComponentModel;
+
+namespace WatermarkDesktop.Models;
+
+public partial class CustomItemModel : ObservableObject
+{
+    /// <summary>
+    /// Each property raises change notifications through the generated accessors, so bindings see
+    /// updates to the path, the item list and the manual flag.
+    /// </summary>
+    [ObservableProperty]
+    private string filePath;
+    [ObservableProperty]
+    private ObservableCollection<ItemModel> models = [];
+    [ObservableProperty]
+    private bool isManual = false;
+}
