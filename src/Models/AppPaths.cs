@@ -1,0 +1,33 @@
+namespace WatermarkDesktop.Models;
+
+/// <summary>
+/// Where the program finds its shipped files (fonts, built-in templates, tools) and keeps its own (temp files, saved templates).
+/// </summary>
+public static class AppPaths
+{
+    public static string TempDirectory => Path.Combine(Path.GetTempPath(), "WatermarkDesktop");
+
+    public static string FontsDirectory => Resource("Assets", "Fonts");
+
+    public static string BuiltInTemplates => Resource("Assets", "Templates", "BuiltInTemplates.txt");
+
+    public static string SavedTemplates => DataFile("SavedTemplates.txt");
+
+    public static string SavedTemplateSettings => DataFile("SavedTemplateSettings.json");
+
+    public static string Resource(params string[] parts) => Path.Combine([AppContext.BaseDirectory, .. parts]);
+
+    public static string TempFile(string name) => Path.Combine(Directory.CreateDirectory(TempDirectory).FullName, name);
+
+    public static string DataFile(string name)
+    {
+        var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "WatermarkDesktop");
+        return Path.Combine(Directory.CreateDirectory(folder).FullName, name);
+    }
+
+    public static string FontFile(string relative) => Path.Combine(FontsDirectory, relative);
+
+    public static string FontAsset(string fontName, string fileName) => $"{fontName}/{fileName}";
+
+    public static string FallbackFontAsset(string fileName) => FontAsset("Times New Roman", fileName);
+}

@@ -1,0 +1,12 @@
+using Avalonia;
+
+namespace WatermarkDesktop;
+
+internal static class Program
+{
+    [STAThread]
+    public static void Main(string[] args) => BuildAvaloniaApp().StartWithClassicDesktopLifetime(args);
+
+    public static AppBuilder BuildAvaloniaApp()
+        => AppBuilder.Configure<App>().UsePlatformDetect().WithInterFont().LogToTrace();
+}
