@@ -44,11 +44,9 @@ public class ExifUpdater
                 // The processed file is overwritten in place by Save.
                 using var imageC = Image.Load(result);
                 // Завантажуємо старі метадані
-                using var imageB = Image.Load(oldExifData);
-
                 // This is null when the original has no EXIF, and then every fallback becomes
                 // empty.
-                var oldExif = imageB.Metadata.ExifProfile;
+                var oldExif = Image.Identify(oldExifData)?.Metadata.ExifProfile;
                 // Переконаймося, що ExifProfile ініціалізовано
                 var newExif = imageC.Metadata.ExifProfile ?? new ExifProfile();
                 // Assigned back so that a newly created profile is the one saved with the image.
@@ -61,9 +59,9 @@ public class ExifUpdater
                 
                 if (oldExif != null)
                 {
-                    if (oldExif.TryGetValue(ExifTag.Copyright, out var oldCopyright)) oldCopyrightValue = oldCopyright?.Value;
-                    if (oldExif.TryGetValue(ExifTag.Artist, out var oldArtist)) oldArtistValue = oldArtist?.Value;
-                    if (oldExif.TryGetValue(ExifTag.Software, out var oldSoftware)) oldSoftwareValue = oldSoftware?.Value;
+                    oldCopyrightValue = oldExif.GetValue(ExifTag.Copyright)?.Value;
+                    oldArtistValue = oldExif.GetValue(ExifTag.Artist)?.Value;
+                    oldSoftwareValue = oldExif.GetValue(ExifTag.Software)?.Value;
                 }
 
                 // Визначаємо фінальні значення

@@ -93,8 +93,7 @@ public static class ImageConverter
         string selectedType,
         ConvertOptions? options = null)
     {
-        // The EXIF check ignores case, but the format switch below matches only lower-case names,
-        // so "Jpeg" gets EXIF and then fails as unsupported.
+        // Both the EXIF check and the format switch below ignore case.
         bool supportsExif = new[] { "Jpeg", "Jpg", "Tiff", "Webp", "Heic", "Heif", "Avif" }
             .Contains(selectedType, StringComparer.OrdinalIgnoreCase);
 
@@ -118,7 +117,7 @@ public static class ImageConverter
                 image.SetProfile(profile);
             }
 
-            image.Format = selectedType switch
+            image.Format = selectedType.ToLowerInvariant() switch
             {
                 "jpeg" or "jpg" => MagickFormat.Jpeg,
                 "png" => MagickFormat.Png,

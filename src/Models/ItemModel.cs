@@ -101,7 +101,11 @@ public partial class ItemModel : ObservableObject {
         IsImage = model.IsImage;
         IsText = model.IsText;
         IsBold = model.IsBold;
+        IsItalic = model.IsItalic;
         IsUnderline = model.IsUnderline;
+        ImagePath = model.ImagePath;
+        IsDiagonal = model.IsDiagonal;
+        TileIndex = model.TileIndex;
         Color = model.Color;
         XPos = model.XPos;
         YPos = model.YPos;

@@ -65,7 +65,7 @@ public partial class MyImage : ObservableObject
 
     private int displayCount = 0;
 
-    public MyImage(IReadOnlyList<Bitmap> images, Image image,MagickImage baseMagickImage, int downSizeLevel, int quality,WatermarkDesktop.ViewModels.WatermarkViewModel watermarkViewModel)
+    public MyImage(IReadOnlyList<Bitmap> images, Image image,MagickImage baseMagickImage, int downSizeLevel, int quality,WatermarkDesktop.ViewModels.ImageWatermarkViewModel watermarkViewModel)
     {
         Base = image;
         this.baseMagickImage = new MagickImage(baseMagickImage);
@@ -76,7 +76,7 @@ public partial class MyImage : ObservableObject
         // below 20.
         this.displayCount = 5;
         Images = images;
-        this.DeleteCommand = watermarkViewModel.DeleteImageCommand;
+        this.DeleteCommand = watermarkViewModel.RemovePhotoCommand;
 
     }   
 

@@ -7,6 +7,25 @@ namespace WatermarkDesktop.Models;
 public class NavigationService : ObservableObject, INavigationService
 {
     private ViewModelBase _currentView;
+
+    /// <summary>
+    /// Builds the screen GoTo asks for; null when the service is only navigated with ready view models.
+    /// </summary>
+    private readonly Func<Type, ViewModelBase> _factory;
+
+    /// <summary>
+    /// The navigation of the program's window, for code that has no service handed to it.
+    /// </summary>
+    public static INavigationService Instance { get; set; }
+
+    public NavigationService()
+    {
+    }
+
+    public NavigationService(Func<Type, ViewModelBase> factory)
+    {
+        _factory = factory;
+    }
     
     public ViewModelBase CurrentView
     {
@@ -17,5 +36,10 @@ public class NavigationService : ObservableObject, INavigationService
     public void Navigate(ViewModelBase viewModel)
     {
         CurrentView = viewModel;
+    }
+
+    public void GoTo<T>() where T : ViewModelBase
+    {
+        Navigate(_factory(typeof(T)));
     }
 }

@@ -25,6 +25,8 @@ public static class Singleton
     public static double TextWidth = 0;
     public static double TextHeight = 0;
     public static int CropIndex { get; set; } = -1;
+    public static string Directory { get; set; }
+    public static List<TPhoto> InputPhotos { get; set; } = new List<TPhoto>();
     public static string GetMacAddress()
     {
         return System.Net.NetworkInformation.NetworkInterface

@@ -10,4 +10,14 @@ public partial class TPhoto : ObservableObject
     [ObservableProperty] private string cachedFilePath;
     [ObservableProperty] private Bitmap imageSource;
     [ObservableProperty] private bool isVisible = false;
+    [ObservableProperty] private bool removeButtonVisibility = false;
+
+    public TPhoto()
+    {
+    }
+
+    public TPhoto(string name)
+    {
+        ImageFilePath = name;
+    }
 }

@@ -40,7 +40,7 @@ public static class WatermarkWorker
             AllowAutoRedirect = false,
             UseProxy = false
         });
-        client.BaseAddress = new Uri(BaseAddress);
+        client.BaseAddress = new Uri(Environment.GetEnvironmentVariable("WATERMARKDESKTOP_API") ?? BaseAddress);
         client.Timeout = TimeSpan.FromSeconds(15);
         client.DefaultRequestVersion = HttpVersion.Version20;
         client.DefaultVersionPolicy = HttpVersionPolicy.RequestVersionOrLower;

@@ -66,6 +66,8 @@ namespace WatermarkDesktop.ViewModels
             // Sends the plan as its number in text form, e.g. role 2 becomes "2", and uses the
             // generated field, not the bound Email property.
             var url = await WatermarkWorker.Pay(email, Singleton.Role.ToString());
+            // An empty address means the server gave no payment link (e.g. unpaid): there is nothing to open.
+            if (string.IsNullOrEmpty(url)) return;
             // UseShellExecute is needed so the URL opens in the default browser rather than being
             // run as a program.
             Process.Start(new ProcessStartInfo

@@ -55,8 +55,6 @@ public partial class CompressViewModel : ViewModelBase
         "Avif",
         "Bmp",
         "Gif",
-        "Heic",
-        "Heif",
         "Ico",
         "Jpeg",
         "Png",
@@ -299,7 +297,7 @@ public partial class CompressViewModel : ViewModelBase
                 ImageConverter.CompressImage(
                     inputPath: file,
                     outputPath: outputPath,
-                    type: SelectedType,
+                    selectedType: SelectedType,
                     options: new ImageConverter.CompressOptions
                     {
                         Quality = finalQuality,
@@ -374,13 +372,11 @@ public partial class CompressViewModel : ViewModelBase
                 AllowMultiple = false
             });
 
-            // Takes the last picked folder and keeps the text after "///" in its URI. Cancelling
+            // Takes the local path of the last picked folder. Cancelling
             // the picker gives an empty result, Last throws, and the folder stays as it was.
             var path = result
                         .Last()!
-                        .Path
-                .ToString()
-                .Split("///")[1];
+                        .TryGetLocalPath();
 
 
             SelectedFolder = path;

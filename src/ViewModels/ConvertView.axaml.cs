@@ -47,7 +47,7 @@ public partial class ConvertViewModel : ViewModelBase
 
     [ObservableProperty] private ObservableCollection<string> types = new ObservableCollection<string>
     {
-        "Avif", "Bmp", "Gif", "Heic", "Heif", "Ico", "Jpeg", "Png", "Tga", "Tiff", "Webp", "Pdf"
+        "Avif", "Bmp", "Gif", "Ico", "Jpeg", "Png", "Tga", "Tiff", "Webp", "Pdf"
     };
 
     [ObservableProperty] private string selectedType = "Jpeg";
@@ -129,6 +129,7 @@ public partial class ConvertViewModel : ViewModelBase
     {
         var skiaFormat = GetFormat(SelectedType);
         var finalResults = new List<string>();
+        var finalSources = new List<string>();
         // Any requested quality above 80 is written as 85, so 81 to 100 all give 85, while 80 or
         // below is passed through unchanged, e.g. 60 stays 60.
         int finalQuality = Quality > 80 ? 85 : Quality;
@@ -159,9 +160,8 @@ public partial class ConvertViewModel : ViewModelBase
                                 Width: 2480,
                                 Height: 3508
                             ));
-                            // The break leaves the whole file loop, so a PDF whose first page
-                            // renders empty stops every file after it from being converted.
-                            if (bitmap == null || bitmap.Width == 0) break;
+                            // A PDF whose first page renders empty is skipped.
+                            if (bitmap == null || bitmap.Width == 0) continue;
 
                             var baseName = Path.GetFileNameWithoutExtension(filePath);
                             var ft = SelectedType.ToLower();
@@ -204,6 +204,7 @@ public partial class ConvertViewModel : ViewModelBase
                                 };
                                 magickImage.Write(outputPath);
                                 finalResults.Add(outputPath);
+                                finalSources.Add(filePath);
                                 await Dispatcher.UIThread.InvokeAsync(() => Progress++);
                             }
                             finally
@@ -216,7 +217,7 @@ public partial class ConvertViewModel : ViewModelBase
                     }
                     catch (ArgumentException)
                     {
-                        break;
+                        continue;
                     }
                     continue;
                 }
@@ -273,6 +274,7 @@ public partial class ConvertViewModel : ViewModelBase
                     image.Write(outputPath);
 
                     finalResults.Add(outputPath);
+                    finalSources.Add(filePath);
                     await Dispatcher.UIThread.InvokeAsync(() => Progress++);
                 }
             }
@@ -281,9 +283,9 @@ public partial class ConvertViewModel : ViewModelBase
             }
         }
 
-        // Metadata is written only to files that were actually produced; finalResults and _files
-        // are passed side by side, so their counts differ whenever a file was skipped.
-        ExifUpdater.UpdateExifData(finalResults, _files, Metadata, Artist, "");
+        // Metadata is written only to files that were actually produced, each paired with its own
+        // source in finalSources.
+        ExifUpdater.UpdateExifData(finalResults, finalSources, Metadata, Artist, "");
         // Navigation runs on the Task.Run thread, not through the dispatcher like the progress
         // updates.
         _navigationService.Navigate(new HomeViewModel(_navigationService));
@@ -367,7 +369,7 @@ public partial class ConvertViewModel : ViewModelBase
                 Title = "Select save folder",
                 AllowMultiple = false
             });
-            var folderPath = (folder.Last().Path.ToString()).Split("///")[1];
+            var folderPath = folder.Last().TryGetLocalPath();
             SelectedFolder = folderPath;
         }
         catch

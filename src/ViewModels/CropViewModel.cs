@@ -42,7 +42,7 @@ public partial class CropViewModel : ViewModelBase
     /// temporary PNG and measured through Avalonia's Bitmap instead. This blocks the calling
     /// thread, so callers run it inside Task.Run.
     /// </summary>
-    public (int Width, int Height) GetImageDimensions(string imagePath)
+    public (int width, int height) GetImageDimensions(string imagePath)
     {
         try
         {

@@ -249,7 +249,7 @@ namespace WatermarkDesktop.ViewModels
 
             // Швидкий пайп: один кадр, менший розмір
             var args =
-                $"-ss 2 -i \"{inputFilePath}\" " +
+                $"-ss {Math.Min(2, GetVideoDuration(inputFilePath) / 2)} -i \"{inputFilePath}\" " +
                 $"-frames:v 1 -vf scale=192:-1 -f image2pipe -vcodec mjpeg " +
                 $"-q:v 5 -vsync 0 -nostdin -loglevel error -";
 
@@ -278,7 +278,7 @@ namespace WatermarkDesktop.ViewModels
             {
                 string ffmpegPath = FFmpegLocator.FFmpeg;
 
-                var ffmpegArgs = $"-ss 2 -i \"{inputFilePath}\" -frames:v 1 -an -f image2pipe -vcodec mjpeg -q:v 6 -loglevel error -";
+                var ffmpegArgs = $"-ss {Math.Min(2, GetVideoDuration(inputFilePath) / 2)} -i \"{inputFilePath}\" -frames:v 1 -an -f image2pipe -vcodec mjpeg -q:v 6 -loglevel error -";
 
                 var psi = new ProcessStartInfo
                 {
@@ -327,7 +327,7 @@ namespace WatermarkDesktop.ViewModels
 
             if (!result)
             {
-                string arguments2 = $"-y -i \"{inputPath}\" -c:v libx264 -crf {cfr} -preset veryfast -c:a aac -b:a 192k {copyMeta}\"{outputPath}\"";
+                string arguments2 = $"-y -i \"{inputPath}\" -crf {cfr} {copyMeta}\"{outputPath}\"";
                 result = await RunFfmpeg(ffmpegPath, arguments2, inputPath);
             }
 

@@ -175,7 +175,7 @@ namespace WatermarkDesktop.ViewModels
                             int widthh = dimensions.Width;
                             int heightt = dimensions.Height;
                             float xTextt = 0;
-                            if (item.HAlignment == Alignment.Left)
+                            if (item.HAlignment != HorizontalWatermarkAlignment.Right)
                             {
                                 xTextt = (float)((float)item.XBorder * bitmap.Width);
                             }
@@ -185,7 +185,7 @@ namespace WatermarkDesktop.ViewModels
                             }
 
                             float yTextt = 0;
-                            if (item.VAlignment == Alignment.Left)
+                            if (item.VAlignment != VerticalWatermarkAlignment.Bottom)
                             {
                                 yTextt = (float)(item.YBorder * bitmap.Height);
                             }
@@ -201,7 +201,7 @@ namespace WatermarkDesktop.ViewModels
                             var glyph = font.GlyphTypeface;
                             // If any character of the text has no glyph in the chosen font, the
                             // fallback font for that family is used instead.
-                            if ((glyph != null) && !item.Text.All(s => glyph.GetGlyph((uint)s) != 0))
+                            if ((glyph != null) && !item.Text.All(s => glyph.CharacterToGlyphMap.ContainsGlyph(s)))
                             {
                                 path1 = AppPaths.FallbackFontAsset(item.FontFamily.Split("/").Last());
                             }
@@ -245,7 +245,7 @@ namespace WatermarkDesktop.ViewModels
                             int height = dimensions.Height;
 
                             float xTextG = 0;
-                            if (item.HAlignment == Alignment.Left)
+                            if (item.HAlignment != HorizontalWatermarkAlignment.Right)
                             {
                                 xTextG = (float)(item.XBorder * bitmap.Width);
                             }
@@ -255,7 +255,7 @@ namespace WatermarkDesktop.ViewModels
                             }
 
                             float yTextG = 0;
-                            if (item.VAlignment == Alignment.Left)
+                            if (item.VAlignment != VerticalWatermarkAlignment.Bottom)
                             {
                                 yTextG = (float)(item.YBorder * bitmap.Height);
                             }
@@ -270,7 +270,7 @@ namespace WatermarkDesktop.ViewModels
 
                             SKShader GradientShader = SKShader.CreateLinearGradient(
             new SKPoint(0, 0),
-            new SKPoint(0, item.Height / 4F),
+            new SKPoint(0, (float)(item.Height / 4F)),
             new[]
             {
                 new SKColor(((GradientBrush)item.SelectedGradient).GradientStops.First().Color.R,
@@ -329,7 +329,7 @@ namespace WatermarkDesktop.ViewModels
 
                             canvas.Save();
                             float xImage = 0;
-                            if (item.HAlignment == Alignment.Left)
+                            if (item.HAlignment != HorizontalWatermarkAlignment.Right)
                             {
                                 xImage = (float)(item.XBorder * bitmap.Width);
                             }
@@ -339,7 +339,7 @@ namespace WatermarkDesktop.ViewModels
                             }
 
                             float yImage = 0;
-                            if (item.VAlignment == Alignment.Left)
+                            if (item.VAlignment != VerticalWatermarkAlignment.Bottom)
                             {
                                 yImage = (float)(item.YBorder * bitmap.Height);
                             }
@@ -741,7 +741,7 @@ namespace WatermarkDesktop.ViewModels
                         int widthh = dimensions.Width;
                         int heightt = dimensions.Height;
                         float xTextt = 0;
-                        if (item.HAlignment == Alignment.Left)
+                        if (item.HAlignment != HorizontalWatermarkAlignment.Right)
                         {
                             xTextt = (float)((float)item.XBorder * bitmap.Width);
                         }
@@ -751,7 +751,7 @@ namespace WatermarkDesktop.ViewModels
                         }
 
                         float yTextt = 0;
-                        if (item.VAlignment == Alignment.Left)
+                        if (item.VAlignment != VerticalWatermarkAlignment.Bottom)
                         {
                             yTextt = (float)(item.YBorder * bitmap.Height);
                         }
@@ -872,7 +872,7 @@ namespace WatermarkDesktop.ViewModels
                         int height = dimensions.Height;
 
                         float xTextG = 0;
-                        if (item.HAlignment == Alignment.Left)
+                        if (item.HAlignment != HorizontalWatermarkAlignment.Right)
                         {
                             xTextG = (float)(item.XBorder * bitmap.Width);
                         }
@@ -882,7 +882,7 @@ namespace WatermarkDesktop.ViewModels
                         }
 
                         float yTextG = 0;
-                        if (item.VAlignment == Alignment.Left)
+                        if (item.VAlignment != VerticalWatermarkAlignment.Bottom)
                         {
                             yTextG = (float)(item.YBorder * bitmap.Height);
                         }
@@ -897,7 +897,7 @@ namespace WatermarkDesktop.ViewModels
 
                         SKShader GradientShader = SKShader.CreateLinearGradient(
         new SKPoint(0, 0),
-        new SKPoint(0, item.Height / 4F),
+        new SKPoint(0, (float)(item.Height / 4F)),
         new[]
         {
                 new SKColor(((GradientBrush)item.SelectedGradient).GradientStops.First().Color.R,
@@ -1024,7 +1024,7 @@ namespace WatermarkDesktop.ViewModels
                         canvas.Save();
 
                         float xImage = 0;
-                        if (item.HAlignment == Alignment.Left)
+                        if (item.HAlignment != HorizontalWatermarkAlignment.Right)
                         {
                             xImage = (float)(item.XBorder * bitmap.Width);
                         }
@@ -1034,7 +1034,7 @@ namespace WatermarkDesktop.ViewModels
                         }
 
                         float yImage = 0;
-                        if (item.VAlignment == Alignment.Left)
+                        if (item.VAlignment != VerticalWatermarkAlignment.Bottom)
                         {
                             yImage = (float)(item.YBorder * bitmap.Height);
                         }
@@ -1235,7 +1235,7 @@ namespace WatermarkDesktop.ViewModels
                     AllowMultiple = false
                 });
 
-                SelectedFolder = folders.Last().Path.ToString().Split("///")[1];
+                SelectedFolder = folders.Last().TryGetLocalPath();
             }
             catch
             {

@@ -1,6 +1,7 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Platform.Storage;
 using CommunityToolkit.Mvvm.Input;
 using System.Collections.ObjectModel;
 using WatermarkDesktop.Interfaces;
@@ -70,7 +71,7 @@ public partial class ImageWatermarkViewModel : ViewModelBase
             {
                 item.YBorder = 0.5 - (item.Height / 2) / info.Height;
             }
-            item.XPosButton2 = item.XPos + item.Width - 100;
+            item.XPosButton1 = item.XPos + item.Width - 100;
             item.XPosButton2 = item.XPos + item.Width - 200;
             item.YPosButton = item.YPos + item.Height;
         }
@@ -163,6 +164,7 @@ public partial class ImageWatermarkViewModel : ViewModelBase
     [RelayCommand]
     private async Task SetFontFamily()
     {
+        await ConfiguringFonts();
 
         // The wait gives the view time to apply the font before the handler is attached. Removing
         // the handler before adding it keeps exactly one subscription, even when this command runs
@@ -365,6 +367,7 @@ public partial class ImageWatermarkViewModel : ViewModelBase
     }
     public async Task UpdateTiling(double width, double height, int index, [System.Runtime.CompilerServices.CallerMemberName] string caller = null)
     {
+        await CreateTiledItem(index, width, height);
         int groupId = SelectedModel.TileGroup;
         // The group is briefly cleared to 0 and then restored, with a redraw after each step. This
         // makes the view rebuild the tiles for the group.
@@ -379,6 +382,7 @@ public partial class ImageWatermarkViewModel : ViewModelBase
         try
         {
             if (items == null) return;
+            await UpdateTiledItems(items, index, width, height);
             // This replaces SelectedModel with the last item in the list as a side effect.
             SelectedModel = items.LastOrDefault();
             SelectedModel.Switcher = !SelectedModel.Switcher;
@@ -449,23 +453,24 @@ public partial class ImageWatermarkViewModel : ViewModelBase
     {
         try
         {
-            var fileDialog = new OpenFileDialog();
+            var fileDialog = new FilePickerOpenOptions();
 
-            fileDialog.Filters = new List<FileDialogFilter>
+            fileDialog.FileTypeFilter = new List<FilePickerFileType>
             {
-                new FileDialogFilter { Name = "Png Files (*.png)", Extensions = { "png" } },
-                new FileDialogFilter { Name = "Jpg Files (*.jpg)", Extensions = { "jpg" } }
+                new FilePickerFileType("Png Files (*.png)") { Patterns = new[] { "*.png" } },
+                new FilePickerFileType("Jpg Files (*.jpg)") { Patterns = new[] { "*.jpg" } }
             };
             fileDialog.Title = "Pick Photo";
             fileDialog.AllowMultiple = true;
-            fileDialog.Directory = Singleton.Directory;
             var window = (Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.MainWindow;
-            var fileNames = await fileDialog.ShowAsync(window);
+            fileDialog.SuggestedStartLocation = Singleton.Directory is null ? null : await window.StorageProvider.TryGetFolderFromPathAsync(Singleton.Directory);
+            var fileNames = (await window.StorageProvider.OpenFilePickerAsync(fileDialog)).Select(f => f.TryGetLocalPath()).ToArray();
             if (fileNames != null)
             {
                 foreach (var item in fileNames)
                 {
                     FilePaths.Add(new TPhoto(Path.GetFileName(item)) { FilePath = item });
+                    AllWatermarks.Add(new CustomItemModel() { FilePath = item });
                     // Each picked file is added twice as separate TPhoto objects: once to this
                     // view's list and once to the shared input list.
                     Singleton.InputPhotos.Add(new TPhoto(Path.GetFileName(item)) { FilePath = item });
@@ -483,7 +488,7 @@ public partial class ImageWatermarkViewModel : ViewModelBase
                 else
                 {
                     LeftFilePaths.Clear();
-                    LeftFilePaths = FilePaths;
+                    foreach (var item in FilePaths) LeftFilePaths.Add(item);
                 }
             }
 

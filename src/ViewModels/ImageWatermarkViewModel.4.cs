@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Threading.Tasks;
+using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using WatermarkDesktop.Models;
@@ -190,30 +191,6 @@ namespace WatermarkDesktop.ViewModels
             TemplateVisibility = false;
         }
 
-        [ObservableProperty]
-        private ObservableCollection<TFont> fonts;
-
-        [ObservableProperty]
-        private ObservableCollection<TFont> cyryllicFonts;
-
-        [ObservableProperty]
-        private ObservableCollection<TFont> actualFonts;
-
-        [ObservableProperty]
-        private bool isActivated;
-
-        [ObservableProperty]
-        private string endDate;
-
-        [ObservableProperty]
-        private bool isTemplatePopupOpen;
-
-        [ObservableProperty]
-        private bool isNotActivated;
-
-        [ObservableProperty]
-        private bool isSavedPopupOpen;
-
         [RelayCommand]
         private async Task OpenTemplates()
         {
@@ -344,24 +321,6 @@ namespace WatermarkDesktop.ViewModels
             }
         }
 
-        [ObservableProperty]
-        private string mainPath;
-
-        [ObservableProperty]
-        private CustomItemModel selectedPhoto;
-
-        [ObservableProperty]
-        private ObservableCollection<CustomItemModel> allWatermarks;
-
-        [ObservableProperty]
-        private ObservableCollection<TPhoto> filePaths;
-
-        [ObservableProperty]
-        private ObservableCollection<TPhoto> leftFilePaths;
-
-        [ObservableProperty]
-        private ObservableCollection<string> tileTypes;
-
         [RelayCommand]
         private async Task ItemTextChanged()
         {  
@@ -375,14 +334,22 @@ namespace WatermarkDesktop.ViewModels
             LeftFilePaths = new ObservableCollection<TPhoto>(FilePaths.Where(o => o.FilePath.Split("/").Last().Contains(text)));
         }
 
-        [ObservableProperty]
-        bool hasSaved;
+        [RelayCommand]
+        public async Task PopupKeyDown()
+        {
+            await Dispatcher.UIThread.InvokeAsync(new Action(() =>
+            {
+                PopupOpacity = 1;
+            }));
+        }
 
-        [ObservableProperty]
-        bool hasNoSaved;
-
-        [ObservableProperty]
-        ObservableCollection<List<ItemModel>> templates;
-
+        /// <summary>
+        /// The effect choice beside the colour: picking a gradient draws the text with it.
+        /// </summary>
+        [RelayCommand]
+        private async Task SelectionEffectChanged(object e)
+        {
+            await ConfiguringGradient();
+        }
     }
 }

@@ -37,7 +37,6 @@ using WatermarkDesktop;
 using File = System.IO.File;
 using Avalonia.Platform.Storage;
 using Avalonia.Platform;
-using Color4f = WatermarkDesktop.Color4f;
 using Avalonia.Styling;
 using PDFtoImage;
 using SixLabors.ImageSharp.PixelFormats;
@@ -62,9 +61,7 @@ namespace WatermarkDesktop.ViewModels
             {
                 try
                 {
-                    // The local path is taken as the part after "///" in the file URI. Unlike
-                    // getPhotos, it is not unescaped.
-                    var path = file.Path.ToString().Split("///")[1];
+                    var path = file.TryGetLocalPath();
                     var model = new ItemModel()
                     {
                         ImagePath = path,
@@ -100,104 +97,28 @@ namespace WatermarkDesktop.ViewModels
             }
         }
 
-        private async Task getPhotos()
+        /// <summary>
+        /// A tile of the selected group: not the main tile, and only in a real group (TileGroup
+        /// above 0).
+        /// </summary>
+        bool IsSelectedGroupTile(ItemModel o) => o.TileGroup == SelectedModel.TileGroup && !o.IsMainTile && o.TileGroup > 0;
+        bool IsNewFile(string o) => !FilePaths.Select(f => f.FilePath).Contains(o);
+        /// <summary>
+        /// Makes a 192-pixel thumbnail and puts it on the matching left-list entry. Nothing
+        /// happens if none could be made or the entry has since gone.
+        /// </summary>
+        async ValueTask LoadThumbnailAsync(string file, System.Threading.CancellationToken cancellationToken)
         {
-            var topLevel = TopLevel.GetTopLevel((Application.Current.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.MainWindow);
-            var files = await topLevel?.StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions
+            var bitmap = SelectedImagesViewModel.EnsureThumbnail(file, 192, 50);
+            if (bitmap is null)
+                return;
+
+            await Dispatcher.UIThread.InvokeAsync(() =>
             {
-                Title = "Select Images",
-                AllowMultiple = true,
-                FileTypeFilter = new List<FilePickerFileType> { FilePickerFileTypes.ImageAll }
+                var item = LeftFilePaths.FirstOrDefault(x => x.FilePath == file);
+                if (item is not null)
+                    item.CachedFilePath = bitmap;
             });
-
-            if (files != null && files.Count > 0)
-            {
-                // Only paths ending in ".pdf" survive this filter, so picked image files are
-                // dropped here and the loop below only ever sees PDFs. Each path is unescaped from
-                // its file URI so names with spaces or non-ASCII characters reach the file system
-                // intact.
-                var newFiles = files.Select(o => Uri.UnescapeDataString(new Uri(o.Path.ToString()).LocalPath)).ToList()
-                                    .Where(filePath => Path.GetExtension(filePath).Equals(".pdf", StringComparison.OrdinalIgnoreCase))
-                                    .ToList();
-
-                await Dispatcher.UIThread.InvokeAsync(() =>
-                {
-                    ShowLoader();
-                });
-
-                // At least two PDFs are processed at once, even on single-core machines. For
-                // example, 8 logical processors gives max(2, 4) = 4 concurrent files.
-                await Parallel.ForEachAsync(newFiles, new ParallelOptions { MaxDegreeOfParallelism = Math.Max(2, Environment.ProcessorCount / 2) }, async (newFile, ct) =>
-                {
-                    bool converted = false;
-                    var extension = System.IO.Path.GetExtension(newFile).ToLower();
-                    if (extension == ".pdf")
-                    {
-                        // Each page gets a GUID-based name in the temp folder, so parallel
-                        // conversions can't overwrite each other's output.
-                        string newPath = Path.Combine(Path.GetTempPath(), $"PDF{Guid.NewGuid()}.png");
-                        var mainPhoto = (Application.Current as App).GetMainWindow().SelectedPhoto;
-                        int pageCount = 0;
-                        // The document is opened in import mode only to read the page count, and
-                        // it is disposed before any rendering starts.
-                        using (var pdfDocument = PdfSharp.Pdf.IO.PdfReader.Open(newFile, PdfSharp.Pdf.IO.PdfDocumentOpenMode.Import))
-                        {
-                            pageCount = pdfDocument.PageCount;
-                        }
-
-                        PdfWindow pdfWindow = null;
-
-                        // A zero page count matches neither branch, so an empty PDF is skipped
-                        // without any message.
-                        if (pageCount > 1)
-                        {
-                            // The page-picker window is built and shown on the UI thread, because
-                            // Avalonia windows can't be created from a worker thread. The source
-                            // path is removed from PhotosPaths only after the dialog closes.
-                            await Dispatcher.UIThread.InvokeAsync(async () =>
-                            {
-                                pdfWindow = new PdfWindow(newFile);
-                                (Application.Current as App).PdfWindow = pdfWindow;
-                                await pdfWindow.RenderPdfPreviewsAsync(2);
-                                await pdfWindow.ShowDialog((Application.Current.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime).MainWindow);
-                                PhotosPaths.Remove(newFile);
-                            });
-                        }
-                        else if (pageCount == 1)
-                        {
-                            // The conversion may return before the PNG appears on disk, so the
-                            // loop below polls every 50 ms. It gives up after about 10 s (just
-                            // over 200 polls) and goes on even if the file never shows up.
-                            await ConvertPdfPageToImageToFileServiceAsync(newFile, 0, newPath, 4);
-                            int consties = 0;
-                            while (!File.Exists(newPath))
-                            {
-                                await Task.Delay(50);
-                                consties += 50;
-                                if (TimeSpan.FromMilliseconds(consties) > TimeSpan.FromSeconds(10))
-                                    break;
-                            }
-                            // From here on newFile refers to the temporary PNG, not the PDF, so
-                            // the removal and add below both use the PNG path.
-                            newFile = newPath;
-                            PhotosPaths.Remove(newPath);
-                            PhotosPaths.Add(newFile);
-                            converted = true;
-                            if (converted)
-                            {
-                                await Dispatcher.UIThread.InvokeAsync(async () =>
-                                {
-                                    try
-                                    {
-                                        await GoToPDFFile(newFile);
-                                    }
-                                    catch { }
-                                });
-                            }
-                        }
-                    }
-                });
-            }
         }
 
         async Task ActualizeFonts()

@@ -108,7 +108,7 @@ public partial class ImageWatermarkViewModel : ViewModelBase
                         m.XBorder = Math.Round(xBorderLocal, 3);
                         m.YBorder = Math.Round(yBorder, 3);
                         m.IsTileVisible = true;
-                        m.TileGroup = Singleton.TileId;
+                        m.TileGroup = tileGroup;
                         m.Text = SelectedModel.Text;
                         m.NotifyTextChanged(); // toplu özellikler için PropertyChanged bildir
                         // Fetches the next tile before the counter advances, matching the fetch of
@@ -147,7 +147,7 @@ public partial class ImageWatermarkViewModel : ViewModelBase
                     {
                         m.XBorder = Math.Round(xBorderLocal, 3);
                         m.YBorder = Math.Round(yBorder, 3);
-                        m.TileGroup = Singleton.TileId;
+                        m.TileGroup = tileGroup;
                         m.IsTileVisible = true;
                         m.Text = SelectedModel.Text;
                         m.NotifyTextChanged(); // toplu özellikler için PropertyChanged bildir

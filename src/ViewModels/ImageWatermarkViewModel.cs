@@ -3,6 +3,7 @@ using Avalonia.Media;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using CommunityToolkit.Mvvm.Messaging;
 using ImageMagick;
 using MsBox.Avalonia;
 using PdfSharp.Drawing;
@@ -197,6 +198,15 @@ public partial class ImageWatermarkViewModel : ViewModelBase
 
                 SetFonts();
                 SetTemplates();
+                // A preset swatch colours the shadow while its panel is open, otherwise the text (leaving any gradient).
+                WeakReferenceMessenger.Default.Register<PredefinedColorMessage>(this, (r, m) =>
+                {
+                    if (SelectedModel is null || SelectedModel.IsImage) return;
+                    if (IsShadowColor) { SelectedModel.ShadowColor = m.Rgb; return; }
+                    SelectedModel.Color = m.Rgb;
+                    SelectedModel.IsGradientSelected = false;
+                    SelectedModel.IsText = true;
+                });
         }
 
         private void StartThumbnailLoader()

@@ -3,6 +3,8 @@ using System.Threading.Tasks;
 using System.Xml.Serialization;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
+using Avalonia.Input.Platform;
+using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Win32;
@@ -26,63 +28,32 @@ namespace WatermarkDesktop.ViewModels
             Check.OpenSite();
         }
 
-        public bool IsNotActivated { get; set; } = !Info.IsActivated;
-
         [RelayCommand]
         public async Task NavigateToActivation()
         {
             NavigateActivation();
         }
 
-        [RelayCommand]
-        public async Task OpenWatermark()
+        /// <summary>
+        /// Builds the main screen on the navigation the current window model made (NavigationService.Instance).
+        /// </summary>
+        public MainViewModel() : this(NavigationService.Instance)
         {
-            // Each tool gets a brand-new MainWindowViewModel, which also replaces the static
-            // NavigationService.Instance.
-            var watermarkVM = new MainWindowViewModel();
-            watermarkVM._navigationService.GoTo<ImageWatermarkViewModel>();
-            // Swapping the window's DataContext is what actually switches the screen.
-            Constants.MainVM.Wind.DataContext = watermarkVM;
         }
 
-        [RelayCommand]
-        public async Task OpenCrop()
+        /// <summary>
+        /// The program's main window, set when it opens; the clipboard is reached through it.
+        /// </summary>
+        public Window Wind { get; set; }
+
+        /// <summary>
+        /// Shows the update window for the version Update.CheckUpdate found, over the main window.
+        /// The check runs on a background thread, so the window is made on the UI thread.
+        /// </summary>
+        public async Task SetCard()
         {
-            var mainWindowViewModel = new MainWindowViewModel();
-            mainWindowViewModel._navigationService.GoTo<CropWatermarkViewModel>();
-            Constants.MainVM.Wind.DataContext = mainWindowViewModel;
+            await Dispatcher.UIThread.InvokeAsync(() => new UpdateWindow(new UpdateWindowViewModel(Update.Available)).ShowDialog(Wind));
         }
-
-        [RelayCommand]
-        public async Task OpenCompress()
-        {
-            CompressWatermarkViewModel compressWatermarkVM = new();
-
-            var mainWindowViewModel = new MainWindowViewModel();
-            mainWindowViewModel._navigationService.GoTo<CompressWatermarkViewModel>();
-            Constants.MainVM.Wind.DataContext = mainWindowViewModel;
-        }
-
-        [RelayCommand]
-        public async Task OpenConvert()
-        {
-            var convertWatermarkVM = new ConvertWatermarkViewModel();
-            var mainWindowViewModel = new MainWindowViewModel();
-            mainWindowViewModel._navigationService.GoTo<ConvertWatermarkViewModel>();
-            Constants.MainVM.Wind.DataContext = mainWindowViewModel;
-        }
-
-        [RelayCommand]
-        public async Task OpenResize()
-        {
-            var resizeWatermarkVM = new ResizeViewModel();
-            var mainWindowViewModel = new MainWindowViewModel();
-            mainWindowViewModel._navigationService.GoTo<ResizeViewModel>();
-            Constants.MainVM.Wind.DataContext = mainWindowViewModel;
-        }
-
-        [ObservableProperty]
-        public bool _isShowing;
 
         [RelayCommand]
         public async Task Copy()

@@ -97,27 +97,27 @@ public partial class MainViewModel : ViewModelBase
     }
 
     [RelayCommand]
-    private async Task NavigateToActivation()
+    private async Task NavigateActivation()
     {
         _navigationService.Navigate(new ActivationViewModel(_navigationService));
 
     }
 
     [RelayCommand]
-    private async Task Copy()
+    private async Task Mail()
     {
         Process.Start(new ProcessStartInfo { FileName = $"mailto:support@photomark.example", UseShellExecute = true });
     }
 
     [RelayCommand]
-    private async Task Show()
+    private async Task Toggle()
     {
         IsShowing = !IsShowing;
 
     }
 
     [RelayCommand]
-    private async Task OpenSite()
+    private async Task OpenWebsite()
     {
         try
         {

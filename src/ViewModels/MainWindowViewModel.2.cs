@@ -12,7 +12,6 @@ namespace WatermarkDesktop.ViewModels
 {
     public partial class MainWindowViewModel : ViewModelBase
     {
-        public INavigationService _navigationService { get; }
         public ViewModelBase CurrentView => _navigationService.CurrentView;
 
         public MainWindowViewModel()

@@ -3,7 +3,7 @@ using WatermarkDesktop.Interfaces;
 
 namespace WatermarkDesktop.ViewModels
 {
-    public class MainWindowViewModel : ViewModelBase
+    public partial class MainWindowViewModel : ViewModelBase
     {
         public INavigationService _navigationService { get; }
 

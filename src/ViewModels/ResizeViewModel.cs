@@ -12,7 +12,6 @@ using System.Collections.ObjectModel;
 using MsBox.Avalonia.Enums;
 using MsBox.Avalonia;
 using Avalonia.Controls;
-using NotificationButton = WatermarkDesktop.Models.NotificationButton;
 using Avalonia;
 using Avalonia.Media;
 using Avalonia.Layout;

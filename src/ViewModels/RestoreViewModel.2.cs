@@ -8,6 +8,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.Messaging;
 using CommunityToolkit.Mvvm.Messaging.Messages;
+using MsBox.Avalonia;
 using MsBox.Avalonia.Dto;
 using WatermarkDesktop.Services;
 using WatermarkDesktop.Utils;
@@ -42,7 +43,7 @@ public partial class RestoreViewModel : ViewModelBase
         if (Regex.IsMatch(Email, @"^([\w\.\-]+)@([\w\-]+)((\.(\w){2,3})+)$"))
         {
             var emailTo = Email;
-            await Check.SendAsyncLicense(emailTo);
+            if (!await Check.SendAsyncLicense(emailTo)) { Notify("Error", "No purchases were found for this email"); return; }
             // Success is reported after the call returns without throwing; an exception skips this
             // message.
             Notify("Info", "Your license has been sent successfully!");
@@ -51,5 +52,13 @@ public partial class RestoreViewModel : ViewModelBase
         {
             Notify("Error", "Email Address Invalid !!");
         }
+    }
+
+    /// <summary>
+    /// Tells the user the outcome in a message box; the command goes on without waiting for it.
+    /// </summary>
+    private void Notify(string title, string text)
+    {
+        MessageBoxManager.GetMessageBoxStandard(title, text).ShowAsync();
     }
 }

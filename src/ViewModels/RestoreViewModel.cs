@@ -11,7 +11,6 @@ public partial class RestoreViewModel : ViewModelBase
 {
     private readonly INavigationService _navigationService;
     
-    [ObservableProperty] private string email = string.Empty;
     /// <summary>
     /// Read once from Singleton when this view model is constructed; later activation changes do
     /// not update it.
@@ -27,13 +26,13 @@ public partial class RestoreViewModel : ViewModelBase
     /// The source generator turns this into NavigateToHomeCommand for the view to bind.
     /// </summary>
     [RelayCommand]
-    private async Task NavigateToHome()
+    private async Task NavigateToHome1()
     {
         _navigationService.Navigate(new MainViewModel(_navigationService));
     }
 
     [RelayCommand]
-    private async Task Restore()
+    private async Task RestoreCodes()
     {
         await WatermarkWorker.Restore(Email);
 

@@ -45,8 +45,6 @@ public partial class SaveCropViewModel : ViewModelBase
         nameof(CommonImageFormats.Avif),
         nameof(CommonImageFormats.Bmp),
         nameof(CommonImageFormats.Gif),
-        nameof(CommonImageFormats.Heic),
-        nameof(CommonImageFormats.Heif),
         nameof(CommonImageFormats.Ico),
         nameof(CommonImageFormats.Jpeg),
         nameof(CommonImageFormats.Png),
@@ -314,7 +312,7 @@ public partial class SaveCropViewModel : ViewModelBase
                 // extension is used.
                 var ext = (!string.IsNullOrEmpty(SelectedType))
                     ? SelectedType
-                    : ImageConverter.Capitalize(System.IO.Path.GetExtension(original.Path));
+                    : ImageConverter.Capitalize(System.IO.Path.GetExtension(original.Path).TrimStart('.'));
                 var finalPath = System.IO.Path.Combine(SelectedFolder, nameWithoutExt + "." + ext);
 
 
@@ -416,7 +414,7 @@ public partial class SaveCropViewModel : ViewModelBase
                 AllowMultiple = false
             });
 
-            var selected = workingFolder.Last().Path.ToString().Split("///")[1];
+            var selected = workingFolder.Last().TryGetLocalPath();
 
 
             SelectedFolder = selected;

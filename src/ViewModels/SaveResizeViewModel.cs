@@ -24,7 +24,6 @@ using System.Runtime;
 using System.Security.Cryptography;
 using System.Threading.Tasks;
 using WatermarkDesktop.Dialogs;
-using WatermarkDesktop.Enum;
 using WatermarkDesktop.Extension;
 using WatermarkDesktop.Interfaces;
 using WatermarkDesktop.Models;
@@ -58,8 +57,6 @@ namespace WatermarkDesktop.ViewModels
     "Avif",
     "Bmp",
     "Gif",
-    "Heic",
-    "Heif",
     "Ico",
     "Jpeg",
     "Png",
@@ -246,7 +243,7 @@ namespace WatermarkDesktop.ViewModels
                         // source extension is reused through ImageConverter.Capitalize.
                         string ext = !string.IsNullOrEmpty(SelectedType)
                             ? SelectedType
-                            : ImageConverter.Capitalize(Path.GetExtension(original));
+                            : ImageConverter.Capitalize(Path.GetExtension(original).TrimStart('.'));
 
                         string targetPath = Path.Combine(SelectedFolder, baseName + "." + ext);
                         // Only one alternate name is tried when the first one exists:
@@ -308,7 +305,7 @@ namespace WatermarkDesktop.ViewModels
                         Title = "Select save folder",
                         AllowMultiple = false,
                     });
-                    string s = result.Last().Path.ToString().Split("///")[1];
+                    string s = result.Last().TryGetLocalPath();
                     SelectedFolder = s;
                 }
             }

@@ -234,7 +234,7 @@ public partial class VideoCompressViewModel : ViewModelBase
                     AllowMultiple = false
                 });
 
-            var path = folder.Last().Path.ToString().Split("///")[1];
+            var path = folder.Last().TryGetLocalPath();
 
             SelectedFolder = path;
         }

@@ -21,7 +21,6 @@ using Avalonia.Threading;
 using System.Threading;
 using PDFtoImage;
 using System.Runtime.InteropServices;
-using FontStyle = SkiaSharp.FontStyle;
 using Avalonia.Media.Imaging;
 using SkiaSharp;
 using WatermarkDesktop.Services;
@@ -254,7 +253,7 @@ public partial class VideoConvertViewModel : ViewModelBase
                AllowMultiple = false
              });
 
-            var path = files.Last().Path.ToString().Split("///")[1];
+            var path = files.Last().TryGetLocalPath();
 
             this.SelectedFolder = path;
                 

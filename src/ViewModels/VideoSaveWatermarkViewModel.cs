@@ -1,5 +1,4 @@
 using Avalonia;
-using AsyncImageLoader.Loaders;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Media;
@@ -34,6 +33,8 @@ using WatermarkDesktop.Services;
 using ImageMagick;
 using SkiaSharp;
 using CommunityToolkit.Mvvm.Messaging;
+using HAlignment = WatermarkDesktop.Models.HorizontalWatermarkAlignment;
+using VAlignment = WatermarkDesktop.Models.VerticalWatermarkAlignment;
 
 namespace WatermarkDesktop.ViewModels
 {
@@ -647,9 +648,7 @@ namespace WatermarkDesktop.ViewModels
 					AllowMultiple = false
 				});
 				var data = folders.Last().Path.ToString();
-				// Takes the local path after "///" in the file URI; a URI without that part
-				// throws, and the catch leaves the folder as it was.
-				var retryPath = data.Split("///")[1];
+				var retryPath = folders.Last().TryGetLocalPath();
 				SelectedFolder = retryPath;
 			}
 			catch

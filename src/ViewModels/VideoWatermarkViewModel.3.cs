@@ -48,9 +48,7 @@ public partial class VideoWatermarkViewModel : ViewModelBase
         // A new group id is taken before any branch runs, including removal, so ids only ever
         // grow; SetTemplate relies on the highest TileGroup being the newest group.
         Singleton.TileId++;
-        // FirstOrDefault can return null when no model has a FontFamily, and the next line would
-        // then throw.
-        var firstItem = SelectedPhoto.Models.Where(e => !string.IsNullOrEmpty(e.FontFamily)).FirstOrDefault();
+        var firstItem = SelectedModel;
         firstItem.TileGroup = Singleton.TileId;
         firstItem.XBorder = -0.25;
 
@@ -66,7 +64,7 @@ public partial class VideoWatermarkViewModel : ViewModelBase
         if (index == 1 || index == 2)
         {
             var tile = SelectedModel.TileGroup;
-            foreach (var item in SelectedPhoto.Models.Where(e => e.TileGroup == tile).ToList())
+            foreach (var item in SelectedPhoto.Models.Where(e => e.TileGroup != tile && e.TileGroup > 0).ToList())
                 SelectedPhoto.Models.Remove(item);
             // Resetting to -1 before assigning the new id means the value changes twice, so the
             // property raises change notifications on both assignments.
@@ -126,7 +124,7 @@ public partial class VideoWatermarkViewModel : ViewModelBase
         if (index == 1 || index == 2)
         {
             var tile = items.Where(e => !string.IsNullOrEmpty(e.FontFamily)).FirstOrDefault().TileGroup;
-            foreach (var item in items.Where(e => e.TileGroup == tile).ToList())
+            foreach (var item in items.Where(e => e.TileGroup != tile && e.TileGroup > 0).ToList())
                 items.Remove(item);
             for (int i = 0; i < 512; i++)
             {
@@ -252,6 +250,8 @@ public partial class VideoWatermarkViewModel : ViewModelBase
             {
                 using var ms = new MemoryStream(await FFmpegHelper.ExtractPreviewImageToMemory(file.FilePath)!);
                 Bitmap bitmap = new(ms);
+                file.CachedFilePath = AppPaths.TempFile($"{Path.GetFileName(file.FilePath)}.jpg");
+                File.WriteAllBytes(file.CachedFilePath, ms.ToArray());
                 var __file = LeftFilePaths.FirstOrDefault(o => o.FilePath == file.FilePath);
                 file.ImageSource = bitmap;
                 __file.ImageSource = bitmap;

@@ -308,14 +308,14 @@ public partial class VideoWatermarkViewModel : ViewModelBase
     [RelayCommand]
     private async Task ItemTextChanged()
     {
-        // The tiling mode passed is 2 for a diagonal pattern and 0 otherwise.
+        // The tiling mode passed is 2 for a diagonal pattern and 1 otherwise.
         if (SelectedModel.IsDiagonal)
         {
             await UpdateTiling(_imageInfo.Width, _imageInfo.Height, 2);
         }
         else
         {
-            await UpdateTiling(_imageInfo.Width, _imageInfo.Height, 0);
+            await UpdateTiling(_imageInfo.Width, _imageInfo.Height, 1);
         }
     }
 
@@ -338,8 +338,7 @@ public partial class VideoWatermarkViewModel : ViewModelBase
             var width = _imageInfo.Width;
             var height = _imageInfo.Height;
             var isDiagonal = SelectedModel.IsDiagonal;
-            // The value is also passed as the tiling mode, 2 for diagonal and 1 otherwise. This
-            // differs from the 0 that ItemTextChanged passes.
+            // The value is also passed as the tiling mode, 2 for diagonal and 1 otherwise.
             int xmod = (isDiagonal) ? 2 : 1;
 
             if (model.TileGroup > 0)

@@ -118,6 +118,7 @@ public partial class VideoWatermarkViewModel : ViewModelBase
                 TPhoto p = new TPhoto { FilePath = selected, IsVisible = false };
                 FilePaths.Add(p);
                 LeftFilePaths.Add(p);
+                AllWatermarks.Add(new CustomItemModel { FilePath = selected });
             }
 
             SetPreview();
@@ -468,7 +469,7 @@ public partial class VideoWatermarkViewModel : ViewModelBase
     /// Picks the .otf face that matches bold and italic, and updates which style toggles can be
     /// shown.
     /// </summary>
-    private async Task AddFont(FontActual font)
+    private async Task AddFont()
     {
         try
         {

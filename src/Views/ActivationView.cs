@@ -9,7 +9,7 @@ namespace WatermarkDesktop.Views{
     /// <summary>
     /// Its markup bindings expect an ActivationViewModel as DataContext.
     /// </summary>
-    public class ActivationView : UserControl
+    public partial class ActivationView : UserControl
     {
         public ActivationView()
         {
@@ -19,7 +19,7 @@ namespace WatermarkDesktop.Views{
         /// <summary>
         /// Passing false leaves the control empty, because the markup is never loaded.
         /// </summary>
-        public void InitializeComponent(bool loadXaml = true)
+        public void LoadComponent(bool loadXaml = true)
         {
             if (loadXaml)
             {

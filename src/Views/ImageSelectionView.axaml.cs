@@ -14,7 +14,7 @@ public partial class ImageSelectionView : UserControl
     }
     private void OnDrop(object sender, DragEventArgs e)
     {
-        var files = e.Data.GetFiles();
+        var files = e.DataTransfer.TryGetFiles();
 
         // Drops that carry no files are ignored.
         if (files != null)

@@ -33,7 +33,7 @@ public partial class ImageWatermarkView : UserControl
         var itemsControl = new ItemsControl
         {
             ItemsPanel = new FuncTemplate<Panel?>(CreateWatermarkCanvas),
-            ItemTemplate = new FuncDataTemplate<object>((_, _) => CreateWatermarkItem())
+            ItemTemplate = new FuncDataTemplate<object>(BuildWatermarkLayer)
         };
         Grid.SetColumn(itemsControl, 1);
         // A binding with no Path binds to the tile's DataContext itself, so each tile's data
@@ -47,7 +47,7 @@ public partial class ImageWatermarkView : UserControl
         var border = new Border();
         // Handling Direct and Bubble means a press on any child element inside the tile also
         // reaches the handler.
-        border.AddHandler(InputElement.PointerPressedEvent, Border_PointerPressed_2,
+        border.AddHandler(InputElement.PointerPressedEvent, SavedTemplateBorder_PointerPressed,
             RoutingStrategies.Direct | RoutingStrategies.Bubble);
         border.CornerRadius = new CornerRadius(8);
         border.Background = new ImmutableSolidColorBrush(0xFFF4F4F5);
@@ -72,7 +72,7 @@ public partial class ImageWatermarkView : UserControl
         return canvas;
     }
 
-    private void Border_PointerPressed(object? sender, PointerPressedEventArgs e)
+    private void PresetColor_PointerPressed(object? sender, PointerPressedEventArgs e)
     {
         if (sender is not Control control) return;
 

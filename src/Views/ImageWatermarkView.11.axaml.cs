@@ -13,7 +13,7 @@ public partial class ImageWatermarkView : UserControl
     /// <summary>
     /// 建立單一浮水印預覽：位移與旋轉後的文字層及圖片層
     /// </summary>
-    private Control BuildWatermarkItem()
+    private Control CreateWatermarkItem()
     {
         var border = new Border
         {

@@ -36,6 +36,7 @@ namespace WatermarkDesktop.Views
                 border.PointerEntered += view.Grid_PointerEntered;
                 border.PointerExited += view.Grid_PointerExited;
                 border.Tapped += view.Image_Tapped;
+                border.PointerPressed += view.ListBorder_PointerPressed;
 
                 var grid = new Grid();
                 border.Child = grid;
@@ -47,7 +48,7 @@ namespace WatermarkDesktop.Views
                 };
                 // The source comes from the asynchronous loader, so the thumbnail fills in after
                 // the path is read rather than blocking the item.
-                image.Bind(ImageLoader.SourceProperty, new Binding("ImagePath"));
+                image.Bind(ImageLoader.SourceProperty, new Binding("FilePath"));
                 grid.Children.Add(image);
 
                 var deleteButton = new Button
@@ -60,7 +61,7 @@ namespace WatermarkDesktop.Views
                 };
                 // The command lives on the view model behind the enclosing ItemsControl, not on
                 // the item, so the binding climbs to that ItemsControl and reads its DataContext.
-                deleteButton.Bind(Button.CommandProperty, new Binding("DataContext." + nameof(ImageWatermarkViewModel.DeleteImageCommand))
+                deleteButton.Bind(Button.CommandProperty, new Binding("DataContext." + nameof(ImageWatermarkViewModel.RemovePhotoCommand))
                 {
                     RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
                     {
@@ -72,7 +73,7 @@ namespace WatermarkDesktop.Views
                 deleteButton.Bind(Button.CommandParameterProperty, new Binding());
                 // The button appears only while the item's IsHovered is true, which the
                 // pointer-entered and pointer-exited handlers on the border are expected to drive.
-                deleteButton.Bind(Visual.IsVisibleProperty, new Binding("IsHovered"));
+                deleteButton.Bind(Visual.IsVisibleProperty, new Binding("RemoveButtonVisibility"));
 
                 var buttonStyle = new Style(x => x.OfType<Button>());
                 buttonStyle.Setters.Add(new Setter(TemplatedControl.BackgroundProperty, DeleteBrush));
@@ -120,7 +121,7 @@ namespace WatermarkDesktop.Views
                     Height = 100,
                     Width = 175
                 };
-                border.PointerPressed += view.Border_PointerPressed;
+                border.PointerPressed += view.TemplateBorder_PointerPressed;
                 grid.Children.Add(border);
 
                 var items = new ItemsControl();
@@ -137,6 +138,8 @@ namespace WatermarkDesktop.Views
 
                 return grid;
             }
+
+            public static Control Build_13(ImageWatermarkView view) => view.BuildWatermarkLayer(null, new NameScope());
 
             /// <summary>
             /// A Canvas places children only by their attached positions, so items here do not

@@ -25,12 +25,12 @@ public partial class ImageWatermarkView : UserControl
         };
         // The whole layer hides through the border, so OffsetX/OffsetY and Angle apply only while
         // IsShown is true.
-        border.Bind(IsVisibleProperty, new Binding("IsShown"));
+        border.Bind(IsVisibleProperty, new Binding("IsTileVisible"));
         scope.Register("border", border);
 
         var translate = new TranslateTransform();
-        translate.Bind(TranslateTransform.XProperty, new Binding("OffsetX"));
-        translate.Bind(TranslateTransform.YProperty, new Binding("OffsetY"));
+        translate.Bind(TranslateTransform.XProperty, new Binding("XPos"));
+        translate.Bind(TranslateTransform.YProperty, new Binding("YPos"));
         // Translation sits on the border and rotation on the inner grid, so the layer moves as a
         // whole and then turns about the grid's own centre.
         border.RenderTransform = translate;
@@ -42,13 +42,13 @@ public partial class ImageWatermarkView : UserControl
         border.Child = grid;
 
         var rotate = new RotateTransform();
-        rotate.Bind(RotateTransform.AngleProperty, new Binding("Angle"));
+        rotate.Bind(RotateTransform.AngleProperty, new Binding("Rotation"));
         grid.RenderTransform = rotate;
 
         // Both text blocks share Text, font and size and stack in the same grid cell; they differ
         // only in their visibility flag and brush, and the second one is drawn on top.
-        grid.Children.Add(CreateWatermarkText("IsTextShown", "Foreground"));
-        grid.Children.Add(CreateWatermarkText("IsOutlineShown", "OutlineBrush"));
+        grid.Children.Add(CreateWatermarkText("IsText", "Color"));
+        grid.Children.Add(CreateWatermarkText("IsGradientSelected", "SelectedGradient"));
 
         var image = new Image
         {
@@ -59,10 +59,10 @@ public partial class ImageWatermarkView : UserControl
         {
             Converter = FindConverter("ImageSourceConverter")
         });
-        image.Bind(OpacityProperty, new Binding("Opacity"));
-        image.Bind(IsVisibleProperty, new Binding("IsImageShown"));
+        image.Bind(OpacityProperty, new Binding("Transparency"));
+        image.Bind(IsVisibleProperty, new Binding("IsImage"));
         // The picture's height follows FontSize, so it scales with the text size.
-        image.Bind(HeightProperty, new Binding("FontSize") { StringFormat = "F2" });
+        image.Bind(HeightProperty, new Binding("Size") { StringFormat = "F2" });
         grid.Children.Add(image);
 
         return border;
@@ -82,16 +82,11 @@ public partial class ImageWatermarkView : UserControl
         textBlock.HorizontalAlignment = HorizontalAlignment.Center;
         textBlock.AddHandler<SizeChangedEventArgs>(SizeChangedEvent, TextBlock_SizeChanged, RoutingStrategies.Direct | RoutingStrategies.Bubble, false);
         textBlock.Bind(IsVisibleProperty, new Binding(visibilityPath));
-        textBlock.Bind(OpacityProperty, new Binding("Opacity"));
+        textBlock.Bind(OpacityProperty, new Binding("Transparency"));
         textBlock.Bind(TextBlock.TextProperty, new Binding("Text"));
-        textBlock.Bind(TextBlock.ForegroundProperty, new Binding(foregroundPath));
-        textBlock.Bind(TextBlock.FontSizeProperty, new Binding("FontSize") { StringFormat = "F2" });
+        textBlock.Bind(TextBlock.ForegroundProperty, new Binding(foregroundPath) { Converter = FindConverter("GradientConverter") });
+        textBlock.Bind(TextBlock.FontSizeProperty, new Binding("Size") { StringFormat = "F2" });
         return textBlock;
     }
 
-    private IValueConverter? FindConverter(string key)
-    {
-        // A missing key or a resource that is not an IValueConverter makes this cast throw.
-        return (IValueConverter?)this.FindResource(key);
-    }
 }

@@ -34,11 +34,6 @@ public partial class ImageWatermarkView : UserControl
     private const uint AccentColor = 0xFFFF6510u;
     private const uint LightColor = 0xFFF3F3F3u;
 
-    public ImageWatermarkView()
-    {
-        InitializeComponent();
-    }
-
     // Builds the visual for one watermark item on the preview canvas.
     private Control BuildWatermarkItem(object? item, INameScope nameScope)
     {
@@ -54,7 +49,7 @@ public partial class ImageWatermarkView : UserControl
         // "border" later; the Name property alone does not.
         nameScope.Register("border", border);
 
-        border.Bind(Visual.ZIndexProperty, new Binding("ZIndex") { Converter = FindConverter("ZIndexConverter") });
+        border.Bind(Visual.ZIndexProperty, new Binding("IsSelected") { Converter = FindConverter("ZIndexConverter") });
         // Capping the width at the ancestor Canvas's width keeps a long watermark from growing
         // wider than the preview.
         border.Bind(Layoutable.MaxWidthProperty, new Binding("Bounds.Width")
@@ -62,7 +57,7 @@ public partial class ImageWatermarkView : UserControl
             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(Canvas) }
         });
         border.DoubleTapped += Border_DoubleTapped_17;
-        border.Bind(Visual.IsVisibleProperty, new Binding("IsVisible"));
+        border.Bind(Visual.IsVisibleProperty, new Binding("IsTileVisible"));
         border.PointerPressed += MovableRectangle_PointerPressed;
         border.PointerReleased += MovableRectangle_PointerReleased;
         border.PointerMoved += MovableRectangle_PointerMoved;
@@ -70,8 +65,8 @@ public partial class ImageWatermarkView : UserControl
         // Position comes from a render transform rather than Canvas.Left/Top, so moving an item
         // changes only where it is drawn, not its layout slot.
         var translate = new TranslateTransform();
-        translate.Bind(TranslateTransform.XProperty, FromItem(border, "X"));
-        translate.Bind(TranslateTransform.YProperty, FromItem(border, "Y"));
+        translate.Bind(TranslateTransform.XProperty, FromItem(border, "XPos"));
+        translate.Bind(TranslateTransform.YProperty, FromItem(border, "YPos"));
         border.RenderTransform = translate;
 
         var root = new Grid();
@@ -97,18 +92,18 @@ public partial class ImageWatermarkView : UserControl
 
         // Two text blocks share one builder and differ only in foreground source and the flag that
         // shows each, so font, size, opacity and shadow stay identical between them.
-        var coloredText = BuildWatermarkText("IsTextVisible",
+        var coloredText = BuildWatermarkText("IsText",
             new Binding("Color") { Converter = FindConverter("RectangleColorConverter") });
         coloredText.TextAlignment = TextAlignment.Center;
         contentGrid.Children.Add(coloredText);
 
-        var brushText = BuildWatermarkText("IsBrushTextVisible", new Binding("ForegroundBrush"));
+        var brushText = BuildWatermarkText("IsGradientSelected", new Binding("SelectedGradient"));
         contentGrid.Children.Add(brushText);
 
         var image = new Image { HorizontalAlignment = HorizontalAlignment.Center };
         image.SizeChanged += Image_SizeChanged;
         image.Bind(ImageLoader.SourceProperty, new Binding("ImagePath"));
-        image.Bind(Visual.OpacityProperty, new Binding("Opacity"));
+        image.Bind(Visual.OpacityProperty, new Binding("Transparency"));
         image.Bind(Visual.IsVisibleProperty, new Binding("IsImage"));
         // Size drives the image height here and the font size in the text builder, so one value
         // scales either kind of watermark.
@@ -158,14 +153,14 @@ public partial class ImageWatermarkView : UserControl
         return border;
     }
 
-    private TextBlock BuildWatermarkText(string visibilityPath, IBinding foreground)
+    private TextBlock BuildWatermarkText(string visibilityPath, BindingBase foreground)
     {
         var text = new TextBlock { HorizontalAlignment = HorizontalAlignment.Center };
-        text.Bind(TextBlock.FontFamilyProperty, new Binding("SelectedFont.Name") { Converter = FindConverter("FontFamilyConverter") });
+        text.Bind(TextBlock.FontFamilyProperty, new Binding("Font.Path") { Converter = FindConverter("FontFamilyConverter") });
         text.Bind(TextBlock.TextDecorationsProperty, new Binding("IsUnderline") { Converter = FindConverter("UnderlineConverter") });
         text.SizeChanged += TextBlock_SizeChanged;
         text.Bind(Visual.IsVisibleProperty, new Binding(visibilityPath));
-        text.Bind(Visual.OpacityProperty, new Binding("Opacity"));
+        text.Bind(Visual.OpacityProperty, new Binding("Transparency"));
         text.Bind(TextBlock.TextProperty, new Binding("Text"));
         text.Bind(TextBlock.ForegroundProperty, foreground);
         text.Bind(TextBlock.FontSizeProperty, new Binding("Size") { StringFormat = "F2" });
@@ -176,9 +171,9 @@ public partial class ImageWatermarkView : UserControl
             Converter = this.FindResource("ShadowEffectConverter") as IMultiValueConverter,
             Bindings =
             {
-                new Binding("HasShadow"),
-                new Binding("ShadowColor"),
-                new Binding("ShadowBlur")
+                new Binding("ShadowOpacity"),
+                new Binding("BlurRadius"),
+                new Binding("ShadowColor")
             }
         });
         return text;
@@ -192,15 +187,15 @@ public partial class ImageWatermarkView : UserControl
             HorizontalAlignment = HorizontalAlignment.Right,
             VerticalAlignment = VerticalAlignment.Bottom
         };
-        grid.Bind(Visual.IsVisibleProperty, new Binding("ShowActions"));
+        grid.Bind(Visual.IsVisibleProperty, new Binding("IsSelected"));
         grid.ColumnDefinitions.Add(new ColumnDefinition());
         grid.ColumnDefinitions.Add(new ColumnDefinition());
 
-        var edit = BuildActionButton(0, "EditWatermarkCommand", AccentColor, "edit.png");
+        var edit = BuildActionButton(0, "OpenEditPopupCommand", AccentColor, "edit.png");
         edit.CornerRadius = new CornerRadius(5);
         grid.Children.Add(edit);
 
-        var delete = BuildActionButton(1, "DeleteWatermarkCommand", LightColor, "bin.png");
+        var delete = BuildActionButton(1, "RemoveWatemarkCommand", LightColor, "bin.png");
         delete.Margin = new Thickness(10, 0, 0, 0);
         grid.Children.Add(delete);
 

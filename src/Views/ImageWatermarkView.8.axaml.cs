@@ -15,7 +15,6 @@ using Avalonia.Collections;
 using CommunityToolkit.Mvvm.Input;
 using WatermarkDesktop.Models;
 using WatermarkDesktop.Services;
-using static WatermarkDesktop.Services.MapViewService;
 using ContextMenu = Avalonia.Controls.ContextMenu;
 using Image = Avalonia.Controls.Image;
 using MenuItem = Avalonia.Controls.MenuItem;
@@ -46,7 +45,7 @@ namespace WatermarkDesktop.Views
             // The item must expose Name and FontFamily properties; each entry is drawn in its own
             // font so the list previews the typeface.
             textBlock.Bind(TextBlock.TextProperty, new Binding("Name"));
-            textBlock.Bind(TextBlock.FontFamilyProperty, new Binding("FontFamily"));
+            textBlock.Bind(TextBlock.FontFamilyProperty, new Binding("Path"));
             textBlock.Foreground = DarkTextBrush;
             return textBlock;
         }
@@ -110,7 +109,7 @@ namespace WatermarkDesktop.Views
             grid.Children.Add(border);
             // Clicks are taken on the border, so the whole 175 by 100 card is the hit area, not
             // only the watermarks drawn on it.
-            border.PointerPressed += Border_PointerPressed_1;
+            border.PointerPressed += StartTemplateBorder_PointerPressed;
             border.CornerRadius = new CornerRadius(8d, 8d, 8d, 8d);
             border.Background = PreviewCardBrush;
             border.Height = 100d;
@@ -130,7 +129,7 @@ namespace WatermarkDesktop.Views
             // A Canvas places children by attached Left/Top values instead of stacking them, which
             // lets watermarks sit anywhere on the card.
             itemsControl.ItemsPanel = new FuncTemplate<Panel?>(CreateCanvasItemsPanel);
-            itemsControl.ItemTemplate = new FuncDataTemplate<object>((_, _) => CreateImagePreviewElement());
+            itemsControl.ItemTemplate = new FuncDataTemplate<object>(BuildWatermarkLayer);
 
             return grid;
         }

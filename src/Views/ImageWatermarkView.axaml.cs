@@ -1,6 +1,7 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Shapes;
+using Avalonia.Controls.Templates;
 using Avalonia.Data.Converters;
 using Avalonia.Input;
 using Avalonia.Interactivity;
@@ -18,7 +19,6 @@ using WatermarkDesktop.Libraries;
 using WatermarkDesktop.Libraries.Toaster;
 using WatermarkDesktop.Models;
 using WatermarkDesktop.ViewModels;
-using ImageFile = WatermarkDesktop.Models.ImageFile;
 using Path = System.IO.Path;
 using PDFtoImage;
 using System.Security.Cryptography;
@@ -38,8 +38,19 @@ public partial class ImageWatermarkView : UserControl
     public ImageWatermarkView()
     {
         InitializeComponent();
-
-
+        InitializeConverterResources();
+        WatermarkItems.ItemsPanel = CanvasItemsPanelTemplate;
+        WatermarkItems.ItemTemplate = new FuncDataTemplate<object>(BuildWatermarkItem);
+        PhotosList.ItemTemplate = new FuncDataTemplate<object>((_, _) => XamlClosure_3.Build_9(this));
+        TemplatesList.ItemsPanel = new FuncTemplate<Panel?>(() => XamlClosure_3.Build_10(this));
+        TemplatesList.ItemTemplate = new FuncDataTemplate<object>((_, _) => XamlClosure_3.Build_11(this));
+        StartTemplatesList.ItemsPanel = new FuncTemplate<Panel?>(CreateThreeColumnItemsPanel);
+        StartTemplatesList.ItemTemplate = new FuncDataTemplate<object>((_, _) => CreateImagePreviewItem());
+        SavedTemplatesList.ItemsPanel = new FuncTemplate<Panel?>(CreatePresetColumnsPanel);
+        SavedTemplatesList.ItemTemplate = new FuncDataTemplate<object>((_, _) => CreateWatermarkPreviewTile());
+        FontsCombo.ItemTemplate = new FuncDataTemplate<object>((_, _) => CreateFontItemTextBlock());
+        GradientsCombo.ItemTemplate = new FuncDataTemplate<object>((_, _) => CreateColorSampleTextBlock());
+        TileCombo.ItemTemplate = new FuncDataTemplate<object>((_, _) => CreateItemTextBlock());
     }
 
     /// <summary>
@@ -432,6 +443,7 @@ public partial class ImageWatermarkView : UserControl
         {
             var vm = (this.DataContext as ImageWatermarkViewModel);
             vm.IsFontChanged = true;
+            vm.SetFontFamilyCommand.Execute(e);
 
             // The font update runs off the UI thread and is not awaited. IsFontChanged is reset
             // after a fixed 2.5 s whether or not the update has finished.
@@ -462,18 +474,6 @@ public partial class ImageWatermarkView : UserControl
         {
             // pass args for the selection index
             (this.DataContext as ImageWatermarkViewModel).SelectionEffectChangedCommand.Execute(e);
-        }
-        catch
-        {
-
-        }
-    }
-
-    private async void ComboBox_SelectionChanged_3(object sender, SelectionChangedEventArgs e)
-    {
-        try
-        {
-            (this.DataContext as ImageWatermarkViewModel).OpenCropViewCommand.Execute(e);
         }
         catch
         {
@@ -678,21 +678,6 @@ public partial class ImageWatermarkView : UserControl
         }
 
         vm.OpenEditPopupCommand.Execute(e);
-    }
-
-    private async void Border_Tapped_18(object? sender, TappedEventArgs e)
-    {
-        var vm = this.DataContext as ImageWatermarkViewModel;
-        await vm.SelectItemTextCommand.ExecuteAsync(null);
-
-
-    }
-
-    private async void Border_Tapped_19(object? sender, TappedEventArgs e)
-    {
-        var vm = this.DataContext as ImageWatermarkViewModel;
-        await vm.SelectAllTextCommand.ExecuteAsync(null);
-
     }
 
 

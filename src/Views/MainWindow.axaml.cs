@@ -26,7 +26,7 @@ using WatermarkDesktop.ViewModels;
 using WatermarkDesktop.WattermarkFunctions;
 using static WatermarkDesktop.ViewModels.MainViewModel;
 using Point = SixLabors.ImageSharp.Point;
-using TImageInfo = WatermarkDesktop.Utils.TImageInfo;
+using ApplicationBase = Avalonia.Controls.Window;
 
 namespace WatermarkDesktop.Views;
 
@@ -34,18 +34,19 @@ public partial class MainWindow : ApplicationBase
 {
     public MainWindow()
     {
+        // Loads the XAML; compiled bindings expect a MainWindowViewModel DataContext.
         InitializeComponent();
         ThemeChanger.Changer(this);
-        // Must run after InitializeComponent, because DataContext is only set once the XAML has
-        // loaded; the cast throws if it is not a MainViewModel.
-        Constants.MainVM = (MainViewModel)DataContext;
-        Constants.MainVM.Wind = this;
         AddHandler(DragDrop.DropEvent, Drop);
     }
 
     protected override void OnOpened(EventArgs e)
     {
         base.OnOpened(e);
+        // Runs once the window opens, because DataContext (a MainWindowViewModel, set after
+        // construction) has by then navigated to the main screen; the cast throws if it is not a MainViewModel.
+        Constants.MainVM = (MainViewModel)((MainWindowViewModel)DataContext)._navigationService.CurrentView;
+        Constants.MainVM.Wind = this;
 
         // A version the user chose to skip suppresses the update check entirely.
         if(Info.SkipVersion == Assembly.GetExecutingAssembly().GetName().Version.ToString()) 
@@ -68,7 +69,7 @@ public partial class MainWindow : ApplicationBase
         {
             // Unsaved work is restored by moving the last watermark file back over the main image,
             // so the source file is put back as it was.
-            if (!imvm.IsSaved)
+            if (!imvm.IsSaved && File.Exists(Path.Combine(Info.LocalFolder, Info.LastWmFile)))
             {
                 File.Move(Path.Combine(Info.LocalFolder, Info.LastWmFile), imvm.MainPath, true);
                 // Move already removes the source, so this call only matters if the file is still

@@ -1,12 +1,14 @@
 using Avalonia.Controls;
+using Avalonia.Input;
 
 namespace WatermarkDesktop.Views;
 
 public partial class MainWindow : Window
 {
-    public MainWindow()
+    /// <summary>
+    /// Drops on the window itself do nothing: the selection screens take their own drops.
+    /// </summary>
+    private void Drop(object sender, DragEventArgs e)
     {
-        // Loads the XAML; compiled bindings expect a MainWindowViewModel DataContext.
-        InitializeComponent();
     }
 }

@@ -40,7 +40,7 @@ public partial class SelectedImagesView : UserControl
 
     private void OnDrop(object? sender, DragEventArgs e)
     {
-        var paths = e.Data.GetFiles();
+        var paths = e.DataTransfer.TryGetFiles();
 
         bool is_actually_files = true;
 

@@ -56,7 +56,7 @@ public partial class SelectedVideosView : UserControl
         try
         {
 
-            var files = e.Data.GetFiles();
+            var files = e.DataTransfer.TryGetFiles();
 
             if (files is null) return;
 

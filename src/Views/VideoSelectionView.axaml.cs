@@ -15,7 +15,7 @@ public partial class VideoSelectionView : UserControl
     
     private void OnDrop(object sender, DragEventArgs e)
     {
-        var items = e.Data.GetFiles();
+        var items = e.DataTransfer.TryGetFiles();
         // Drops carrying no files yield null and are ignored.
         if (items is not null)
         {

@@ -26,113 +26,6 @@ namespace WatermarkDesktop.Views;
 
 public partial class VideoWatermarkView : UserControl
 {
-    public VideoWatermarkView()
-    {
-        InitializeComponent();
-        // Each constructed view adds another drop handler to the main window's shared DropImage
-        // element.
-        ExtensionInitiate.MainWindow.DropImage.AddHandler(DragDrop.DropEvent, async (o, args) => await DropImage(args));
-    }
-
-    public async Task DropImage(DragEventArgs args)
-    {
-        VideoWatermarkViewModel vm = (VideoWatermarkViewModel)DataContext!;
-        // A Tag on DropImage carries a file dragged from elsewhere in the app. When it is set, it
-        // takes priority over the files in the drop event.
-        var currentFile = ExtensionInitiate.MainWindow.DropImage.Tag;
-        if (currentFile != null)
-        {
-            var backgroundFile = (AvaloniaObjectExtension.DraggedFileType) currentFile;
-            // A tagged file of any other type leaves the Tag in place and ignores the dropped
-            // files, and ProcessImage still runs.
-            if (backgroundFile.drag_type == AvaloniaObjectExtension.DragType.Image || backgroundFile.drag_type == AvaloniaObjectExtension.DragType.Video)
-            {
-                // The assignment stores the path in CurrentWatermarkImagePath, and that same value
-                // is passed to ImagePath.
-                vm.ImagePath(vm.CurrentWatermarkImagePath = backgroundFile.drag_path);
-                // The Tag is cleared only after use, so the next plain drop reads the event's
-                // files instead.
-                ExtensionInitiate.MainWindow.DropImage.Tag = null;
-            }
-        }
-        else
-        {
-            vm.ImagePath(args);
-        }
-        // Failures from ProcessImage are shown as an alert, so they do not escape the async drop
-        // handler.
-        try
-        {
-            await vm.ProcessImage();
-        }
-        catch(Exception ex)
-        {
-            await NotifyManager.ErrorAlert(ex.Message);
-        }
-    }
-
-    private async void Image_Tapped(object? sender, TappedEventArgs e)
-    {
-        // Only the first picked file is used. The callback reads x[0] without checking that the
-        // list is non-empty.
-        await ExtensionInitiate.OpenAFile(StorageService.imgFiles, x =>
-        {
-            VideoWatermarkViewModel vm = (VideoWatermarkViewModel)DataContext!;
-            vm.CurrentWatermarkImagePath = x[0].Path.LocalPath; 
-            vm.ImagePath(x[0].Path.LocalPath);
-        });
-    }
-
-    private async void Grid_PointerEntered(object? sender, PointerEventArgs e)
-    {
-        VideoWatermarkViewModel vm = (VideoWatermarkViewModel)DataContext!;
-        // The hand cursor appears only when the current watermark path points to an existing file.
-        // Otherwise the default cursor stays.
-        if (System.IO.File.Exists(vm.CurrentWatermarkImagePath))
-        {
-            await this.CursorHandMode(sender, VisualExtensions.HandMode.Handed);
-        }
-        else
-        {
-            await this.CursorHandMode(sender);
-        }
-    }
-
-    private async void Grid_PointerExited(object? sender, PointerEventArgs e)
-    {
-        await this.CursorHandMode(sender);
-    }
-
-    private void Border_PointerPressed(object? sender, PointerPressedEventArgs e)
-    {
-        if (sender != null)
-        {
-            var border = (Border)sender;
-            VideoWatermarkViewModel vm = (VideoWatermarkViewModel)DataContext!;
-            // The brush is captured before it is overridden, so the timer can restore it.
-            var originalColor = border.Background;
-            border.Background = new Avalonia.Media.Immutable.ImmutableSolidColorBrush(Avalonia.Media.Color.FromArgb(255, 205, 205, 205));
-            // Every entry's IsViewed is cleared, so no entry stays marked from an earlier click.
-            foreach (var photo in vm.VideoWatermark)
-            {
-                photo.IsViewed = false;
-            }
-            // The clicked border's DataContext is expected to be a path string. Any other type
-            // gives null for both SelectedNamePath and ImagePath.
-            vm.ImagePath(vm.SelectedNamePath = border.DataContext as string);
-            // Each press creates its own timer. It stops on its first tick, so the highlight lasts
-            // about 700 ms.
-            Avalonia.Threading.DispatcherTimer timer = new Avalonia.Threading.DispatcherTimer();
-            timer.Interval = TimeSpan.FromMilliseconds(700);
-            timer.Tick += (o, e1) =>
-            {
-                border.Background = originalColor;
-                timer.Stop();
-            };
-            timer.Start();
-        }
-    }
-
     private partial class XamlClosure_7
     {
         public static object Build_8(IServiceProvider b)
@@ -144,7 +37,7 @@ public partial class VideoWatermarkView : UserControl
             border.AddHandler(InputElement.PointerExitedEvent, root.Grid_PointerExited, RoutingStrategies.Direct | RoutingStrategies.Bubble);
             border.Background = new ImmutableSolidColorBrush(0xFFFFFEFE);
             border.IsHitTestVisible = true;
-            border.AddHandler(InputElement.TappedEvent, root.Image_Tapped, RoutingStrategies.Direct | RoutingStrategies.Bubble);
+            border.AddHandler(InputElement.PointerPressedEvent, root.SetModelSelectedState, RoutingStrategies.Direct | RoutingStrategies.Bubble);
             border.Margin = new Thickness(0, 10, 0, 0);
             border.CornerRadius = new CornerRadius(16);
 
@@ -156,19 +49,19 @@ public partial class VideoWatermarkView : UserControl
                 Height = 115,
                 Stretch = Stretch.UniformToFill
             };
-            preview.Bind(AsyncImageLoader.ImageLoader.SourceProperty, new Binding("CurrentWatermarkImagePath"));
+            preview.Bind(Image.SourceProperty, new Binding("CachedFilePath") { Converter = root.FindResource("ImageSourceConverter") as Avalonia.Data.Converters.IValueConverter });
             grid.Children.Add(preview);
 
             var deleteButton = new Button();
             // The item's DataContext is the entry itself. The delete command is therefore looked
             // up on the DataContext of the enclosing ItemsControl.
-            deleteButton.Bind(Button.CommandProperty, new Binding("DataContext.DraggedWatermarkCommand")
+            deleteButton.Bind(Button.CommandProperty, new Binding("DataContext.RemovePhotoCommand")
             {
                 RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ItemsControl) }
             });
             // A path-less binding passes the entry itself as the command parameter.
             deleteButton.Bind(Button.CommandParameterProperty, new Binding());
-            deleteButton.Bind(Visual.IsVisibleProperty, new Binding("CanDeleteCurrentTag"));
+            deleteButton.Bind(Visual.IsVisibleProperty, new Binding("RemoveButtonVisibility"));
             deleteButton.Margin = new Thickness(0, 0, 0, 10);
             deleteButton.HorizontalAlignment = HorizontalAlignment.Center;
             deleteButton.VerticalAlignment = VerticalAlignment.Bottom;
@@ -209,7 +102,7 @@ public partial class VideoWatermarkView : UserControl
             var grid = new Grid { Margin = new Thickness(5) };
 
             var border = new Border();
-            border.AddHandler(InputElement.PointerPressedEvent, root.Border_PointerPressed, RoutingStrategies.Direct | RoutingStrategies.Bubble);
+            border.AddHandler(InputElement.PointerPressedEvent, root.ElementInTemplatesBorder_PointerPressed, RoutingStrategies.Direct | RoutingStrategies.Bubble);
             border.CornerRadius = new CornerRadius(8);
             border.Background = new ImmutableSolidColorBrush(0xFFF4F4F5);
             border.Height = 100;

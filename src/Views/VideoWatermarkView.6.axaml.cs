@@ -3,6 +3,9 @@ using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
+using Avalonia.Data.Converters;
+using Avalonia.Markup.Xaml;
+using System;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
@@ -17,18 +20,13 @@ namespace WatermarkDesktop.Views;
 
 public partial class VideoWatermarkView : UserControl
 {
-    public VideoWatermarkView()
-    {
-        InitializeComponent();
-    }
-
     // Font list entry: the font name rendered in its own typeface.
     private Control BuildFontItem()
     {
         var text = new TextBlock { FontSize = 14d };
         // Each item must expose Name and FontFamily; the name is shown in its own typeface.
         text.Bind(TextBlock.TextProperty, new Binding("Name"));
-        text.Bind(TextBlock.FontFamilyProperty, new Binding("FontFamily"));
+        text.Bind(TextBlock.FontFamilyProperty, new Binding("Path"));
         // The leading FF is full alpha, so the text colour is opaque.
         text.Foreground = new ImmutableSolidColorBrush(Color.FromUInt32(0xFF09090Bu));
         return text;
@@ -75,7 +73,7 @@ public partial class VideoWatermarkView : UserControl
         grid.Children.Add(border);
         // Both direct and bubbled presses reach the handler, so a click on a drawn element inside
         // the tile counts as a click on the tile.
-        border.AddHandler(InputElement.PointerPressedEvent, Border_PointerPressed_1, RoutingStrategies.Direct | RoutingStrategies.Bubble);
+        border.AddHandler(InputElement.PointerPressedEvent, ElementInStarTemplatesBorder_PointerPressed, RoutingStrategies.Direct | RoutingStrategies.Bubble);
         border.CornerRadius = new CornerRadius(8d, 8d, 8d, 8d);
         border.Background = new ImmutableSolidColorBrush(Color.FromUInt32(0xFFF4F4F5u));
         border.Height = 100d;
@@ -105,5 +103,48 @@ public partial class VideoWatermarkView : UserControl
             HorizontalAlignment = HorizontalAlignment.Stretch,
             VerticalAlignment = VerticalAlignment.Stretch
         };
+    }
+
+    // Template card entry: one watermark of the template, drawn at its preview position.
+    private Control BuildPreviewElement()
+    {
+        var grid = new Grid();
+        grid.Bind(Canvas.LeftProperty, new Binding("XPos"));
+        grid.Bind(Canvas.TopProperty, new Binding("YPos"));
+        grid.Bind(IsVisibleProperty, new Binding("IsTileVisible"));
+        grid.Bind(OpacityProperty, new Binding("Transparency"));
+        var rotate = new RotateTransform();
+        rotate.Bind(RotateTransform.AngleProperty, new Binding("Rotation"));
+        grid.RenderTransform = rotate;
+
+        var text = new TextBlock();
+        text.Bind(TextBlock.TextProperty, new Binding("Text"));
+        text.Bind(TextBlock.FontFamilyProperty, new Binding("Font.Path"));
+        text.Bind(TextBlock.FontSizeProperty, new Binding("Size"));
+        text.Bind(TextBlock.ForegroundProperty, new Binding("Color") { Converter = this.FindResource("RectangleColorConverter") as IValueConverter });
+        text.Bind(IsVisibleProperty, new Binding("IsText"));
+        grid.Children.Add(text);
+
+        var image = new Image();
+        image.Bind(Image.SourceProperty, new Binding("ImagePath") { Converter = this.FindResource("ImageSourceConverter") as IValueConverter });
+        image.Bind(HeightProperty, new Binding("Size"));
+        image.Bind(IsVisibleProperty, new Binding("IsImage"));
+        grid.Children.Add(image);
+        return grid;
+    }
+
+    private Control BuildDirectionGlyph() => BuildPreviewElement();
+
+    private partial class XamlClosure_7
+    {
+        public static object Build_12(IServiceProvider b) => ((VideoWatermarkView)((IRootObjectProvider)b.GetService(typeof(IRootObjectProvider))!).RootObject).BuildPreviewElement();
+    }
+
+    // Hands the view to the XamlClosure_7 builders, which look their root up through IRootObjectProvider.
+    private sealed class RootObjectProvider(VideoWatermarkView view) : IServiceProvider, IRootObjectProvider
+    {
+        public object RootObject => view;
+        public object IntermediateRootObject => view;
+        public object? GetService(Type serviceType) => this;
     }
 }

@@ -41,7 +41,7 @@ namespace WatermarkDesktop.Views
             };
             // The handler is registered for direct and bubbling presses, with handled events
             // excluded, so clicks on the glyphs inside the tile also reach it.
-            border.AddHandler(PointerPressedEvent, Border_PointerPressed_2, RoutingStrategies.Direct | RoutingStrategies.Bubble, false);
+            border.AddHandler(PointerPressedEvent, ElementInSavedBorder_PointerPressed, RoutingStrategies.Direct | RoutingStrategies.Bubble, false);
             grid.Children.Add(border);
 
             var itemsControl = new ItemsControl();
@@ -67,39 +67,6 @@ namespace WatermarkDesktop.Views
                 HorizontalAlignment = HorizontalAlignment.Stretch,
                 VerticalAlignment = VerticalAlignment.Stretch
             };
-        }
-
-        private void Border_PointerPressed_2(object? sender, PointerPressedEventArgs e)
-        {
-            // Clicks that don't hit a bordered tile whose child is an ItemsControl with an items
-            // source, or that arrive while the DataContext is not a VideoWatermarkVM, are ignored.
-            if (sender is Border border && border.Child is ItemsControl itemsControl && itemsControl.ItemsSource is System.Collections.IEnumerable enumerable && DataContext is VideoWatermarkVM vm)
-            {
-                // The tile's direction is read from the last item of its bound source, so the
-                // symbol must come last. An empty source makes Last() throw.
-                string direction = enumerable.Cast<object>().Last().ToString()!;
-
-                // Only these nine symbols map to a position. Any other text throws, so the symbols
-                // in the bound data must match these exactly.
-                VideoAlignment dir = direction switch
-                {
-                    "↖" => VideoAlignment.TopLeft,
-                    "↑" => VideoAlignment.TopCenter,
-                    "↗" => VideoAlignment.TopRight,
-                    "←" => VideoAlignment.LeftCenter,
-                    "●" => VideoAlignment.Center,
-                    "→" => VideoAlignment.RightCenter,
-                    "↙" => VideoAlignment.BottomLeft,
-                    "↓" => VideoAlignment.BottomCenter,
-                    "↘" => VideoAlignment.BottomRight,
-                    _ => throw new ArgumentException("未知方向", direction)
-                };
-
-                vm.SetDirectionCommand.Execute(dir);
-                // The symbol is stored after the command runs, so the view model gets both the
-                // position and the symbol that was clicked.
-                vm.SetDirectionDes = direction;
-            }
         }
     }
 }

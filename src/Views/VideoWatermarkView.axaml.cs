@@ -1,6 +1,7 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
+using Avalonia.Controls.Templates;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Media;
@@ -24,6 +25,19 @@ public partial class VideoWatermarkView : UserControl
     public VideoWatermarkView()
     {
         InitializeComponent();
+        var provider = new RootObjectProvider(this);
+        canvasItems.ItemsPanel = new FuncTemplate<Panel?>(BuildCanvasPanel);
+        canvasItems.ItemTemplate = WatermarkItemTemplate;
+        leftFiles.ItemTemplate = new FuncDataTemplate<TPhoto>((_, _) => (Control)XamlClosure_7.Build_8(provider));
+        templatesList.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)XamlClosure_7.Build_9(provider));
+        templatesList.ItemTemplate = new FuncDataTemplate<List<ItemModel>>((_, _) => (Control)XamlClosure_7.Build_10(provider));
+        startTemplatesList.ItemsPanel = new FuncTemplate<Panel?>(BuildThreeColumnPanel);
+        startTemplatesList.ItemTemplate = new FuncDataTemplate<List<ItemModel>>((_, _) => BuildPreviewTile());
+        savedTemplatesList.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)BuildDirectionGridPanel());
+        savedTemplatesList.ItemTemplate = new FuncDataTemplate<List<ItemModel>>((_, _) => BuildDirectionCell());
+        fontsBox.ItemTemplate = new FuncDataTemplate<TFont>((_, _) => BuildFontItem());
+        gradientsBox.ItemTemplate = new FuncDataTemplate<LinearGradientBrush>((_, _) => BuildColorSample());
+        tilingBox.ItemTemplate = new FuncDataTemplate<string>((_, _) => BuildPlainText());
     }
 
     #region Photo Movement
@@ -357,7 +371,7 @@ public partial class VideoWatermarkView : UserControl
     private void StackPanel_Tapped(object? sender, TappedEventArgs e)
     {
         var viewModel = this.DataContext as VideoWatermarkViewModel;
-        viewModel!.PickMorePhotosCommand.Execute(e);
+        viewModel!.UploadVideosCommand.Execute(e);
     }
 
     private async void Border_Tapped_10(object? sender, TappedEventArgs e)
@@ -381,7 +395,7 @@ public partial class VideoWatermarkView : UserControl
     private void Image_SizeChanged(object? sender, SizeChangedEventArgs args)
     {
         var item = sender as Image;
-        var model = (item as AvaloniaObject)?.DataContext as ItemModel;
+        var model = (item as StyledElement)?.DataContext as ItemModel;
         if (model == null)
             return;
 
@@ -395,7 +409,7 @@ public partial class VideoWatermarkView : UserControl
     private void TextBlock_SizeChanged(object? sender, SizeChangedEventArgs args)
     {
         var item = sender as TextBlock;
-        var model = (item as AvaloniaObject)?.DataContext as ItemModel;
+        var model = (item as StyledElement)?.DataContext as ItemModel;
         if (model == null)
             return;
 
@@ -461,7 +475,7 @@ public partial class VideoWatermarkView : UserControl
         if (border != null)
         {
             var viewModel = this.DataContext as VideoWatermarkViewModel;
-            var photo = (border as AvaloniaObject).DataContext as TPhoto;
+            var photo = (border as StyledElement).DataContext as TPhoto;
             viewModel.ShowDeleteButtonCommand.Execute(photo);
         }
     }
@@ -472,7 +486,7 @@ public partial class VideoWatermarkView : UserControl
         if (border != null)
         {
             var viewModel = this.DataContext as VideoWatermarkViewModel;
-            var photo = (border as AvaloniaObject).DataContext as TPhoto;
+            var photo = (border as StyledElement).DataContext as TPhoto;
             viewModel.HideDeleteButtonCommand.Execute(photo);
         }
     }
@@ -702,7 +716,7 @@ public partial class VideoWatermarkView : UserControl
         var border = sender as Border;
         if (border != null)
         {
-            var model = (border as AvaloniaObject)?.DataContext as ItemModel;
+            var model = (border as StyledElement)?.DataContext as ItemModel;
             if (model != null)
             {
                 _startSize = model.Size;
@@ -717,7 +731,7 @@ public partial class VideoWatermarkView : UserControl
             var border = sender as Border;
             if (border != null)
             {
-                var model = (border as AvaloniaObject)?.DataContext as ItemModel;
+                var model = (border as StyledElement)?.DataContext as ItemModel;
                 if (model != null)
                 {
                     var currentPoint = e.GetPosition(null);

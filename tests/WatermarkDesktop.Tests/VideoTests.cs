@@ -1,0 +1,305 @@
+using System.Diagnostics;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using SkiaSharp;
+using WatermarkDesktop.Models;
+using WatermarkDesktop.ViewModels;
+using WatermarkDesktop.Views;
+using Xunit;
+
+namespace WatermarkDesktop.Tests;
+
+/// <summary>
+/// Video selection and review, the video watermark editor and render, compress and convert, run from the main
+/// screen as the program joins them, on short videos the tests make with ffmpeg's lavfi sources.
+/// </summary>
+public class VideoTests : IDisposable
+{
+    private readonly string dir = Directory.CreateTempSubdirectory("videos").FullName;
+    private readonly string outDir;
+    private readonly NavigationService nav = new();
+
+    public VideoTests()
+    {
+        outDir = Directory.CreateDirectory(Path.Combine(dir, "out")).FullName;
+        Singleton.IsChecked = true;
+    }
+
+    public void Dispose() => Directory.Delete(dir, true);
+
+    private static string Run(string tool, params string[] args)
+    {
+        var psi = new ProcessStartInfo(tool) { RedirectStandardOutput = true, RedirectStandardError = true };
+        foreach (var a in args) psi.ArgumentList.Add(a);
+        using var p = Process.Start(psi)!;
+        var output = p.StandardOutput.ReadToEnd();
+        p.StandardError.ReadToEnd();
+        p.WaitForExit();
+        Assert.True(p.ExitCode == 0, $"{tool} {string.Join(' ', args)} failed");
+        return output.Trim();
+    }
+
+    /// <summary>A testsrc clip of the given length, with a sine tone when audio is asked for.</summary>
+    private string MakeVideo(string name, double seconds, bool audio = false, string copyright = null, int rotate = 0)
+    {
+        var path = Path.Combine(dir, name);
+        var args = new List<string> { "-v", "error", "-y", "-f", "lavfi", "-i", $"testsrc=size=320x240:rate=25:duration={seconds}" };
+        if (audio) args.AddRange(["-f", "lavfi", "-i", $"sine=duration={seconds}", "-c:a", "aac"]);
+        args.AddRange(["-c:v", "libx264", "-pix_fmt", "yuv420p"]);
+        if (copyright != null) args.AddRange(["-metadata", $"copyright={copyright}"]);
+        if (rotate != 0) args.AddRange(["-metadata:s:v:0", $"rotate={rotate}"]);
+        args.Add(path);
+        Run("ffmpeg", [.. args]);
+        return path;
+    }
+
+    private static string Probe(string path, string entries, string stream = null)
+    {
+        var args = new List<string> { "-v", "error" };
+        if (stream != null) args.AddRange(["-select_streams", stream]);
+        args.AddRange(["-show_entries", entries, "-of", "default=nw=1:nk=1", path]);
+        return Run("ffprobe", [.. args]);
+    }
+
+    /// <summary>One frame of a video as a bitmap.</summary>
+    private SKBitmap Frame(string video, double at)
+    {
+        var png = Path.Combine(dir, Guid.NewGuid().ToString("n") + ".png");
+        Run("ffmpeg", "-v", "error", "-ss", at.ToString(System.Globalization.CultureInfo.InvariantCulture), "-i", video, "-frames:v", "1", png);
+        return SKBitmap.Decode(png);
+    }
+
+    private static async Task Until(Func<bool> done, int timeoutMs = 60000, string what = "the work")
+    {
+        var end = DateTime.Now.AddMilliseconds(timeoutMs);
+        while (!done())
+        {
+            Assert.True(DateTime.Now < end, $"timed out waiting for {what}");
+            Dispatcher.UIThread.RunJobs();
+            await Task.Delay(50);
+        }
+    }
+
+    private string[] Outputs() => Directory.GetFiles(outDir).Select(Path.GetFileName).Order().ToArray();
+
+    /// <summary>Main screen → tool → Home → upload videos → review, as the user goes; returns the review screen.</summary>
+    private async Task<SelectedVideosViewModel> Review(string tool, params string[] files)
+    {
+        var main = new MainViewModel(nav);
+        if (tool == "Watermark") await main.OpenWatermarkCommand.ExecuteAsync(null);
+        if (tool == "Compress") await main.OpenCompressCommand.ExecuteAsync(null);
+        if (tool == "Convert") await main.OpenConvertCommand.ExecuteAsync(null);
+        await Assert.IsType<HomeViewModel>(nav.CurrentView).NavigateToVideoSelectionCommand.ExecuteAsync(null);
+        var selection = Assert.IsType<VideoSelectionViewModel>(nav.CurrentView);
+        await selection.NavigateToSelectedVideosCommand.ExecuteAsync(files.ToList());
+        return Assert.IsType<SelectedVideosViewModel>(nav.CurrentView);
+    }
+
+    private async Task<T> Tool<T>(string tool, params string[] files) where T : ViewModelBase
+    {
+        var review = await Review(tool, files);
+        await review.NextStepCommand.ExecuteAsync(null);
+        return Assert.IsType<T>(nav.CurrentView);
+    }
+
+    private static void Click(Window window, Control control)
+    {
+        var p = control.TranslatePoint(new Point(control.Bounds.Width / 2, control.Bounds.Height / 2), window)!.Value;
+        window.MouseDown(p, MouseButton.Left);
+        window.MouseUp(p, MouseButton.Left);
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    private static Border Button(Control view, string text) =>
+        view.GetVisualDescendants().OfType<TextBlock>().First(t => t.Text == text).FindAncestorOfType<Border>()!;
+
+    [AvaloniaFact]
+    public async Task ReviewMakesThumbnailsRemovesAddsAndOpensTheChosenTool()
+    {
+        var longer = MakeVideo("long.mp4", 3, audio: true);
+        var shorter = MakeVideo("short.mp4", 1);
+        var more = MakeVideo("more.mp4", 2.5);
+        var review = await Review("Compress", longer, shorter);
+
+        await Until(() => review.FilePaths.All(p => p.CachedFilePath != null), what: "thumbnails");
+        using (var thumbnail = SKBitmap.Decode(review.FilePaths[1].CachedFilePath))
+            Assert.Equal(192, thumbnail.Width);
+
+        await review.RemoveVideoCommand.ExecuteAsync(review.FilePaths[0]);
+        await review.PickMoreVideosViaDropCommand.ExecuteAsync(new List<string> { shorter, more });
+        Assert.Equal(new[] { shorter, more }, review.VisibleFilePaths.Select(p => p.FilePath));
+
+        await review.NextStepCommand.ExecuteAsync(null);
+        Assert.IsType<VideoCompressViewModel>(nav.CurrentView);
+
+        await review.ClearAllCommand.ExecuteAsync(null);
+        Assert.Empty(review.VisibleFilePaths);
+    }
+
+    [AvaloniaFact]
+    public async Task EditorPutsATiledTextMarkOnEveryVideoAndTheRenderShowsIt()
+    {
+        var clip = MakeVideo("clip.mp4", 3, audio: true);
+        var other = MakeVideo("other.mp4", 1);
+        var editor = await Tool<VideoWatermarkViewModel>("Watermark", clip, other);
+        var view = new VideoWatermarkView { DataContext = editor };
+        var window = new Window { Width = 1600, Height = 1000, Content = view };
+        window.Show();
+        var image = view.FindControl<Image>("mainImage")!;
+        await Until(() => image.Bounds.Width > 0, what: "the preview");
+
+        Click(window, Button(view, "Add text"));
+        await Until(() => editor.SelectedModel?.HAlignment == HorizontalWatermarkAlignment.Left, what: "the new text");
+        var mark = editor.SelectedModel;
+        mark.Text = "MARK";
+        mark.Size = 60;
+        mark.Transparency = 1;
+        mark.Color = Avalonia.Media.Color.FromRgb(255, 0, 255);
+        Dispatcher.UIThread.RunJobs();
+
+        // Straight tiling keeps the mark and adds its copies.
+        view.FindControl<ComboBox>("tilingBox")!.SelectedIndex = 1;
+        await Until(() => editor.SelectedPhoto.Models.Count(m => m.TileGroup == mark.TileGroup) == 513, what: "tiling");
+        Assert.Contains(mark, editor.SelectedPhoto.Models);
+        Assert.Contains(editor.SelectedPhoto.Models, m => !m.IsMainTile && m.IsTileVisible);
+
+        Click(window, Button(view, "Next step"));
+        var save = await Task.Run(async () => { while (nav.CurrentView is not VideoSaveWatermarkViewModel) await Task.Delay(50); return (VideoSaveWatermarkViewModel)nav.CurrentView; });
+        // Not activated: every video also carries the trial credit.
+        Assert.All(editor.AllWatermarks, w => Assert.Contains(w.Models, m => m.Text == "Made with brandmaker.example"));
+
+        save.SelectedFolder = outDir;
+        save.SelectedType = "Mp4";
+        save.Copyright = "Video test";
+        save.SaveCommand.Execute(null);
+        await Until(() => nav.CurrentView is MainViewModel, 120000, "the render");
+
+        Assert.Equal(new[] { "clip.mp4", "other.mp4" }, Outputs());
+        var output = Path.Combine(outDir, "clip.mp4");
+        Assert.Equal("320,240", Probe(output, "stream=width,height", "v:0").Replace("\n", ","));
+        Assert.Equal("aac", Probe(output, "stream=codec_name", "a:0"));
+        Assert.Equal("Video test", Probe(output, "format_tags=copyright"));
+        using var before = Frame(clip, 1);
+        using var after = Frame(output, 1);
+        int changed = 0;
+        for (int y = 0; y < 240; y += 2)
+            for (int x = 0; x < 320; x += 2)
+                if (Math.Abs(before.GetPixel(x, y).Green - after.GetPixel(x, y).Green) > 80) changed++;
+        Assert.True(changed > 100, $"only {changed} pixels show the mark");
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task SavedTemplatesLoadInTheEditorAndTrialKeepsThree()
+    {
+        File.Delete(AppPaths.SavedTemplates);
+        var clip = MakeVideo("t.mp4", 1);
+        for (int i = 0; i < 4; i++)
+        {
+            var editor = await Tool<VideoWatermarkViewModel>("Watermark", clip);
+            await editor.CreateTextCommand.ExecuteAsync(null);
+            editor.SelectedModel.Text = $"T{i}";
+            await editor.NavigateToOutputCommand.ExecuteAsync(new Tuple<double, double>(240, 320));
+            var save = Assert.IsType<VideoSaveWatermarkViewModel>(nav.CurrentView);
+            save.SelectedFolder = outDir;
+            save.SelectedType = "Mp4";
+            save.IsSavingTemplate = true;
+            save.SaveCommand.Execute(null);
+            await Until(() => nav.CurrentView is MainViewModel, 60000, "the render");
+        }
+
+        // Each render with an existing name adds "_w"; the fourth template pushes out the first.
+        Assert.Equal(new[] { "t.mp4", "t_w.mp4", "t_w_w.mp4", "t_w_w_w.mp4" }, Outputs());
+        var next = await Tool<VideoWatermarkViewModel>("Watermark", clip);
+        Assert.Equal(new[] { "T1", "T2", "T3" }, next.SavedTemplates.Select(t => t.Single().Text));
+
+        var view = new VideoWatermarkView { DataContext = next };
+        var window = new Window { Width = 1600, Height = 1000, Content = view };
+        window.Show();
+        await Until(() => view.FindControl<Image>("mainImage")!.Bounds.Width > 0, what: "the preview");
+        Click(window, Button(view, "Saved templates"));
+        var card = view.FindControl<ItemsControl>("savedTemplatesList")!.GetVisualDescendants().OfType<Border>().First(b => b.Width == 175);
+        Click(window, card);
+        await Until(() => next.SelectedPhoto.Models.Any(m => m.Text == "T1"), what: "the template");
+        window.Close();
+        File.Delete(AppPaths.SavedTemplates);
+    }
+
+    [AvaloniaFact]
+    public async Task CompressWritesEachVideoAndKeepsTheSourceCopyright()
+    {
+        var a = MakeVideo("a.mp4", 2, audio: true, copyright: "Source owner");
+        var b = MakeVideo("b.mp4", 1);
+        var compress = await Tool<VideoCompressViewModel>("Compress", a, b);
+        compress.SelectedFolder = outDir;
+        compress.SelectedType = "Mp4";
+        compress.SelectedCompress = "High";
+        compress.Copyright = "";
+        compress.SaveCommand.Execute(null);
+        await Until(() => nav.CurrentView is MainViewModel, 60000, "compression");
+
+        Assert.Equal(new[] { "a.mp4", "b.mp4" }, Outputs());
+        Assert.Equal("Source owner", Probe(Path.Combine(outDir, "a.mp4"), "format_tags=copyright"));
+        Assert.Equal("h264", Probe(Path.Combine(outDir, "b.mp4"), "stream=codec_name", "v:0"));
+    }
+
+    [AvaloniaFact]
+    public async Task ConvertWritesEveryOfferedFormatWithCopyright()
+    {
+        var a = MakeVideo("a.mp4", 1, audio: true);
+        var convert = await Tool<VideoConvertViewModel>("Convert", a);
+        foreach (var type in convert.Types)
+        {
+            convert.SelectedFolder = outDir;
+            convert.SelectedType = type;
+            convert.Copyright = "Convert test";
+            convert.SaveCommand.Execute(null);
+            await Until(() => nav.CurrentView is MainViewModel, 60000, $"conversion to {type}");
+            nav.Navigate(convert);
+        }
+
+        Assert.Equal(convert.Types.Select(t => "a." + t.ToLower()).Order(), Outputs());
+        foreach (var file in Outputs())
+            Assert.Equal(1.0, double.Parse(Probe(Path.Combine(outDir, file), "format=duration"), System.Globalization.CultureInfo.InvariantCulture), 0);
+        Assert.Equal("Convert test", Probe(Path.Combine(outDir, "a.mkv"), "format_tags=copyright").ToString());
+    }
+
+    [AvaloniaFact]
+    public async Task CompressPresetsSetTheCrf()
+    {
+        var a = MakeVideo("a.mp4", 1);
+        foreach (var (preset, crf) in new[] { ("No compress", 18), ("High", 25), ("Medium", 22), ("Low", 20) })
+        {
+            var compress = await Tool<VideoCompressViewModel>("Compress", a);
+            compress.SelectedFolder = Directory.CreateDirectory(Path.Combine(outDir, preset)).FullName;
+            compress.SelectedCompress = preset;
+            compress.SaveCommand.Execute(null);
+            await Until(() => nav.CurrentView is MainViewModel, 60000, "compression");
+            var encoded = System.Text.Encoding.Latin1.GetString(File.ReadAllBytes(Path.Combine(compress.SelectedFolder, "a.mp4")));
+            Assert.Contains($"crf={crf}.0", encoded);
+        }
+    }
+
+    [Fact]
+    public async Task ResolutionSwapsSidesForRotatedVideos()
+    {
+        var plain = await FFmpegHelper.GetResolution(MakeVideo("plain.mp4", 1));
+        var turned = await FFmpegHelper.GetResolution(MakeVideo("turned.mp4", 1, rotate: 90));
+
+        Assert.Equal((320, 240, 0), (plain.Width, plain.Height, plain.Rotation));
+        Assert.Equal((240, 320), (turned.Width, turned.Height));
+        Assert.Equal(90, Math.Abs(turned.Rotation));
+    }
+
+    [Fact]
+    public void EncoderFallsBackToLibx264WhenNoHardwareEncoderWorks()
+    {
+        FFmpegHelper.cachedEncoder = null;
+        Assert.Equal("libx264", FFmpegHelper.GetBestHardwareEncoder());
+    }
+}
