@@ -258,7 +258,7 @@ public partial class CropView : UserControl
     {
         // Waits for the first layout so mainImage.Bounds has a size before the frame is made to
         // cover the full image.
-        await Task.Delay(250);
+        do await Task.Delay(250); while (mainImage.Bounds.Width == 0);
 
         ResizableRect.Width = mainImage.Bounds.Width;
         ResizableRect.Height = mainImage.Bounds.Height;

@@ -271,6 +271,7 @@ public class ImageToolsTests : IDisposable
         await Task.Delay(100);
         Assert.Equal((b, b), (crop.MainPath, crop.SelectedModel.Path));
 
+        search.Text = "";
         await crop.RemovePhotoCommand.ExecuteAsync(crop.FilePaths.Single(p => p.FilePath == b));
         Assert.Equal(new[] { a }, crop.FilePaths.Select(p => p.FilePath));
         Assert.Equal(a, crop.MainPath);
@@ -399,9 +400,10 @@ public class ImageToolsTests : IDisposable
         foreach (var type in new ConvertViewModel(nav, new List<string>()).Types)
         {
             var folder = Directory.CreateDirectory(Path.Combine(outDir, type)).FullName;
-            var convert = new ConvertViewModel(nav, new List<string> { photo }) { SelectedFolder = folder, SelectedType = type };
+            var done = new NavigationService();
+            var convert = new ConvertViewModel(done, new List<string> { photo }) { SelectedFolder = folder, SelectedType = type };
             convert.SaveCommand.Execute(null);
-            await Until(() => convert.Progress == 1, 10000, type);
+            await Until(() => done.CurrentView is HomeViewModel);
 
             var output = Assert.Single(Directory.GetFiles(folder));
             Assert.Equal("photo." + type.ToLower(), Path.GetFileName(output));

@@ -52,9 +52,10 @@ public class VideoTests : IDisposable
         if (audio) args.AddRange(["-f", "lavfi", "-i", $"sine=duration={seconds}", "-c:a", "aac"]);
         args.AddRange(["-c:v", "libx264", "-pix_fmt", "yuv420p"]);
         if (copyright != null) args.AddRange(["-metadata", $"copyright={copyright}"]);
-        if (rotate != 0) args.AddRange(["-metadata:s:v:0", $"rotate={rotate}"]);
         args.Add(path);
         Run("ffmpeg", [.. args]);
+        if (rotate != 0)
+            Run("ffmpeg", "-v", "error", "-y", "-i", path, "-c", "copy", "-metadata:s:v:0", $"rotate={rotate}", path = Path.Combine(dir, "r" + name));
         return path;
     }
 
@@ -154,7 +155,7 @@ public class VideoTests : IDisposable
         await Until(() => image.Bounds.Width > 0, what: "the preview");
 
         Click(window, Button(view, "Add text"));
-        await Until(() => editor.SelectedModel?.HAlignment == HorizontalWatermarkAlignment.Left, what: "the new text");
+        await Until(() => editor.SelectedModel?.HAlignment == HorizontalWatermarkAlignment.Left, 5000, what: $"the new text {editor.SelectedPhoto.Models.Count} {editor.SelectedModel?.Text} {editor.SelectedModel?.Font?.Name} {editor.SelectedModel?.Width} {editor.Fonts.Count}");
         var mark = editor.SelectedModel;
         mark.Text = "MARK";
         mark.Size = 60;
