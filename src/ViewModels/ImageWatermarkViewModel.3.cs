@@ -367,7 +367,6 @@ public partial class ImageWatermarkViewModel : ViewModelBase
     }
     public async Task UpdateTiling(double width, double height, int index, [System.Runtime.CompilerServices.CallerMemberName] string caller = null)
     {
-        await CreateTiledItem(index, width, height);
         int groupId = SelectedModel.TileGroup;
         // The group is briefly cleared to 0 and then restored, with a redraw after each step. This
         // makes the view rebuild the tiles for the group.
@@ -375,6 +374,7 @@ public partial class ImageWatermarkViewModel : ViewModelBase
         await UpdateImages();
         SelectedModel.TileGroup = groupId;
         await UpdateImages();
+        await CreateTiledItem(index, width, height);
         
     }
     private async Task UpdateTilingForTemplate(List<ItemModel> items, double width, double height, int index)
@@ -471,6 +471,7 @@ public partial class ImageWatermarkViewModel : ViewModelBase
                 {
                     FilePaths.Add(new TPhoto(Path.GetFileName(item)) { FilePath = item });
                     AllWatermarks.Add(new CustomItemModel() { FilePath = item });
+                    _ = Task.Run(() => LoadThumbnailAsync(item, default).AsTask());
                     // Each picked file is added twice as separate TPhoto objects: once to this
                     // view's list and once to the shared input list.
                     Singleton.InputPhotos.Add(new TPhoto(Path.GetFileName(item)) { FilePath = item });
@@ -506,6 +507,9 @@ public partial class ImageWatermarkViewModel : ViewModelBase
     [RelayCommand]
     private async Task CreateImage()
     {
+        await addPhoto();
+        // The picker may be cancelled with nothing selected.
+        if (SelectedModel is null) return;
         await SetWidthForPhotos();
         await SaveSize(_imageInfo);
         await ChangeSize(_imageInfo);
@@ -597,13 +601,13 @@ public partial class ImageWatermarkViewModel : ViewModelBase
     {
         // The short delay staggers hover show and hide changes for the delete button.
         await Task.Delay(80);
-        photo.RemoveButtonVisibility = true;
+        photo?.RemoveButtonVisibility = true;
     }
     [RelayCommand]
     private async Task HideDeleteButton(TPhoto photo)
     {
         await Task.Delay(80);
-        photo.RemoveButtonVisibility = false;
+        photo?.RemoveButtonVisibility = false;
     }
     [RelayCommand]
     private async Task SetVerticalAlignment()

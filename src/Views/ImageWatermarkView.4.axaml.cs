@@ -48,7 +48,7 @@ namespace WatermarkDesktop.Views
                 };
                 // The source comes from the asynchronous loader, so the thumbnail fills in after
                 // the path is read rather than blocking the item.
-                image.Bind(ImageLoader.SourceProperty, new Binding("FilePath"));
+                image.Bind(ImageLoader.SourceProperty, new Binding("CachedFilePath"));
                 grid.Children.Add(image);
 
                 var deleteButton = new Button

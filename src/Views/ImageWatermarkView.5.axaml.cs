@@ -29,8 +29,8 @@ public partial class ImageWatermarkView : UserControl
         scope.Register("border", border);
 
         var translate = new TranslateTransform();
-        translate.Bind(TranslateTransform.XProperty, new Binding("XPos"));
-        translate.Bind(TranslateTransform.YProperty, new Binding("YPos"));
+        translate.Bind(TranslateTransform.XProperty, FromItem(border, "XPos"));
+        translate.Bind(TranslateTransform.YProperty, FromItem(border, "YPos"));
         // Translation sits on the border and rotation on the inner grid, so the layer moves as a
         // whole and then turns about the grid's own centre.
         border.RenderTransform = translate;
@@ -42,7 +42,7 @@ public partial class ImageWatermarkView : UserControl
         border.Child = grid;
 
         var rotate = new RotateTransform();
-        rotate.Bind(RotateTransform.AngleProperty, new Binding("Rotation"));
+        rotate.Bind(RotateTransform.AngleProperty, FromItem(grid, "Rotation"));
         grid.RenderTransform = rotate;
 
         // Both text blocks share Text, font and size and stack in the same grid cell; they differ

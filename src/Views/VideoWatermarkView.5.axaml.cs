@@ -48,8 +48,8 @@ namespace WatermarkDesktop.Views
             border.PointerMoved += MovableRectangle_PointerMoved;
 
             var translate = new TranslateTransform();
-            translate.Bind(TranslateTransform.XProperty, new Binding("XPos"));
-            translate.Bind(TranslateTransform.YProperty, new Binding("YPos"));
+            translate.Bind(TranslateTransform.XProperty, new Binding("DataContext.XPos") { Source = border });
+            translate.Bind(TranslateTransform.YProperty, new Binding("DataContext.YPos") { Source = border });
             border.RenderTransform = translate;
 
             var root = new Grid();
@@ -69,7 +69,7 @@ namespace WatermarkDesktop.Views
             var rotate = new RotateTransform();
             // Rotation applies to the text and image only; the selection frame, buttons and handle
             // stay upright.
-            rotate.Bind(RotateTransform.AngleProperty, new Binding("Rotation"));
+            rotate.Bind(RotateTransform.AngleProperty, new Binding("DataContext.Rotation") { Source = shadowGrid });
             shadowGrid.RenderTransform = rotate;
 
             // Two text blocks are built. IsColorText shows the one coloured through the converter,

@@ -114,7 +114,7 @@ public partial class VideoWatermarkView : UserControl
         grid.Bind(IsVisibleProperty, new Binding("IsTileVisible"));
         grid.Bind(OpacityProperty, new Binding("Transparency"));
         var rotate = new RotateTransform();
-        rotate.Bind(RotateTransform.AngleProperty, new Binding("Rotation"));
+        rotate.Bind(RotateTransform.AngleProperty, new Binding("DataContext.Rotation") { Source = grid });
         grid.RenderTransform = rotate;
 
         var text = new TextBlock();

@@ -38,6 +38,7 @@ public partial class VideoWatermarkView : UserControl
         fontsBox.ItemTemplate = new FuncDataTemplate<TFont>((_, _) => BuildFontItem());
         gradientsBox.ItemTemplate = new FuncDataTemplate<LinearGradientBrush>((_, _) => BuildColorSample());
         tilingBox.ItemTemplate = new FuncDataTemplate<string>((_, _) => BuildPlainText());
+        mainImage.SizeChanged += (_, _) => SaveSize();
     }
 
     #region Photo Movement

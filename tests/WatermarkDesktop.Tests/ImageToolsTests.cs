@@ -272,6 +272,7 @@ public class ImageToolsTests : IDisposable
         Assert.Equal((b, b), (crop.MainPath, crop.SelectedModel.Path));
 
         search.Text = "";
+        await Until(() => crop.LeftFilePaths.Count == 2);
         await crop.RemovePhotoCommand.ExecuteAsync(crop.FilePaths.Single(p => p.FilePath == b));
         Assert.Equal(new[] { a }, crop.FilePaths.Select(p => p.FilePath));
         Assert.Equal(a, crop.MainPath);

@@ -3,6 +3,7 @@ using Avalonia.Headless;
 using WatermarkDesktop;
 
 [assembly: AvaloniaTestApplication(typeof(WatermarkDesktop.Tests.TestApp))]
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
 namespace WatermarkDesktop.Tests;
 

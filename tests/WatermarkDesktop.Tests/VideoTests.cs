@@ -86,7 +86,7 @@ public class VideoTests : IDisposable
         }
     }
 
-    private string[] Outputs() => Directory.GetFiles(outDir).Select(Path.GetFileName).Order().ToArray();
+    private string[] Outputs() => Directory.GetFiles(outDir).Select(Path.GetFileName).Order(StringComparer.Ordinal).ToArray();
 
     /// <summary>Main screen → tool → Home → upload videos → review, as the user goes; returns the review screen.</summary>
     private async Task<SelectedVideosViewModel> Review(string tool, params string[] files)
@@ -104,6 +104,7 @@ public class VideoTests : IDisposable
     private async Task<T> Tool<T>(string tool, params string[] files) where T : ViewModelBase
     {
         var review = await Review(tool, files);
+        await Until(() => review.FilePaths.All(p => p.CachedFilePath != null), what: "thumbnails");
         await review.NextStepCommand.ExecuteAsync(null);
         return Assert.IsType<T>(nav.CurrentView);
     }
@@ -142,22 +143,28 @@ public class VideoTests : IDisposable
         Assert.Empty(review.VisibleFilePaths);
     }
 
+    /// <summary>The editor on screen with one text mark added through its "Add text" button.</summary>
+    private async Task<(Window, VideoWatermarkView, VideoWatermarkViewModel)> EditorWithText(string text, params string[] files)
+    {
+        var editor = await Tool<VideoWatermarkViewModel>("Watermark", files);
+        var view = new VideoWatermarkView { DataContext = editor };
+        var window = new Window { Width = 1600, Height = 1000, Content = view };
+        window.Show();
+        await Until(() => view.FindControl<Image>("mainImage")!.Bounds.Width > 0, what: "the preview");
+        Click(window, Button(view, "Add text"));
+        await Until(() => editor.SelectedModel?.HAlignment == HorizontalWatermarkAlignment.Left, what: "the new text");
+        editor.SelectedModel.Text = text;
+        Dispatcher.UIThread.RunJobs();
+        return (window, view, editor);
+    }
+
     [AvaloniaFact]
     public async Task EditorPutsATiledTextMarkOnEveryVideoAndTheRenderShowsIt()
     {
         var clip = MakeVideo("clip.mp4", 3, audio: true);
         var other = MakeVideo("other.mp4", 1);
-        var editor = await Tool<VideoWatermarkViewModel>("Watermark", clip, other);
-        var view = new VideoWatermarkView { DataContext = editor };
-        var window = new Window { Width = 1600, Height = 1000, Content = view };
-        window.Show();
-        var image = view.FindControl<Image>("mainImage")!;
-        await Until(() => image.Bounds.Width > 0, what: "the preview");
-
-        Click(window, Button(view, "Add text"));
-        await Until(() => editor.SelectedModel?.HAlignment == HorizontalWatermarkAlignment.Left, 5000, what: $"the new text {editor.SelectedPhoto.Models.Count} {editor.SelectedModel?.Text} {editor.SelectedModel?.Font?.Name} {editor.SelectedModel?.Width} {editor.Fonts.Count}");
+        var (window, view, editor) = await EditorWithText("MARK", clip, other);
         var mark = editor.SelectedModel;
-        mark.Text = "MARK";
         mark.Size = 60;
         mark.Transparency = 1;
         mark.Color = Avalonia.Media.Color.FromRgb(255, 0, 255);
@@ -170,7 +177,8 @@ public class VideoTests : IDisposable
         Assert.Contains(editor.SelectedPhoto.Models, m => !m.IsMainTile && m.IsTileVisible);
 
         Click(window, Button(view, "Next step"));
-        var save = await Task.Run(async () => { while (nav.CurrentView is not VideoSaveWatermarkViewModel) await Task.Delay(50); return (VideoSaveWatermarkViewModel)nav.CurrentView; });
+        await Until(() => nav.CurrentView is VideoSaveWatermarkViewModel, what: "the save screen");
+        var save = (VideoSaveWatermarkViewModel)nav.CurrentView;
         // Not activated: every video also carries the trial credit.
         Assert.All(editor.AllWatermarks, w => Assert.Contains(w.Models, m => m.Text == "Made with brandmaker.example"));
 
@@ -202,10 +210,10 @@ public class VideoTests : IDisposable
         var clip = MakeVideo("t.mp4", 1);
         for (int i = 0; i < 4; i++)
         {
-            var editor = await Tool<VideoWatermarkViewModel>("Watermark", clip);
-            await editor.CreateTextCommand.ExecuteAsync(null);
-            editor.SelectedModel.Text = $"T{i}";
-            await editor.NavigateToOutputCommand.ExecuteAsync(new Tuple<double, double>(240, 320));
+            var (editorWindow, editorView, _) = await EditorWithText($"T{i}", clip);
+            Click(editorWindow, Button(editorView, "Next step"));
+            await Until(() => nav.CurrentView is VideoSaveWatermarkViewModel, what: "the save screen");
+            editorWindow.Close();
             var save = Assert.IsType<VideoSaveWatermarkViewModel>(nav.CurrentView);
             save.SelectedFolder = outDir;
             save.SelectedType = "Mp4";
@@ -264,7 +272,7 @@ public class VideoTests : IDisposable
             nav.Navigate(convert);
         }
 
-        Assert.Equal(convert.Types.Select(t => "a." + t.ToLower()).Order(), Outputs());
+        Assert.Equal(convert.Types.Select(t => "a." + t.ToLower()).Order(StringComparer.Ordinal), Outputs());
         foreach (var file in Outputs())
             Assert.Equal(1.0, double.Parse(Probe(Path.Combine(outDir, file), "format=duration"), System.Globalization.CultureInfo.InvariantCulture), 0);
         Assert.Equal("Convert test", Probe(Path.Combine(outDir, "a.mkv"), "format_tags=copyright").ToString());

@@ -1,0 +1,340 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Media;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using ImageMagick;
+using WatermarkDesktop.Models;
+using WatermarkDesktop.ViewModels;
+using WatermarkDesktop.Views;
+using Xunit;
+
+namespace WatermarkDesktop.Tests;
+
+/// <summary>
+/// The image watermark editor and its save screen, reached from the main screen as the program joins them
+/// (Watermark → Home → Upload images → review → next step), on images the tests make.
+/// </summary>
+public class ImageWatermarkTests : IDisposable
+{
+    private readonly string dir = Directory.CreateTempSubdirectory("imagewm").FullName;
+    private readonly string outDir;
+    private readonly NavigationService nav = new();
+    private Window window;
+
+    public ImageWatermarkTests()
+    {
+        outDir = Directory.CreateDirectory(Path.Combine(dir, "out")).FullName;
+        Singleton.IsChecked = true;
+        Singleton.IsActivated = false;
+        Singleton.IsNotActivated = true;
+        if (File.Exists(AppPaths.SavedTemplates)) File.Delete(AppPaths.SavedTemplates);
+    }
+
+    public void Dispose()
+    {
+        window?.Close();
+        Directory.Delete(dir, true);
+    }
+
+    private string MakeImage(string name, int width, int height, string color = "steelblue")
+    {
+        using var image = new MagickImage(new MagickColor(color), (uint)width, (uint)height);
+        var path = Path.Combine(dir, name);
+        image.Write(path);
+        return path;
+    }
+
+    private string MakePdf(string name)
+    {
+        using var image = new MagickImage(MagickColors.White, 300, 400) { Format = MagickFormat.Pdf };
+        var path = Path.Combine(dir, name);
+        image.Write(path);
+        return path;
+    }
+
+    private static async Task Until(Func<bool> done, int timeoutMs = 30000, string what = "the work")
+    {
+        var end = DateTime.Now.AddMilliseconds(timeoutMs);
+        while (!done())
+        {
+            Assert.True(DateTime.Now < end, $"timed out waiting for {what}");
+            Dispatcher.UIThread.RunJobs();
+            await Task.Delay(50);
+        }
+    }
+
+    private static async Task Settle(int ms = 600)
+    {
+        var end = DateTime.Now.AddMilliseconds(ms);
+        while (DateTime.Now < end)
+        {
+            Dispatcher.UIThread.RunJobs();
+            await Task.Delay(20);
+        }
+    }
+
+    /// <summary>Main screen → Watermark → Home → Upload images → review → next step, with the editor shown in the main window.</summary>
+    private async Task<(ImageWatermarkViewModel, ImageWatermarkView)> Editor(params string[] files)
+    {
+        await new MainViewModel(nav).OpenWatermarkCommand.ExecuteAsync(null);
+        await Assert.IsType<HomeViewModel>(nav.CurrentView).NavigateToImageSelectionCommand.ExecuteAsync(null);
+        await Assert.IsType<ImageSelectionViewModel>(nav.CurrentView).NavigateToSelectedImagesCommand.ExecuteAsync(files.ToList());
+        await Assert.IsType<SelectedImagesViewModel>(nav.CurrentView).NavigateToWatermarkEditorCommand.ExecuteAsync(null);
+        var vm = Assert.IsType<ImageWatermarkViewModel>(nav.CurrentView);
+        window = new Window { Width = 1600, Height = 1000, Content = new ContentControl { [!ContentControl.ContentProperty] = new Avalonia.Data.Binding(nameof(nav.CurrentView)) { Source = nav } } };
+        window.Show();
+        await Settle();
+        var view = window.GetVisualDescendants().OfType<ImageWatermarkView>().Single();
+        return (vm, view);
+    }
+
+    private static T Named<T>(ImageWatermarkView view, string name) where T : Control => view.FindControl<T>(name)!;
+
+    private void Click(Control control)
+    {
+        var p = control.TranslatePoint(new Point(control.Bounds.Width / 2, control.Bounds.Height / 2), window)!.Value;
+        window.MouseDown(p, MouseButton.Left);
+        window.MouseUp(p, MouseButton.Left);
+    }
+
+    private static Border Button(ImageWatermarkView view, string text) =>
+        view.GetVisualDescendants().OfType<TextBlock>().First(t => t.Text == text && t.IsEffectivelyVisible).FindAncestorOfType<Border>()!;
+
+    private async Task<ItemModel> AddText(ImageWatermarkViewModel vm, ImageWatermarkView view)
+    {
+        Click(Button(view, "Add text"));
+        await Until(() => vm.SelectedModel is { IsText: true, Width: > 0 } && vm.SelectedModel.HAlignment == HorizontalWatermarkAlignment.Left, what: "the new text");
+        await Settle();
+        return vm.SelectedModel;
+    }
+
+    private static IMagickColor<byte> Pixel(string path, double fx, double fy)
+    {
+        using var image = new MagickImage(path);
+        using var pixels = image.GetPixels();
+        return pixels.GetPixel((int)(fx * image.Width), (int)(fy * image.Height)).ToColor()!;
+    }
+
+    private static bool Changed(string path, double fx, double fy) => !Pixel(path, fx, fy).FuzzyEquals(new MagickColor("steelblue"), new Percentage(3));
+
+    [AvaloniaFact]
+    public async Task TextMarkIsStyledMovedCentredFrozenAndDeleted()
+    {
+        var (vm, view) = await Editor(MakeImage("a.png", 1200, 800));
+        Assert.Contains(vm.ActualFonts, f => f.Name == "Serentina Script");
+        var mark = await AddText(vm, view);
+        Assert.Equal(("Sample", "Bhiranni"), (mark.Text, mark.Font.Name));
+
+        mark.Text = "Hello";
+        Click(Button(view, "B"));
+        Click(Button(view, "I"));
+        Click(Button(view, "U"));
+        await Settle();
+        Assert.True(mark.IsBold && mark.IsItalic && mark.IsUnderline);
+        Assert.Equal("BoldItalic.otf", mark.FontFamily);
+        Assert.Contains("Bhiranni/BoldItalic.otf", mark.Font.Path.ToString());
+
+        Click(Button(view, "Colour"));
+        await Settle(200);
+        Click(view.GetVisualDescendants().OfType<Border>().First(b => b.Classes.Contains("swatch") && b.Background is ISolidColorBrush { Color: var c } && c == Color.Parse("#EC452B") && b.IsEffectivelyVisible));
+        Assert.Equal(Color.Parse("#EC452B"), mark.Color);
+
+        var x = mark.XPos;
+        view.Focus();
+        window.KeyPress(Key.Right, RawInputModifiers.None, PhysicalKey.ArrowRight, null);
+        await Settle(120);
+        window.KeyRelease(Key.Right, RawInputModifiers.None, PhysicalKey.ArrowRight, null);
+        Assert.True(mark.XPos > x);
+
+        Click(Button(view, "Centre horizontally"));
+        await Settle();
+        var image = Named<Image>(view, "mainImage");
+        Assert.Equal(HorizontalWatermarkAlignment.Center, mark.HAlignment);
+        Assert.Equal(image.Bounds.Width / 2, mark.XPos + mark.Width / 2, 1);
+
+        var freeze = Button(view, "Freeze Y");
+        var p = freeze.TranslatePoint(new Point(5, 5), window)!.Value;
+        window.MouseDown(p, MouseButton.Left);
+        window.MouseUp(p, MouseButton.Left);
+        Assert.True(mark.FreezeY);
+
+        Click(Button(view, "Delete watermark"));
+        await Settle(200);
+        Assert.Empty(vm.SelectedPhoto.Models);
+    }
+
+    [AvaloniaFact]
+    public async Task TilingLaysTheMarkAcrossThePhotoAndNoTileRemovesIt()
+    {
+        var (vm, view) = await Editor(MakeImage("a.png", 1200, 800));
+        var mark = await AddText(vm, view);
+
+        Named<ComboBox>(view, "TileCombo").SelectedIndex = 2;
+        await Settle(1500);
+        var tiles = vm.SelectedPhoto.Models.Where(o => o.TileGroup == mark.TileGroup && !o.IsMainTile && o.IsTileVisible).ToList();
+        Assert.True(tiles.Count > 4, $"{tiles.Count} tiles");
+        Assert.True(tiles.Select(t => Math.Round(t.XPos)).Distinct().Count() > 2);
+        Assert.True(tiles.Select(t => Math.Round(t.YPos)).Distinct().Count() > 2);
+        // diagonal: rows are staggered by half a step
+        var rows = tiles.GroupBy(t => Math.Round(t.YBorder, 3)).OrderBy(g => g.Key).Take(2).Select(g => g.Min(t => t.XBorder)).ToList();
+        Assert.NotEqual(rows[0], rows[1], 3);
+
+        var step = tiles.Where(t => t.YBorder == tiles[0].YBorder).Select(t => t.XBorder).Order().Take(2).ToList();
+        vm.SpaceSize = 0.1f;
+        await Settle(800);
+        var wider = vm.SelectedPhoto.Models.Where(o => o.TileGroup == mark.TileGroup && !o.IsMainTile && o.IsTileVisible).ToList();
+        var step2 = wider.Where(t => t.YBorder == wider[0].YBorder).Select(t => t.XBorder).Order().Take(2).ToList();
+        Assert.True(step2[1] - step2[0] > step[1] - step[0] + 0.05);
+
+        Named<ComboBox>(view, "TileCombo").SelectedIndex = 0;
+        await Settle(300);
+        Assert.Single(vm.SelectedPhoto.Models);
+        Assert.Equal(-1, vm.SelectedPhoto.Models[0].TileGroup);
+    }
+
+    [AvaloniaFact]
+    public async Task ChoosingAStartTemplateOrAPopupTemplateAppliesIt()
+    {
+        var (vm, view) = await Editor(MakeImage("a.png", 1200, 800));
+        var cards = Named<ItemsControl>(view, "StartTemplatesList").GetVisualDescendants().OfType<Border>().Where(b => b.Width == 175).ToList();
+        Assert.Equal(vm.StartTemplates.Count, cards.Count);
+        Assert.True(cards.Count >= 4);
+
+        Click(cards[0]);
+        await Until(() => vm.SelectedPhoto.Models.Any(m => m.Text == "© Your Name" && m.IsTileVisible), what: "the template");
+        await Settle(1500);
+        var signature = vm.SelectedPhoto.Models.Single(m => m.Text == "© Your Name");
+        var image = Named<Image>(view, "mainImage");
+        Assert.True(signature.XPos > image.Bounds.Width / 2 && signature.YPos > image.Bounds.Height / 2);
+
+        Click(Button(view, "Templates"));
+        await Settle(300);
+        Assert.True(vm.IsTemplatePopupOpen);
+        var popupCards = Named<ItemsControl>(view, "TemplatesList").GetVisualDescendants().OfType<Border>().Where(b => b.Width == 175).ToList();
+        Click(popupCards[2]);
+        await Until(() => vm.SelectedPhoto.Models.Any(m => m.Text == "PREVIEW"), what: "the popup template");
+    }
+
+    [AvaloniaFact]
+    public async Task PhotosShareTheFirstLayoutUntilEditedAndCanBeSearchedAndRemoved()
+    {
+        var (vm, view) = await Editor(MakeImage("first.png", 600, 400), MakeImage("second.jpg", 400, 600));
+        var mark = await AddText(vm, view);
+        var photos = Named<ItemsControl>(view, "PhotosList");
+        var second = photos.GetVisualDescendants().OfType<Border>().Where(b => b.DataContext is TPhoto).ToList()[1];
+
+        var p = second.TranslatePoint(new Point(20, 20), window)!.Value;
+        window.MouseDown(p, MouseButton.Left);
+        window.MouseUp(p, MouseButton.Left);
+        await Until(() => vm.SelectedPhoto.FilePath.EndsWith("second.jpg"), what: "the second photo");
+        var copy = Assert.Single(vm.SelectedPhoto.Models);
+        Assert.NotSame(mark, copy);
+        Assert.Equal(mark.Text, copy.Text);
+
+        copy.Text = "Only here";
+        var first = photos.GetVisualDescendants().OfType<Border>().First(b => b.DataContext is TPhoto);
+        p = first.TranslatePoint(new Point(20, 20), window)!.Value;
+        window.MouseDown(p, MouseButton.Left);
+        window.MouseUp(p, MouseButton.Left);
+        await Until(() => vm.SelectedPhoto.FilePath.EndsWith("first.png"), what: "the first photo");
+        Assert.True(vm.AllWatermarks[1].IsManual);
+        Assert.Equal("Sample", vm.SelectedPhoto.Models.Single().Text);
+
+        view.GetVisualDescendants().OfType<TextBox>().Single(t => t.Watermark == "File name").Text = "sec";
+        await Settle(200);
+        Assert.Equal(new[] { "second.jpg" }, vm.LeftFilePaths.Select(f => Path.GetFileName(f.FilePath)));
+
+        await vm.RemovePhotoCommand.ExecuteAsync(vm.FilePaths[1]);
+        Assert.Equal(new[] { "first.png" }, vm.FilePaths.Select(f => Path.GetFileName(f.FilePath)));
+        Assert.Equal(new[] { "first.png" }, vm.LeftFilePaths.Select(f => Path.GetFileName(f.FilePath)));
+    }
+
+    [AvaloniaFact]
+    public async Task SaveDrawsTheMarkAndTheTrialCreditWritesMetadataAndATemplateHomeLoads()
+    {
+        var png = MakeImage("a.png", 1200, 800);
+        var jpg = MakeImage("b.jpg", 900, 900);
+        var pdf = MakePdf("c.pdf");
+        var (vm, view) = await Editor(png, jpg, pdf);
+        var mark = await AddText(vm, view);
+        mark.Text = "MARK";
+        mark.Transparency = 1;
+        Click(Button(view, "Centre horizontally"));
+        Click(Button(view, "Centre vertically"));
+        await Settle();
+
+        Click(Button(view, "Export"));
+        await Until(() => nav.CurrentView is ImageSaveWatermarkViewModel, what: "the save screen");
+        var save = (ImageSaveWatermarkViewModel)nav.CurrentView;
+        Assert.Contains(vm.AllWatermarks[0].Models, m => m.IsWatermarkCopyright && m.Font.Name == "Times New Roman");
+        save.Quality = 90;
+        await Until(() => save.FilesSize.StartsWith("Apprx. ") && !save.FilesSize.Contains('-'), what: "the size estimate");
+        Assert.NotEqual("Apprx. 0 MB", save.FilesSize);
+
+        save.SelectedFolder = outDir;
+        await save.AddCopyrightCommand.ExecuteAsync("1");
+        save.Metadata += "Owner";
+        save.Artist = "Artist";
+        save.Software = "Tool";
+        save.IsSavingTemplate = true;
+        save.SelectedType = null;
+        save.SaveCommand.Execute(null);
+        await Until(() => nav.CurrentView is MainViewModel, 60000, "the save");
+
+        var outPng = Path.Combine(outDir, "a.png");
+        using (var written = new MagickImage(outPng))
+            Assert.Equal((1200u, 800u), (written.Width, written.Height));
+        Assert.True(Enumerable.Range(0, 20).Any(i => Changed(outPng, 0.4 + i * 0.01, 0.45)), "the mark is drawn in the middle");
+        Assert.False(Changed(outPng, 0.1, 0.1), "the rest is left");
+        Assert.True(Enumerable.Range(0, 20).Any(i => Changed(outPng, 0.80 + i * 0.01, 0.975)), "the credit is drawn bottom-right");
+
+        var outJpg = Path.Combine(outDir, "b.jpg");
+        Assert.True(Enumerable.Range(0, 20).Any(i => Changed(outJpg, 0.4 + i * 0.01, 0.45)));
+        using (var written = new MagickImage(outJpg))
+        {
+            var exif = written.GetExifProfile()!;
+            Assert.Equal("© Owner", exif.GetValue(ExifTag.Copyright)!.Value);
+            Assert.Equal("Artist", exif.GetValue(ExifTag.Artist)!.Value);
+            Assert.Equal("Tool", exif.GetValue(ExifTag.Software)!.Value);
+        }
+        Assert.True(new FileInfo(Path.Combine(outDir, "c.pdf")).Length > new FileInfo(pdf).Length);
+        using (var page = new MagickImage(Path.Combine(outDir, "c.pdf"), new MagickReadSettings { Density = new Density(72) }))
+        {
+            using var pixels = page.GetPixels();
+            Assert.NotEqual(MagickColors.White, pixels.GetPixel((int)page.Width / 2, (int)page.Height / 2).ToColor());
+        }
+
+        _ = new HomeViewModel(nav);
+        var template = Assert.Single(Singleton.FullSavedTemplates);
+        Assert.Equal("MARK", Assert.Single(template).Text);
+    }
+
+    [AvaloniaFact]
+    public async Task TrialKeepsTheLastThreeSavedTemplatesAndTheFormatFollowsTheChoice()
+    {
+        var png = MakeImage("a.png", 200, 100);
+        foreach (var (text, type) in new[] { ("one", null), ("two", "Webp"), ("three", "Jpeg"), ("four", "Png") })
+        {
+            var item = new ItemModel { Text = text, IsText = true, IsMainTile = true, IsTileVisible = true, Size = 20, Width = 60, Height = 24, XBorder = 0.1, YBorder = 0.1, Transparency = 1, FontFamily = "Regular.otf", Font = new TFont { Name = "Times New Roman" } };
+            var photo = new CustomItemModel { FilePath = png };
+            photo.Models.Add(item);
+            var save = new ImageSaveWatermarkViewModel(nav, Tuple.Create(new List<string> { png }, new List<CustomItemModel> { photo }, 100.0, 200.0))
+            {
+                SelectedFolder = Directory.CreateDirectory(Path.Combine(outDir, text)).FullName,
+                SelectedType = type,
+                IsSavingTemplate = true,
+            };
+            save.SaveCommand.Execute(null);
+            await Until(() => nav.CurrentView is MainViewModel && Directory.GetFiles(save.SelectedFolder).Length == 1, 60000, "the save");
+            nav.Navigate(save);
+            Assert.Equal("a." + (type ?? "png").ToLower(), Path.GetFileName(Directory.GetFiles(save.SelectedFolder).Single()));
+        }
+
+        _ = new HomeViewModel(nav);
+        Assert.Equal(new[] { "two", "three", "four" }, Singleton.FullSavedTemplates.Select(t => t.Single().Text));
+    }
+}
