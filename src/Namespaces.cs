@@ -31,3 +31,4 @@ namespace WatermarkDesktop.Codes { }
 namespace WatermarkDesktop.Classes { }
 namespace WatermarkDesktop.Attributes { }
 namespace WatermarkDesktop.AdditionalWindows { }
+namespace AsyncImageLoader.Loaders { }

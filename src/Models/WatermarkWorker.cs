@@ -40,7 +40,9 @@ public static class WatermarkWorker
             AllowAutoRedirect = false,
             UseProxy = false
         });
-        client.BaseAddress = new Uri(Environment.GetEnvironmentVariable("WATERMARKDESKTOP_API") ?? BaseAddress);
+        client.BaseAddress = new Uri(BaseAddress);
+        // The setting WATERMARKDESKTOP_API points the client at another server (the stand-in in stubs/).
+        if (Environment.GetEnvironmentVariable("WATERMARKDESKTOP_API") is string api) client.BaseAddress = new Uri(api);
         client.Timeout = TimeSpan.FromSeconds(15);
         client.DefaultRequestVersion = HttpVersion.Version20;
         client.DefaultVersionPolicy = HttpVersionPolicy.RequestVersionOrLower;

@@ -21,10 +21,5 @@ namespace WatermarkDesktop.Utils
         /// File name of the last unsaved image watermark session in LocalFolder (nothing sets it yet).
         /// </summary>
         public static string LastWmFile { get; set; } = string.Empty;
-
-        /// <summary>
-        /// File the last text watermark settings are kept in.
-        /// </summary>
-        public static string TextInfoPath => Path.Combine(LocalFolder, "textinfo.json");
     }
 }

@@ -601,13 +601,15 @@ public partial class ImageWatermarkViewModel : ViewModelBase
     {
         // The short delay staggers hover show and hide changes for the delete button.
         await Task.Delay(80);
-        photo?.RemoveButtonVisibility = true;
+        if (photo is null) return;
+        photo.RemoveButtonVisibility = true;
     }
     [RelayCommand]
     private async Task HideDeleteButton(TPhoto photo)
     {
         await Task.Delay(80);
-        photo?.RemoveButtonVisibility = false;
+        if (photo is null) return;
+        photo.RemoveButtonVisibility = false;
     }
     [RelayCommand]
     private async Task SetVerticalAlignment()

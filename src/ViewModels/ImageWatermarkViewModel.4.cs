@@ -246,6 +246,9 @@ namespace WatermarkDesktop.ViewModels
         {
             // The group is read before SelectedModel is cleared below.
             var group = SelectedModel.TileGroup;
+            // Held while the group is taken apart: the selection changes below fire the font box, whose
+            // off-thread SetFontForTilingNew would otherwise re-tile the survivor under its old group.
+            isCreatingTiling = true;
 
             // Main tiles are kept so that one item of the group survives as an ordinary, untiled
             // item.
@@ -276,6 +279,7 @@ namespace WatermarkDesktop.ViewModels
             SelectedModel.YPos = 0;
 
             TileIndex = 0;
+            isCreatingTiling = false;
 
             if (SelectedModel.IsText)
             {
@@ -347,7 +351,7 @@ namespace WatermarkDesktop.ViewModels
         /// The effect choice beside the colour: picking a gradient draws the text with it.
         /// </summary>
         [RelayCommand]
-        private async Task SelectionEffectChanged(object e)
+        public async Task SelectionEffectChanged()
         {
             await ConfiguringGradient();
         }

@@ -107,7 +107,7 @@ namespace WatermarkDesktop.ViewModels
         /// Makes a 192-pixel thumbnail and puts it on the matching left-list entry. Nothing
         /// happens if none could be made or the entry has since gone.
         /// </summary>
-        async ValueTask LoadThumbnailAsync(string file, System.Threading.CancellationToken cancellationToken)
+        async ValueTask LoadThumbnailAsync(string file, CancellationToken cancellationToken)
         {
             var bitmap = SelectedImagesViewModel.EnsureThumbnail(file, 192, 50);
             if (bitmap is null)

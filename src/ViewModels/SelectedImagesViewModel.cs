@@ -26,7 +26,7 @@ public partial class SelectedImagesViewModel : ViewModelBase
     private bool isUserOnTrial = Singleton.IsNotActivated;
 
     [ObservableProperty]
-    private string endDate = Singleton.EndDate;
+    private string totalFiles = Singleton.EndDate;
 
     [ObservableProperty]
     private string filesToUploadText;
@@ -230,6 +230,6 @@ public partial class SelectedImagesViewModel : ViewModelBase
     private void UpdateText(object sender, EventArgs e)
     {
         // Polled every second, so the shown licence text follows Singleton.EndDate.
-        EndDate = Singleton.EndDate;
+        TotalFiles = Singleton.EndDate;
     }
 }

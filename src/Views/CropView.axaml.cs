@@ -34,9 +34,15 @@ public partial class CropView : UserControl
     private bool isShift;
     private Func<Task> cropFunc;
 
+    /// <summary>
+    /// Hover and tap handlers named in the markup must exist on this class, or XAML compilation
+    /// fails.
+    /// </summary>
     public CropView()
     {
 
+        // Loads the markup and wires its event handlers, so it must run before any control is
+        // used.
         InitializeComponent(true);
 
         // ----- Resize Handling -----

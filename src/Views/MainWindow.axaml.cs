@@ -69,7 +69,8 @@ public partial class MainWindow : ApplicationBase
         {
             // Unsaved work is restored by moving the last watermark file back over the main image,
             // so the source file is put back as it was.
-            if (!imvm.IsSaved && File.Exists(Path.Combine(Info.LocalFolder, Info.LastWmFile)))
+            if (!imvm.IsSaved)
+            if (File.Exists(Path.Combine(Info.LocalFolder, Info.LastWmFile)))
             {
                 File.Move(Path.Combine(Info.LocalFolder, Info.LastWmFile), imvm.MainPath, true);
                 // Move already removes the source, so this call only matters if the file is still

@@ -73,7 +73,3 @@ namespace AsyncImageLoader
         }
     }
 }
-
-namespace AsyncImageLoader.Loaders
-{
-}
