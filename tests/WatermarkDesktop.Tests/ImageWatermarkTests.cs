@@ -173,24 +173,22 @@ public class ImageWatermarkTests : IDisposable
         var (vm, view) = await Editor(MakeImage("a.png", 1200, 800));
         var mark = await AddText(vm, view);
 
+        List<ItemModel> Tiles() => vm.SelectedPhoto.Models.Where(o => o.TileGroup == mark.TileGroup && !o.IsMainTile && o.IsTileVisible).ToList();
+        static double Step(List<ItemModel> tiles) => tiles.Where(t => t.YBorder == tiles[0].YBorder).Select(t => t.XBorder).Order().Take(2).Aggregate((a, b) => b - a);
         Named<ComboBox>(view, "TileCombo").SelectedIndex = 2;
-        await Settle(1500);
-        var tiles = vm.SelectedPhoto.Models.Where(o => o.TileGroup == mark.TileGroup && !o.IsMainTile && o.IsTileVisible).ToList();
-        Assert.True(tiles.Count > 4, $"{tiles.Count} tiles");
-        Assert.True(tiles.Select(t => Math.Round(t.XPos)).Distinct().Count() > 2);
-        Assert.True(tiles.Select(t => Math.Round(t.YPos)).Distinct().Count() > 2);
+        // the copies start where the mark is; they are laid out (borders and positions) in one pass
+        await Until(() => Tiles() is { Count: > 4 } t && t.Select(o => Math.Round(o.XPos)).Distinct().Count() > 2 && t.Select(o => Math.Round(o.YPos)).Distinct().Count() > 2, what: "the tiles");
+        var tiles = Tiles();
         // diagonal: rows are staggered by half a step
         var rows = tiles.GroupBy(t => Math.Round(t.YBorder, 3)).OrderBy(g => g.Key).Take(2).Select(g => g.Min(t => t.XBorder)).ToList();
         Assert.NotEqual(rows[0], rows[1], 3);
 
-        var step = tiles.Where(t => t.YBorder == tiles[0].YBorder).Select(t => t.XBorder).Order().Take(2).ToList();
+        var step = Step(tiles);
         vm.SpaceSize = 0.1f;
-        await Settle(800);
-        var wider = vm.SelectedPhoto.Models.Where(o => o.TileGroup == mark.TileGroup && !o.IsMainTile && o.IsTileVisible).ToList();
-        var step2 = wider.Where(t => t.YBorder == wider[0].YBorder).Select(t => t.XBorder).Order().Take(2).ToList();
-        Assert.True(step2[1] - step2[0] > step[1] - step[0] + 0.05);
+        await Until(() => Tiles() is { Count: > 1 } t && Step(t) > step + 0.05, what: "the wider spacing");
 
         Named<ComboBox>(view, "TileCombo").SelectedIndex = 0;
+        // removal is immediate; the pause checks it stays so (no late re-tiling brings the group back)
         await Settle(300);
         Assert.Single(vm.SelectedPhoto.Models);
         Assert.Equal(-1, vm.SelectedPhoto.Models[0].TileGroup);

@@ -16,4 +16,18 @@ public static class TestApp
         .UseSkia()
         .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false })
         .WithInterFont();
+
+    /// <summary>
+    /// Each test run gets its own temp and data folders. The program deletes its temp folder whenever a main screen
+    /// is made, and it keeps saved templates per user, so two runs at the same time would clear each other's
+    /// thumbnails, overlays and templates.
+    /// </summary>
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void UsePrivateFolders()
+    {
+        var root = Directory.CreateTempSubdirectory("wmtests").FullName;
+        Environment.SetEnvironmentVariable("TMPDIR", Directory.CreateDirectory(Path.Combine(root, "tmp")).FullName);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(root, "data")).FullName);
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { Directory.Delete(root, true); } catch (IOException) { } };
+    }
 }
