@@ -175,6 +175,12 @@ public class VideoTests : IDisposable
         await Until(() => editor.SelectedPhoto.Models.Count(m => m.TileGroup == mark.TileGroup) == 513, what: "tiling");
         Assert.Contains(mark, editor.SelectedPhoto.Models);
         Assert.Contains(editor.SelectedPhoto.Models, m => !m.IsMainTile && m.IsTileVisible);
+        // "No tile" leaves the mark alone and untiled, also after a pause (no late re-tiling); tiling it again works
+        view.FindControl<ComboBox>("tilingBox")!.SelectedIndex = 0;
+        for (var end = DateTime.Now.AddMilliseconds(300); DateTime.Now < end; await Task.Delay(20)) Dispatcher.UIThread.RunJobs();
+        Assert.Equal(-1, Assert.Single(editor.SelectedPhoto.Models).TileGroup);
+        view.FindControl<ComboBox>("tilingBox")!.SelectedIndex = 1;
+        await Until(() => editor.SelectedPhoto.Models.Count(m => m.TileGroup == mark.TileGroup) == 513, what: "tiling again");
 
         Click(window, Button(view, "Next step"));
         await Until(() => nav.CurrentView is VideoSaveWatermarkViewModel, what: "the save screen");
