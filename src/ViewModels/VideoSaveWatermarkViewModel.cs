@@ -688,6 +688,8 @@ namespace WatermarkDesktop.ViewModels
 		{
 			try
 			{
+				// With no folder chosen nothing can be written, so the screen is left as it is.
+				if (string.IsNullOrEmpty(SelectedFolder)) return;
 				// Run without awaiting so the UI command returns at once; errors are swallowed
 				// inside.
 				_ = SaveVideoFireAndForgetAsync();

@@ -188,6 +188,12 @@ public class VideoTests : IDisposable
         // Not activated: every video also carries the trial credit.
         Assert.All(editor.AllWatermarks, w => Assert.Contains(w.Models, m => m.Text == "Made with brandmaker.example"));
 
+        // No folder chosen: nothing starts, and the button stays usable.
+        save.SaveCommand.Execute(null);
+        for (var end = DateTime.Now.AddMilliseconds(1000); DateTime.Now < end; await Task.Delay(20)) Dispatcher.UIThread.RunJobs();
+        Assert.False(save.IsWorking);
+        Assert.True(save.IsButtonEnabled);
+
         save.SelectedFolder = outDir;
         save.SelectedType = "Mp4";
         save.Copyright = "Video test";
