@@ -11,6 +11,7 @@ using WatermarkDesktop.Models;
 using WatermarkDesktop.ViewModels;
 using WatermarkDesktop.Views;
 using Xunit;
+using static WatermarkDesktop.Tests.TestApp;
 
 namespace WatermarkDesktop.Tests;
 
@@ -55,16 +56,6 @@ public class ImageToolsTests : IDisposable
         return path;
     }
 
-    private static async Task Until(Func<bool> done, int timeoutMs = 30000, string what = "the work")
-    {
-        var end = DateTime.Now.AddMilliseconds(timeoutMs);
-        while (!done())
-        {
-            Assert.True(DateTime.Now < end, $"timed out waiting for {what}");
-            Dispatcher.UIThread.RunJobs();
-            await Task.Delay(50);
-        }
-    }
 
     private string[] Outputs() => Directory.GetFiles(outDir).Order(StringComparer.Ordinal).ToArray();
 

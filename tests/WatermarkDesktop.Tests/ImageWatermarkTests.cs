@@ -11,6 +11,7 @@ using WatermarkDesktop.Models;
 using WatermarkDesktop.ViewModels;
 using WatermarkDesktop.Views;
 using Xunit;
+using static WatermarkDesktop.Tests.TestApp;
 
 namespace WatermarkDesktop.Tests;
 
@@ -56,16 +57,6 @@ public class ImageWatermarkTests : IDisposable
         return path;
     }
 
-    private static async Task Until(Func<bool> done, int timeoutMs = 30000, string what = "the work")
-    {
-        var end = DateTime.Now.AddMilliseconds(timeoutMs);
-        while (!done())
-        {
-            Assert.True(DateTime.Now < end, $"timed out waiting for {what}");
-            Dispatcher.UIThread.RunJobs();
-            await Task.Delay(50);
-        }
-    }
 
     private static async Task Settle(int ms = 600)
     {

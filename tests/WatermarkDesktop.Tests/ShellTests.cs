@@ -10,6 +10,7 @@ using WatermarkDesktop.Utils;
 using WatermarkDesktop.ViewModels;
 using WatermarkDesktop.Views;
 using Xunit;
+using static WatermarkDesktop.Tests.TestApp;
 
 namespace WatermarkDesktop.Tests;
 
@@ -68,16 +69,6 @@ public class ShellTests(LicensingServer server)
 {
     private const string NoLifetime = "ApplicationLifetime is not supported";
 
-    /// <summary>Lets the UI thread run until the condition holds (the licence check and the like are not awaited).</summary>
-    private static async Task Until(Func<bool> condition)
-    {
-        for (var i = 0; i < 200 && !condition(); i++)
-        {
-            Dispatcher.UIThread.RunJobs();
-            await Task.Delay(25);
-        }
-        Assert.True(condition());
-    }
 
     /// <summary>A message box is what the step ends in: headless, MsBox refuses to show for want of a desktop lifetime.</summary>
     private static async Task AssertMessageBox(Func<Task> step)

@@ -18,6 +18,20 @@ public static class TestApp
         .WithInterFont();
 
     /// <summary>
+    /// Lets the UI thread run until the condition holds (the program starts much of its work without awaiting it).
+    /// </summary>
+    public static async Task Until(Func<bool> done, int timeoutMs = 60000, string what = "the work")
+    {
+        var end = DateTime.Now.AddMilliseconds(timeoutMs);
+        while (!done())
+        {
+            Xunit.Assert.True(DateTime.Now < end, $"timed out waiting for {what}");
+            Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+            await Task.Delay(50);
+        }
+    }
+
+    /// <summary>
     /// Each test run gets its own temp and data folders. The program deletes its temp folder whenever a main screen
     /// is made, and it keeps saved templates per user, so two runs at the same time would clear each other's
     /// thumbnails, overlays and templates.

@@ -11,6 +11,7 @@ using WatermarkDesktop.Models;
 using WatermarkDesktop.ViewModels;
 using WatermarkDesktop.Views;
 using Xunit;
+using static WatermarkDesktop.Tests.TestApp;
 
 namespace WatermarkDesktop.Tests;
 
@@ -75,16 +76,6 @@ public class VideoTests : IDisposable
         return SKBitmap.Decode(png);
     }
 
-    private static async Task Until(Func<bool> done, int timeoutMs = 60000, string what = "the work")
-    {
-        var end = DateTime.Now.AddMilliseconds(timeoutMs);
-        while (!done())
-        {
-            Assert.True(DateTime.Now < end, $"timed out waiting for {what}");
-            Dispatcher.UIThread.RunJobs();
-            await Task.Delay(50);
-        }
-    }
 
     private string[] Outputs() => Directory.GetFiles(outDir).Select(Path.GetFileName).Order(StringComparer.Ordinal).ToArray();
 
