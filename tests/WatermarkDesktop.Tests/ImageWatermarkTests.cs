@@ -291,11 +291,10 @@ public class ImageWatermarkTests : IDisposable
             Assert.Equal("Tool", exif.GetValue(ExifTag.Software)!.Value);
         }
         Assert.True(new FileInfo(Path.Combine(outDir, "c.pdf")).Length > new FileInfo(pdf).Length);
-        using (var page = new MagickImage(Path.Combine(outDir, "c.pdf"), new MagickReadSettings { Density = new Density(72) }))
-        {
-            using var pixels = page.GetPixels();
-            Assert.NotEqual(MagickColors.White, pixels.GetPixel((int)page.Width / 2, (int)page.Height / 2).ToColor());
-        }
+        // Read back with PDFium, as the program reads PDFs (ImageMagick would need Ghostscript).
+        using (var stream = File.OpenRead(Path.Combine(outDir, "c.pdf")))
+        using (var page = PDFtoImage.Conversion.ToImage(stream, 0))
+            Assert.Contains(Enumerable.Range(0, page.Width), x => page.GetPixel(x, page.Height * 45 / 100) != SkiaSharp.SKColors.White);
 
         _ = new HomeViewModel(nav);
         var template = Assert.Single(Singleton.FullSavedTemplates);

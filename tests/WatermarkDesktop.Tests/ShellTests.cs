@@ -210,6 +210,10 @@ public class ShellTests(LicensingServer server)
     public async Task BuyGoesFromPlanToVerifiedEmailToPayAndSurvivesTheUnpaidAnswer()
     {
         var nav = new NavigationService();
+        // Buying starts behind the refused licence check, which the main screen runs as the program starts.
+        StartTrialUnchecked();
+        var main = new MainViewModel(nav);
+        await Until(() => main.IsNotActivated, what: "the licence check");
         var pricing = new ActivationPricingViewModel(nav);
         pricing.Selected1 = false;
         pricing.Selected2 = true;
