@@ -339,6 +339,10 @@ namespace WatermarkDesktop.ViewModels
             }
         }
 
+        /// <summary>WebM, MPEG and Ogg containers hold neither H.264 nor AAC: ffmpeg picks their own codecs.</summary>
+        public static bool NeedsOwnCodecs(string outputPath) =>
+            Path.GetExtension(outputPath).ToLowerInvariant() is ".webm" or ".mpeg" or ".mpg" or ".ogv";
+
         public static async Task Compress(string ffmpegPath, string inputPath, string outputPath, int crf, string copyright = "")
         {
             var sb = new StringBuilder();
@@ -356,6 +360,8 @@ namespace WatermarkDesktop.ViewModels
             }
             sb.Append($"-movflags use_metadata_tags ");
             sb.Append($"\"{outputPath}\"");
+            if (NeedsOwnCodecs(outputPath))
+                sb.Replace("-c:v libx264 -preset veryfast ", "").Replace("-c:a copy ", "");
             // The result is ignored, so a failed compression does not throw, unlike ConvertVideo.
             await RunFfmpeg(ffmpegPath, sb.ToString(), inputPath);
         }

@@ -853,6 +853,9 @@ namespace WatermarkDesktop.ViewModels
 						encoderOptions =
 							$"-c:v libx264 -preset veryfast -b:v {bitrateStr}M -maxrate {bitrateStr}M -pix_fmt yuv420p -c:a copy -threads 0 -metadata:s:v rotate=0";
 					}
+					// WebM, MPEG and Ogg hold neither H.264 nor the copied audio, so ffmpeg picks their own codecs.
+					if (FFmpegHelper.NeedsOwnCodecs(filePath))
+						encoderOptions = $"-b:v {bitrateStr}M -pix_fmt yuv420p -threads 0 -metadata:s:v rotate=0";
 
 					var psi = new ProcessStartInfo
 					{

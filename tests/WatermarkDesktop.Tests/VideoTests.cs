@@ -219,14 +219,16 @@ public class VideoTests : IDisposable
             editorWindow.Close();
             var save = Assert.IsType<VideoSaveWatermarkViewModel>(nav.CurrentView);
             save.SelectedFolder = outDir;
-            save.SelectedType = "Mp4";
+            // The first one in WebM, which holds no H.264: ffmpeg picks its own codecs.
+            save.SelectedType = i == 0 ? "Webm" : "Mp4";
             save.IsSavingTemplate = true;
             save.SaveCommand.Execute(null);
             await Until(() => nav.CurrentView is MainViewModel, 60000, "the render");
         }
 
         // Each render with an existing name adds "_w"; the fourth template pushes out the first.
-        Assert.Equal(new[] { "t.mp4", "t_w.mp4", "t_w_w.mp4", "t_w_w_w.mp4" }, Outputs());
+        Assert.Equal(new[] { "t.mp4", "t.webm", "t_w.mp4", "t_w_w.mp4" }, Outputs());
+        Assert.Equal("vp9", Probe(Path.Combine(outDir, "t.webm"), "stream=codec_name", "v:0"));
         var next = await Tool<VideoWatermarkViewModel>("Watermark", clip);
         Assert.Equal(new[] { "T1", "T2", "T3" }, next.SavedTemplates.Select(t => t.Single().Text));
 
@@ -249,15 +251,16 @@ public class VideoTests : IDisposable
         var b = MakeVideo("b.mp4", 1);
         var compress = await Tool<VideoCompressViewModel>("Compress", a, b);
         compress.SelectedFolder = outDir;
-        compress.SelectedType = "Mp4";
+        compress.SelectedType = "Webm";
         compress.SelectedCompress = "High";
         compress.Copyright = "";
         compress.SaveCommand.Execute(null);
         await Until(() => nav.CurrentView is MainViewModel, 60000, "compression");
 
-        Assert.Equal(new[] { "a.mp4", "b.mp4" }, Outputs());
-        Assert.Equal("Source owner", Probe(Path.Combine(outDir, "a.mp4"), "format_tags=copyright"));
-        Assert.Equal("h264", Probe(Path.Combine(outDir, "b.mp4"), "stream=codec_name", "v:0"));
+        // WebM holds no H.264, so ffmpeg picks its own codecs; the source formats go through libx264 (CompressPresetsSetTheCrf).
+        Assert.Equal(new[] { "a.webm", "b.webm" }, Outputs());
+        Assert.Equal("Source owner", Probe(Path.Combine(outDir, "a.webm"), "format_tags=copyright"));
+        Assert.Equal("vp9", Probe(Path.Combine(outDir, "b.webm"), "stream=codec_name", "v:0"));
     }
 
     [AvaloniaFact]
