@@ -19,19 +19,8 @@ namespace WatermarkDesktop.Tests;
 /// Image selection and review, and the crop, resize, compress and convert tools, run from the main screen
 /// as the program joins them, on images the tests make.
 /// </summary>
-public class ImageToolsTests : IDisposable
+public class ImageToolsTests() : FolderTests("imagetools")
 {
-    private readonly string dir = Directory.CreateTempSubdirectory("imagetools").FullName;
-    private readonly string outDir;
-    private readonly NavigationService nav = new();
-
-    public ImageToolsTests()
-    {
-        outDir = Directory.CreateDirectory(Path.Combine(dir, "out")).FullName;
-        Singleton.IsChecked = true;
-    }
-
-    public void Dispose() => Directory.Delete(dir, true);
 
     private string MakeImage(string name, int width, int height, string copyright = null, uint quality = 100)
     {
@@ -43,14 +32,6 @@ public class ImageToolsTests : IDisposable
             image.SetProfile(exif);
         }
         image.Quality = quality;
-        var path = Path.Combine(dir, name);
-        image.Write(path);
-        return path;
-    }
-
-    private string MakePdf(string name)
-    {
-        using var image = new MagickImage(MagickColors.SteelBlue, 300, 400) { Format = MagickFormat.Pdf };
         var path = Path.Combine(dir, name);
         image.Write(path);
         return path;
@@ -134,7 +115,7 @@ public class ImageToolsTests : IDisposable
     {
         var a = MakeImage("a.png", 900, 600);
         var b = MakeImage("b.jpg", 600, 900);
-        var c = MakePdf("c.pdf");
+        var c = MakePdf("c.pdf", MagickColors.SteelBlue);
         var review = await Review("Resize", a, b);
 
         await Until(() => review.FilePaths.All(p => p.CachedFilePath != null));
@@ -367,7 +348,7 @@ public class ImageToolsTests : IDisposable
     {
         var broken = Path.Combine(dir, "a_broken.png");
         File.WriteAllText(broken, "not an image");
-        var files = new[] { broken, MakePdf("b_document.pdf"), MakeImage("c_photo.jpg", 200, 100, "Owner C"), MakeImage("d_photo.jpg", 200, 100, "Owner D") };
+        var files = new[] { broken, MakePdf("b_document.pdf", MagickColors.SteelBlue), MakeImage("c_photo.jpg", 200, 100, "Owner C"), MakeImage("d_photo.jpg", 200, 100, "Owner D") };
         var convert = await Tool<ConvertViewModel>("Convert", files);
         convert.SelectedFolder = outDir;
         convert.SelectedType = "Jpeg";

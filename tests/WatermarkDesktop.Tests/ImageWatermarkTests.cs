@@ -19,39 +19,26 @@ namespace WatermarkDesktop.Tests;
 /// The image watermark editor and its save screen, reached from the main screen as the program joins them
 /// (Watermark → Home → Upload images → review → next step), on images the tests make.
 /// </summary>
-public class ImageWatermarkTests : IDisposable
+public class ImageWatermarkTests : FolderTests
 {
-    private readonly string dir = Directory.CreateTempSubdirectory("imagewm").FullName;
-    private readonly string outDir;
-    private readonly NavigationService nav = new();
     private Window window;
 
-    public ImageWatermarkTests()
+    public ImageWatermarkTests() : base("imagewm")
     {
-        outDir = Directory.CreateDirectory(Path.Combine(dir, "out")).FullName;
-        Singleton.IsChecked = true;
         Singleton.IsActivated = false;
         Singleton.IsNotActivated = true;
         if (File.Exists(AppPaths.SavedTemplates)) File.Delete(AppPaths.SavedTemplates);
     }
 
-    public void Dispose()
+    public override void Dispose()
     {
         window?.Close();
-        Directory.Delete(dir, true);
+        base.Dispose();
     }
 
     private string MakeImage(string name, int width, int height, string color = "steelblue")
     {
         using var image = new MagickImage(new MagickColor(color), (uint)width, (uint)height);
-        var path = Path.Combine(dir, name);
-        image.Write(path);
-        return path;
-    }
-
-    private string MakePdf(string name)
-    {
-        using var image = new MagickImage(MagickColors.White, 300, 400) { Format = MagickFormat.Pdf };
         var path = Path.Combine(dir, name);
         image.Write(path);
         return path;
@@ -247,7 +234,7 @@ public class ImageWatermarkTests : IDisposable
     {
         var png = MakeImage("a.png", 1200, 800);
         var jpg = MakeImage("b.jpg", 900, 900);
-        var pdf = MakePdf("c.pdf");
+        var pdf = MakePdf("c.pdf", MagickColors.White);
         var (vm, view) = await Editor(png, jpg, pdf);
         var mark = await AddText(vm, view);
         mark.Text = "MARK";

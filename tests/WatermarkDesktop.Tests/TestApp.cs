@@ -1,6 +1,8 @@
 using Avalonia;
 using Avalonia.Headless;
+using ImageMagick;
 using WatermarkDesktop;
+using WatermarkDesktop.Models;
 
 [assembly: AvaloniaTestApplication(typeof(WatermarkDesktop.Tests.TestApp))]
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
@@ -43,5 +45,34 @@ public static class TestApp
         Environment.SetEnvironmentVariable("TMPDIR", Directory.CreateDirectory(Path.Combine(root, "tmp")).FullName);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(root, "data")).FullName);
         AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { Directory.Delete(root, true); } catch (IOException) { } };
+    }
+}
+
+/// <summary>
+/// A test class whose tests each get their own input folder with an "out" folder inside, and the program's
+/// navigation, started behind a finished licence check.
+/// </summary>
+public abstract class FolderTests : IDisposable
+{
+    protected readonly string dir;
+    protected readonly string outDir;
+    protected readonly NavigationService nav = new();
+
+    protected FolderTests(string name)
+    {
+        dir = Directory.CreateTempSubdirectory(name).FullName;
+        outDir = Directory.CreateDirectory(Path.Combine(dir, "out")).FullName;
+        Singleton.IsChecked = true;
+    }
+
+    public virtual void Dispose() => Directory.Delete(dir, true);
+
+    /// <summary>A one-page PDF of a plain colour.</summary>
+    protected string MakePdf(string name, MagickColor color)
+    {
+        using var image = new MagickImage(color, 300, 400) { Format = MagickFormat.Pdf };
+        var path = Path.Combine(dir, name);
+        image.Write(path);
+        return path;
     }
 }

@@ -19,19 +19,8 @@ namespace WatermarkDesktop.Tests;
 /// Video selection and review, the video watermark editor and render, compress and convert, run from the main
 /// screen as the program joins them, on short videos the tests make with ffmpeg's lavfi sources.
 /// </summary>
-public class VideoTests : IDisposable
+public class VideoTests() : FolderTests("videos")
 {
-    private readonly string dir = Directory.CreateTempSubdirectory("videos").FullName;
-    private readonly string outDir;
-    private readonly NavigationService nav = new();
-
-    public VideoTests()
-    {
-        outDir = Directory.CreateDirectory(Path.Combine(dir, "out")).FullName;
-        Singleton.IsChecked = true;
-    }
-
-    public void Dispose() => Directory.Delete(dir, true);
 
     private static string Run(string tool, params string[] args)
     {
