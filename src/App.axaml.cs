@@ -23,9 +23,7 @@ public partial class App : Application
         ];
         if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
         {
-            var navigation = new NavigationService();
-            NavigationService.Instance = navigation;
-            desktop.MainWindow = new MainWindow { DataContext = new MainWindowViewModel(navigation) };
+            desktop.MainWindow = new MainWindow { DataContext = new MainWindowViewModel(new NavigationService()) };
         }
         base.OnFrameworkInitializationCompleted();
     }
