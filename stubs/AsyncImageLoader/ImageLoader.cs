@@ -1,22 +1,17 @@
 // Stand-in for the AsyncImageLoader.Avalonia package (not served here): only the members this program calls.
-// ImageLoader.Source is an attached string property on Image; setting it loads the picture from a file path,
-// a file:// or avares:// URI (or http(s)) off the UI thread and puts it into Image.Source.
+// ImageLoader.Source is an attached string property on Image; setting it loads the picture from a file path
+// (all this program gives it) off the UI thread and puts it into Image.Source.
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Media.Imaging;
-using Avalonia.Platform;
-using Avalonia.Threading;
 using System;
 using System.IO;
-using System.Net.Http;
 using System.Threading.Tasks;
 
 namespace AsyncImageLoader
 {
     public static class ImageLoader
     {
-        private static readonly HttpClient Http = new();
-
         public static readonly AttachedProperty<string?> SourceProperty =
             AvaloniaProperty.RegisterAttached<Image, string?>("Source", typeof(ImageLoader));
 
@@ -36,7 +31,7 @@ namespace AsyncImageLoader
             if (string.IsNullOrWhiteSpace(source))
                 return;
 
-            var bitmap = await Task.Run(() => LoadAsync(source));
+            var bitmap = await Task.Run(() => Load(source));
             // Only the latest request may set the picture (items are recycled in lists).
             if (GetSource(image) == source)
                 image.Source = bitmap;
@@ -44,25 +39,13 @@ namespace AsyncImageLoader
                 bitmap?.Dispose();
         }
 
-        private static async Task<Bitmap?> LoadAsync(string source)
+        private static Bitmap? Load(string source)
         {
             try
             {
-                if (source.StartsWith("avares://", StringComparison.OrdinalIgnoreCase))
-                {
-                    using var asset = AssetLoader.Open(new Uri(source));
-                    return new Bitmap(asset);
-                }
-                if (source.StartsWith("http://", StringComparison.OrdinalIgnoreCase) ||
-                    source.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
-                {
-                    using var ms = new MemoryStream(await Http.GetByteArrayAsync(source));
-                    return new Bitmap(ms);
-                }
-                var path = Uri.TryCreate(source, UriKind.Absolute, out var uri) && uri.IsFile ? uri.LocalPath : source;
-                if (!File.Exists(path))
+                if (!File.Exists(source))
                     return null;
-                using var fs = File.OpenRead(path);
+                using var fs = File.OpenRead(source);
                 return new Bitmap(fs);
             }
             catch
