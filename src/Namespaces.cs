@@ -8,7 +8,6 @@ namespace WatermarkDesktop.Components { }
 namespace WatermarkDesktop.Model { }
 namespace WatermarkDesktop.Views.PropertyControls { }
 namespace WatermarkDesktop.ViewModel { }
-namespace WatermarkDesktop.Utils.Interfaces { }
 namespace WatermarkDesktop.Tools { }
 namespace WatermarkDesktop.Libraries { }
 namespace WatermarkDesktop.Libraries.Toaster { }
@@ -23,12 +22,7 @@ namespace WatermarkDesktop.Core { }
 namespace WatermarkDesktop.Controls { }
 namespace WatermarkDesktop.Controls.ColorPicker.Models { }
 namespace WatermarkDesktop.Controllers { }
-namespace WatermarkDesktop.Common { }
-namespace WatermarkDesktop.Common.Managers { }
-namespace WatermarkDesktop.Common.Ex { }
-namespace WatermarkDesktop.Common.Enums { }
 namespace WatermarkDesktop.Codes { }
 namespace WatermarkDesktop.Classes { }
-namespace WatermarkDesktop.Attributes { }
 namespace WatermarkDesktop.AdditionalWindows { }
 namespace AsyncImageLoader.Loaders { }

@@ -8,7 +8,7 @@ namespace WatermarkDesktop.Utils
     public static class Info
     {
         /// <summary>
-        /// Version the user chose to skip in the update window (nothing sets it yet).
+        /// Version the user chose to skip in the update window.
         /// </summary>
         public static string SkipVersion { get; set; }
 
@@ -18,7 +18,7 @@ namespace WatermarkDesktop.Utils
         public static string LocalFolder => Path.GetDirectoryName(AppPaths.DataFile("lasttext.txt"));
 
         /// <summary>
-        /// File name of the last unsaved image watermark session in LocalFolder (nothing sets it yet).
+        /// File name of the last unsaved image watermark session in LocalFolder.
         /// </summary>
         public static string LastWmFile { get; set; } = string.Empty;
     }

@@ -325,9 +325,13 @@ namespace WatermarkDesktop.ViewModels
             string arguments1 = $"-y -i \"{inputPath}\" -c copy {copyMeta}\"{outputPath}\"";
             var result = await RunFfmpeg(ffmpegPath, arguments1, inputPath);
 
+            // WebM, MPEG and Ogg hold neither H.264 nor AAC: their re-encode lets ffmpeg pick the containers' own codecs.
+            if (!result && NeedsOwnCodecs(outputPath))
+                result = await RunFfmpeg(ffmpegPath, $"-y -i \"{inputPath}\" -crf {cfr} {copyMeta}\"{outputPath}\"", inputPath);
+
             if (!result)
             {
-                string arguments2 = $"-y -i \"{inputPath}\" -crf {cfr} {copyMeta}\"{outputPath}\"";
+                string arguments2 = $"-y -i \"{inputPath}\" -c:v libx264 -crf {cfr} -preset veryfast -c:a aac -b:a 192k {copyMeta}\"{outputPath}\"";
                 result = await RunFfmpeg(ffmpegPath, arguments2, inputPath);
             }
 
@@ -347,10 +351,14 @@ namespace WatermarkDesktop.ViewModels
         {
             var sb = new StringBuilder();
             sb.Append($"-y -i \"{inputPath}\" ");
-            sb.Append($"-c:v libx264 -preset veryfast -crf {crf} ");
+            if (NeedsOwnCodecs(outputPath))
+                sb.Append($"-crf {crf} ");
+            else
+                sb.Append($"-c:v libx264 -preset veryfast -crf {crf} ");
             // Some players and editors cannot handle other pixel formats.
             sb.Append($"-pix_fmt yuv420p ");            // IMPORTANT for NLE support
-            sb.Append($"-c:a copy ");
+            if (!NeedsOwnCodecs(outputPath))
+                sb.Append($"-c:a copy ");
             sb.Append($"-map_metadata 0 ");
             if (!string.IsNullOrWhiteSpace(copyright))
             {
@@ -360,8 +368,6 @@ namespace WatermarkDesktop.ViewModels
             }
             sb.Append($"-movflags use_metadata_tags ");
             sb.Append($"\"{outputPath}\"");
-            if (NeedsOwnCodecs(outputPath))
-                sb.Replace("-c:v libx264 -preset veryfast ", "").Replace("-c:a copy ", "");
             // The result is ignored, so a failed compression does not throw, unlike ConvertVideo.
             await RunFfmpeg(ffmpegPath, sb.ToString(), inputPath);
         }

@@ -198,7 +198,7 @@ public partial class ImageWatermarkViewModel : ViewModelBase
 
                 SetFonts();
                 SetTemplates();
-                // A preset swatch colours the shadow while its panel is open, otherwise the text (leaving any gradient).
+                // A preset swatch colours the shadow while its panel is open, otherwise the text, and switches its gradient off.
                 WeakReferenceMessenger.Default.Register<PredefinedColorMessage>(this, (r, m) =>
                 {
                     if (SelectedModel is null || SelectedModel.IsImage) return;

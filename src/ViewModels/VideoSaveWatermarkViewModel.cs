@@ -825,7 +825,12 @@ namespace WatermarkDesktop.ViewModels
 					}
 					string encoderOptions = string.Empty;
 
-					if (encoder == "h264_nvenc")
+					// WebM, MPEG and Ogg hold neither H.264 nor the copied audio, so ffmpeg picks their own codecs.
+					if (FFmpegHelper.NeedsOwnCodecs(filePath))
+					{
+						encoderOptions = $"-b:v {bitrateStr}M -pix_fmt yuv420p -threads 0 -metadata:s:v rotate=0";
+					}
+					else if (encoder == "h264_nvenc")
 					{
 						// Each hardware encoder needs its own options; all output yuv420p, copy
 						// the audio and reset the rotate tag because the filter has already
@@ -853,9 +858,6 @@ namespace WatermarkDesktop.ViewModels
 						encoderOptions =
 							$"-c:v libx264 -preset veryfast -b:v {bitrateStr}M -maxrate {bitrateStr}M -pix_fmt yuv420p -c:a copy -threads 0 -metadata:s:v rotate=0";
 					}
-					// WebM, MPEG and Ogg hold neither H.264 nor the copied audio, so ffmpeg picks their own codecs.
-					if (FFmpegHelper.NeedsOwnCodecs(filePath))
-						encoderOptions = $"-b:v {bitrateStr}M -pix_fmt yuv420p -threads 0 -metadata:s:v rotate=0";
 
 					var psi = new ProcessStartInfo
 					{

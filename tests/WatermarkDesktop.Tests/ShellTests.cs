@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
@@ -75,6 +76,18 @@ public class ShellTests(LicensingServer server)
     {
         var error = await Assert.ThrowsAsync<NotSupportedException>(step);
         Assert.Equal(NoLifetime, error.Message);
+    }
+
+    /// <summary>The text of the message box that the step ends in, read from the view model MsBox gives its view.</summary>
+    private static async Task<string> ShownMessage(Func<Task> step)
+    {
+        string shown = null;
+        using var watch = StyledElement.DataContextProperty.Changed.AddClassHandler<Control>((_, e) =>
+        {
+            if (e.NewValue is MsBox.Avalonia.ViewModels.AbstractMsBoxViewModel box) shown = box.ContentMessage;
+        });
+        await AssertMessageBox(step);
+        return shown;
     }
 
     private static void StartTrialUnchecked()
@@ -258,12 +271,12 @@ public class ShellTests(LicensingServer server)
         var restore = new RestoreViewModel(nav);
 
         restore.Email = "nobody@example.com";
-        await AssertMessageBox(() => restore.RestoreCommand.ExecuteAsync(null));
+        Assert.Equal("No purchases were found for this email", await ShownMessage(() => restore.RestoreCommand.ExecuteAsync(null)));
         Assert.True(server.Logged("/api/activation/get-activations/nobody@example.com", "404"));
 
         // A malformed address is refused before the server is asked.
         restore.Email = "nobody-at-example";
-        await AssertMessageBox(() => restore.RestoreCommand.ExecuteAsync(null));
+        Assert.Equal("Email Address Invalid !!", await ShownMessage(() => restore.RestoreCommand.ExecuteAsync(null)));
         Assert.False(server.Logged("nobody-at-example"));
 
         await restore.NavigateToHomeCommand.ExecuteAsync(null);

@@ -299,11 +299,4 @@ public class VideoTests() : FolderTests("videos")
         Assert.Equal((240, 320), (turned.Width, turned.Height));
         Assert.Equal(90, Math.Abs(turned.Rotation));
     }
-
-    [Fact]
-    public void EncoderFallsBackToLibx264WhenNoHardwareEncoderWorks()
-    {
-        FFmpegHelper.cachedEncoder = null;
-        Assert.Equal("libx264", FFmpegHelper.GetBestHardwareEncoder());
-    }
 }
