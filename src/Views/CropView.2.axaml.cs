@@ -110,10 +110,19 @@ namespace WatermarkDesktop.Views
                 // A circle takes the shorter side, so the square it becomes still fits where the
                 // box was. The corner radius is half that side.
                 var x = ResizableRect.Bounds.Width > ResizableRect.Bounds.Height ? ResizableRect.Bounds.Height : ResizableRect.Bounds.Width;
+                // The frame's bounds are rounded to whole pixels and can pass the photo shown.
+                x = Math.Min(x, Math.Min(mainImage.Bounds.Width, mainImage.Bounds.Height));
                 ResizableRect.Width = x;
                 ResizableRect.Height = x;
                 s.SelectedModel.IsCircle = true;
                 s.SetCornerRadiusCommand.Execute(x/2);
+                // The square is stored as border fractions, drops any wanted size, and its side
+                // becomes photo pixels for the readout and the file.
+                s.SelectedModel.XBorder2 = 1 - s.SelectedModel.XBorder1 - x / mainImage.Bounds.Width;
+                s.SelectedModel.YBorder2 = 1 - s.SelectedModel.YBorder1 - x / mainImage.Bounds.Height;
+                s.SelectedModel.WantedWidth = s.SelectedModel.WantedHeight = null;
+                s.SelectedModel.IsSet = true;
+                x = x / mainImage.Bounds.Width * s.SelectedModel.Width;
                 s.SelectedModel.CropWidth = Math.Round(x, 0);
                 s.SelectedModel.CropHeight = Math.Round(x, 0);
                 s.SelectedModel.Thicknesses = [false, false, false, false, false, false, false, false, false, false, false, false, false];

@@ -225,6 +225,45 @@ public class ImageToolsTests() : FolderTests("imagetools")
         window.Close();
     }
 
+    /// <summary>Crop images → save screen → PNG into the output folder; returns the file written for the shown photo.</summary>
+    private async Task<MagickImage> SaveCropAsPng(Window window, CropView view, string photo)
+    {
+        Click(window, Button(view, "Crop images"));
+        var save = Assert.IsType<SaveCropViewModel>(nav.CurrentView);
+        save.SelectedFolder = outDir;
+        save.SelectedType = "Png";
+        save.SaveCommand.Execute(null);
+        await Until(() => save.Progress == 1);
+        window.Close();
+        return new MagickImage(Path.Combine(outDir, Path.GetFileNameWithoutExtension(photo) + ".Png"));
+    }
+
+    [AvaloniaFact]
+    public async Task CropCircleWritesASquareMaskedInPhotoPixels()
+    {
+        var photo = MakeImage("wide.png", 1200, 800);
+        var crop = await Tool<CropViewModel>("Crop", photo);
+        var (window, view) = Show(crop);
+        var image = view.FindControl<Image>("mainImage")!;
+        var frame = view.FindControl<Border>("ResizableRect")!;
+        await Until(() => crop.SelectedModel != null && image.Bounds.Width > 0 && frame.Bounds.Width == image.Bounds.Width);
+
+        Click(window, Button(view, "Circle"));
+        Assert.Equal((800d, 800d), (crop.SelectedModel.CropWidth, crop.SelectedModel.CropHeight));
+
+        using var circle = await SaveCropAsPng(window, view, photo);
+        Assert.Equal((800u, 800u), (circle.Width, circle.Height));
+        using var pixels = circle.GetPixels();
+        Assert.Equal(0, pixels.GetPixel(5, 5).GetChannel(3));
+        Assert.Equal(Quantum.Max, pixels.GetPixel(400, 400).GetChannel(3));
+        // The square is the left part of the photo, not the whole photo squeezed.
+        using var left = new MagickImage(photo);
+        left.Crop(new MagickGeometry(300, 300, 200, 200));
+        circle.HasAlpha = false;
+        using var middle = circle.CloneArea(new MagickGeometry(300, 300, 200, 200));
+        Assert.True(middle.Compare(left, ErrorMetric.RootMeanSquared) < 0.01);
+    }
+
     [AvaloniaFact]
     public async Task CropPhotoListSwitchesSearchesAndRemoves()
     {
