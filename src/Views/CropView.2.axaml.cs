@@ -24,6 +24,9 @@ namespace WatermarkDesktop.Views
             s.SelectedModel.WantedHeight = null;
             s.SelectedModel.WantedWidth = null;
             s.SelectedModel.IsKeep = false;
+            // The stored frame and the preset highlight go back to the full photo as well.
+            s.SelectedModel.XBorder1 = s.SelectedModel.YBorder1 = s.SelectedModel.XBorder2 = s.SelectedModel.YBorder2 = 0;
+            s.SelectedModel.Thicknesses = [false, false, false, false, false, false, false, false, false, false, false, false, false];
             // Clearing the local values first drops any sizing from earlier drags before the box
             // is set to the image's displayed size at the origin.
             ResizableRect.ClearValue(WidthProperty);

@@ -265,6 +265,27 @@ public class ImageToolsTests() : FolderTests("imagetools")
     }
 
     [AvaloniaFact]
+    public async Task CropResetWritesTheFullPhoto()
+    {
+        var photo = MakeImage("tall.png", 800, 1000);
+        var crop = await Tool<CropViewModel>("Crop", photo);
+        var (window, view) = Show(crop);
+        var frame = view.FindControl<Border>("ResizableRect")!;
+        await Until(() => crop.SelectedModel != null && frame.Bounds.Width > 0);
+
+        Click(window, Button(view, "16:9"));
+        await Until(() => crop.SelectedModel.IsSet);
+        Click(window, Button(view, "Reset"));
+        Assert.DoesNotContain(true, crop.SelectedModel.Thicknesses);
+
+        using var written = await SaveCropAsPng(window, view, photo);
+        using var original = new MagickImage(photo);
+        Assert.Equal((800u, 1000u), (written.Width, written.Height));
+        written.HasAlpha = false;
+        Assert.True(written.Compare(original, ErrorMetric.RootMeanSquared) < 0.01);
+    }
+
+    [AvaloniaFact]
     public async Task CropPhotoListSwitchesSearchesAndRemoves()
     {
         var a = MakeImage("alpha.png", 400, 400);
