@@ -133,6 +133,8 @@ public partial class CropView : UserControl
                 // Update the dimensions
                 ResizableRect.Width = newWidth;
                 ResizableRect.Height = newHeight;
+                // Lays the new size out now, so the Bounds read below are this move's.
+                UpdateLayout();
 
 
 
