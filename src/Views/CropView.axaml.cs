@@ -342,6 +342,8 @@ public partial class CropView : UserControl
             var p = vm.GetImageDimensions(path.FilePath);
 
             vm.SelectedModel = vm.CropModels.First(o => o.Path == path.FilePath);
+            // Lays the new photo out now, so a replayed preset measures this photo, not the last.
+            UpdateLayout();
 
             var set = false;
 
