@@ -677,8 +677,20 @@ public partial class CropView : UserControl
                     }
 
                     // Photos without a wanted size keep whatever borders they already have.
+                    // The one exception, a ratio preset on the first photo, follows this block.
                     continue;
 
+                }
+                // A ratio preset sets no wanted size: the photo gets the first photo's ratio at
+                // its largest, cut from the top left like a replayed preset, in its own pixels.
+                if (vm.CropModels.First().CropSize.Contains(':'))
+                {
+                    var ratio = vm.CropModels.First().CropSize.Split(':').Select(double.Parse).ToArray();
+                    var fit = Math.Min(crop.Width / ratio[0], crop.Height / ratio[1]);
+                    crop.XBorder2 = 1 - ratio[0] * fit / crop.Width;
+                    crop.YBorder2 = 1 - ratio[1] * fit / crop.Height;
+                    crop.CropWidth = Math.Round(ratio[0] * fit, 0);
+                    crop.CropHeight = Math.Round(ratio[1] * fit, 0);
                 }
 
             }
