@@ -24,6 +24,9 @@ namespace WatermarkDesktop.Views
             s.SelectedModel.WantedHeight = null;
             s.SelectedModel.WantedWidth = null;
             s.SelectedModel.IsKeep = false;
+            // The stored frame and the preset highlight go back to the full photo as well.
+            s.SelectedModel.XBorder1 = s.SelectedModel.YBorder1 = s.SelectedModel.XBorder2 = s.SelectedModel.YBorder2 = 0;
+            s.SelectedModel.Thicknesses = [false, false, false, false, false, false, false, false, false, false, false, false, false];
             // Clearing the local values first drops any sizing from earlier drags before the box
             // is set to the image's displayed size at the origin.
             ResizableRect.ClearValue(WidthProperty);
@@ -110,10 +113,19 @@ namespace WatermarkDesktop.Views
                 // A circle takes the shorter side, so the square it becomes still fits where the
                 // box was. The corner radius is half that side.
                 var x = ResizableRect.Bounds.Width > ResizableRect.Bounds.Height ? ResizableRect.Bounds.Height : ResizableRect.Bounds.Width;
+                // The frame's bounds are rounded to whole pixels and can pass the photo shown.
+                x = Math.Min(x, Math.Min(mainImage.Bounds.Width, mainImage.Bounds.Height));
                 ResizableRect.Width = x;
                 ResizableRect.Height = x;
                 s.SelectedModel.IsCircle = true;
                 s.SetCornerRadiusCommand.Execute(x/2);
+                // The square is stored as border fractions, drops any wanted size, and its side
+                // becomes photo pixels for the readout and the file.
+                s.SelectedModel.XBorder2 = 1 - s.SelectedModel.XBorder1 - x / mainImage.Bounds.Width;
+                s.SelectedModel.YBorder2 = 1 - s.SelectedModel.YBorder1 - x / mainImage.Bounds.Height;
+                s.SelectedModel.WantedWidth = s.SelectedModel.WantedHeight = null;
+                s.SelectedModel.IsSet = true;
+                x = x / mainImage.Bounds.Width * s.SelectedModel.Width;
                 s.SelectedModel.CropWidth = Math.Round(x, 0);
                 s.SelectedModel.CropHeight = Math.Round(x, 0);
                 s.SelectedModel.Thicknesses = [false, false, false, false, false, false, false, false, false, false, false, false, false];
