@@ -85,6 +85,8 @@ public static class ImageConverter
         public string? Artist { get; init; }
         public string? Software { get; init; }
         public string? Copyright { get; init; }
+        // The lossy quality (1-100) of the written file; null keeps ImageMagick's default.
+        public int? Quality { get; init; }
     }
 
     public static string? ConvertFromPng(
@@ -133,6 +135,9 @@ public static class ImageConverter
                 "pdf" => MagickFormat.Pdf,
                 _ => throw new NotSupportedException($"Format {selectedType} is not supported.")
             };
+            // PNG is lossless and reads a quality as its zlib level and filter, so it keeps the default.
+            if (options?.Quality is int quality && image.Format != MagickFormat.Png)
+                image.Quality = (uint)quality;
 
             image.Write(outputPath);
             return outputPath;

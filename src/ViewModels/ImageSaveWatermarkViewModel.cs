@@ -1120,6 +1120,7 @@ namespace WatermarkDesktop.ViewModels
                     }
                     var convOptions = new ImageConverter.ConvertOptions()
                     {
+                        Quality = finalQuality,
                         Copyright = Metadata,
                         Artist = Artist,
                         Software = Software

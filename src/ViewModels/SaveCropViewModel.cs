@@ -324,6 +324,7 @@ public partial class SaveCropViewModel : ViewModelBase
 
                 ImageConverter.ConvertFromPng(tempPng, finalPath, ext, new ImageConverter.ConvertOptions
                 {
+                    Quality = finalQuality,
                     Copyright = Copyright ?? "",
                     Artist = artistValue ?? "",
                     Software = "",

@@ -253,6 +253,7 @@ namespace WatermarkDesktop.ViewModels
 
                         ImageConverter.ConvertFromPng(outTempPath, targetPath, ext, new ImageConverter.ConvertOptions
                         {
+                            Quality = finalQuality,
                             Copyright = finalCopyright,
                             Artist = finalArtist,
                             Software = ""

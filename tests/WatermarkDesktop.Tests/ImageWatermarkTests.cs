@@ -312,4 +312,21 @@ public class ImageWatermarkTests : FolderTests
         _ = new HomeViewModel(nav);
         Assert.Equal(new[] { "two", "three", "four" }, Singleton.FullSavedTemplates.Select(t => t.Single().Text));
     }
+
+    [AvaloniaFact]
+    public async Task TheQualitySliderSetsTheJpegQuality()
+    {
+        var jpg = MakeImage("q.jpg", 200, 100);
+        var photo = new CustomItemModel { FilePath = jpg };
+        var save = new ImageSaveWatermarkViewModel(nav, Tuple.Create(new List<string> { jpg }, new List<CustomItemModel> { photo }, 100.0, 200.0))
+        {
+            SelectedFolder = outDir,
+            SelectedType = "Jpeg",
+            Quality = 40,
+        };
+        save.SaveCommand.Execute(null);
+        await Until(() => nav.CurrentView is MainViewModel, 60000, "the save");
+        using var written = new MagickImage(Path.Combine(outDir, "q.jpeg"));
+        Assert.Equal(40u, written.Quality);
+    }
 }
