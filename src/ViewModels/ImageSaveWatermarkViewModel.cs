@@ -680,6 +680,7 @@ namespace WatermarkDesktop.ViewModels
 
                 // For PDFs the page itself is not drawn. The surface holds only the watermarks,
                 // which are laid over the original PDF later.
+                // Only the "pdf" output does that; for any other format the page is drawn below.
                 if (!isPdf)
                     canvas.DrawBitmap(bitmap, 0, 0);
 
@@ -727,6 +728,8 @@ namespace WatermarkDesktop.ViewModels
                         forma = "jpg";
                     }
                 }
+                if (isPdf && forma != "pdf")
+                    canvas.DrawBitmap(bitmap, 0, 0);
 
                 // Only visible main tiles are drawn here. Their tiled copies are generated below
                 // instead of being read from the item list.
