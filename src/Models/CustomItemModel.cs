@@ -15,4 +15,7 @@ public partial class CustomItemModel : ObservableObject
     private ObservableCollection<ItemModel> models = [];
     [ObservableProperty]
     private bool isManual = false;
+    // The height the photo is shown at in the editor: its marks' sizes are measured on it.
+    [ObservableProperty]
+    private double previewHeight;
 }

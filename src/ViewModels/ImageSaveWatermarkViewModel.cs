@@ -409,6 +409,7 @@ namespace WatermarkDesktop.ViewModels
         /// <summary>
         /// Holds the source paths, the per-file item lists, the preview's maximum height and the
         /// preview's maximum width. The height is what watermark sizes are scaled against.
+        /// The estimate does so; the save scales each photo from that photo's own PreviewHeight.
         /// </summary>
         private System.Tuple<List<string>, List<CustomItemModel>, double, double> Tuple { get; set; }
 
@@ -695,6 +696,9 @@ namespace WatermarkDesktop.ViewModels
                     ratioHeight *= ((float)a.Height / (float)previousDimensions.Height);
                     previousDimensions = a;
                 }
+                // Each photo is scaled from its own preview height, not from the first photo's.
+                maxHeightRes = items.First(o => o.FilePath == path).PreviewHeight;
+                ratioHeight = previousDimensions.Height / (float)maxHeightRes;
 
                 float ratioH = ratioHeight;
                 // Only when the path is the first file's, and the ratio is still 1, are that

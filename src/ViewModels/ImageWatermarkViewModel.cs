@@ -379,6 +379,8 @@ public partial class ImageWatermarkViewModel : ViewModelBase
                     {
                         //don't set IsManual to true
                         item.Models = new ObservableCollection<ItemModel>(first.Models);
+                        // Those stand where they were placed on the first photo: place them on this one.
+                        await ChangeSize(_imageInfo);
                     }
 
                     continue;

@@ -172,6 +172,11 @@ public partial class ImageWatermarkView : UserControl
                 
 
                 await (DataContext as ImageWatermarkViewModel).SyncItemModelsCommand.ExecuteAsync(tuple);
+                // The photo now shown may have another size: lay it out, measure it and place the
+                // marks from their borders on it, before anything saves their positions back.
+                mainImage.UpdateLayout();
+                var point = mainImage.TransformToVisual(MainGrid).Value.Transform(new Point(0, 0));
+                await (DataContext as ImageWatermarkViewModel).ChangeSizeCommand.ExecuteAsync(new ImageInfo() { Width = mainImage.Bounds.Width, Height = mainImage.Bounds.Height, XPos = point.X, YPos = point.Y });
 
                 // Selection moves to the first model after syncing, or to null if the photo has
                 // none.

@@ -397,6 +397,17 @@ public partial class ImageWatermarkView : UserControl
         Tuple<double, double> minmax = new Tuple<double, double>(combinedGrid.Bounds.Height, combinedGrid.Bounds.Width);
 
         ImageWatermarkViewModel viewModel = DataContext as ImageWatermarkViewModel;
+        // Every photo is shown fitted, never enlarged, into the same area, so each one's own
+        // preview height follows from its size, also for photos never shown.
+        var area = (combinedGrid.Parent as Control)!.Bounds;
+        await Task.Run(() =>
+        {
+            foreach (var photo in viewModel.AllWatermarks)
+            {
+                var (width, height) = GetImageDimensions(photo.FilePath);
+                photo.PreviewHeight = height * Math.Min(1, Math.Min(area.Width / width, area.Height / height));
+            }
+        });
         // Pending edits are synced before navigation, so output is built from the current state.
         await viewModel.SyncBeforeSavingCommand.ExecuteAsync(e);
         await viewModel.NavigateToOutputCommand.ExecuteAsync(minmax);

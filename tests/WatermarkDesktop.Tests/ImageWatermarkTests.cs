@@ -229,6 +229,66 @@ public class ImageWatermarkTests : FolderTests
         Assert.Equal(new[] { "first.png" }, vm.LeftFilePaths.Select(f => Path.GetFileName(f.FilePath)));
     }
 
+    /// <summary>The bounds (left, top, right, bottom) of the red pixels: the mark, apart from the white trial credit.</summary>
+    private static (int, int, int, int) RedBounds(string path)
+    {
+        using var image = new MagickImage(path);
+        using var pixels = image.GetPixels();
+        var red = new List<(int X, int Y)>();
+        for (int y = 0; y < image.Height; y++)
+            for (int x = 0; x < image.Width; x++)
+                if (pixels.GetPixel(x, y).ToColor() is { R: > 180, G: < 100, B: < 100 })
+                    red.Add((x, y));
+        return (red.Min(p => p.X), red.Min(p => p.Y), red.Max(p => p.X), red.Max(p => p.Y));
+    }
+
+    [AvaloniaFact]
+    public async Task APhotoOfAnotherSizeGetsTheMarkPlacedAndScaledFromItsOwnSize()
+    {
+        var (vm, view) = await Editor(MakeImage("land.png", 1200, 800), MakeImage("port.png", 800, 1000));
+        var mark = await AddText(vm, view);
+        mark.Text = "MARK";
+        mark.Color = Colors.Red;
+        mark.Transparency = 1;
+        await Settle();
+        var image = Named<Image>(view, "mainImage");
+        var landPreview = image.Bounds.Height;
+        // dragged as far as it goes: bottom-right
+        var p = image.TranslatePoint(new Point(mark.XPos + mark.Width / 2, mark.YPos + mark.Height / 2), window)!.Value;
+        window.MouseDown(p, MouseButton.Left);
+        window.MouseMove(p + new Point(2000, 2000));
+        window.MouseUp(p + new Point(2000, 2000), MouseButton.Left);
+        await Settle();
+        Assert.Equal((HorizontalWatermarkAlignment.Right, VerticalWatermarkAlignment.Bottom), (mark.HAlignment, mark.VAlignment));
+
+        var second = Named<ItemsControl>(view, "PhotosList").GetVisualDescendants().OfType<Border>().Where(b => b.DataContext is TPhoto).ToList()[1];
+        p = second.TranslatePoint(new Point(20, 20), window)!.Value;
+        window.MouseDown(p, MouseButton.Left);
+        window.MouseUp(p, MouseButton.Left);
+        await Until(() => vm.SelectedPhoto.FilePath.EndsWith("port.png"), what: "the portrait photo");
+        await Settle();
+        var portPreview = image.Bounds.Height;
+        Assert.True(portPreview > landPreview * 1.2, "the portrait photo is shown taller");
+        var copy = Assert.Single(vm.SelectedPhoto.Models, m => m.Text == "MARK");
+        // in the editor the mark sits in the portrait photo's own bottom-right corner
+        Assert.Equal(image.Bounds.Width, copy.XPos + copy.Width, 2.0);
+        Assert.Equal(image.Bounds.Height, copy.YPos + copy.Size, 2.0);
+
+        Click(Button(view, "Export"));
+        await Until(() => nav.CurrentView is ImageSaveWatermarkViewModel, what: "the save screen");
+        var save = (ImageSaveWatermarkViewModel)nav.CurrentView;
+        save.SelectedFolder = outDir;
+        save.SelectedType = "Png";
+        save.SaveCommand.Execute(null);
+        await Until(() => nav.CurrentView is MainViewModel, 60000, "the save");
+
+        var (_, landTop, _, landBottom) = RedBounds(Path.Combine(outDir, "land.png"));
+        var (left, top, right, bottom) = RedBounds(Path.Combine(outDir, "port.png"));
+        // each photo scales the mark by its own size over its own preview height
+        Assert.Equal((landBottom - landTop) * (1000 / portPreview) / (800 / landPreview), bottom - top, (bottom - top) * 0.1);
+        Assert.True(left > 400 && right > 700 && right < 799 && top > 800 && bottom < 999, $"the mark is in the bottom-right corner, whole: {(left, top, right, bottom)}");
+    }
+
     [AvaloniaFact]
     public async Task SaveDrawsTheMarkAndTheTrialCreditWritesMetadataAndATemplateHomeLoads()
     {
@@ -295,7 +355,7 @@ public class ImageWatermarkTests : FolderTests
         foreach (var (text, type) in new[] { ("one", null), ("two", "Webp"), ("three", "Jpeg"), ("four", "Png") })
         {
             var item = new ItemModel { Text = text, IsText = true, IsMainTile = true, IsTileVisible = true, Size = 20, Width = 60, Height = 24, XBorder = 0.1, YBorder = 0.1, Transparency = 1, FontFamily = "Regular.otf", Font = new TFont { Name = "Times New Roman" } };
-            var photo = new CustomItemModel { FilePath = png };
+            var photo = new CustomItemModel { FilePath = png, PreviewHeight = 100 };
             photo.Models.Add(item);
             var save = new ImageSaveWatermarkViewModel(nav, Tuple.Create(new List<string> { png }, new List<CustomItemModel> { photo }, 100.0, 200.0))
             {
