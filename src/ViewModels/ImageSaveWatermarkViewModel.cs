@@ -409,6 +409,7 @@ namespace WatermarkDesktop.ViewModels
         /// <summary>
         /// Holds the source paths, the per-file item lists, the preview's maximum height and the
         /// preview's maximum width. The height is what watermark sizes are scaled against.
+        /// The estimate does so; the save scales each photo from that photo's own PreviewHeight.
         /// </summary>
         private System.Tuple<List<string>, List<CustomItemModel>, double, double> Tuple { get; set; }
 
@@ -680,6 +681,7 @@ namespace WatermarkDesktop.ViewModels
 
                 // For PDFs the page itself is not drawn. The surface holds only the watermarks,
                 // which are laid over the original PDF later.
+                // Only the "pdf" output does that; for any other format the page is drawn below.
                 if (!isPdf)
                     canvas.DrawBitmap(bitmap, 0, 0);
 
@@ -694,6 +696,9 @@ namespace WatermarkDesktop.ViewModels
                     ratioHeight *= ((float)a.Height / (float)previousDimensions.Height);
                     previousDimensions = a;
                 }
+                // Each photo is scaled from its own preview height, not from the first photo's.
+                maxHeightRes = items.First(o => o.FilePath == path).PreviewHeight;
+                ratioHeight = previousDimensions.Height / (float)maxHeightRes;
 
                 float ratioH = ratioHeight;
                 // Only when the path is the first file's, and the ratio is still 1, are that
@@ -727,6 +732,8 @@ namespace WatermarkDesktop.ViewModels
                         forma = "jpg";
                     }
                 }
+                if (isPdf && forma != "pdf")
+                    canvas.DrawBitmap(bitmap, 0, 0);
 
                 // Only visible main tiles are drawn here. Their tiled copies are generated below
                 // instead of being read from the item list.
@@ -1120,6 +1127,7 @@ namespace WatermarkDesktop.ViewModels
                     }
                     var convOptions = new ImageConverter.ConvertOptions()
                     {
+                        Quality = finalQuality,
                         Copyright = Metadata,
                         Artist = Artist,
                         Software = Software
