@@ -308,6 +308,9 @@ public partial class VideoWatermarkViewModel : ViewModelBase
     [RelayCommand]
     private async Task ItemTextChanged()
     {
+        // Deleting a mark clears the selection, and the emptied text box raises this change.
+        if (SelectedModel == null)
+            return;
         // The tiling mode passed is 2 for a diagonal pattern and 1 otherwise.
         if (SelectedModel.IsDiagonal)
         {
