@@ -49,6 +49,7 @@ public partial class VideoWatermarkViewModel : ViewModelBase
         // grow; SetTemplate relies on the highest TileGroup being the newest group.
         Singleton.TileId++;
         var firstItem = SelectedModel;
+        var oldTile = firstItem.TileGroup;
         firstItem.TileGroup = Singleton.TileId;
         firstItem.XBorder = -0.25;
 
@@ -64,7 +65,7 @@ public partial class VideoWatermarkViewModel : ViewModelBase
         if (index == 1 || index == 2)
         {
             var tile = SelectedModel.TileGroup;
-            foreach (var item in SelectedPhoto.Models.Where(e => e.TileGroup != tile && e.TileGroup > 0).ToList())
+            foreach (var item in SelectedPhoto.Models.Where(e => e.TileGroup == oldTile && oldTile > 0 && e != SelectedModel).ToList())
                 SelectedPhoto.Models.Remove(item);
             // Resetting to -1 before assigning the new id means the value changes twice, so the
             // property raises change notifications on both assignments.
@@ -108,6 +109,7 @@ public partial class VideoWatermarkViewModel : ViewModelBase
     {
         Singleton.TileId++;
         var firstItem = items.Where(e => !string.IsNullOrEmpty(e.FontFamily)).FirstOrDefault();
+        var oldTile = firstItem.TileGroup;
         firstItem.TileGroup = Singleton.TileId;
         firstItem.XBorder = -0.25;
 
@@ -124,7 +126,7 @@ public partial class VideoWatermarkViewModel : ViewModelBase
         if (index == 1 || index == 2)
         {
             var tile = items.Where(e => !string.IsNullOrEmpty(e.FontFamily)).FirstOrDefault().TileGroup;
-            foreach (var item in items.Where(e => e.TileGroup != tile && e.TileGroup > 0).ToList())
+            foreach (var item in items.Where(e => e.TileGroup == oldTile && oldTile > 0 && e != firstItem).ToList())
                 items.Remove(item);
             for (int i = 0; i < 512; i++)
             {

@@ -196,6 +196,38 @@ public class VideoTests() : FolderTests("videos")
     }
 
     [AvaloniaFact]
+    public async Task DeleteRemovesTheSelectedMark()
+    {
+        var (window, view, editor) = await EditorWithText("GONE", MakeVideo("d.mp4", 1));
+        var mark = editor.SelectedModel;
+        // The text box empties with the selection: that change must not fail on the missing mark.
+        Click(window, Button(view, "Delete"));
+        for (var end = DateTime.Now.AddMilliseconds(300); DateTime.Now < end; await Task.Delay(20)) Dispatcher.UIThread.RunJobs();
+        Assert.DoesNotContain(mark, editor.SelectedPhoto.Models);
+        Assert.Null(editor.SelectedModel);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task TilingASecondMarkKeepsTheFirstMarksTiles()
+    {
+        var (window, view, editor) = await EditorWithText("ONE", MakeVideo("s.mp4", 1));
+        var first = editor.SelectedModel;
+        var tiling = view.FindControl<ComboBox>("tilingBox")!;
+        tiling.SelectedIndex = 1;
+        await Until(() => editor.SelectedPhoto.Models.Count(m => m.TileGroup == first.TileGroup) == 513, what: "the first tiling");
+
+        Click(window, Button(view, "Add text"));
+        await Until(() => editor.SelectedModel != first && editor.SelectedModel?.HAlignment == HorizontalWatermarkAlignment.Left, what: "the second text");
+        var second = editor.SelectedModel;
+        tiling.SelectedIndex = 2;
+        await Until(() => editor.SelectedPhoto.Models.Count(m => m.TileGroup == second.TileGroup) == 513, what: "the second tiling");
+        Assert.Contains(first, editor.SelectedPhoto.Models);
+        Assert.Equal(513, editor.SelectedPhoto.Models.Count(m => m.TileGroup == first.TileGroup));
+        window.Close();
+    }
+
+    [AvaloniaFact]
     public async Task SavedTemplatesLoadInTheEditorAndTrialKeepsThree()
     {
         File.Delete(AppPaths.SavedTemplates);
