@@ -310,6 +310,18 @@ public partial class VideoWatermarkView : UserControl
         viewModel!.SelectedModel.Color = Color.FromArgb(255, 255, 255, 255);
     }
 
+    // A preset swatch colours the shadow while its panel is open, otherwise the text (in place of a gradient).
+    private void PresetColor_PointerPressed(object? sender, PointerPressedEventArgs e)
+    {
+        var viewModel = (this.DataContext as VideoWatermarkViewModel)!;
+        var color = ((sender as Border)!.Background as ISolidColorBrush)!.Color;
+        if (viewModel.SelectedModel == null || viewModel.SelectedModel.IsImage) return;
+        if (viewModel.IsShadowColor) { viewModel.SelectedModel.ShadowColor = color; return; }
+        viewModel.SelectedModel.Color = color;
+        viewModel.SelectedModel.IsGradientSelected = false;
+        viewModel.SelectedModel.IsText = true;
+    }
+
     private void Border_Tapped_7(object? sender, TappedEventArgs e)
     {
         var viewModel = this.DataContext as VideoWatermarkViewModel;
