@@ -53,7 +53,9 @@ namespace WatermarkDesktop.ViewModels
 
         public async Task UpdateTiling(double width, double height, int index)
         {
-            await AddTiledView(width, height, index);
+            // Only a tiled mark is laid out: AddTiledView moves the selected mark to the pattern's start.
+            if (SelectedModel?.TileGroup > 0)
+                await AddTiledView(width, height, index);
         }
 
         public async Task UpdateTilingForTemplate(List<ItemModel> items, double width, double height, int index)

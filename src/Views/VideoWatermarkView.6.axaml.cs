@@ -109,13 +109,15 @@ public partial class VideoWatermarkView : UserControl
     private Control BuildPreviewElement()
     {
         var grid = new Grid();
-        grid.Bind(Canvas.LeftProperty, new Binding("XPos"));
-        grid.Bind(Canvas.TopProperty, new Binding("YPos"));
         grid.Bind(IsVisibleProperty, new Binding("IsTileVisible"));
         grid.Bind(OpacityProperty, new Binding("Transparency"));
         var rotate = new RotateTransform();
         rotate.Bind(RotateTransform.AngleProperty, new Binding("DataContext.Rotation") { Source = grid });
-        grid.RenderTransform = rotate;
+        // The Canvas places the item's container, not this grid, so the position is a translation.
+        var translate = new TranslateTransform();
+        translate.Bind(TranslateTransform.XProperty, new Binding("DataContext.XPos") { Source = grid });
+        translate.Bind(TranslateTransform.YProperty, new Binding("DataContext.YPos") { Source = grid });
+        grid.RenderTransform = new TransformGroup { Children = { rotate, translate } };
 
         var text = new TextBlock();
         text.Bind(TextBlock.TextProperty, new Binding("Text"));
