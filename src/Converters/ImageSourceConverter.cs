@@ -82,6 +82,8 @@ namespace WatermarkDesktop.Converters
                     using (var memoryStream = new MemoryStream())
                     {
                         image.Format = MagickFormat.Bmp;
+                        // A 16-bit source would be written as a BMP that Avalonia cannot decode.
+                        image.Depth = 8;
                         image.Write(memoryStream);
                         memoryStream.Position = 0;
                         return new Bitmap(memoryStream);

@@ -68,6 +68,9 @@ public partial class VideoWatermarkViewModel : ViewModelBase
 				Rotation = 0,
 				Transparency = 1.0f,
 				IsMainTile = true,
+				// Placed centred on the picture first, then anchored top-left below, as CreateText does.
+				HAlignment = HorizontalWatermarkAlignment.Center,
+				VAlignment = VerticalWatermarkAlignment.Center,
 				IsTileVisible = true
 			};
 
