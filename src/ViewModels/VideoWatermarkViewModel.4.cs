@@ -252,13 +252,14 @@ public partial class VideoWatermarkViewModel : ViewModelBase
 
         SelectedModel = SelectedPhoto.Models.FirstOrDefault(o => o.TileGroup == tileIndex);
         // -1 marks the remaining item as untiled. Position and borders go back to zero.
+        // Zero is the picture's top-left corner, from which the borders count, not the pane's.
         SelectedModel.TileGroup = -1;
         SelectedModel.TileId = -1;
         SelectedModel.TileIndex = 0;
         SelectedModel.XBorder = 0;
         SelectedModel.YBorder = 0;
-        SelectedModel.XPos = 0;
-        SelectedModel.YPos = 0;
+        SelectedModel.XPos = _imageInfo.XPos;
+        SelectedModel.YPos = _imageInfo.YPos;
         TileIndex = 0;
 
         if (SelectedModel.IsText)
