@@ -288,6 +288,9 @@ public partial class VideoWatermarkViewModel : ViewModelBase
                 Color = Color.FromArgb(255, 245, 250, 255),
                 YPos = 0,
                 XPos = 0,
+                // Zero borders from the bottom-right corner, so the save draws the credit inside the frame.
+                YBorder = 0,
+                XBorder = 0,
                 HAlignment = HorizontalWatermarkAlignment.Right,
                 VAlignment = VerticalWatermarkAlignment.Bottom,
                 IsWatermarkCopyright = true

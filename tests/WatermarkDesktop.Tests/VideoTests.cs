@@ -196,6 +196,35 @@ public class VideoTests() : FolderTests("videos")
     }
 
     [AvaloniaFact]
+    public async Task TrialRenderDrawsTheCreditInsideTheFrame()
+    {
+        var clip = MakeVideo("credit.mp4", 1);
+        var editor = await Tool<VideoWatermarkViewModel>("Watermark", clip);
+        // The window shows the current screen, as the program's main window does, so the editor leaves it on "Next step".
+        var window = new Window { Width = 1600, Height = 1000, Content = new ContentControl { [!ContentControl.ContentProperty] = new Avalonia.Data.Binding(nameof(nav.CurrentView)) { Source = nav } } };
+        window.Show();
+        var view = window.GetVisualDescendants().OfType<VideoWatermarkView>().Single();
+        await Until(() => view.FindControl<Image>("mainImage")!.Bounds.Width > 0, what: "the preview");
+        Click(window, Button(view, "Next step"));
+        await Until(() => nav.CurrentView is VideoSaveWatermarkViewModel, what: "the save screen");
+        var save = (VideoSaveWatermarkViewModel)nav.CurrentView;
+        save.SelectedFolder = outDir;
+        save.SelectedType = "Mp4";
+        save.SaveCommand.Execute(null);
+        await Until(() => nav.CurrentView is MainViewModel, 60000, "the render");
+        window.Close();
+
+        // No mark of the user's own: the near-white credit brightens the bottom-right corner.
+        using var before = Frame(clip, 0.5);
+        using var after = Frame(Path.Combine(outDir, "credit.mp4"), 0.5);
+        int changed = 0;
+        for (int y = 200; y < 240; y++)
+            for (int x = 160; x < 320; x++)
+                if (after.GetPixel(x, y).Red - before.GetPixel(x, y).Red > 100) changed++;
+        Assert.True(changed > 100, $"only {changed} pixels show the credit");
+    }
+
+    [AvaloniaFact]
     public async Task SavedTemplatesLoadInTheEditorAndTrialKeepsThree()
     {
         File.Delete(AppPaths.SavedTemplates);
