@@ -413,6 +413,9 @@ public partial class VideoWatermarkView : UserControl
         var model = (item as StyledElement)?.DataContext as ItemModel;
         if (model == null)
             return;
+        // An image mark's width comes from its Image (Image_SizeChanged), not from its empty text boxes.
+        if (model.IsImage)
+            return;
 
         model.Width = item.Bounds.Width;
         model.Height = item.Bounds.Height;
