@@ -627,7 +627,6 @@ namespace WatermarkDesktop.ViewModels
 					};
 				// The list order is source, name path, overlay path; ProcessVideosAsync reads
 				// items 1 and 2 by index.
-				IsWorking = false;
 				return res;
 			}
 			catch (Exception)
