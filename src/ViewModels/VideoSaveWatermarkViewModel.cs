@@ -292,6 +292,10 @@ namespace WatermarkDesktop.ViewModels
 							double angleRadians = savedModel.Rotation * Math.PI / 180.0;
 							double cos = Math.Abs(Math.Cos(angleRadians));
 							double sin = Math.Abs(Math.Sin(angleRadians));
+							// The editor spaces the tiles by the text's padded box on screen, not by the
+							// drawn text's bounds; that box, in frame pixels, is the text size used below.
+							Singleton.TextWidth = savedModel.Width * heightRat;
+							Singleton.TextHeight = savedModel.Height * heightRat;
 							// Width of the rotated text's bounding box, from the text size stored
 							// in Singleton. Example: 200×40 text at 30° gives 200·0.866 + 40·0.5 =
 							// 193.2.
@@ -446,6 +450,10 @@ namespace WatermarkDesktop.ViewModels
 							double angleRadians = savedModel.Rotation * Math.PI / 180.0;
 							double cos = Math.Abs(Math.Cos(angleRadians));
 							double sin = Math.Abs(Math.Sin(angleRadians));
+							// The editor spaces the tiles by the text's padded box on screen, not by the
+							// drawn text's bounds; that box, in frame pixels, is the text size used below.
+							Singleton.TextWidth = savedModel.Width * heightRat;
+							Singleton.TextHeight = savedModel.Height * heightRat;
 							double rotatedWidth = (Singleton.TextWidth * cos) + (Singleton.TextHeight * sin); // Eni
 							double rotatedHeight = (Singleton.TextWidth * sin) + (Singleton.TextHeight * cos); // Boyu
 
