@@ -259,6 +259,9 @@ namespace WatermarkDesktop.ViewModels
                     string newFamilyName = FontNames.FromFile(AppPaths.FontFile($"{SelectedModel.Font.Name}/{path.Split("/").Last()}"));
                     var newSurce = $"avares://WatermarkDesktop/Assets/Fonts/{SelectedModel.Font.Name}/{path}#{newFamilyName}";
                     new Avalonia.Media.FontFamily(newSurce);
+                    // The face goes into a font object of this mark's own: the one it holds is the
+                    // font list's, shared by every mark in that font.
+                    SelectedModel.Font = new TFont { Name = SelectedModel.Font.Name, EmptyPath = SelectedModel.Font.EmptyPath };
                     SelectedModel.Font.Path = new Avalonia.Media.FontFamily(newSurce);
                     SelectedModel.FontFamily = path;
                 }

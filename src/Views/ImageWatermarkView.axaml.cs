@@ -443,6 +443,9 @@ public partial class ImageWatermarkView : UserControl
         {
             var vm = (this.DataContext as ImageWatermarkViewModel);
             vm.IsFontChanged = true;
+            // The box shows the mark's font by name (a bold or italic mark holds a font object of its own);
+            // a font picked in it becomes the mark's.
+            if ((sender as ComboBox)?.SelectedItem is TFont picked && vm.SelectedModel is { } mark && mark.Font.Name != picked.Name) mark.Font = picked;
             vm.SetFontFamilyCommand.Execute(e);
 
             // The font update runs off the UI thread and is not awaited. IsFontChanged is reset
