@@ -595,6 +595,19 @@ public partial class ImageWatermarkViewModel : ViewModelBase
                 LeftFilePaths.Add(item);
             }
         }
+        // The photo's watermark entry goes with it. If it was on screen, the first photo left is
+        // shown in its place, as a press on its card would show it (taking the shared layout
+        // before the entry goes, should that entry be the first).
+        var entry = AllWatermarks.FirstOrDefault(o => o.FilePath == photo.FilePath);
+        if (entry == SelectedPhoto)
+        {
+            MainPath = FilePaths.FirstOrDefault()?.FilePath;
+            SelectedModel = null;
+            if (MainPath is null) SelectedPhoto = new CustomItemModel();
+            else await SyncItemModels(new Tuple<string, string>(photo.FilePath, MainPath));
+            if (MainPath is not null) await SetSelectedModel(SelectedPhoto.Models.FirstOrDefault());
+        }
+        AllWatermarks.Remove(entry);
     }
     [RelayCommand]
     private async Task ShowDeleteButton(TPhoto photo)

@@ -230,6 +230,19 @@ public class ImageWatermarkTests : FolderTests
     }
 
     [AvaloniaFact]
+    public async Task RemovingThePhotoOnScreenShowsTheNextWithTheLayoutAndDropsItsWatermarks()
+    {
+        var (vm, view) = await Editor(MakeImage("first.png", 600, 400), MakeImage("second.jpg", 400, 600), MakeImage("third.png", 500, 500));
+        var mark = await AddText(vm, view);
+        mark.Text = "MARK";
+
+        await vm.RemovePhotoCommand.ExecuteAsync(vm.FilePaths[0]);
+        Assert.EndsWith("second.jpg", vm.MainPath);
+        Assert.Equal("MARK", Assert.Single(vm.SelectedPhoto.Models).Text);
+        Assert.Equal(vm.FilePaths.Select(f => f.FilePath), vm.AllWatermarks.Select(w => w.FilePath));
+    }
+
+    [AvaloniaFact]
     public async Task SaveDrawsTheMarkAndTheTrialCreditWritesMetadataAndATemplateHomeLoads()
     {
         var png = MakeImage("a.png", 1200, 800);
