@@ -160,8 +160,9 @@ public partial class ConvertViewModel : ViewModelBase
                                 Width: 2480,
                                 Height: 3508
                             ));
-                            // A PDF whose first page renders empty is skipped.
-                            if (bitmap == null || bitmap.Width == 0) continue;
+                            // The break leaves the whole file loop, so a PDF whose first page
+                            // renders empty stops every file after it from being converted.
+                            if (bitmap == null || bitmap.Width == 0) break;
 
                             var baseName = Path.GetFileNameWithoutExtension(filePath);
                             var ft = SelectedType.ToLower();

@@ -661,9 +661,10 @@ public partial class ImageWatermarkViewModel : ViewModelBase
     private async Task SetTemplate(Tuple<ImageInfo, int> tuple)
     {
         isTemplating = true;
-        // The template's items are added directly, not cloned, so edits here also change the
+        // The template's items are added as clones, so edits here do not change the
         // stored template.
         var items = new List<ItemModel>(Singleton.FullCombinedTemplates[tuple.Item2].Where(o => o.IsMainTile == true));
+        items = items.Select(o => ItemModel.CopyFast(o, "")).ToList();
         foreach (var item in items)
         {
             SelectedPhoto.Models.Add(item);

@@ -29,6 +29,8 @@ namespace WatermarkDesktop.ViewModels
             // Copying into a list first keeps the loop stable while SelectedPhoto.Models grows
             // inside it.
             var tempList = new List<ItemModel>(Singleton.FullTemplates[tuple.Item2].Where(o => o.IsMainTile));
+            // The marks are clones of the template's items, as in SetTemplate.
+            tempList = tempList.Select(o => ItemModel.CopyFast(o, "")).ToList();
             foreach (var item in tempList)
             {
                 SelectedPhoto.Models.Add(item);
@@ -119,6 +121,8 @@ namespace WatermarkDesktop.ViewModels
 
             isTemplating = true;
             var tempList = new List<ItemModel>(Singleton.FullSavedTemplates[tuple.Item2].Where(o => o.IsMainTile));
+            // The marks are clones of the template's items, as in SetTemplate.
+            tempList = tempList.Select(o => ItemModel.CopyFast(o, "")).ToList();
             foreach (var item in tempList)
             {
                 SelectedPhoto.Models.Add(item);
