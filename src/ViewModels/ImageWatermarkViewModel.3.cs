@@ -219,6 +219,8 @@ public partial class ImageWatermarkViewModel : ViewModelBase
         if (SelectedModel.TileGroup > 0 && isTemplating == false)
         {
             isTiling = true;
+            // Straight and Diagonal switch here too, so later rebuilds keep the chosen layout.
+            SelectedModel.IsDiagonal = index != 1;
             await UpdateTiling(width, height, index);
             await ChangeSize(info);
             isTiling = false;
