@@ -293,13 +293,14 @@ public partial class ImageWatermarkViewModel : ViewModelBase
     }
     /// <summary>
     /// This overload tiles a plain list of template items, not the selected photo. The list must
-    /// hold an item with TileGroup &lt; 1, otherwise firstItemSample is null and the next line
+    /// hold its tiled main tile (templates store it with its TileGroup above 0), the sample the
+    /// copies are made from; otherwise firstItemSample is null and the next line
     /// throws.
     /// </summary>
     private async Task CreateTiling(List<ItemModel> items, int index, double width, double height)
     {
         Singleton.TileId++;
-        ItemModel firstItemSample = items.FirstOrDefault(x => x.TileGroup < 1);
+        ItemModel firstItemSample = items.FirstOrDefault(x => x.TileGroup > 0 && x.IsMainTile);
         firstItemSample.TileGroup = Singleton.TileId;
         if (index == 0)
         {
