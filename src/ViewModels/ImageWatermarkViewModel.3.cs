@@ -510,9 +510,10 @@ public partial class ImageWatermarkViewModel : ViewModelBase
     [RelayCommand]
     private async Task CreateImage()
     {
+        var selected = SelectedModel;
         await addPhoto();
-        // The picker may be cancelled with nothing selected.
-        if (SelectedModel is null) return;
+        // The picker may be cancelled: no new image is selected then, and the marks stay as they are.
+        if (SelectedModel is null || SelectedModel == selected) return;
         await SetWidthForPhotos();
         await SaveSize(_imageInfo);
         await ChangeSize(_imageInfo);
