@@ -219,6 +219,8 @@ public partial class ImageWatermarkViewModel : ViewModelBase
         if (SelectedModel.TileGroup > 0 && isTemplating == false)
         {
             isTiling = true;
+            // Straight and Diagonal switch here too, so later rebuilds keep the chosen layout.
+            SelectedModel.IsDiagonal = index != 1;
             await UpdateTiling(width, height, index);
             await ChangeSize(info);
             isTiling = false;
@@ -291,13 +293,14 @@ public partial class ImageWatermarkViewModel : ViewModelBase
     }
     /// <summary>
     /// This overload tiles a plain list of template items, not the selected photo. The list must
-    /// hold an item with TileGroup &lt; 1, otherwise firstItemSample is null and the next line
+    /// hold its tiled main tile (templates store it with its TileGroup above 0), the sample the
+    /// copies are made from; otherwise firstItemSample is null and the next line
     /// throws.
     /// </summary>
     private async Task CreateTiling(List<ItemModel> items, int index, double width, double height)
     {
         Singleton.TileId++;
-        ItemModel firstItemSample = items.FirstOrDefault(x => x.TileGroup < 1);
+        ItemModel firstItemSample = items.FirstOrDefault(x => x.TileGroup > 0 && x.IsMainTile);
         firstItemSample.TileGroup = Singleton.TileId;
         if (index == 0)
         {
@@ -507,9 +510,10 @@ public partial class ImageWatermarkViewModel : ViewModelBase
     [RelayCommand]
     private async Task CreateImage()
     {
+        var selected = SelectedModel;
         await addPhoto();
-        // The picker may be cancelled with nothing selected.
-        if (SelectedModel is null) return;
+        // The picker may be cancelled: no new image is selected then, and the marks stay as they are.
+        if (SelectedModel is null || SelectedModel == selected) return;
         await SetWidthForPhotos();
         await SaveSize(_imageInfo);
         await ChangeSize(_imageInfo);
@@ -595,6 +599,19 @@ public partial class ImageWatermarkViewModel : ViewModelBase
                 LeftFilePaths.Add(item);
             }
         }
+        // The photo's watermark entry goes with it. If it was on screen, the first photo left is
+        // shown in its place, as a press on its card would show it (taking the shared layout
+        // before the entry goes, should that entry be the first).
+        var entry = AllWatermarks.FirstOrDefault(o => o.FilePath == photo.FilePath);
+        if (entry == SelectedPhoto)
+        {
+            MainPath = FilePaths.FirstOrDefault()?.FilePath;
+            SelectedModel = null;
+            if (MainPath is null) SelectedPhoto = new CustomItemModel();
+            else await SyncItemModels(new Tuple<string, string>(photo.FilePath, MainPath));
+            if (MainPath is not null) await SetSelectedModel(SelectedPhoto.Models.FirstOrDefault());
+        }
+        AllWatermarks.Remove(entry);
     }
     [RelayCommand]
     private async Task ShowDeleteButton(TPhoto photo)
@@ -648,9 +665,10 @@ public partial class ImageWatermarkViewModel : ViewModelBase
     private async Task SetTemplate(Tuple<ImageInfo, int> tuple)
     {
         isTemplating = true;
-        // The template's items are added directly, not cloned, so edits here also change the
+        // The template's items are added as clones, so edits here do not change the
         // stored template.
         var items = new List<ItemModel>(Singleton.FullCombinedTemplates[tuple.Item2].Where(o => o.IsMainTile == true));
+        items = items.Select(o => ItemModel.CopyFast(o, "")).ToList();
         foreach (var item in items)
         {
             SelectedPhoto.Models.Add(item);
