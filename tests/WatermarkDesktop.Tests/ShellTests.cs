@@ -111,7 +111,7 @@ public class ShellTests(LicensingServer server)
 
         await Until(() => vm.IsNotActivated);
         Assert.False(Singleton.IsActivated);
-        Assert.True(server.Logged("/api/activation/check/", "404"));
+        await Until(() => server.Logged("/api/activation/check/", "404"), 5000, "the stand-in's log");
         var banner = view.GetVisualDescendants().OfType<Button>().Single(b => b.Command == vm.NavigateToActivationCommand);
         Assert.True(banner.IsEffectivelyVisible);
         Assert.Contains("Trial version", banner.GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text));
@@ -212,7 +212,7 @@ public class ShellTests(LicensingServer server)
         // which swallows it as the code does for every error.
         await activation.ActivateCommand.ExecuteAsync(null);
 
-        Assert.True(server.Logged("/api/activation/activate/", "400"));
+        await Until(() => server.Logged("/api/activation/activate/", "400"), 5000, "the stand-in's log");
         Assert.False(Singleton.IsActivated);
         Assert.True(Singleton.IsNotActivated);
         Assert.Same(activation, nav.CurrentView);
@@ -249,7 +249,7 @@ public class ShellTests(LicensingServer server)
         Assert.Equal(("Annual plan", "$8.99/year", "buyer@example.com"), (pay.Text, pay.Price, pay.Email));
 
         await pay.PayCommand.ExecuteAsync(null);
-        Assert.True(server.Logged("/api/activation/pay/buyer@example.com/2", "402"));
+        await Until(() => server.Logged("/api/activation/pay/buyer@example.com/2", "402"), 5000, "the stand-in's log");
         Assert.False(Singleton.IsActivated);
 
         await pay.NavigateToBackCommand.ExecuteAsync(null);
@@ -272,7 +272,7 @@ public class ShellTests(LicensingServer server)
 
         restore.Email = "nobody@example.com";
         Assert.Equal("No purchases were found for this email", await ShownMessage(() => restore.RestoreCommand.ExecuteAsync(null)));
-        Assert.True(server.Logged("/api/activation/get-activations/nobody@example.com", "404"));
+        await Until(() => server.Logged("/api/activation/get-activations/nobody@example.com", "404"), 5000, "the stand-in's log");
 
         // A malformed address is refused before the server is asked.
         restore.Email = "nobody-at-example";
