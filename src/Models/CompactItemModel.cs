@@ -1,5 +1,6 @@
 using Avalonia;
 using Avalonia.Media;
+using Avalonia.Threading;
 using System.Linq;
 using System.Text.Json.Serialization;
 
@@ -119,9 +120,10 @@ public class CompactItemModel
         ShadowColorB = model.ShadowColor.B;
         BlurRadius = model.BlurRadius;
         ShadowOpacity = model.ShadowOpacity;
-        if ( model.SelectedGradient is { GradientStops.Count: > 0 } gradient ) {
-            Color first = gradient.GradientStops.First().Color;
-            Color last = gradient.GradientStops.Last().Color;
+        // The brush belongs to the UI thread; the saves make templates on a worker thread.
+        if ( Dispatcher.UIThread.Invoke(() => model.SelectedGradient?.GradientStops.Select(s => s.Color).ToList()) is { Count: > 0 } stops ) {
+            Color first = stops.First();
+            Color last = stops.Last();
             ColorR1 = first.R;
             ColorG1 = first.G;
             ColorB1 = first.B;

@@ -34,6 +34,7 @@ using WatermarkDesktop.Interfaces;
 using WatermarkDesktop.Models;
 using PdfRectangle = PdfSharp.Pdf.PdfRectangle;
 using SKSize = SkiaSharp.SKSize;
+using Alignment = WatermarkDesktop.Models.HorizontalWatermarkAlignment;
 
 namespace WatermarkDesktop.ViewModels
 {
@@ -741,7 +742,7 @@ namespace WatermarkDesktop.ViewModels
                         int widthh = dimensions.Width;
                         int heightt = dimensions.Height;
                         float xTextt = 0;
-                        if (item.HAlignment != HorizontalWatermarkAlignment.Right)
+                        if (item.HAlignment == Alignment.Left)
                         {
                             xTextt = (float)((float)item.XBorder * bitmap.Width);
                         }

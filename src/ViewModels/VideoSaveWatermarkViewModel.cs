@@ -404,14 +404,15 @@ namespace WatermarkDesktop.ViewModels
 						using var sKTypeface = SKTypeface.FromFile(fontFile);
 						byte transparency = (byte)(savedModel.Transparency * 255);
 
-						var colors = new SKColor[] { new SKColor(
+						// The brush belongs to the UI thread, and this runs on the save's worker thread.
+						var colors = Dispatcher.UIThread.Invoke(() => new SKColor[] { new SKColor(
 							(savedModel.SelectedGradient as Avalonia.Media.GradientBrush).GradientStops.First().Color.R,
 							(savedModel.SelectedGradient as Avalonia.Media.GradientBrush).GradientStops.First().Color.G,
 							(savedModel.SelectedGradient as Avalonia.Media.GradientBrush).GradientStops.First().Color.B, transparency),
 						new SKColor(
 							(savedModel.SelectedGradient as Avalonia.Media.GradientBrush).GradientStops.Last().Color.R,
 							(savedModel.SelectedGradient as Avalonia.Media.GradientBrush).GradientStops.Last().Color.G,
-							(savedModel.SelectedGradient as Avalonia.Media.GradientBrush).GradientStops.Last().Color.B, transparency) };
+							(savedModel.SelectedGradient as Avalonia.Media.GradientBrush).GradientStops.Last().Color.B, transparency) });
 						var positions = new float[] { 0.0f, 1.0f };
 						var shader = SKShader.CreateLinearGradient(
 							new SKPoint(0, 0),

@@ -234,6 +234,34 @@ public class VideoTests() : FolderTests("videos")
     }
 
     [AvaloniaFact]
+    public async Task GradientTextIsRenderedAndSavedAsATemplate()
+    {
+        File.Delete(AppPaths.SavedTemplates);
+        var clip = MakeVideo("g.mp4", 1);
+        var (window, view, editor) = await EditorWithText("GRAD", clip);
+        view.FindControl<ComboBox>("gradientsBox")!.SelectedIndex = 1;
+        Dispatcher.UIThread.RunJobs();
+        Assert.True(editor.SelectedModel.IsGradientSelected);
+        Click(window, Button(view, "Next step"));
+        await Until(() => nav.CurrentView is VideoSaveWatermarkViewModel, what: "the save screen");
+        window.Close();
+        // The render and the template both read the gradient brush, which belongs to the UI thread.
+        var save = (VideoSaveWatermarkViewModel)nav.CurrentView;
+        save.SelectedFolder = outDir;
+        save.SelectedType = "Mp4";
+        save.IsSavingTemplate = true;
+        save.SaveCommand.Execute(null);
+        await Until(() => nav.CurrentView is MainViewModel, 60000, "the render");
+
+        Assert.Equal(new[] { "g.mp4" }, Outputs());
+        var next = await Tool<VideoWatermarkViewModel>("Watermark", clip);
+        var saved = Assert.Single(Assert.Single(next.SavedTemplates));
+        Assert.Equal("GRAD", saved.Text);
+        Assert.Equal(Avalonia.Media.Colors.DeepSkyBlue, saved.SelectedGradient.GradientStops[0].Color);
+        File.Delete(AppPaths.SavedTemplates);
+    }
+
+    [AvaloniaFact]
     public async Task CompressWritesEachVideoAndKeepsTheSourceCopyright()
     {
         var a = MakeVideo("a.mp4", 2, audio: true, copyright: "Source owner");
