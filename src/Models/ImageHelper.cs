@@ -51,6 +51,11 @@ namespace WatermarkDesktop.Models
                     // Cap height stands in for the text height, so descenders and accents fall
                     // outside the centered box.
                     float textHeight = paint.FontMetrics.CapHeight;
+                    // x and y are the top-left corner of the text box the editor shows: it pads the text by 30 % of
+                    // the size on each side (TextBlock_SizeChanged), and its line starts with the ascent, so the
+                    // text begins after the padding and the caps below the ascent.
+                    x += textSize * 0.3f;
+                    y -= paint.FontMetrics.Ascent + textHeight;
 
                     canvas.Save();
                     // Moving the origin to the text center makes the rotation pivot there. The
@@ -137,6 +142,11 @@ namespace WatermarkDesktop.Models
                 {
                     float textWidth = paint.MeasureText(text);
                     float textHeight = paint.FontMetrics.CapHeight;
+                    // x and y are the top-left corner of the text box the editor shows: it pads the text by 30 % of
+                    // the size on each side (TextBlock_SizeChanged), and its line starts with the ascent, so the
+                    // text begins after the padding and the caps below the ascent.
+                    x += textSize * 0.3f;
+                    y -= paint.FontMetrics.Ascent + textHeight;
 
                     canvas.Save();
                     canvas.Translate(x + textWidth / 2, y + textHeight / 2);

@@ -758,7 +758,7 @@ namespace WatermarkDesktop.ViewModels
                         }
                         else
                         {
-                            yTextt = (float)(bitmap.Height - (item.YBorder * bitmap.Height * 0.8f) - (item.Size * ratioH * 0.9f));
+                            yTextt = (float)(bitmap.Height - (item.YBorder * bitmap.Height) - (item.Size * ratioH));
                         }
                         var path1 = $@"{AppPaths.FontAsset(item.Font.Name, item.FontFamily.Split("/").Last())}";
                         Typeface font = new(item.Font.Path);
@@ -889,7 +889,7 @@ namespace WatermarkDesktop.ViewModels
                         }
                         else
                         {
-                            yTextG = (float)(bitmap.Height - (item.YBorder * bitmap.Height * 0.8f) - (item.Size * ratioH * 0.9f));
+                            yTextG = (float)(bitmap.Height - (item.YBorder * bitmap.Height) - (item.Size * ratioH));
                         }
                         using SKTypeface typeface = SKTypeface.FromFile(AppPaths.FontFile(AppPaths.FontAsset(item.Font.Name, item.FontFamily.Split("/").Last())));
                         byte Transparency = (byte)(item.Transparency * 255);

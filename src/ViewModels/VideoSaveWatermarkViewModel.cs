@@ -247,16 +247,15 @@ namespace WatermarkDesktop.ViewModels
 							xAdjust = firstRes.Width - (float)savedModel.XBorder * firstRes.Width - (float)savedModel.Width * heightRat;
 						}
 						float yAdjust = 0;
-						if (savedModel.VAlignment == VAlignment.Top)
+						if (savedModel.VAlignment != VAlignment.Bottom)
 						{
 							yAdjust = (float)savedModel.YBorder * firstRes.Height;
 						}
 						else
 						{
-							// Bottom alignment shrinks the border by 0.8 and the text height by
-							// 0.9, so placement can differ a little from top alignment with the
-							// same border value.
-							yAdjust = firstRes.Height - (float)savedModel.YBorder * firstRes.Height * 0.8f - (float)savedModel.Size * heightRat * 0.9f;
+							// Bottom alignment measures the border below the text's Size, as SaveSize does; a centred
+							// mark keeps the top margin that centres it, so it takes the top formula.
+							yAdjust = firstRes.Height - (float)savedModel.YBorder * firstRes.Height - (float)savedModel.Size * heightRat;
 						}
 						var fontFamilyParts = savedModel.FontFamily.Split("/");
 						var fontAsset = AppPaths.FontAsset(savedModel.Font.Name, fontFamilyParts.Last());
@@ -391,28 +390,27 @@ namespace WatermarkDesktop.ViewModels
 							xAdjust = firstRes.Width - (float)savedModel.XBorder * firstRes.Width - (float)savedModel.Width * heightRat;
 						}
 						float yAdjust = 0;
-						if (savedModel.VAlignment == VAlignment.Top)
+						if (savedModel.VAlignment != VAlignment.Bottom)
 						{
 							yAdjust = (float)savedModel.YBorder * firstRes.Height;
 						}
 						else
 						{
-							yAdjust = firstRes.Height - (float)savedModel.YBorder * firstRes.Height * 0.8f - (float)savedModel.Size * heightRat * 0.9f;
+							yAdjust = firstRes.Height - (float)savedModel.YBorder * firstRes.Height - (float)savedModel.Size * heightRat;
 						}
 						var fontFamilyParts = savedModel.FontFamily.Split("/");
 						var fontFile = AppPaths.FontFile(AppPaths.FontAsset(savedModel.Font.Name, fontFamilyParts.Last()));
 						using var sKTypeface = SKTypeface.FromFile(fontFile);
 						byte transparency = (byte)(savedModel.Transparency * 255);
 
-						// The brush belongs to the UI thread, and this runs on the save's worker thread.
-						var colors = Dispatcher.UIThread.Invoke(() => new SKColor[] { new SKColor(
+						var colors = new SKColor[] { new SKColor(
 							(savedModel.SelectedGradient as Avalonia.Media.GradientBrush).GradientStops.First().Color.R,
 							(savedModel.SelectedGradient as Avalonia.Media.GradientBrush).GradientStops.First().Color.G,
 							(savedModel.SelectedGradient as Avalonia.Media.GradientBrush).GradientStops.First().Color.B, transparency),
 						new SKColor(
 							(savedModel.SelectedGradient as Avalonia.Media.GradientBrush).GradientStops.Last().Color.R,
 							(savedModel.SelectedGradient as Avalonia.Media.GradientBrush).GradientStops.Last().Color.G,
-							(savedModel.SelectedGradient as Avalonia.Media.GradientBrush).GradientStops.Last().Color.B, transparency) });
+							(savedModel.SelectedGradient as Avalonia.Media.GradientBrush).GradientStops.Last().Color.B, transparency) };
 						var positions = new float[] { 0.0f, 1.0f };
 						var shader = SKShader.CreateLinearGradient(
 							new SKPoint(0, 0),
@@ -750,7 +748,8 @@ namespace WatermarkDesktop.ViewModels
 				_cts.Dispose();
 				_cts = new CancellationTokenSource();
 				ProgressPercent = 0;
-				List<string> paths = await CreateVideo(file);
+				// The overlay is drawn on the UI thread: the marks' gradient brushes belong to it.
+				List<string> paths = await Dispatcher.UIThread.InvokeAsync(() => CreateVideo(file));
 				var outPath = paths[1];
 				var photoName = paths[2];
 
