@@ -27,7 +27,11 @@ public static class AppPaths
 
     public static string FontFile(string relative) => Path.Combine(FontsDirectory, relative);
 
-    public static string FontAsset(string fontName, string fileName) => $"{fontName}/{fileName}";
+    /// <summary>
+    /// A new text carries no face file (an empty FontFamily) until a font or style is picked, and the editor shows it
+    /// in the font's Regular face, so that is the face it is written in.
+    /// </summary>
+    public static string FontAsset(string fontName, string fileName) => $"{fontName}/{(fileName is "" ? "Regular.otf" : fileName)}";
 
     public static string FallbackFontAsset(string fileName) => FontAsset("Times New Roman", fileName);
 }
