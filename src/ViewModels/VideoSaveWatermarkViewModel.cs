@@ -58,6 +58,12 @@ namespace WatermarkDesktop.ViewModels
 		Resolution past;
 		float ratioHeight;
 
+		/// <summary>
+		/// The editor fits each video into its preview area (Tuple: the area's height, then its width), so the height a
+		/// video is shown at, which its marks are measured against, follows the video's own shape.
+		/// </summary>
+		double PreviewHeight(Resolution resolution) => Math.Min(Tuple.Item3, Tuple.Item4 * resolution.Height / resolution.Width);
+
 		#region Copyright
 		[ObservableProperty]
 		string copyright = "";
@@ -199,6 +205,7 @@ namespace WatermarkDesktop.ViewModels
 				var models = Tuple.Item2;
 				double maxHeightRes = Tuple.Item3;
 				var firstRes = await FFmpegHelper.GetResolution(path);
+				maxHeightRes = PreviewHeight(firstRes);
 				using var surface = SKSurface.Create(new SKImageInfo(firstRes.Width, firstRes.Height));
 				var canvas = surface.Canvas;
 				// On the first file the previous resolution is only recorded; the ratio from
@@ -217,6 +224,9 @@ namespace WatermarkDesktop.ViewModels
 					// 720; the factor becomes 2.0 × 720/1080 = 1.33, which is 720/540. Files must
 					// be handled in order, one at a time.
 					ratioHeight = ratioHeight * (stateRes.Height / (float)past.Height);
+					// That holds while the files share one preview height. Each is fitted into the preview area
+					// on its own, so the factor also moves from the previous file's preview height to this one's.
+					ratioHeight *= (float)(PreviewHeight(past) / maxHeightRes);
 					past = stateRes;
 				}
 				var heightRat = ratioHeight;
@@ -734,6 +744,7 @@ namespace WatermarkDesktop.ViewModels
 			var fileNames = Tuple.Item1;
 			double maxHeightRes = Tuple.Item3;
 			var firstRes = await FFmpegHelper.GetResolution(fileNames.First());
+			maxHeightRes = PreviewHeight(firstRes);
 			// Sets the starting text scale from the first file; CreateVideo chains it for each
 			// file after that.
 			ratioHeight = firstRes.Height / (float)maxHeightRes;

@@ -261,6 +261,69 @@ public class VideoTests() : FolderTests("videos")
         File.Delete(AppPaths.SavedTemplates);
     }
 
+    /// <summary>The box of dark pixels (the black mark) inside a rectangle of a picture, in fractions of that rectangle.</summary>
+    private static (double, double, double, double) MarkBox(SKBitmap picture, Rect r)
+    {
+        double x0 = 1, y0 = 1, x1 = 0, y1 = 0;
+        for (int y = (int)r.Y; y < (int)r.Bottom; y++)
+            for (int x = (int)r.X; x < (int)r.Right; x++)
+            {
+                var p = picture.GetPixel(x, y);
+                if (p.Red + p.Green + p.Blue > 200) continue;
+                double fx = (x - r.X) / r.Width, fy = (y - r.Y) / r.Height;
+                (x0, y0, x1, y1) = (Math.Min(x0, fx), Math.Min(y0, fy), Math.Max(x1, fx), Math.Max(y1, fy));
+            }
+        return (x0, y0, x1, y1);
+    }
+
+    [AvaloniaFact]
+    public async Task EachVideoIsMarkedAtTheScaleOfItsOwnPreview()
+    {
+        // A landscape and a portrait video, grey with a little noise (so the encoder keeps a usable bitrate).
+        var videos = new[] { ("wide.mp4", "320x180"), ("tall.mp4", "240x320") }.Select(v =>
+        {
+            Run("ffmpeg", "-v", "error", "-y", "-f", "lavfi", "-i", $"color=c=gray:size={v.Item2}:rate=25:duration=1", "-vf", "noise=alls=6:allf=t+u", "-c:v", "libx264", "-pix_fmt", "yuv420p", Path.Combine(dir, v.Item1));
+            return Path.Combine(dir, v.Item1);
+        }).ToArray();
+        var (window, view, editor) = await EditorWithText("MARK", videos);
+        editor.SelectedModel.Size = 80;
+        editor.SelectedModel.Transparency = 1;
+        editor.SelectedModel.Color = Avalonia.Media.Colors.Black;
+        var image = view.FindControl<Image>("mainImage")!;
+        var previews = new List<(double, double, double, double)>();
+        for (int i = 0; i < 2; i++)
+        {
+            // Each video as the editor shows it (the second one picked in the file list, and so on screen at "next step").
+            if (i == 1)
+                Click(window, view.FindControl<ItemsControl>("leftFiles")!.ContainerFromIndex(1)!.GetVisualDescendants().OfType<Border>().First());
+            for (var end = DateTime.Now.AddMilliseconds(1500); DateTime.Now < end; await Task.Delay(20)) Dispatcher.UIThread.RunJobs();
+            await editor.RemoveSelectedModelsCommand.ExecuteAsync(null);
+            Dispatcher.UIThread.RunJobs();
+            var shot = Path.Combine(dir, $"preview{i}.png");
+            window.CaptureRenderedFrame()!.Save(shot);
+            using var picture = SKBitmap.Decode(shot);
+            previews.Add(MarkBox(picture, new Rect(image.TranslatePoint(new Point(0, 0), window)!.Value, image.Bounds.Size)));
+        }
+        Click(window, Button(view, "Next step"));
+        await Until(() => nav.CurrentView is VideoSaveWatermarkViewModel, what: "the save screen");
+        window.Close();
+        var save = (VideoSaveWatermarkViewModel)nav.CurrentView;
+        save.SelectedFolder = outDir;
+        save.SelectedType = "Mp4";
+        save.SaveCommand.Execute(null);
+        await Until(() => nav.CurrentView is MainViewModel, 60000, "the render");
+
+        for (int i = 0; i < 2; i++)
+        {
+            using var frame = Frame(Path.Combine(outDir, Path.GetFileName(videos[i])), 0.5);
+            var written = MarkBox(frame, new Rect(0, 0, frame.Width, frame.Height));
+            var shown = previews[i];
+            Assert.True(Math.Abs(written.Item1 - shown.Item1) < 0.03 && Math.Abs(written.Item2 - shown.Item2) < 0.03
+                && Math.Abs(written.Item3 - shown.Item3) < 0.03 && Math.Abs(written.Item4 - shown.Item4) < 0.03,
+                $"{videos[i]}: the mark is written at {written}, the editor shows it at {shown}");
+        }
+    }
+
     [AvaloniaFact]
     public async Task CompressWritesEachVideoAndKeepsTheSourceCopyright()
     {
