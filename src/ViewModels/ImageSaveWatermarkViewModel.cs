@@ -899,7 +899,8 @@ namespace WatermarkDesktop.ViewModels
                         SKShader GradientShader = SKShader.CreateLinearGradient(
         new SKPoint(0, 0),
         new SKPoint(0, (float)(item.Height / 4F)),
-        new[]
+        // The brush belongs to the UI thread; this save runs on a worker thread.
+        Dispatcher.UIThread.Invoke(() => new[]
         {
                 new SKColor(((GradientBrush)item.SelectedGradient).GradientStops.First().Color.R,
                 ((GradientBrush)item.SelectedGradient).GradientStops.First().Color.G,
@@ -909,7 +910,7 @@ namespace WatermarkDesktop.ViewModels
                 ((GradientBrush)item.SelectedGradient).GradientStops.Last().Color.G,
                 ((GradientBrush)item.SelectedGradient).GradientStops.Last().Color.B,
                 Transparency)
-        },
+        }),
         new[] { 0f, 1f },
         SKShaderTileMode.Clamp);
 
