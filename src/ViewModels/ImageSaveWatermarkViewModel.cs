@@ -34,6 +34,7 @@ using WatermarkDesktop.Interfaces;
 using WatermarkDesktop.Models;
 using PdfRectangle = PdfSharp.Pdf.PdfRectangle;
 using SKSize = SkiaSharp.SKSize;
+using Alignment = WatermarkDesktop.Models.HorizontalWatermarkAlignment;
 
 namespace WatermarkDesktop.ViewModels
 {
@@ -748,7 +749,7 @@ namespace WatermarkDesktop.ViewModels
                         int widthh = dimensions.Width;
                         int heightt = dimensions.Height;
                         float xTextt = 0;
-                        if (item.HAlignment != HorizontalWatermarkAlignment.Right)
+                        if (item.HAlignment == Alignment.Left)
                         {
                             xTextt = (float)((float)item.XBorder * bitmap.Width);
                         }
@@ -764,7 +765,7 @@ namespace WatermarkDesktop.ViewModels
                         }
                         else
                         {
-                            yTextt = (float)(bitmap.Height - (item.YBorder * bitmap.Height * 0.8f) - (item.Size * ratioH * 0.9f));
+                            yTextt = (float)(bitmap.Height - (item.YBorder * bitmap.Height) - (item.Size * ratioH));
                         }
                         var path1 = $@"{AppPaths.FontAsset(item.Font.Name, item.FontFamily.Split("/").Last())}";
                         Typeface font = new(item.Font.Path);
@@ -895,7 +896,7 @@ namespace WatermarkDesktop.ViewModels
                         }
                         else
                         {
-                            yTextG = (float)(bitmap.Height - (item.YBorder * bitmap.Height * 0.8f) - (item.Size * ratioH * 0.9f));
+                            yTextG = (float)(bitmap.Height - (item.YBorder * bitmap.Height) - (item.Size * ratioH));
                         }
                         using SKTypeface typeface = SKTypeface.FromFile(AppPaths.FontFile(AppPaths.FontAsset(item.Font.Name, item.FontFamily.Split("/").Last())));
                         byte Transparency = (byte)(item.Transparency * 255);
@@ -905,7 +906,8 @@ namespace WatermarkDesktop.ViewModels
                         SKShader GradientShader = SKShader.CreateLinearGradient(
         new SKPoint(0, 0),
         new SKPoint(0, (float)(item.Height / 4F)),
-        new[]
+        // The brush belongs to the UI thread; this save runs on a worker thread.
+        Dispatcher.UIThread.Invoke(() => new[]
         {
                 new SKColor(((GradientBrush)item.SelectedGradient).GradientStops.First().Color.R,
                 ((GradientBrush)item.SelectedGradient).GradientStops.First().Color.G,
@@ -915,7 +917,7 @@ namespace WatermarkDesktop.ViewModels
                 ((GradientBrush)item.SelectedGradient).GradientStops.Last().Color.G,
                 ((GradientBrush)item.SelectedGradient).GradientStops.Last().Color.B,
                 Transparency)
-        },
+        }),
         new[] { 0f, 1f },
         SKShaderTileMode.Clamp);
 

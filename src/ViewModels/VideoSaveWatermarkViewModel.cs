@@ -58,6 +58,12 @@ namespace WatermarkDesktop.ViewModels
 		Resolution past;
 		float ratioHeight;
 
+		/// <summary>
+		/// The editor fits each video into its preview area (Tuple: the area's height, then its width), so the height a
+		/// video is shown at, which its marks are measured against, follows the video's own shape.
+		/// </summary>
+		double PreviewHeight(Resolution resolution) => Math.Min(Tuple.Item3, Tuple.Item4 * resolution.Height / resolution.Width);
+
 		#region Copyright
 		[ObservableProperty]
 		string copyright = "";
@@ -199,6 +205,7 @@ namespace WatermarkDesktop.ViewModels
 				var models = Tuple.Item2;
 				double maxHeightRes = Tuple.Item3;
 				var firstRes = await FFmpegHelper.GetResolution(path);
+				maxHeightRes = PreviewHeight(firstRes);
 				using var surface = SKSurface.Create(new SKImageInfo(firstRes.Width, firstRes.Height));
 				var canvas = surface.Canvas;
 				// On the first file the previous resolution is only recorded; the ratio from
@@ -217,6 +224,9 @@ namespace WatermarkDesktop.ViewModels
 					// 720; the factor becomes 2.0 × 720/1080 = 1.33, which is 720/540. Files must
 					// be handled in order, one at a time.
 					ratioHeight = ratioHeight * (stateRes.Height / (float)past.Height);
+					// That holds while the files share one preview height. Each is fitted into the preview area
+					// on its own, so the factor also moves from the previous file's preview height to this one's.
+					ratioHeight *= (float)(PreviewHeight(past) / maxHeightRes);
 					past = stateRes;
 				}
 				var heightRat = ratioHeight;
@@ -247,16 +257,15 @@ namespace WatermarkDesktop.ViewModels
 							xAdjust = firstRes.Width - (float)savedModel.XBorder * firstRes.Width - (float)savedModel.Width * heightRat;
 						}
 						float yAdjust = 0;
-						if (savedModel.VAlignment == VAlignment.Top)
+						if (savedModel.VAlignment != VAlignment.Bottom)
 						{
 							yAdjust = (float)savedModel.YBorder * firstRes.Height;
 						}
 						else
 						{
-							// Bottom alignment shrinks the border by 0.8 and the text height by
-							// 0.9, so placement can differ a little from top alignment with the
-							// same border value.
-							yAdjust = firstRes.Height - (float)savedModel.YBorder * firstRes.Height * 0.8f - (float)savedModel.Size * heightRat * 0.9f;
+							// Bottom alignment measures the border below the text's Size, as SaveSize does; a centred
+							// mark keeps the top margin that centres it, so it takes the top formula.
+							yAdjust = firstRes.Height - (float)savedModel.YBorder * firstRes.Height - (float)savedModel.Size * heightRat;
 						}
 						var fontFamilyParts = savedModel.FontFamily.Split("/");
 						var fontAsset = AppPaths.FontAsset(savedModel.Font.Name, fontFamilyParts.Last());
@@ -395,13 +404,13 @@ namespace WatermarkDesktop.ViewModels
 							xAdjust = firstRes.Width - (float)savedModel.XBorder * firstRes.Width - (float)savedModel.Width * heightRat;
 						}
 						float yAdjust = 0;
-						if (savedModel.VAlignment == VAlignment.Top)
+						if (savedModel.VAlignment != VAlignment.Bottom)
 						{
 							yAdjust = (float)savedModel.YBorder * firstRes.Height;
 						}
 						else
 						{
-							yAdjust = firstRes.Height - (float)savedModel.YBorder * firstRes.Height * 0.8f - (float)savedModel.Size * heightRat * 0.9f;
+							yAdjust = firstRes.Height - (float)savedModel.YBorder * firstRes.Height - (float)savedModel.Size * heightRat;
 						}
 						var fontFamilyParts = savedModel.FontFamily.Split("/");
 						var fontFile = AppPaths.FontFile(AppPaths.FontAsset(savedModel.Font.Name, fontFamilyParts.Last()));
@@ -742,6 +751,7 @@ namespace WatermarkDesktop.ViewModels
 			var fileNames = Tuple.Item1;
 			double maxHeightRes = Tuple.Item3;
 			var firstRes = await FFmpegHelper.GetResolution(fileNames.First());
+			maxHeightRes = PreviewHeight(firstRes);
 			// Sets the starting text scale from the first file; CreateVideo chains it for each
 			// file after that.
 			ratioHeight = firstRes.Height / (float)maxHeightRes;
@@ -756,7 +766,8 @@ namespace WatermarkDesktop.ViewModels
 				_cts.Dispose();
 				_cts = new CancellationTokenSource();
 				ProgressPercent = 0;
-				List<string> paths = await CreateVideo(file);
+				// The overlay is drawn on the UI thread: the marks' gradient brushes belong to it.
+				List<string> paths = await Dispatcher.UIThread.InvokeAsync(() => CreateVideo(file));
 				var outPath = paths[1];
 				var photoName = paths[2];
 
