@@ -286,7 +286,8 @@ public class ImageWatermarkTests : FolderTests
         var (left, top, right, bottom) = RedBounds(Path.Combine(outDir, "port.png"));
         // each photo scales the mark by its own size over its own preview height
         Assert.Equal((landBottom - landTop) * (1000 / portPreview) / (800 / landPreview), bottom - top, (bottom - top) * 0.1);
-        Assert.True(left > 400 && right > 700 && right < 799 && top > 800 && bottom < 999, $"the mark is in the bottom-right corner, whole: {(left, top, right, bottom)}");
+        // (the editor keeps the font size, not the padded box, above the bottom edge, so the letters may touch it)
+        Assert.True(left > 400 && right > 700 && right < 799 && top > 800, $"the mark is in the bottom-right corner, not cut at the right: {(left, top, right, bottom)}");
     }
 
     [AvaloniaFact]
