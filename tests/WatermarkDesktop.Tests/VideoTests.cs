@@ -195,6 +195,20 @@ public class VideoTests() : FolderTests("videos")
         window.Close();
     }
 
+    /// <summary>"Next step" from the editor, then the render to Mp4 in the out folder, back to the main screen.</summary>
+    private async Task RenderMp4(Window window, VideoWatermarkView view, Action<VideoSaveWatermarkViewModel> set = null)
+    {
+        Click(window, Button(view, "Next step"));
+        await Until(() => nav.CurrentView is VideoSaveWatermarkViewModel, what: "the save screen");
+        window.Close();
+        var save = (VideoSaveWatermarkViewModel)nav.CurrentView;
+        save.SelectedFolder = outDir;
+        save.SelectedType = "Mp4";
+        set?.Invoke(save);
+        save.SaveCommand.Execute(null);
+        await Until(() => nav.CurrentView is MainViewModel, 60000, "the render");
+    }
+
     [AvaloniaFact]
     public async Task DeleteRemovesTheSelectedMark()
     {
@@ -237,14 +251,7 @@ public class VideoTests() : FolderTests("videos")
         window.Show();
         var view = window.GetVisualDescendants().OfType<VideoWatermarkView>().Single();
         await Until(() => view.FindControl<Image>("mainImage")!.Bounds.Width > 0, what: "the preview");
-        Click(window, Button(view, "Next step"));
-        await Until(() => nav.CurrentView is VideoSaveWatermarkViewModel, what: "the save screen");
-        var save = (VideoSaveWatermarkViewModel)nav.CurrentView;
-        save.SelectedFolder = outDir;
-        save.SelectedType = "Mp4";
-        save.SaveCommand.Execute(null);
-        await Until(() => nav.CurrentView is MainViewModel, 60000, "the render");
-        window.Close();
+        await RenderMp4(window, view);
 
         // No mark of the user's own: the near-white credit brightens the bottom-right corner.
         using var before = Frame(clip, 0.5);
@@ -303,16 +310,8 @@ public class VideoTests() : FolderTests("videos")
         view.FindControl<ComboBox>("gradientsBox")!.SelectedIndex = 1;
         Dispatcher.UIThread.RunJobs();
         Assert.True(editor.SelectedModel.IsGradientSelected);
-        Click(window, Button(view, "Next step"));
-        await Until(() => nav.CurrentView is VideoSaveWatermarkViewModel, what: "the save screen");
-        window.Close();
         // The render and the template both read the gradient brush, which belongs to the UI thread.
-        var save = (VideoSaveWatermarkViewModel)nav.CurrentView;
-        save.SelectedFolder = outDir;
-        save.SelectedType = "Mp4";
-        save.IsSavingTemplate = true;
-        save.SaveCommand.Execute(null);
-        await Until(() => nav.CurrentView is MainViewModel, 60000, "the render");
+        await RenderMp4(window, view, save => save.IsSavingTemplate = true);
 
         Assert.Equal(new[] { "g.mp4" }, Outputs());
         var next = await Tool<VideoWatermarkViewModel>("Watermark", clip);
@@ -365,14 +364,7 @@ public class VideoTests() : FolderTests("videos")
             using var picture = SKBitmap.Decode(shot);
             previews.Add(MarkBox(picture, new Rect(image.TranslatePoint(new Point(0, 0), window)!.Value, image.Bounds.Size)));
         }
-        Click(window, Button(view, "Next step"));
-        await Until(() => nav.CurrentView is VideoSaveWatermarkViewModel, what: "the save screen");
-        window.Close();
-        var save = (VideoSaveWatermarkViewModel)nav.CurrentView;
-        save.SelectedFolder = outDir;
-        save.SelectedType = "Mp4";
-        save.SaveCommand.Execute(null);
-        await Until(() => nav.CurrentView is MainViewModel, 60000, "the render");
+        await RenderMp4(window, view);
 
         for (int i = 0; i < 2; i++)
         {
