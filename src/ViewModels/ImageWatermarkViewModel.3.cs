@@ -728,6 +728,8 @@ public partial class ImageWatermarkViewModel : ViewModelBase
         {
             // Each item's font is swapped for the instance in Fonts with the same name, if one
             // exists. Items whose font name is not in Fonts keep their own object.
+            // A bold or italic mark keeps its own font object, which holds its face; the list's holds the Regular one.
+            if (item.IsBold || item.IsItalic) continue;
             item.Font = Fonts.FirstOrDefault(o => o.Name == item.Font.Name) is null ? item.Font : Fonts.FirstOrDefault(o => o.Name == item.Font.Name);
         }
         TileIndex = SelectedModel.TileIndex;

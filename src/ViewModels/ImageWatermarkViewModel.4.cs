@@ -97,6 +97,8 @@ namespace WatermarkDesktop.ViewModels
             {
                 // Swaps each font for the instance with the same name in Fonts so it matches the
                 // font list. If no name matches, the item keeps its own font.
+                // A bold or italic mark keeps its own font object, which holds its face; the list's holds the Regular one.
+                if (item.IsBold || item.IsItalic) continue;
                 item.Font = Fonts.FirstOrDefault(o => o.Name == item.Font.Name) ?? item.Font;
             }
 
@@ -174,6 +176,8 @@ namespace WatermarkDesktop.ViewModels
 
             foreach (var item in SelectedPhoto.Models)
             {
+                // A bold or italic mark keeps its own font object, which holds its face; the list's holds the Regular one.
+                if (item.IsBold || item.IsItalic) continue;
                 item.Font = Fonts.FirstOrDefault(o => o.Name == item.Font.Name) ?? item.Font;
             }
 

@@ -146,6 +146,22 @@ public class ImageWatermarkTests : FolderTests
     }
 
     [AvaloniaFact]
+    public async Task ABoldMarkKeepsItsFaceWhenATemplateIsApplied()
+    {
+        var (vm, view) = await Editor(MakeImage("a.png", 1200, 800));
+        var mark = await AddText(vm, view);
+        Click(Button(view, "B"));
+        await Until(() => mark.Font.Path?.ToString().Contains("Bhiranni/Bold.otf") == true, what: "the bold face");
+
+        Click(Button(view, "Templates"));
+        await Settle(300);
+        Click(Named<ItemsControl>(view, "TemplatesList").GetVisualDescendants().OfType<Border>().Where(b => b.Width == 175).ToList()[2]);
+        await Until(() => vm.SelectedPhoto.Models.Any(m => m.Text == "PREVIEW"), what: "the popup template");
+        await Settle(2500);
+        Assert.Contains("Bhiranni/Bold.otf", mark.Font.Path.ToString());
+    }
+
+    [AvaloniaFact]
     public async Task TilingLaysTheMarkAcrossThePhotoAndNoTileRemovesIt()
     {
         var (vm, view) = await Editor(MakeImage("a.png", 1200, 800));
