@@ -228,6 +228,24 @@ public class VideoTests() : FolderTests("videos")
     }
 
     [AvaloniaFact]
+    public async Task ALogoStaysWhenAnotherVideoIsShown()
+    {
+        var (window, view, editor) = await EditorWithText("MARK", MakeVideo("a.mp4", 1), MakeVideo("b.mp4", 1));
+        var logo = Path.Combine(dir, "logo.png");
+        using (var bitmap = new SKBitmap(170, 100)) { bitmap.Erase(SKColors.Red); File.WriteAllBytes(logo, bitmap.Encode(SKEncodedImageFormat.Png, 100).ToArray()); }
+        // The mark "Add image" makes from the picked file.
+        editor.SelectedPhoto.Models.Add(new ItemModel { ImagePath = logo, IsImage = true, IsText = false, Size = 100, Transparency = 1, IsMainTile = true, IsTileVisible = true });
+        Dispatcher.UIThread.RunJobs();
+        // The second video's layout is a copy of the first one's, the logo's included; laying it out must not fail.
+        Click(window, view.FindControl<ItemsControl>("leftFiles")!.ContainerFromIndex(1)!.GetVisualDescendants().OfType<Border>().First());
+        for (var end = DateTime.Now.AddMilliseconds(1000); DateTime.Now < end; await Task.Delay(20)) Dispatcher.UIThread.RunJobs();
+        Assert.EndsWith("b.mp4", editor.SelectedPhoto.FilePath);
+        Assert.Single(editor.SelectedPhoto.Models, m => m.IsImage);
+        window.CaptureRenderedFrame();
+        window.Close();
+    }
+
+    [AvaloniaFact]
     public async Task TrialRenderDrawsTheCreditInsideTheFrame()
     {
         var clip = MakeVideo("credit.mp4", 1);
