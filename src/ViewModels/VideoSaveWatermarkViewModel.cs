@@ -359,6 +359,8 @@ namespace WatermarkDesktop.ViewModels
 								if (savedModel.IsDiagonal && count % 2 == 1)
 								{
 									xValue = savedModel.XBorder - (intervalX / 2);
+									// and by half the gap more: the editor shifts these rows by half the mark's width alone.
+									xValue -= Singleton.TileSpace / 2;
 								}
 								else
 								{
@@ -505,6 +507,8 @@ namespace WatermarkDesktop.ViewModels
 								if (savedModel.IsDiagonal && count % 2 == 1)
 								{
 									xValue = savedModel.XBorder - (intervalX / 2);
+									// and by half the gap more: the editor shifts these rows by half the mark's width alone.
+									xValue -= Singleton.TileSpace / 2;
 								}
 								else
 								{
@@ -602,6 +606,8 @@ namespace WatermarkDesktop.ViewModels
 								if (savedModel.IsDiagonal && count % 2 == 1)
 								{
 									xValue2 = savedModel.XBorder - (intervalX / 2);
+									// and by half the gap more: the editor shifts these rows by half the mark's width alone.
+									xValue2 -= Singleton.TileSpace / 2;
 								}
 								else
 								{

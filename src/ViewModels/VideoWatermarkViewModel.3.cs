@@ -109,6 +109,8 @@ public partial class VideoWatermarkViewModel : ViewModelBase
     {
         Singleton.TileId++;
         var firstItem = items.Where(e => !string.IsNullOrEmpty(e.FontFamily)).FirstOrDefault();
+        // The template's tiled main item is the sample, as in the image editor, not its first text.
+        firstItem = items.FirstOrDefault(e => e.TileGroup > 0 && e.IsMainTile) ?? firstItem;
         var oldTile = firstItem.TileGroup;
         firstItem.TileGroup = Singleton.TileId;
         firstItem.XBorder = -0.25;

@@ -163,6 +163,8 @@ public partial class VideoWatermarkViewModel : ViewModelBase
         try 
         {
             ItemModel main = items.FirstOrDefault(o => o.IsMainTile);
+            // A template's tiled mark leads the pattern, not its first mark.
+            main = items.FirstOrDefault(o => o.IsMainTile && o.TileGroup > 0) ?? main;
             int modelIndex = 0;
             int positionIndex = 0;
             int lineIndex = 0;

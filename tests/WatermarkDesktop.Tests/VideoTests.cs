@@ -320,6 +320,28 @@ public class VideoTests() : FolderTests("videos")
     }
 
     [AvaloniaFact]
+    public async Task ASavedTemplateTilesItsTiledMarkAndLeavesItsOtherText()
+    {
+        File.Delete(AppPaths.SavedTemplates);
+        var clip = MakeVideo("p.mp4", 1);
+        var (window, view, editor) = await EditorWithText("PLAIN", clip);
+        var plain = editor.SelectedModel;
+        await Until(() => !editor.CreateTextCommand.IsRunning, what: "the first text");
+        await editor.CreateTextCommand.ExecuteAsync(null);
+        Assert.NotSame(plain, editor.SelectedModel);
+        editor.SelectedModel.Text = "TILED";
+        view.FindControl<ComboBox>("tilingBox")!.SelectedIndex = 1;
+        await Until(() => editor.SelectedPhoto.Models.Count(m => m.Text == "TILED") == 513, what: "the tiling");
+        await RenderMp4(window, view, save => save.IsSavingTemplate = true);
+
+        var next = await Tool<VideoWatermarkViewModel>("Watermark", clip);
+        var card = Assert.Single(next.SavedTemplates);
+        Assert.Equal(513, card.Count(m => m.Text == "TILED"));
+        Assert.True(Assert.Single(card, m => m.Text == "PLAIN").XBorder >= 0, "the untiled text stays where it was saved");
+        File.Delete(AppPaths.SavedTemplates);
+    }
+
+    [AvaloniaFact]
     public async Task GradientTextIsRenderedAndSavedAsATemplate()
     {
         File.Delete(AppPaths.SavedTemplates);
