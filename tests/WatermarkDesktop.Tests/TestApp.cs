@@ -6,6 +6,7 @@ using WatermarkDesktop.Models;
 
 [assembly: AvaloniaTestApplication(typeof(WatermarkDesktop.Tests.TestApp))]
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+[assembly: AvaloniaTestIsolation(AvaloniaTestIsolationLevel.PerAssembly)]
 
 namespace WatermarkDesktop.Tests;
 
