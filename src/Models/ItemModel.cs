@@ -478,6 +478,8 @@ public partial class ItemModel : ObservableObject {
         };
         // The font is resolved the same way as in the tagged copy constructor, so both copy paths
         // share cached FontFamily instances.
+        // An image mark has no font name, so its copy keeps no font.
+        if (!original.IsImage)
         try {
             string italicBold = original.IsItalic ? (original.IsBold ? "BoldItalic.otf" : "Italic.otf") : (original.IsBold ? "Bold.otf" : "Regular.otf");
             string fontPath = original.Font.Name + "/" + italicBold;

@@ -325,8 +325,9 @@ namespace WatermarkDesktop.ViewModels
             string arguments1 = $"-y -i \"{inputPath}\" -c copy {copyMeta}\"{outputPath}\"";
             var result = await RunFfmpeg(ffmpegPath, arguments1, inputPath);
 
-            // WebM, MPEG and Ogg hold neither H.264 nor AAC: their re-encode lets ffmpeg pick the containers' own codecs.
-            if (!result && NeedsOwnCodecs(outputPath))
+            // WebM, MPEG and Ogg hold neither H.264 nor AAC: they are always re-encoded, and ffmpeg picks the containers' own
+            // codecs (ffmpeg can copy H.264 into MPEG and exit 0, leaving a file with no video).
+            if (NeedsOwnCodecs(outputPath))
                 result = await RunFfmpeg(ffmpegPath, $"-y -i \"{inputPath}\" -crf {cfr} {copyMeta}\"{outputPath}\"", inputPath);
 
             if (!result)

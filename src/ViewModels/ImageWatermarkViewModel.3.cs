@@ -578,6 +578,10 @@ public partial class ImageWatermarkViewModel : ViewModelBase
         Singleton.TileSpace = SpaceSize;
         _navigationService.Navigate(new ImageSaveWatermarkViewModel(_navigationService, newTuple));
     }
+    /// <summary>
+    /// Set by the view: lays out the photo shown and measures it.
+    /// </summary>
+    public Func<ImageInfo> MeasureMainImage { get; set; }
     [RelayCommand]
     private async Task RemovePhoto(TPhoto photo)
     {
@@ -601,7 +605,7 @@ public partial class ImageWatermarkViewModel : ViewModelBase
         }
         // The photo's watermark entry goes with it. If it was on screen, the first photo left is
         // shown in its place, as a press on its card would show it (taking the shared layout
-        // before the entry goes, should that entry be the first).
+        // before the entry goes, should that entry be the first) and measured.
         var entry = AllWatermarks.FirstOrDefault(o => o.FilePath == photo.FilePath);
         if (entry == SelectedPhoto)
         {
@@ -609,6 +613,8 @@ public partial class ImageWatermarkViewModel : ViewModelBase
             SelectedModel = null;
             if (MainPath is null) SelectedPhoto = new CustomItemModel();
             else await SyncItemModels(new Tuple<string, string>(photo.FilePath, MainPath));
+            // The photo now shown may have another size: its marks are placed from their borders on it.
+            if (MainPath is not null && MeasureMainImage is not null) await ChangeSize(MeasureMainImage());
             if (MainPath is not null) await SetSelectedModel(SelectedPhoto.Models.FirstOrDefault());
         }
         AllWatermarks.Remove(entry);

@@ -39,6 +39,8 @@ public partial class VideoWatermarkViewModel : ViewModelBase
         if (SelectedModel.TileGroup > 0 && !isTemplating)
         {
             isTiling = true;
+            // Straight and Diagonal switch here too, so later rebuilds keep the chosen layout.
+            SelectedModel.IsDiagonal = index != 1;
             await UpdateTiling(labelBmpWidth, labelBmpHeight, index);
             await ChangeSize(info);
             isTiling = false;

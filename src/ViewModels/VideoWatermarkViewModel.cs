@@ -228,9 +228,6 @@ namespace WatermarkDesktop.ViewModels
                 // Non-manual files get a fresh copy of the main file's items on every switch, so
                 // edits made to them before the switch are replaced.
                 var models = first!.Models.Select(o => ItemModel.CopyFast(o, "")).ToList();
-                // An image mark has no font: its copy keeps none, as the original, instead of the "<no name>/Regular.otf" that
-                // CopyFast resolves for it, which its empty text boxes cannot load (the editor threw on showing the next video).
-                foreach (var model in models.Where(o => o.IsImage)) model.Font.Path = null;
                 // Only main-tile items with a TileGroup above zero get the change handler, so the
                 // other copies raise no SelectedModelPropertyChanged.
                 foreach (var model in models.Where(o => o.TileGroup > 0 && o.IsMainTile))

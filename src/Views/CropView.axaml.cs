@@ -226,6 +226,9 @@ public partial class CropView : UserControl
                 // Constrain to mainImage bounds
                 var maxX = mainImage.Bounds.Width - ResizableRect.Bounds.Width;
                 var maxY = mainImage.Bounds.Height - ResizableRect.Bounds.Height;
+                // The frame is laid out in whole pixels, so it can be a fraction larger than the photo shown.
+                maxX = Math.Max(0, maxX);
+                maxY = Math.Max(0, maxY);
                 newX = Math.Clamp(newX, 0, maxX);
                 newY = Math.Clamp(newY, 0, maxY);
 

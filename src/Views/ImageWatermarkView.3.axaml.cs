@@ -156,6 +156,16 @@ public partial class ImageWatermarkView : UserControl
         catch { }
     }
 
+    /// <summary>
+    /// Lays out the photo shown and measures where it is drawn, as the view model places marks on it.
+    /// </summary>
+    private ImageInfo MeasureMainImage()
+    {
+        mainImage.UpdateLayout();
+        var point = mainImage.TransformToVisual(MainGrid).Value.Transform(new Point(0, 0));
+        return new ImageInfo() { Width = mainImage.Bounds.Width, Height = mainImage.Bounds.Height, XPos = point.X, YPos = point.Y };
+    }
+
     private async void ListBorder_PointerPressed(object sender, PointerPressedEventArgs e)
     {
         // This acts only when the first watermark has at least one model and the clicked border is
@@ -172,11 +182,9 @@ public partial class ImageWatermarkView : UserControl
                 
 
                 await (DataContext as ImageWatermarkViewModel).SyncItemModelsCommand.ExecuteAsync(tuple);
-                // The photo now shown may have another size: lay it out, measure it and place the
-                // marks from their borders on it, before anything saves their positions back.
-                mainImage.UpdateLayout();
-                var point = mainImage.TransformToVisual(MainGrid).Value.Transform(new Point(0, 0));
-                await (DataContext as ImageWatermarkViewModel).ChangeSizeCommand.ExecuteAsync(new ImageInfo() { Width = mainImage.Bounds.Width, Height = mainImage.Bounds.Height, XPos = point.X, YPos = point.Y });
+                // The photo now shown may have another size: its marks are placed from their borders
+                // on it, before anything saves their positions back.
+                await (DataContext as ImageWatermarkViewModel).ChangeSizeCommand.ExecuteAsync(MeasureMainImage());
 
                 // Selection moves to the first model after syncing, or to null if the photo has
                 // none.

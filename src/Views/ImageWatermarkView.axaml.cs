@@ -39,6 +39,7 @@ public partial class ImageWatermarkView : UserControl
     {
         InitializeComponent();
         InitializeConverterResources();
+        DataContextChanged += (_, _) => { if (DataContext is ImageWatermarkViewModel vm) vm.MeasureMainImage = MeasureMainImage; };
         WatermarkItems.ItemsPanel = CanvasItemsPanelTemplate;
         WatermarkItems.ItemTemplate = new FuncDataTemplate<object>(BuildWatermarkItem);
         PhotosList.ItemTemplate = new FuncDataTemplate<object>((_, _) => XamlClosure_3.Build_9(this));

@@ -250,18 +250,22 @@ public class ImageToolsTests() : FolderTests("imagetools")
 
         Click(window, Button(view, "Circle"));
         Assert.Equal((800d, 800d), (crop.SelectedModel.CropWidth, crop.SelectedModel.CropHeight));
+        // dragged to the right as far as it goes
+        Dispatcher.UIThread.RunJobs();
+        var from = frame.TranslatePoint(new Point(frame.Bounds.Width / 2, frame.Bounds.Height / 2), window)!.Value;
+        Drag(window, from, from + new Vector(300, 0));
 
         using var circle = await SaveCropAsPng(window, view, photo);
         Assert.Equal((800u, 800u), (circle.Width, circle.Height));
         using var pixels = circle.GetPixels();
         Assert.Equal(0, pixels.GetPixel(5, 5).GetChannel(3));
         Assert.Equal(Quantum.Max, pixels.GetPixel(400, 400).GetChannel(3));
-        // The square is the left part of the photo, not the whole photo squeezed.
-        using var left = new MagickImage(photo);
-        left.Crop(new MagickGeometry(300, 300, 200, 200));
+        // The square is the right part of the photo (to a pixel: the frame is laid out in whole pixels), not the whole photo squeezed.
+        using var right = new MagickImage(photo);
+        right.Crop(new MagickGeometry((int)Math.Round(crop.SelectedModel.XBorder1 * 1200) + 300, 300, 200, 200));
         circle.HasAlpha = false;
         using var middle = circle.CloneArea(new MagickGeometry(300, 300, 200, 200));
-        Assert.True(middle.Compare(left, ErrorMetric.RootMeanSquared) < 0.01);
+        Assert.True(middle.Compare(right, ErrorMetric.RootMeanSquared) < 0.03);
     }
 
     [AvaloniaFact]

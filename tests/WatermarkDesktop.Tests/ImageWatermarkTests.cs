@@ -312,11 +312,26 @@ public class ImageWatermarkTests : FolderTests
         var (vm, view) = await Editor(MakeImage("first.png", 600, 400), MakeImage("second.jpg", 400, 600), MakeImage("third.png", 500, 500));
         var mark = await AddText(vm, view);
         mark.Text = "MARK";
+        var image = Named<Image>(view, "mainImage");
+        // dragged as far down as it goes
+        var p = image.TranslatePoint(new Point(mark.XPos + mark.Width / 2, mark.YPos + mark.Height / 2), window)!.Value;
+        window.MouseDown(p, MouseButton.Left);
+        window.MouseMove(p + new Point(0, 2000));
+        window.MouseUp(p + new Point(0, 2000), MouseButton.Left);
+        // the mark "Add image" makes from a picked logo: the next photo's copy of it must lay out
+        vm.SelectedPhoto.Models.Add(new ItemModel { ImagePath = MakeImage("logo.png", 150, 75, "red"), IsImage = true, IsText = false, Size = 100, Transparency = 1, IsMainTile = true, IsTileVisible = true });
+        await Settle();
 
         await vm.RemovePhotoCommand.ExecuteAsync(vm.FilePaths[0]);
+        await Settle();
         Assert.EndsWith("second.jpg", vm.MainPath);
-        Assert.Equal("MARK", Assert.Single(vm.SelectedPhoto.Models).Text);
+        var copy = Assert.Single(vm.SelectedPhoto.Models, m => m.IsText);
+        Assert.Equal("MARK", copy.Text);
+        Assert.Single(vm.SelectedPhoto.Models, m => m.IsImage);
         Assert.Equal(vm.FilePaths.Select(f => f.FilePath), vm.AllWatermarks.Select(w => w.FilePath));
+        // the mark sits at the portrait photo's own bottom edge
+        Assert.Equal(image.Bounds.Height, copy.YPos + copy.Size, 2.0);
+        window.CaptureRenderedFrame();
     }
 
     [AvaloniaFact]

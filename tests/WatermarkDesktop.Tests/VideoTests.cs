@@ -230,6 +230,9 @@ public class VideoTests() : FolderTests("videos")
         var tiling = view.FindControl<ComboBox>("tilingBox")!;
         tiling.SelectedIndex = 1;
         await Until(() => editor.SelectedPhoto.Models.Count(m => m.TileGroup == first.TileGroup) == 513, what: "the first tiling");
+        // Diagonal on the tiled mark: the spacing's rebuild reads the pattern from the mark
+        tiling.SelectedIndex = 2;
+        await Until(() => first.IsDiagonal, what: "the diagonal pattern");
 
         Click(window, Button(view, "Add text"));
         await Until(() => editor.SelectedModel != first && editor.SelectedModel?.HAlignment == HorizontalWatermarkAlignment.Left, what: "the second text");
@@ -440,7 +443,9 @@ public class VideoTests() : FolderTests("videos")
     public async Task ConvertWritesEveryOfferedFormatWithCopyright()
     {
         var a = MakeVideo("a.mp4", 1, audio: true);
-        var convert = await Tool<VideoConvertViewModel>("Convert", a);
+        // H.264 without audio can be copied into MPEG by ffmpeg, which then holds no video
+        var b = MakeVideo("b.mkv", 1);
+        var convert = await Tool<VideoConvertViewModel>("Convert", a, b);
         foreach (var type in convert.Types)
         {
             convert.SelectedFolder = outDir;
@@ -451,9 +456,12 @@ public class VideoTests() : FolderTests("videos")
             nav.Navigate(convert);
         }
 
-        Assert.Equal(convert.Types.Select(t => "a." + t.ToLower()).Order(StringComparer.Ordinal), Outputs());
+        Assert.Equal(convert.Types.SelectMany(t => new[] { "a.", "b." }.Select(n => n + t.ToLower())).Order(StringComparer.Ordinal), Outputs());
         foreach (var file in Outputs())
+        {
             Assert.Equal(1.0, double.Parse(Probe(Path.Combine(outDir, file), "format=duration"), System.Globalization.CultureInfo.InvariantCulture), 0);
+            Assert.NotEmpty(Probe(Path.Combine(outDir, file), "stream=codec_name", "v:0"));
+        }
         Assert.Equal("Convert test", Probe(Path.Combine(outDir, "a.mkv"), "format_tags=copyright").ToString());
     }
 
