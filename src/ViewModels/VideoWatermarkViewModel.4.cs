@@ -111,6 +111,11 @@ public partial class VideoWatermarkViewModel : ViewModelBase
 
         foreach (var o in item)
         {
+            // CreateTiling clears the flag after a tiled mark; the marks added after it keep it set, so SaveSize
+            // does not take their borders from the positions they had on the template's card.
+            isTemplating = true;
+            // A tiled mark brings back its spacing, read before the mark is selected: laying it out then gives it the editor's.
+            if (o.TileGroup > 0) SpaceSize = (float)o.SpaceSize;
             SelectedPhoto.Models.Add(o);
             SelectedModel = SelectedPhoto.Models.Last();
             SelectedModel.Color = new Avalonia.Media.Color(255, SelectedModel.Color.R, SelectedModel.Color.G, SelectedModel.Color.B);
@@ -127,7 +132,8 @@ public partial class VideoWatermarkViewModel : ViewModelBase
             await Task.Delay(300);
             if (SelectedModel.TileGroup > 0)
             {
-                var fontSize = Singleton.FullSavedTemplates[tuple.Item2].Where(o => o.IsMainTile).Last().Size;
+                // The tiles keep the tiled mark's own size, not the size of the template's last mark.
+                var fontSize = SelectedModel.Size;
                 SelectedModel.IsTileVisible = true;
                 isTemplating = true;
                 TileIndex = SelectedModel.TileIndex;

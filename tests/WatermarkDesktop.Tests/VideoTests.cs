@@ -483,4 +483,47 @@ public class VideoTests() : FolderTests("videos")
         Assert.Equal((240, 320), (turned.Width, turned.Height));
         Assert.Equal(90, Math.Abs(turned.Rotation));
     }
+
+    [AvaloniaFact]
+    public async Task ASavedTemplateComesBackAsItWasSaved()
+    {
+        File.Delete(AppPaths.SavedTemplates);
+        var clip = MakeVideo("b.mp4", 1);
+        var (window, view, editor) = await EditorWithText("TILE A", clip);
+        var tiled = editor.SelectedModel;
+        var wide = tiled.Width;
+        tiled.Size = 50;
+        await Until(() => tiled.Width < wide, what: "the smaller text");
+        view.FindControl<ComboBox>("tilingBox")!.SelectedIndex = 1;
+        await Until(() => editor.SelectedPhoto.Models.Count(m => m.Text == "TILE A") == 513, what: "the tiling");
+        editor.SpaceSize = 0.1f;
+        Click(window, Button(view, "Add text"));
+        await Until(() => editor.SelectedModel != tiled && editor.SelectedModel?.HAlignment == HorizontalWatermarkAlignment.Left, what: "the second text");
+        var corner = editor.SelectedModel;
+        corner.Text = "BR 2025";
+        corner.Size = 40;
+        Dispatcher.UIThread.RunJobs();
+        // Dragged past the picture's bottom-right corner, where the editor stops it.
+        var from = view.GetVisualDescendants().OfType<Border>().First(b => b.Name == "border" && b.DataContext == corner).TranslatePoint(new Point(20, 20), window)!.Value;
+        window.MouseDown(from, MouseButton.Left);
+        window.MouseMove(from + new Point(1000, 1000));
+        window.MouseUp(from + new Point(1000, 1000), MouseButton.Left);
+        await Until(() => corner.VAlignment == VerticalWatermarkAlignment.Bottom && corner.HAlignment == HorizontalWatermarkAlignment.Right, what: "the corner");
+        await RenderMp4(window, view, save => save.IsSavingTemplate = true);
+        var saved = editor.SelectedPhoto.Models.Where(m => m.IsMainTile && !m.IsWatermarkCopyright).Select(m => (m.Text, m.HAlignment, m.VAlignment, Math.Round(m.XBorder, 2), Math.Round(m.YBorder, 2), m.Size)).ToList();
+
+        var next = await Tool<VideoWatermarkViewModel>("Watermark", clip);
+        var nextView = new VideoWatermarkView { DataContext = next };
+        var nextWindow = new Window { Width = 1600, Height = 1000, Content = nextView };
+        nextWindow.Show();
+        await Until(() => nextView.FindControl<Image>("mainImage")!.Bounds.Width > 0, what: "the preview");
+        Click(nextWindow, Button(nextView, "Saved templates"));
+        Click(nextWindow, nextView.FindControl<ItemsControl>("savedTemplatesList")!.GetVisualDescendants().OfType<Border>().First(b => b.Width == 175));
+        await Until(() => next.SelectedPhoto.Models.Any(m => m.Text == "BR 2025") && !next.SetSavedTemplateCommand.IsRunning, what: "the template");
+        // The text stays at the bottom-right, the tiles keep their size and their spacing.
+        Assert.Equal(saved, next.SelectedPhoto.Models.Where(m => m.IsMainTile).Select(m => (m.Text, m.HAlignment, m.VAlignment, Math.Round(m.XBorder, 2), Math.Round(m.YBorder, 2), m.Size)));
+        Assert.Equal(0.1f, next.SpaceSize);
+        nextWindow.Close();
+        File.Delete(AppPaths.SavedTemplates);
+    }
 }
