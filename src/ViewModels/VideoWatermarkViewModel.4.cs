@@ -108,6 +108,8 @@ public partial class VideoWatermarkViewModel : ViewModelBase
 
         // Same flow as SetStartTemplate, but it reads from saved templates.
         var item = new List<ItemModel>(Singleton.FullSavedTemplates[tuple.Item2].Where(o => o.IsMainTile));
+        // The marks are clones of the template's items, as in the image editor, so the template stays as it was saved.
+        item = item.Select(o => ItemModel.CopyFast(o, "")).ToList();
 
         foreach (var o in item)
         {

@@ -165,7 +165,7 @@ public partial class VideoWatermarkViewModel : ViewModelBase
             ItemModel main = items.FirstOrDefault(o => o.IsMainTile);
             // A template's tiled mark leads the pattern, not its first mark.
             main = items.FirstOrDefault(o => o.IsMainTile && o.TileGroup > 0) ?? main;
-            // A template is laid out with the spacing it was saved with, not the editor's, and its tiles keep it.
+            // This local hides the editor's SpaceSize: a template is laid out with the spacing it was saved with, and its tiles keep it.
             var SpaceSize = main.SpaceSize;
             int modelIndex = 0;
             int positionIndex = 0;
