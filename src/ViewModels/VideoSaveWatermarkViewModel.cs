@@ -236,6 +236,12 @@ namespace WatermarkDesktop.ViewModels
 				var selectedModels = models.First(o => o.FilePath == path).Models.Where(o =>
 					   o.IsTileVisible == true
 					   && o.IsMainTile == true);
+				// The editor lays tiles out from borders on the picture they were tiled on, and every video sharing that
+				// layout keeps them: a tiled mark steps to its first tile and to its next row as they do (by its own size
+				// when no tile of its group is found).
+				var tiles = models.First(o => o.FilePath == path).Models.Where(o => !o.IsMainTile && o.IsTileVisible).ToList();
+				(double, double) Steps(ItemModel main, double x, double y) => !tiles.Any(o => o.TileGroup == main.TileGroup) ? (x, y) : (tiles.First(o => o.TileGroup == main.TileGroup && o.TileId == 0).XBorder - main.XBorder,
+					tiles.Where(o => o.TileGroup == main.TileGroup && o.YBorder > main.YBorder + 0.001).Min(o => o.YBorder) - main.YBorder);
 				foreach (var savedModel in selectedModels)
 				{
 					canvas.Save();
@@ -316,6 +322,7 @@ namespace WatermarkDesktop.ViewModels
 							// 0.15.
 							double intervalX = (rotatedWidth / firstRes.Width) + Singleton.TileSpace;
 							double intervalY = (rotatedHeight / firstRes.Height) + Singleton.TileSpace;
+							(intervalX, intervalY) = Steps(savedModel, intervalX, intervalY);
 							// The first row starts one interval to the right because the main tile
 							// has already been drawn at the aligned position.
 							double xValue = savedModel.XBorder + intervalX;
@@ -470,6 +477,7 @@ namespace WatermarkDesktop.ViewModels
 
 							double intervalX = (rotatedWidth / firstRes.Width) + Singleton.TileSpace;
 							double intervalY = (rotatedHeight / firstRes.Height) + Singleton.TileSpace;
+							(intervalX, intervalY) = Steps(savedModel, intervalX, intervalY);
 							double xValue = savedModel.XBorder + intervalX;
 							double yValue = savedModel.YBorder;
 
@@ -589,6 +597,7 @@ namespace WatermarkDesktop.ViewModels
 
 							double intervalX = (rotatedWidth / firstRes.Width) + Singleton.TileSpace;
 							double intervalY = (rotatedHeight / firstRes.Height) + Singleton.TileSpace;
+							(intervalX, intervalY) = Steps(savedModel, intervalX, intervalY);
 							double xValue2 = savedModel.XBorder + intervalX;
 							double yValue2 = savedModel.YBorder;
 

@@ -273,6 +273,8 @@ namespace WatermarkDesktop.ViewModels
                         // The new collection holds the same item objects as the main file, not
                         // copies, so later edits to one list's items show in the other.
                         watermark.Models = new ObservableCollection<ItemModel>(mainModel.Models);
+                        // Those stand where they were placed on the first video: place them on this one.
+                        await ChangeSize(_imageInfo);
                     }
                 }
                 else

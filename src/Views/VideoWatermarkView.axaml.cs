@@ -38,7 +38,13 @@ public partial class VideoWatermarkView : UserControl
         fontsBox.ItemTemplate = new FuncDataTemplate<TFont>((_, _) => BuildFontItem());
         gradientsBox.ItemTemplate = new FuncDataTemplate<LinearGradientBrush>((_, _) => BuildColorSample());
         tilingBox.ItemTemplate = new FuncDataTemplate<string>((_, _) => BuildPlainText());
-        mainImage.SizeChanged += (_, _) => SaveSize();
+        // The picture takes another size with the window and with the video shown: the marks are
+        // placed from their borders on it.
+        mainImage.SizeChanged += (_, _) =>
+        {
+            var point = mainImage.TransformToVisual(MainGrid).Value.Transform(new Point(0, 0));
+            (DataContext as VideoWatermarkViewModel).ChangeSizeCommand.Execute(new ImageInfo() { Width = mainImage.Bounds.Width, Height = mainImage.Bounds.Height, XPos = point.X, YPos = point.Y });
+        };
     }
 
     #region Photo Movement

@@ -483,4 +483,108 @@ public class VideoTests() : FolderTests("videos")
         Assert.Equal((240, 320), (turned.Width, turned.Height));
         Assert.Equal(90, Math.Abs(turned.Rotation));
     }
+
+    /// <summary>Shows the file list's video at the index, as a press on its card does.</summary>
+    private static async Task Show(Window window, VideoWatermarkView view, int index)
+    {
+        Click(window, view.FindControl<ItemsControl>("leftFiles")!.ContainerFromIndex(index)!.GetVisualDescendants().OfType<Border>().First());
+        for (var end = DateTime.Now.AddMilliseconds(1000); DateTime.Now < end; await Task.Delay(20)) Dispatcher.UIThread.RunJobs();
+    }
+
+    /// <summary>A landscape and a portrait video, grey with a little noise (so the encoder keeps a usable bitrate).</summary>
+    private string[] WideAndTall() => new[] { ("wide.mp4", "320x180"), ("tall.mp4", "240x320") }.Select(v =>
+    {
+        Run("ffmpeg", "-v", "error", "-y", "-f", "lavfi", "-i", $"color=c=gray:size={v.Item2}:rate=25:duration=1", "-vf", "noise=alls=6:allf=t+u", "-c:v", "libx264", "-pix_fmt", "yuv420p", Path.Combine(dir, v.Item1));
+        return Path.Combine(dir, v.Item1);
+    }).ToArray();
+
+    [AvaloniaFact]
+    public async Task APortraitVideoIsMarkedFromItsBordersAndStillFollowsTheFirst()
+    {
+        var (window, view, editor) = await EditorWithText("ONE", WideAndTall());
+        editor.SelectedModel.Size = 80;
+        editor.SelectedModel.Transparency = 1;
+        editor.SelectedModel.Color = Avalonia.Media.Colors.Black;
+        var image = view.FindControl<Image>("mainImage")!;
+        (double, double) OnPicture(ItemModel m)
+        {
+            var corner = image.TranslatePoint(new Point(0, 0), view.FindControl<Grid>("MainGrid")!)!.Value;
+            return ((m.XPos - corner.X) / image.Bounds.Width, (m.YPos - corner.Y) / image.Bounds.Height);
+        }
+        // Showing a video gives the mark it selects its face: the first video shown again gives it to its own mark.
+        await Show(window, view, 0);
+        var onWide = OnPicture(editor.SelectedModel);
+        await Show(window, view, 1);
+        var onTall = OnPicture(editor.SelectedModel);
+        Assert.True(Math.Abs(onWide.Item1 - onTall.Item1) < 0.001 && Math.Abs(onWide.Item2 - onTall.Item2) < 0.001, $"the mark stands at {onTall} on the portrait video, at {onWide} on the first");
+
+        // Its layout is still the first video's, so a mark added there later reaches it, and it is written as shown.
+        await Show(window, view, 0);
+        Click(window, Button(view, "Add text"));
+        await Until(() => editor.SelectedPhoto.Models.Count == 2 && editor.SelectedModel.HAlignment == HorizontalWatermarkAlignment.Left, what: "the second text");
+        await Show(window, view, 1);
+        Assert.False(editor.AllWatermarks[1].IsManual);
+        Assert.Equal(2, editor.SelectedPhoto.Models.Count);
+        await editor.RemoveSelectedModelsCommand.ExecuteAsync(null);
+        Dispatcher.UIThread.RunJobs();
+        var shot = Path.Combine(dir, "preview.png");
+        window.CaptureRenderedFrame()!.Save(shot);
+        (double, double, double, double) shown;
+        using (var picture = SKBitmap.Decode(shot))
+            shown = MarkBox(picture, new Rect(image.TranslatePoint(new Point(0, 0), window)!.Value, image.Bounds.Size));
+        await RenderMp4(window, view);
+        using var frame = Frame(Path.Combine(outDir, "tall.mp4"), 0.5);
+        var written = MarkBox(frame, new Rect(0, 0, frame.Width, frame.Height));
+        Assert.True(Math.Abs(written.Item1 - shown.Item1) < 0.03 && Math.Abs(written.Item2 - shown.Item2) < 0.03,
+            $"the mark is written at {written}, the editor shows it at {shown}");
+    }
+
+    /// <summary>Where the rows of dark marks begin inside a rectangle of a picture, in fractions of its height (rows cut by the top edge left out).</summary>
+    private static List<double> RowStarts(SKBitmap picture, Rect r)
+    {
+        var starts = new List<double>();
+        bool inRow = true;
+        for (int y = (int)r.Y; y < (int)r.Bottom; y++)
+        {
+            int dark = 0;
+            for (int x = (int)r.X; x < (int)r.Right; x++)
+            {
+                var p = picture.GetPixel(x, y);
+                if (p.Red + p.Green + p.Blue < 200) dark++;
+            }
+            if (dark > r.Width / 20 && !inRow) starts.Add((y - r.Y) / r.Height);
+            inRow = dark > r.Width / 20;
+        }
+        return starts;
+    }
+
+    [AvaloniaFact]
+    public async Task APortraitVideosTilesAreWrittenAsTheEditorShowsThem()
+    {
+        var (window, view, editor) = await EditorWithText("MARK", WideAndTall());
+        var mark = editor.SelectedModel;
+        mark.Size = 80;
+        mark.Transparency = 1;
+        mark.Color = Avalonia.Media.Colors.Black;
+        editor.SpaceSize = 0.1f;
+        Dispatcher.UIThread.RunJobs();
+        view.FindControl<ComboBox>("tilingBox")!.SelectedIndex = 1;
+        await Until(() => editor.SelectedPhoto.Models.Count(m => m.TileGroup == mark.TileGroup) == 513, what: "tiling");
+        // The tiles on the portrait video, as the editor shows them.
+        await Show(window, view, 1);
+        await editor.RemoveSelectedModelsCommand.ExecuteAsync(null);
+        Dispatcher.UIThread.RunJobs();
+        var shot = Path.Combine(dir, "preview.png");
+        window.CaptureRenderedFrame()!.Save(shot);
+        var image = view.FindControl<Image>("mainImage")!;
+        List<double> shown;
+        using (var picture = SKBitmap.Decode(shot))
+            shown = RowStarts(picture, new Rect(image.TranslatePoint(new Point(0, 0), window)!.Value, image.Bounds.Size));
+        await RenderMp4(window, view);
+
+        using var frame = Frame(Path.Combine(outDir, "tall.mp4"), 0.5);
+        var written = RowStarts(frame, new Rect(0, 0, frame.Width, frame.Height));
+        Assert.True(shown.Count == written.Count && shown.Zip(written).All(p => Math.Abs(p.First - p.Second) < 0.02),
+            $"rows begin at {string.Join(" ", written.Select(v => v.ToString("0.000")))} in the file, at {string.Join(" ", shown.Select(v => v.ToString("0.000")))} in the editor");
+    }
 }
