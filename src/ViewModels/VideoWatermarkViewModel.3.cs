@@ -188,7 +188,8 @@ public partial class VideoWatermarkViewModel : ViewModelBase
         {
             Text = "Sample",
             Font = font,
-            FontFamily = string.Empty,
+            // The face it is shown in, which showing another video gives the copy of it there.
+            FontFamily = "Regular.otf",
             Size = 100,
             Rotation = 0,
             IsImage = false,

@@ -273,8 +273,10 @@ namespace WatermarkDesktop.ViewModels
                         // The new collection holds the same item objects as the main file, not
                         // copies, so later edits to one list's items show in the other.
                         watermark.Models = new ObservableCollection<ItemModel>(mainModel.Models);
-                        // Those stand where they were placed on the first video: place them on this one.
+                        // Those stand where they were placed on the first video: place them on this one. No mark stays
+                        // selected, whose tiles the view, measuring them anew, would lay out again on this picture.
                         await ChangeSize(_imageInfo);
+                        SelectedModel = null;
                     }
                 }
                 else

@@ -587,4 +587,18 @@ public class VideoTests() : FolderTests("videos")
         Assert.True(shown.Count == written.Count && shown.Zip(written).All(p => Math.Abs(p.First - p.Second) < 0.02),
             $"rows begin at {string.Join(" ", written.Select(v => v.ToString("0.000")))} in the file, at {string.Join(" ", shown.Select(v => v.ToString("0.000")))} in the editor");
     }
+
+    [AvaloniaFact]
+    public async Task AVideoShownAndLeftStillTakesTheFirstVideosNewMarks()
+    {
+        var (window, view, editor) = await EditorWithText("ONE", MakeVideo("a.mp4", 1), MakeVideo("b.mp4", 1));
+        await Show(window, view, 1);
+        await Show(window, view, 0);
+        Click(window, Button(view, "Add text"));
+        await Until(() => editor.SelectedPhoto.Models.Count == 2 && editor.SelectedModel.HAlignment == HorizontalWatermarkAlignment.Left, what: "the second text");
+        await Show(window, view, 1);
+        Assert.False(editor.AllWatermarks[1].IsManual);
+        Assert.Equal(2, editor.SelectedPhoto.Models.Count);
+        window.Close();
+    }
 }
