@@ -178,6 +178,8 @@ public partial class VideoWatermarkView : UserControl
             // "clip.mp4" gives "clip.mp4.jpg".
             Tuple<string, string> pathPair = new(viewModel.SelectedPhoto.FilePath, itemModel.FilePath);
             viewModel.MainPath = AppPaths.TempFile($"{Path.GetFileName(itemModel.FilePath)}.jpg");
+            // The picture is measured before the sync, whose selection can lay a tiled mark out again on it.
+            mainImage.UpdateLayout();
             await viewModel.SyncItemModelsCommand.ExecuteAsync(pathPair);
             // The first mark of the newly shown file becomes selected, or null if it has none.
             var selectedModel = viewModel.SelectedPhoto.Models.FirstOrDefault();

@@ -652,4 +652,21 @@ public class VideoTests() : FolderTests("videos")
         Assert.Equal(2, editor.SelectedPhoto.Models.Count);
         window.Close();
     }
+    [AvaloniaFact]
+    public async Task TheFirstVideosTilesStayAfterAnEditOnAVideoOfAnotherShape()
+    {
+        var (window, view, editor) = await EditorWithText("TT", WideAndTall());
+        var mark = editor.SelectedModel;
+        view.FindControl<ComboBox>("tilingBox")!.SelectedIndex = 1;
+        await Until(() => editor.SelectedPhoto.Models.Count(m => m.TileGroup == mark.TileGroup) == 513, what: "tiling");
+        await Show(window, view, 0);
+        List<double> Rows() => editor.SelectedPhoto.Models.Where(m => m.TileGroup > 0 && m.IsTileVisible).Select(m => Math.Round(m.YPos)).Distinct().Order().ToList();
+        var before = Rows();
+        await Show(window, view, 1);
+        Click(window, Button(view, "Add text"));
+        await Until(() => editor.SelectedPhoto.Models.Count(m => m.IsMainTile) == 2 && editor.SelectedModel.HAlignment == HorizontalWatermarkAlignment.Left, what: "the second text");
+        await Show(window, view, 0);
+        Assert.Equal(before, Rows());
+        window.Close();
+    }
 }
