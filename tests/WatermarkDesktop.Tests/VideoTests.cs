@@ -307,19 +307,24 @@ public class VideoTests() : FolderTests("videos")
         // Each render with an existing name adds "_w"; the fourth template pushes out the first.
         Assert.Equal(new[] { "t.mp4", "t.webm", "t_w.mp4", "t_w_w.mp4" }, Outputs());
         Assert.Equal("vp9", Probe(Path.Combine(outDir, "t.webm"), "stream=codec_name", "v:0"));
-        var next = await Tool<VideoWatermarkViewModel>("Watermark", clip);
+        var (window, next) = await ApplyFirstSavedTemplate(clip);
         Assert.Equal(new[] { "T1", "T2", "T3" }, next.SavedTemplates.Select(t => t.Single().Text));
+        await Until(() => next.SelectedPhoto.Models.Any(m => m.Text == "T1"), what: "the template");
+        window.Close();
+        File.Delete(AppPaths.SavedTemplates);
+    }
 
+    /// <summary>A new editor on the clip, shown, with the first card of "Saved templates" pressed.</summary>
+    private async Task<(Window, VideoWatermarkViewModel)> ApplyFirstSavedTemplate(string clip)
+    {
+        var next = await Tool<VideoWatermarkViewModel>("Watermark", clip);
         var view = new VideoWatermarkView { DataContext = next };
         var window = new Window { Width = 1600, Height = 1000, Content = view };
         window.Show();
         await Until(() => view.FindControl<Image>("mainImage")!.Bounds.Width > 0, what: "the preview");
         Click(window, Button(view, "Saved templates"));
-        var card = view.FindControl<ItemsControl>("savedTemplatesList")!.GetVisualDescendants().OfType<Border>().First(b => b.Width == 175);
-        Click(window, card);
-        await Until(() => next.SelectedPhoto.Models.Any(m => m.Text == "T1"), what: "the template");
-        window.Close();
-        File.Delete(AppPaths.SavedTemplates);
+        Click(window, view.FindControl<ItemsControl>("savedTemplatesList")!.GetVisualDescendants().OfType<Border>().First(b => b.Width == 175));
+        return (window, next);
     }
 
     [AvaloniaFact]
@@ -520,13 +525,7 @@ public class VideoTests() : FolderTests("videos")
         await RenderMp4(window, view, save => save.IsSavingTemplate = true);
         var saved = editor.SelectedPhoto.Models.Where(m => m.IsMainTile && !m.IsWatermarkCopyright).Select(m => (m.Text, m.HAlignment, m.VAlignment, Math.Round(m.XBorder, 2), Math.Round(m.YBorder, 2), m.Size)).ToList();
 
-        var next = await Tool<VideoWatermarkViewModel>("Watermark", clip);
-        var nextView = new VideoWatermarkView { DataContext = next };
-        var nextWindow = new Window { Width = 1600, Height = 1000, Content = nextView };
-        nextWindow.Show();
-        await Until(() => nextView.FindControl<Image>("mainImage")!.Bounds.Width > 0, what: "the preview");
-        Click(nextWindow, Button(nextView, "Saved templates"));
-        Click(nextWindow, nextView.FindControl<ItemsControl>("savedTemplatesList")!.GetVisualDescendants().OfType<Border>().First(b => b.Width == 175));
+        var (nextWindow, next) = await ApplyFirstSavedTemplate(clip);
         await Until(() => next.SelectedPhoto.Models.Any(m => m.Text == "BR 2025") && !next.SetSavedTemplateCommand.IsRunning, what: "the template");
         // The text stays at the bottom-right, the tiles keep their size and their spacing.
         Assert.Equal(saved, next.SelectedPhoto.Models.Where(m => m.IsMainTile).Select(m => (m.Text, m.HAlignment, m.VAlignment, Math.Round(m.XBorder, 2), Math.Round(m.YBorder, 2), m.Size)));
