@@ -118,6 +118,8 @@ public class ImageToolsTests() : FolderTests("imagetools")
         var c = MakePdf("c.pdf", MagickColors.SteelBlue);
         var review = await Review("Resize", a, b);
 
+        // The view loads the thumbnails of the cards it shows, as here, besides the ones the review starts with.
+        await review.LoadPreview(0, 1);
         await Until(() => review.FilePaths.All(p => p.CachedFilePath != null));
         using (var thumbnail = new MagickImage(File.ReadAllBytes(review.FilePaths[0].CachedFilePath)))
             Assert.Equal((MagickFormat.Jpeg, 300u, 200u), (thumbnail.Format, thumbnail.Width, thumbnail.Height));
@@ -125,6 +127,7 @@ public class ImageToolsTests() : FolderTests("imagetools")
 
         await review.ClearPhotoCommand.ExecuteAsync(review.FilePaths[0]);
         await review.PickMorePhotosViaDropCommand.ExecuteAsync(new List<string> { b, c });
+        await review.LoadPreview(0, 1);
         await Until(() => review.VisibleFilePaths.All(p => p.CachedFilePath != null));
         Assert.Equal(new[] { b, c }, review.VisibleFilePaths.Select(p => p.FilePath));
         Assert.Equal("2", review.FilesToUploadText);

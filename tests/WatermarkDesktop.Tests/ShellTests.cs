@@ -198,7 +198,10 @@ public class ShellTests(LicensingServer server)
         var encrypted = Cipher.Encrypt(json, Singleton.FileKey);
         Assert.DoesNotContain("[", encrypted);
         Assert.Equal(json, Cipher.Decrypt(encrypted, Singleton.FileKey));
-        Assert.ThrowsAny<Exception>(() => Cipher.Decrypt(encrypted, "another key"));
+        // Another key gives no readable text (its padding check fails, or, now and then, passes on other bytes).
+        string other = null;
+        try { other = Cipher.Decrypt(encrypted, "another key"); } catch (System.Security.Cryptography.CryptographicException) { }
+        Assert.NotEqual(json, other);
     }
 
     [AvaloniaFact]
