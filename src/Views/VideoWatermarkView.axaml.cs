@@ -473,6 +473,8 @@ public partial class VideoWatermarkView : UserControl
         var viewModel = (this.DataContext as VideoWatermarkViewModel);
         // The frame size is saved and the view model is synced before navigation, so the output
         // screen gets current values.
+        // A save still pending from a size change would come after the editor has left (and has no view model).
+        _saveSizeCts?.Cancel();
         this.SaveSize();
         await viewModel!.SyncBeforeSavingCommand.ExecuteAsync(e);
         await viewModel!.NavigateToOutputCommand.ExecuteAsync(tuple);

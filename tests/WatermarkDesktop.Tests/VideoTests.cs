@@ -124,12 +124,21 @@ public class VideoTests() : FolderTests("videos")
     }
 
     /// <summary>The editor on screen with one text mark added through its "Add text" button.</summary>
+    /// <summary>
+    /// The editor, the current screen, in a window that shows the current screen as the program's main window does:
+    /// the editor leaves it on "Next step" (still shown, it would lay out and place the marks added then).
+    /// </summary>
+    private (Window, VideoWatermarkView) ShowEditor()
+    {
+        var window = new Window { Width = 1600, Height = 1000, Content = new ContentControl { [!ContentControl.ContentProperty] = new Avalonia.Data.Binding(nameof(nav.CurrentView)) { Source = nav } } };
+        window.Show();
+        return (window, window.GetVisualDescendants().OfType<VideoWatermarkView>().Single());
+    }
+
     private async Task<(Window, VideoWatermarkView, VideoWatermarkViewModel)> EditorWithText(string text, params string[] files)
     {
         var editor = await Tool<VideoWatermarkViewModel>("Watermark", files);
-        var view = new VideoWatermarkView { DataContext = editor };
-        var window = new Window { Width = 1600, Height = 1000, Content = view };
-        window.Show();
+        var (window, view) = ShowEditor();
         await Until(() => view.FindControl<Image>("mainImage")!.Bounds.Width > 0, what: "the preview");
         Click(window, Button(view, "Add text"));
         await Until(() => editor.SelectedModel?.HAlignment == HorizontalWatermarkAlignment.Left, what: "the new text");
@@ -267,10 +276,7 @@ public class VideoTests() : FolderTests("videos")
     {
         var clip = MakeVideo("credit.mp4", 1);
         var editor = await Tool<VideoWatermarkViewModel>("Watermark", clip);
-        // The window shows the current screen, as the program's main window does, so the editor leaves it on "Next step".
-        var window = new Window { Width = 1600, Height = 1000, Content = new ContentControl { [!ContentControl.ContentProperty] = new Avalonia.Data.Binding(nameof(nav.CurrentView)) { Source = nav } } };
-        window.Show();
-        var view = window.GetVisualDescendants().OfType<VideoWatermarkView>().Single();
+        var (window, view) = ShowEditor();
         await Until(() => view.FindControl<Image>("mainImage")!.Bounds.Width > 0, what: "the preview");
         await RenderMp4(window, view);
 
@@ -318,9 +324,7 @@ public class VideoTests() : FolderTests("videos")
     private async Task<(Window, VideoWatermarkViewModel)> ApplyFirstSavedTemplate(string clip)
     {
         var next = await Tool<VideoWatermarkViewModel>("Watermark", clip);
-        var view = new VideoWatermarkView { DataContext = next };
-        var window = new Window { Width = 1600, Height = 1000, Content = view };
-        window.Show();
+        var (window, view) = ShowEditor();
         await Until(() => view.FindControl<Image>("mainImage")!.Bounds.Width > 0, what: "the preview");
         Click(window, Button(view, "Saved templates"));
         Click(window, view.FindControl<ItemsControl>("savedTemplatesList")!.GetVisualDescendants().OfType<Border>().First(b => b.Width == 175));
