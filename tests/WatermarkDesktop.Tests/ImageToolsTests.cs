@@ -165,7 +165,9 @@ public class ImageToolsTests() : FolderTests("imagetools")
         save.SelectedType = "Jpeg";
         save.Metadata = "© Crop test";
         save.SaveCommand.Execute(null);
-        await Until(() => Outputs().Length == 2 && save.Progress == 2);
+        // The saves end on the main screen, a second after the last file: it empties the temp folder, which must not
+        // happen in the next test, amid the thumbnails it makes there.
+        await Until(() => nav.CurrentView is MainViewModel);
 
         using var cropped = new MagickImage(Path.Combine(outDir, "photo.Jpeg"));
         Assert.Equal((MagickFormat.Jpeg, 600u, 300u), (cropped.Format, cropped.Width, cropped.Height));
@@ -236,7 +238,7 @@ public class ImageToolsTests() : FolderTests("imagetools")
         save.SelectedFolder = outDir;
         save.SelectedType = "Png";
         save.SaveCommand.Execute(null);
-        await Until(() => save.Progress == 1);
+        await Until(() => nav.CurrentView is MainViewModel);
         window.Close();
         return new MagickImage(Path.Combine(outDir, Path.GetFileNameWithoutExtension(photo) + ".Png"));
     }
@@ -353,7 +355,7 @@ public class ImageToolsTests() : FolderTests("imagetools")
         save.SelectedType = "Webp";
         save.Artist = "Resizer";
         save.SaveCommand.Execute(null);
-        await Until(() => save.Progress == 1);
+        await Until(() => nav.CurrentView is MainViewModel);
 
         using var output = new MagickImage(Path.Combine(outDir, "photo.Webp"));
         Assert.Equal((MagickFormat.WebP, 400u, 200u), (output.Format, output.Width, output.Height));
@@ -370,7 +372,7 @@ public class ImageToolsTests() : FolderTests("imagetools")
         var photo = MakeImage("photo.png", 1000, 500);
         var save = new SaveResizeViewModel(nav, new List<string> { photo }, width, height, 25, mode) { SelectedFolder = outDir };
         save.SaveCommand.Execute(null);
-        await Until(() => save.Progress == 1);
+        await Until(() => nav.CurrentView is MainViewModel);
 
         // Kept source format: "photo.Png", not "photo..png".
         using var output = new MagickImage(Assert.Single(Outputs()));
@@ -385,8 +387,9 @@ public class ImageToolsTests() : FolderTests("imagetools")
         for (int run = 1; run <= 2; run++)
         {
             var save = new SaveResizeViewModel(nav, new List<string> { photo }, 50, 50, 100, "Exact width") { SelectedFolder = outDir, SelectedType = "Png" };
+            nav.Navigate(save);
             save.SaveCommand.Execute(null);
-            await Until(() => save.Progress == 1);
+            await Until(() => nav.CurrentView is MainViewModel);
         }
 
         Assert.Equal(new[] { "photo.Png", "photo_resized.Png" }, Outputs().Select(Path.GetFileName));
@@ -403,7 +406,7 @@ public class ImageToolsTests() : FolderTests("imagetools")
         compress.SelectedFolder = outDir;
         compress.Artist = "Compressor";
         compress.SaveCommand.Execute(null);
-        await Until(() => compress.Progress == 1);
+        await Until(() => nav.CurrentView is MainViewModel);
 
         var output = Path.Combine(outDir, "photo.jpeg");
         Assert.True(new FileInfo(output).Length < new FileInfo(photo).Length / 2);
