@@ -5,6 +5,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace WatermarkDesktop.Models;
 
@@ -203,6 +204,16 @@ public partial class ItemModel : ObservableObject {
                 }
             };
         } catch { }
+    }
+
+    /// <summary>
+    /// The editor lays tiles out from borders on the picture they were tiled on: a tiled mark steps to its first tile
+    /// and to its next row as they do, or by x and y when no tile of its group is shown.
+    /// </summary>
+    public static (double, double) TileSteps(IList<ItemModel> models, ItemModel main, double x, double y) {
+        var tiles = models.Where(o => o.TileGroup == main.TileGroup && !o.IsMainTile && o.IsTileVisible).ToList();
+        return tiles.Count == 0 ? (x, y) : (tiles.First(o => o.TileId == 0).XBorder - main.XBorder,
+            tiles.Where(o => o.YBorder > main.YBorder + 0.001).Min(o => o.YBorder) - main.YBorder);
     }
 
     /// <summary>

@@ -739,6 +739,8 @@ namespace WatermarkDesktop.ViewModels
                 // Only visible main tiles are drawn here. Their tiled copies are generated below
                 // instead of being read from the item list.
                 var mainItems = items.First(o => o.FilePath == path).Models.Where(o => o.IsTileVisible && o.IsMainTile);
+                // A tiled mark steps by its tiles' borders, as the editor laid them out on this photo.
+                (double, double) Steps(ItemModel main, double x, double y) => ItemModel.TileSteps(items.First(o => o.FilePath == path).Models, main, x, y);
                 foreach (var item in mainItems)
                 {
                     canvas.Save();
@@ -823,6 +825,7 @@ namespace WatermarkDesktop.ViewModels
 
                             double spacingY = (bboxWidth / bitmap.Width) + Singleton.TileSpace;
                             double spacingX = (bboxHeight / bitmap.Height) + Singleton.TileSpace;
+                            (spacingY, spacingX) = Steps(item, spacingY, spacingX);
 
                             if (isPdf)
                             {
@@ -863,6 +866,7 @@ namespace WatermarkDesktop.ViewModels
                                 if (item.IsDiagonal && ptr % 2 == 1)
                                 {
                                     xx = item.XBorder - spacingY / 2; // Back to left with some margin
+                                    xx -= Singleton.TileSpace / 2; // and by half the gap more: the editor shifts these rows by half the mark's width alone
                                 }
                                 else
                                 {
@@ -977,6 +981,7 @@ namespace WatermarkDesktop.ViewModels
 
                             double spacingY = (bboxWidth / bitmap.Width) + Singleton.TileSpace;
                             double spacingX = (bboxHeight / bitmap.Height) + Singleton.TileSpace;
+                            (spacingY, spacingX) = Steps(item, spacingY, spacingX);
 
                             double xx = item.XBorder + spacingY;
                             double yy = item.YBorder;
@@ -1008,6 +1013,7 @@ namespace WatermarkDesktop.ViewModels
                                 if (item.IsDiagonal && (pt % 2 == 1))
                                 {
                                     xx = item.XBorder - (spacingY / 2); // Back to left with some margin
+                                    xx -= Singleton.TileSpace / 2; // and by half the gap more: the editor shifts these rows by half the mark's width alone
                                 }
                                 else
                                 {
@@ -1074,6 +1080,7 @@ namespace WatermarkDesktop.ViewModels
 
                             double spacingY = (bboxWidth / bitmap.Width) + Singleton.TileSpace;
                             double spacingX = (bboxHeight / bitmap.Height) + Singleton.TileSpace;
+                            (spacingY, spacingX) = Steps(item, spacingY, spacingX);
 
                             double xx = item.XBorder + spacingY;
                             double yy = item.YBorder;
@@ -1095,6 +1102,7 @@ namespace WatermarkDesktop.ViewModels
                                 if (item.IsDiagonal && ptr % 2 == 1)
                                 {
                                     xx = item.XBorder - spacingY / 2; // Back to left with some margin
+                                    xx -= Singleton.TileSpace / 2; // and by half the gap more: the editor shifts these rows by half the mark's width alone
                                 }
                                 else
                                 {

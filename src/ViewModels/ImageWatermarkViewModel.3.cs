@@ -368,13 +368,19 @@ public partial class ImageWatermarkViewModel : ViewModelBase
         }
         catch { }
     }
+    // Counts the calls waiting below with the group cleared. A call made then (a spacing change
+    // during a drag) leaves the layout to them, since they read the spacing after their wait.
+    private int _tilingWaits;
     public async Task UpdateTiling(double width, double height, int index, [System.Runtime.CompilerServices.CallerMemberName] string caller = null)
     {
         int groupId = SelectedModel.TileGroup;
+        if (groupId == 0 && _tilingWaits > 0) return;
         // The group is briefly cleared to 0 and then restored, with a redraw after each step. This
         // makes the view rebuild the tiles for the group.
         SelectedModel.TileGroup = 0;
+        _tilingWaits++;
         await UpdateImages();
+        _tilingWaits--;
         SelectedModel.TileGroup = groupId;
         await UpdateImages();
         await CreateTiledItem(index, width, height);

@@ -236,12 +236,8 @@ namespace WatermarkDesktop.ViewModels
 				var selectedModels = models.First(o => o.FilePath == path).Models.Where(o =>
 					   o.IsTileVisible == true
 					   && o.IsMainTile == true);
-				// The editor lays tiles out from borders on the picture they were tiled on, and every video sharing that
-				// layout keeps them: a tiled mark steps to its first tile and to its next row as they do (by its own size
-				// when no tile of its group is found).
-				var tiles = models.First(o => o.FilePath == path).Models.Where(o => !o.IsMainTile && o.IsTileVisible).ToList();
-				(double, double) Steps(ItemModel main, double x, double y) => !tiles.Any(o => o.TileGroup == main.TileGroup) ? (x, y) : (tiles.First(o => o.TileGroup == main.TileGroup && o.TileId == 0).XBorder - main.XBorder,
-					tiles.Where(o => o.TileGroup == main.TileGroup && o.YBorder > main.YBorder + 0.001).Min(o => o.YBorder) - main.YBorder);
+				// Every video sharing the editor's layout keeps its tiles' borders, and a tiled mark steps by them.
+				(double, double) Steps(ItemModel main, double x, double y) => ItemModel.TileSteps(models.First(o => o.FilePath == path).Models, main, x, y);
 				foreach (var savedModel in selectedModels)
 				{
 					canvas.Save();

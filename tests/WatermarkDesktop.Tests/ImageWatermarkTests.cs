@@ -178,7 +178,12 @@ public class ImageWatermarkTests : FolderTests
         Assert.NotEqual(rows[0], rows[1], 3);
 
         var step = Step(tiles);
-        vm.SpaceSize = 0.1f;
+        // a quick drag of the spacing slider: each value comes while the last one's layout still waits
+        foreach (var space in new[] { 0.02f, 0.04f, 0.06f, 0.08f, 0.1f })
+        {
+            vm.SpaceSize = space;
+            await Settle(30);
+        }
         await Until(() => Tiles() is { Count: > 1 } t && Step(t) > step + 0.05, what: "the wider spacing");
 
         Named<ComboBox>(view, "TileCombo").SelectedIndex = 0;
@@ -304,6 +309,49 @@ public class ImageWatermarkTests : FolderTests
         Assert.Equal((landBottom - landTop) * (1000 / portPreview) / (800 / landPreview), bottom - top, (bottom - top) * 0.1);
         // (the editor keeps the font size, not the padded box, above the bottom edge, so the letters may touch it)
         Assert.True(left > 400 && right > 700 && right < 799 && top > 800, $"the mark is in the bottom-right corner, not cut at the right: {(left, top, right, bottom)}");
+    }
+
+    [AvaloniaFact]
+    public async Task TheSavedTilesStandWhereTheEditorShowsThemOnEachPhoto()
+    {
+        var (vm, view) = await Editor(MakeImage("land.png", 1200, 800), MakeImage("port.png", 800, 1000));
+        var mark = await AddText(vm, view);
+        mark.Text = "I";
+        mark.Transparency = 1;
+        Named<ComboBox>(view, "TileCombo").SelectedIndex = 2;
+        await Until(() => vm.SelectedPhoto.Models.Count(o => !o.IsMainTile && o.IsTileVisible) > 4, what: "the tiles");
+        vm.SpaceSize = 0.1f;
+        await Settle(1500);
+        var image = Named<Image>(view, "mainImage");
+        // the middle of each tile lying wholly on the photo, as fractions of the photo shown
+        List<(double, double, double)> Centres() => vm.SelectedPhoto.Models.Where(o => !o.IsMainTile && o.IsTileVisible && o.XPos >= 0 && o.YPos >= 0
+            && o.XPos + o.Width <= image.Bounds.Width && o.YPos + o.Height <= image.Bounds.Height)
+            .Select(o => ((o.XPos + o.Width / 2) / image.Bounds.Width, o.YPos / image.Bounds.Height, o.Height / image.Bounds.Height)).ToList();
+        var land = Centres();
+        var second = Named<ItemsControl>(view, "PhotosList").GetVisualDescendants().OfType<Border>().Where(b => b.DataContext is TPhoto).ToList()[1];
+        var p = second.TranslatePoint(new Point(20, 20), window)!.Value;
+        window.MouseDown(p, MouseButton.Left);
+        window.MouseUp(p, MouseButton.Left);
+        await Until(() => vm.SelectedPhoto.FilePath.EndsWith("port.png"), what: "the portrait photo");
+        await Settle(1500);
+        var port = Centres();
+
+        Click(Button(view, "Export"));
+        await Until(() => nav.CurrentView is ImageSaveWatermarkViewModel, what: "the save screen");
+        var save = (ImageSaveWatermarkViewModel)nav.CurrentView;
+        save.SelectedFolder = outDir;
+        save.SelectedType = "Png";
+        save.SaveCommand.Execute(null);
+        await Until(() => nav.CurrentView is MainViewModel, 60000, "the save");
+
+        // each "I" is drawn down the middle of its tile's box, within a few pixels, in straight and staggered rows
+        foreach (var (name, centres) in new[] { ("land.png", land), ("port.png", port) })
+        {
+            Assert.True(centres.Count > 4, name);
+            using var written = new MagickImage(Path.Combine(outDir, name));
+            Assert.All(centres, c => Assert.True(Enumerable.Range(-3, 7).Any(dx => Enumerable.Range(0, 10).Any(i =>
+                Changed(Path.Combine(outDir, name), c.Item1 + dx / (double)written.Width, c.Item2 + c.Item3 * i / 10))), $"{name} {c}"));
+        }
     }
 
     [AvaloniaFact]
