@@ -90,6 +90,28 @@ public class ImageWatermarkTests : FolderTests
         return vm.SelectedModel;
     }
 
+    /// <summary>A press on a photo's card in the left list, until that photo is shown.</summary>
+    private async Task ShowPhoto(ImageWatermarkViewModel vm, ImageWatermarkView view, int index, string name)
+    {
+        var card = Named<ItemsControl>(view, "PhotosList").GetVisualDescendants().OfType<Border>().Where(b => b.DataContext is TPhoto).ToList()[index];
+        var p = card.TranslatePoint(new Point(20, 20), window)!.Value;
+        window.MouseDown(p, MouseButton.Left);
+        window.MouseUp(p, MouseButton.Left);
+        await Until(() => vm.SelectedPhoto.FilePath.EndsWith(name), what: name);
+    }
+
+    /// <summary>Export, then save every photo as PNG into the out folder, to the main screen that follows.</summary>
+    private async Task SavePng(ImageWatermarkView view)
+    {
+        Click(Button(view, "Export"));
+        await Until(() => nav.CurrentView is ImageSaveWatermarkViewModel, what: "the save screen");
+        var save = (ImageSaveWatermarkViewModel)nav.CurrentView;
+        save.SelectedFolder = outDir;
+        save.SelectedType = "Png";
+        save.SaveCommand.Execute(null);
+        await Until(() => nav.CurrentView is MainViewModel, 60000, "the save");
+    }
+
     private static IMagickColor<byte> Pixel(string path, double fx, double fy)
     {
         using var image = new MagickImage(path);
@@ -221,23 +243,13 @@ public class ImageWatermarkTests : FolderTests
     {
         var (vm, view) = await Editor(MakeImage("first.png", 600, 400), MakeImage("second.jpg", 400, 600));
         var mark = await AddText(vm, view);
-        var photos = Named<ItemsControl>(view, "PhotosList");
-        var second = photos.GetVisualDescendants().OfType<Border>().Where(b => b.DataContext is TPhoto).ToList()[1];
-
-        var p = second.TranslatePoint(new Point(20, 20), window)!.Value;
-        window.MouseDown(p, MouseButton.Left);
-        window.MouseUp(p, MouseButton.Left);
-        await Until(() => vm.SelectedPhoto.FilePath.EndsWith("second.jpg"), what: "the second photo");
+        await ShowPhoto(vm, view, 1, "second.jpg");
         var copy = Assert.Single(vm.SelectedPhoto.Models);
         Assert.NotSame(mark, copy);
         Assert.Equal(mark.Text, copy.Text);
 
         copy.Text = "Only here";
-        var first = photos.GetVisualDescendants().OfType<Border>().First(b => b.DataContext is TPhoto);
-        p = first.TranslatePoint(new Point(20, 20), window)!.Value;
-        window.MouseDown(p, MouseButton.Left);
-        window.MouseUp(p, MouseButton.Left);
-        await Until(() => vm.SelectedPhoto.FilePath.EndsWith("first.png"), what: "the first photo");
+        await ShowPhoto(vm, view, 0, "first.png");
         Assert.True(vm.AllWatermarks[1].IsManual);
         Assert.Equal("Sample", vm.SelectedPhoto.Models.Single().Text);
 
@@ -282,11 +294,7 @@ public class ImageWatermarkTests : FolderTests
         await Settle();
         Assert.Equal((HorizontalWatermarkAlignment.Right, VerticalWatermarkAlignment.Bottom), (mark.HAlignment, mark.VAlignment));
 
-        var second = Named<ItemsControl>(view, "PhotosList").GetVisualDescendants().OfType<Border>().Where(b => b.DataContext is TPhoto).ToList()[1];
-        p = second.TranslatePoint(new Point(20, 20), window)!.Value;
-        window.MouseDown(p, MouseButton.Left);
-        window.MouseUp(p, MouseButton.Left);
-        await Until(() => vm.SelectedPhoto.FilePath.EndsWith("port.png"), what: "the portrait photo");
+        await ShowPhoto(vm, view, 1, "port.png");
         await Settle();
         var portPreview = image.Bounds.Height;
         Assert.True(portPreview > landPreview * 1.2, "the portrait photo is shown taller");
@@ -295,13 +303,7 @@ public class ImageWatermarkTests : FolderTests
         Assert.Equal(image.Bounds.Width, copy.XPos + copy.Width, 2.0);
         Assert.Equal(image.Bounds.Height, copy.YPos + copy.Size, 2.0);
 
-        Click(Button(view, "Export"));
-        await Until(() => nav.CurrentView is ImageSaveWatermarkViewModel, what: "the save screen");
-        var save = (ImageSaveWatermarkViewModel)nav.CurrentView;
-        save.SelectedFolder = outDir;
-        save.SelectedType = "Png";
-        save.SaveCommand.Execute(null);
-        await Until(() => nav.CurrentView is MainViewModel, 60000, "the save");
+        await SavePng(view);
 
         var (_, landTop, _, landBottom) = RedBounds(Path.Combine(outDir, "land.png"));
         var (left, top, right, bottom) = RedBounds(Path.Combine(outDir, "port.png"));
@@ -328,21 +330,11 @@ public class ImageWatermarkTests : FolderTests
             && o.XPos + o.Width <= image.Bounds.Width && o.YPos + o.Height <= image.Bounds.Height)
             .Select(o => ((o.XPos + o.Width / 2) / image.Bounds.Width, o.YPos / image.Bounds.Height, o.Height / image.Bounds.Height)).ToList();
         var land = Centres();
-        var second = Named<ItemsControl>(view, "PhotosList").GetVisualDescendants().OfType<Border>().Where(b => b.DataContext is TPhoto).ToList()[1];
-        var p = second.TranslatePoint(new Point(20, 20), window)!.Value;
-        window.MouseDown(p, MouseButton.Left);
-        window.MouseUp(p, MouseButton.Left);
-        await Until(() => vm.SelectedPhoto.FilePath.EndsWith("port.png"), what: "the portrait photo");
+        await ShowPhoto(vm, view, 1, "port.png");
         await Settle(1500);
         var port = Centres();
 
-        Click(Button(view, "Export"));
-        await Until(() => nav.CurrentView is ImageSaveWatermarkViewModel, what: "the save screen");
-        var save = (ImageSaveWatermarkViewModel)nav.CurrentView;
-        save.SelectedFolder = outDir;
-        save.SelectedType = "Png";
-        save.SaveCommand.Execute(null);
-        await Until(() => nav.CurrentView is MainViewModel, 60000, "the save");
+        await SavePng(view);
 
         // each "I" is drawn down the middle of its tile's box, within a few pixels, in straight and staggered rows
         foreach (var (name, centres) in new[] { ("land.png", land), ("port.png", port) })
