@@ -672,4 +672,25 @@ public class VideoTests() : FolderTests("videos")
         Assert.Equal(before, Rows());
         window.Close();
     }
+
+    [AvaloniaFact]
+    public async Task TheFirstVideosMarkStandsOnItsPictureAgainAfterAVideoOfAnotherShape()
+    {
+        var (window, view, editor) = await EditorWithText("BR 2025", WideAndTall());
+        var corner = editor.SelectedModel;
+        var wide = corner.Width;
+        corner.Size = 40;
+        await Until(() => corner.Width < wide, what: "the smaller text");
+        var from = view.GetVisualDescendants().OfType<Border>().First(b => b.Name == "border" && b.DataContext == corner).TranslatePoint(new Point(20, 20), window)!.Value;
+        window.MouseDown(from, MouseButton.Left);
+        window.MouseMove(from + new Point(1000, 1000));
+        window.MouseUp(from + new Point(1000, 1000), MouseButton.Left);
+        await Until(() => corner.VAlignment == VerticalWatermarkAlignment.Bottom && corner.HAlignment == HorizontalWatermarkAlignment.Right, what: "the corner");
+        var before = (Math.Round(corner.XPos), Math.Round(corner.YPos));
+        await Show(window, view, 1);
+        await Show(window, view, 0);
+        // The first video's marks are copies of its own again, placed on its picture.
+        Assert.Equal(before, (Math.Round(editor.SelectedPhoto.Models[0].XPos), Math.Round(editor.SelectedPhoto.Models[0].YPos)));
+        window.Close();
+    }
 }
