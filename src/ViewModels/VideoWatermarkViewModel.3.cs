@@ -415,8 +415,15 @@ public partial class VideoWatermarkViewModel : ViewModelBase
         var templateModels =
             Singleton.FullCombinedTemplates[tuple.Item2].Where(o => o.IsMainTile)
                 .ToList();
+        // The marks are clones of the template's items, as in the image editor, so the template stays as it was saved.
+        templateModels = templateModels.Select(o => ItemModel.CopyFast(o, "")).ToList();
         foreach (var model in templateModels)
         {
+            // CreateTiling clears the flag after a tiled mark; the marks added after it keep it set, so SaveSize
+            // does not take their borders from the positions they had on the template's card.
+            isTemplating = true;
+            // A tiled mark brings back its spacing, read before the mark is selected: laying it out then gives it the editor's.
+            if (model.TileGroup > 0) SpaceSize = (float)model.SpaceSize;
             SelectedPhoto.Models.Add(model);
             // Each template model becomes the selected model in turn because the tiling and
             // property handlers act on SelectedModel.
@@ -441,6 +448,8 @@ public partial class VideoWatermarkViewModel : ViewModelBase
             if (SelectedModel.TileGroup > 0)
             {
                 var fontSize = Singleton.FullCombinedTemplates[tuple.Item2].Where(o => o.IsMainTile).Last().Size;
+                // The tiles keep the tiled mark's own size, not the size of the template's last mark.
+                fontSize = SelectedModel.Size;
                 SelectedModel.IsTileVisible = true;
                 isTemplating = true;
                 TileIndex = SelectedModel.TileIndex;

@@ -320,15 +320,21 @@ public class VideoTests() : FolderTests("videos")
         File.Delete(AppPaths.SavedTemplates);
     }
 
-    /// <summary>A new editor on the clip, shown, with the first card of "Saved templates" pressed.</summary>
-    private async Task<(Window, VideoWatermarkViewModel)> ApplyFirstSavedTemplate(string clip)
+    /// <summary>A new editor on the clip, shown, with the first card of "Saved templates" (or of the side list's "Templates") pressed.</summary>
+    private async Task<(Window, VideoWatermarkViewModel)> ApplyFirstSavedTemplate(string clip, string list = "savedTemplatesList")
     {
         var next = await Tool<VideoWatermarkViewModel>("Watermark", clip);
         var (window, view) = ShowEditor();
         await Until(() => view.FindControl<Image>("mainImage")!.Bounds.Width > 0, what: "the preview");
-        Click(window, Button(view, "Saved templates"));
-        Click(window, view.FindControl<ItemsControl>("savedTemplatesList")!.GetVisualDescendants().OfType<Border>().First(b => b.Width == 175));
+        PressFirstCard(window, view, list);
         return (window, next);
+    }
+
+    /// <summary>Presses the first card of a template list, "Saved templates" opened for its own.</summary>
+    private static void PressFirstCard(Window window, VideoWatermarkView view, string list)
+    {
+        if (list == "savedTemplatesList") Click(window, Button(view, "Saved templates"));
+        Click(window, view.FindControl<ItemsControl>(list)!.GetVisualDescendants().OfType<Border>().First(b => b.Width == 175));
     }
 
     [AvaloniaFact]
@@ -501,8 +507,10 @@ public class VideoTests() : FolderTests("videos")
         Assert.Equal(90, Math.Abs(turned.Rotation));
     }
 
-    [AvaloniaFact]
-    public async Task ASavedTemplateComesBackAsItWasSaved()
+    [AvaloniaTheory]
+    [InlineData("savedTemplatesList")]
+    [InlineData("templatesList")]
+    public async Task ASavedTemplateComesBackAsItWasSaved(string list)
     {
         File.Delete(AppPaths.SavedTemplates);
         var clip = MakeVideo("b.mp4", 1);
@@ -529,11 +537,16 @@ public class VideoTests() : FolderTests("videos")
         await RenderMp4(window, view, save => save.IsSavingTemplate = true);
         var saved = editor.SelectedPhoto.Models.Where(m => m.IsMainTile && !m.IsWatermarkCopyright).Select(m => (m.Text, m.HAlignment, m.VAlignment, Math.Round(m.XBorder, 2), Math.Round(m.YBorder, 2), m.Size)).ToList();
 
-        var (nextWindow, next) = await ApplyFirstSavedTemplate(clip);
-        await Until(() => next.SelectedPhoto.Models.Any(m => m.Text == "BR 2025") && !next.SetSavedTemplateCommand.IsRunning, what: "the template");
+        var (nextWindow, next) = await ApplyFirstSavedTemplate(clip, list);
+        await Until(() => next.SelectedPhoto.Models.Any(m => m.Text == "BR 2025") && !next.SetSavedTemplateCommand.IsRunning && !next.SetTemplateCommand.IsRunning, what: "the template");
         // The text stays at the bottom-right, the tiles keep their size and their spacing.
         Assert.Equal(saved, next.SelectedPhoto.Models.Where(m => m.IsMainTile).Select(m => (m.Text, m.HAlignment, m.VAlignment, Math.Round(m.XBorder, 2), Math.Round(m.YBorder, 2), m.Size)));
         Assert.Equal(0.1f, next.SpaceSize);
+        // The marks are copies: recoloured here, the template comes again from "Saved templates" as it was saved.
+        foreach (var m in next.SelectedPhoto.Models) m.Color = Avalonia.Media.Colors.Green;
+        PressFirstCard(nextWindow, nextWindow.GetVisualDescendants().OfType<VideoWatermarkView>().Single(), "savedTemplatesList");
+        await Until(() => next.SelectedPhoto.Models.Count(m => m.Text == "BR 2025") == 2 && !next.SetSavedTemplateCommand.IsRunning, what: "the template again");
+        Assert.Equal(2, next.SelectedPhoto.Models.Count(m => m.IsMainTile && m.Color != Avalonia.Media.Colors.Green));
         nextWindow.Close();
         File.Delete(AppPaths.SavedTemplates);
     }
