@@ -447,9 +447,8 @@ public partial class VideoWatermarkViewModel : ViewModelBase
 
             if (SelectedModel.TileGroup > 0)
             {
-                var fontSize = Singleton.FullCombinedTemplates[tuple.Item2].Where(o => o.IsMainTile).Last().Size;
                 // The tiles keep the tiled mark's own size, not the size of the template's last mark.
-                fontSize = SelectedModel.Size;
+                var fontSize = SelectedModel.Size;
                 SelectedModel.IsTileVisible = true;
                 isTemplating = true;
                 TileIndex = SelectedModel.TileIndex;

@@ -182,8 +182,7 @@ public partial class VideoWatermarkView : UserControl
             mainImage.UpdateLayout();
             await viewModel.SyncItemModelsCommand.ExecuteAsync(pathPair);
             // The marks of the video shown are placed from their borders on its picture, before anything saves their positions back.
-            var point = mainImage.TransformToVisual(MainGrid).Value.Transform(new Point(0, 0));
-            await viewModel.ChangeSizeCommand.ExecuteAsync(new ImageInfo() { Width = mainImage.Bounds.Width, Height = mainImage.Bounds.Height, XPos = point.X, YPos = point.Y });
+            await viewModel.ChangeSizeCommand.ExecuteAsync(MeasurePicture());
             // The first mark of the newly shown file becomes selected, or null if it has none.
             var selectedModel = viewModel.SelectedPhoto.Models.FirstOrDefault();
             await viewModel.SetSelectedModelCommand.ExecuteAsync(selectedModel);

@@ -40,11 +40,14 @@ public partial class VideoWatermarkView : UserControl
         tilingBox.ItemTemplate = new FuncDataTemplate<string>((_, _) => BuildPlainText());
         // The picture takes another size with the window and with the video shown: the marks are
         // placed from their borders on it.
-        mainImage.SizeChanged += (_, _) =>
-        {
-            var point = mainImage.TransformToVisual(MainGrid).Value.Transform(new Point(0, 0));
-            (DataContext as VideoWatermarkViewModel).ChangeSizeCommand.Execute(new ImageInfo() { Width = mainImage.Bounds.Width, Height = mainImage.Bounds.Height, XPos = point.X, YPos = point.Y });
-        };
+        mainImage.SizeChanged += (_, _) => (DataContext as VideoWatermarkViewModel).ChangeSizeCommand.Execute(MeasurePicture());
+    }
+
+    /// <summary>The picture's size and its top-left corner on the grid the marks stand on.</summary>
+    private ImageInfo MeasurePicture()
+    {
+        var point = mainImage.TransformToVisual(MainGrid).Value.Transform(new Point(0, 0));
+        return new ImageInfo() { Width = mainImage.Bounds.Width, Height = mainImage.Bounds.Height, XPos = point.X, YPos = point.Y };
     }
 
     #region Photo Movement

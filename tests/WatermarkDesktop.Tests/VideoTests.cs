@@ -558,6 +558,17 @@ public class VideoTests() : FolderTests("videos")
         for (var end = DateTime.Now.AddMilliseconds(1000); DateTime.Now < end; await Task.Delay(20)) Dispatcher.UIThread.RunJobs();
     }
 
+    /// <summary>A second text added on the first video reaches the second, whose layout is still the first's.</summary>
+    private static async Task AddTextOnFirstAndShowSecond(Window window, VideoWatermarkView view, VideoWatermarkViewModel editor)
+    {
+        await Show(window, view, 0);
+        Click(window, Button(view, "Add text"));
+        await Until(() => editor.SelectedPhoto.Models.Count == 2 && editor.SelectedModel.HAlignment == HorizontalWatermarkAlignment.Left, what: "the second text");
+        await Show(window, view, 1);
+        Assert.False(editor.AllWatermarks[1].IsManual);
+        Assert.Equal(2, editor.SelectedPhoto.Models.Count);
+    }
+
     /// <summary>A landscape and a portrait video, grey with a little noise (so the encoder keeps a usable bitrate).</summary>
     private string[] WideAndTall() => new[] { ("wide.mp4", "320x180"), ("tall.mp4", "240x320") }.Select(v =>
     {
@@ -586,12 +597,7 @@ public class VideoTests() : FolderTests("videos")
         Assert.True(Math.Abs(onWide.Item1 - onTall.Item1) < 0.001 && Math.Abs(onWide.Item2 - onTall.Item2) < 0.001, $"the mark stands at {onTall} on the portrait video, at {onWide} on the first");
 
         // Its layout is still the first video's, so a mark added there later reaches it, and it is written as shown.
-        await Show(window, view, 0);
-        Click(window, Button(view, "Add text"));
-        await Until(() => editor.SelectedPhoto.Models.Count == 2 && editor.SelectedModel.HAlignment == HorizontalWatermarkAlignment.Left, what: "the second text");
-        await Show(window, view, 1);
-        Assert.False(editor.AllWatermarks[1].IsManual);
-        Assert.Equal(2, editor.SelectedPhoto.Models.Count);
+        await AddTextOnFirstAndShowSecond(window, view, editor);
         await editor.RemoveSelectedModelsCommand.ExecuteAsync(null);
         Dispatcher.UIThread.RunJobs();
         var shot = Path.Combine(dir, "preview.png");
@@ -660,12 +666,7 @@ public class VideoTests() : FolderTests("videos")
     {
         var (window, view, editor) = await EditorWithText("ONE", MakeVideo("a.mp4", 1), MakeVideo("b.mp4", 1));
         await Show(window, view, 1);
-        await Show(window, view, 0);
-        Click(window, Button(view, "Add text"));
-        await Until(() => editor.SelectedPhoto.Models.Count == 2 && editor.SelectedModel.HAlignment == HorizontalWatermarkAlignment.Left, what: "the second text");
-        await Show(window, view, 1);
-        Assert.False(editor.AllWatermarks[1].IsManual);
-        Assert.Equal(2, editor.SelectedPhoto.Models.Count);
+        await AddTextOnFirstAndShowSecond(window, view, editor);
         window.Close();
     }
     [AvaloniaFact]
