@@ -249,6 +249,8 @@ public partial class ImageWatermarkViewModel : ViewModelBase
             // sets it again and loops, so many rapid edits collapse into few passes.
             while (_tilingPending)
             {
+                // A photo being shown waits for its picture to be stored, which the pass reads.
+                while (ChangingImage) await Task.Delay(TilingThrottleMs);
                 _tilingPending = false;
                 await RunTilingCoreAsync();
                 // After each pass the loop waits TilingThrottleMs, which caps the rate at roughly

@@ -440,6 +440,13 @@ public class ImageToolsTests() : FolderTests("imagetools")
     public async Task ConvertWritesEveryOfferedFormat()
     {
         var photo = MakeImage("photo.png", 64, 64);
+        // its left half is transparent
+        using (var image = new MagickImage(MagickColors.Transparent, 64, 64))
+        {
+            using var plasma = new MagickImage(photo);
+            image.Composite(plasma, 32, 0, CompositeOperator.Over);
+            image.Write(photo);
+        }
         foreach (var type in new ConvertViewModel(nav, new List<string>()).Types)
         {
             var folder = Directory.CreateDirectory(Path.Combine(outDir, type)).FullName;
@@ -451,6 +458,13 @@ public class ImageToolsTests() : FolderTests("imagetools")
             var output = Assert.Single(Directory.GetFiles(folder));
             Assert.Equal("photo." + type.ToLower(), Path.GetFileName(output));
             Assert.True(new FileInfo(output).Length > 0, type);
+            if (type == "Tiff")
+            {
+                // it reads back as the picture converted, with its transparent half
+                using var written = new MagickImage(output);
+                using var source = new MagickImage(photo);
+                Assert.Equal(0, written.Compare(source, ErrorMetric.Absolute));
+            }
         }
     }
 }

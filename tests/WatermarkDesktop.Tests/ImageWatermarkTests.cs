@@ -333,6 +333,10 @@ public class ImageWatermarkTests : FolderTests
         await ShowPhoto(vm, view, 1, "port.png");
         await Settle(1500);
         var port = Centres();
+        // showing the first photo again leaves its tiles as they were
+        await ShowPhoto(vm, view, 0, "land.png");
+        await Settle(1500);
+        Assert.Equal(land, Centres());
 
         await SavePng(view);
 
