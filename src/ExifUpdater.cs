@@ -43,7 +43,8 @@ public class ExifUpdater
             {
                 // The processed file is overwritten in place by Save.
                 using var imageC = Image.Load(result);
-                // ImageSharp 2 writes a TIFF's colour samples alone, so one with extra (alpha) samples is kept as written.
+                // ImageSharp 2 writes a TIFF's colour samples alone, so one with extra (alpha) samples
+                // is kept as written.
                 if (imageC.Frames.RootFrame.Metadata.ExifProfile?.GetValue(ExifTag.ExtraSamples) != null) continue;
                 // Завантажуємо старі метадані
                 // This is null when the original has no EXIF, and then every fallback becomes

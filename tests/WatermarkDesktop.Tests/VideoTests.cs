@@ -123,7 +123,6 @@ public class VideoTests() : FolderTests("videos")
         Assert.Empty(review.VisibleFilePaths);
     }
 
-    /// <summary>The editor on screen with one text mark added through its "Add text" button.</summary>
     /// <summary>
     /// The editor, the current screen, in a window that shows the current screen as the program's main window does:
     /// the editor leaves it on "Next step" (still shown, it would lay out and place the marks added then).
@@ -135,6 +134,7 @@ public class VideoTests() : FolderTests("videos")
         return (window, window.GetVisualDescendants().OfType<VideoWatermarkView>().Single());
     }
 
+    /// <summary>The editor on screen with one text mark added through its "Add text" button.</summary>
     private async Task<(Window, VideoWatermarkView, VideoWatermarkViewModel)> EditorWithText(string text, params string[] files)
     {
         var editor = await Tool<VideoWatermarkViewModel>("Watermark", files);
@@ -669,6 +669,7 @@ public class VideoTests() : FolderTests("videos")
         await AddTextOnFirstAndShowSecond(window, view, editor);
         window.Close();
     }
+
     [AvaloniaFact]
     public async Task TheFirstVideosTilesStayAfterAnEditOnAVideoOfAnotherShape()
     {
