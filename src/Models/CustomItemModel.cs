@@ -18,4 +18,10 @@ public partial class CustomItemModel : ObservableObject
     // The height the photo is shown at in the editor: its marks' sizes are measured on it.
     [ObservableProperty]
     private double previewHeight;
+    // The first file's marks (main tiles) as this one last took them when shown; it laid them out on its own picture.
+    [ObservableProperty]
+    private List<ItemModel> takenModels;
+
+    // A mark moved by hand on a file other than the first keeps that file's own layout from then on.
+    public void MarkMovedByHand(CustomItemModel first) => IsManual |= this != first;
 }

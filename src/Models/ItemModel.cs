@@ -340,6 +340,17 @@ public partial class ItemModel : ObservableObject {
     }
 
     /// <summary>
+    /// Whether the lists match apart from where their items stand. A photo or video shown lays its marks out on its own
+    /// picture, which gives them other borders and anchors; a mark moved by hand flags its file as it moves.
+    /// </summary>
+    public static bool AreItemModelListsAlike(IList<ItemModel> list1, IList<ItemModel> list2) =>
+        list1.Count == list2.Count && AreItemModelListsIdentical(list1, list2.Select((o, i) => {
+            var copy = CopyFast(o, "");
+            (copy.XBorder, copy.YBorder, copy.HAlignment, copy.VAlignment) = (list1[i].XBorder, list1[i].YBorder, list1[i].HAlignment, list1[i].VAlignment);
+            return copy;
+        }).ToList());
+
+    /// <summary>
     /// Stops are compared in order, by colour and by offset within 0.0001. StartPoint and EndPoint
     /// are not compared, so brushes that differ only in direction count as equal.
     /// </summary>

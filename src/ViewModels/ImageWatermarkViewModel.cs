@@ -268,6 +268,8 @@ public partial class ImageWatermarkViewModel : ViewModelBase
                     return;
                 }
 
+                // A tiling pass clears the shown mark's group while it waits: its marks are compared and copied after.
+                while (_tilingWaits > 0) await Task.Delay(TilingThrottleMs);
                 var oldPath = tuple.Item2;
                 var newPath = tuple.Item1;
 
@@ -310,6 +312,8 @@ public partial class ImageWatermarkViewModel : ViewModelBase
                         newItem.Models.Where(o => o.IsMainTile == true);
 
                     bool identical = ItemModel.AreItemModelListsIdentical(listA.ToList(), listB.ToList());
+                    // Only looked at, its marks stand on its own picture: where they stand is not compared.
+                    identical = identical || ItemModel.AreItemModelListsAlike(listA.ToList(), listB.ToList());
 
                     if (!identical)
                     {
@@ -331,6 +335,7 @@ public partial class ImageWatermarkViewModel : ViewModelBase
                     }
 
                     selectedItem.Models = new ObservableCollection<ItemModel>(newModels);
+                    selectedItem.TakenModels = first.Models.Where(o => o.IsMainTile).Select(o => ItemModel.CopyFast(o, "")).ToList();
                 }
 
                 SelectedPhoto = selectedItem;
@@ -388,6 +393,8 @@ public partial class ImageWatermarkViewModel : ViewModelBase
                 else
                 {
                     //in any other case not selected and IsManual = false
+                    // One shown since the first photo's marks last changed keeps them as laid out on its own picture.
+                    if (item.TakenModels != null && ItemModel.AreItemModelListsIdentical(item.TakenModels, [.. first.Models.Where(o => o.IsMainTile)])) continue;
                     item.Models = new ObservableCollection<ItemModel>(first.Models);
                 }
             }

@@ -218,6 +218,8 @@ namespace WatermarkDesktop.ViewModels
 
             // If the main file's layout differs from newFileName's in its main-tile items, that
             // file is flagged manual so it is no longer overwritten by later syncs.
+            // A video only looked at has its marks laid out on its own picture: where they stand is not compared.
+            if (newFirst != null && ItemModel.AreItemModelListsAlike([.. first!.Models.Where(o => o.IsMainTile)], [.. newFirst.Models.Where(o => o.IsMainTile)])) newFirst = null;
             if (newFirst != null && !newFirst.IsManual && !ItemModel.AreItemModelListsIdentical([.. first!.Models.Where(o => o.IsMainTile)], [.. newFirst!.Models.Where(o => o.IsMainTile)]))
             {
                 newFirst.IsManual = true;
@@ -236,6 +238,7 @@ namespace WatermarkDesktop.ViewModels
                 }
 
                 current.Models = new ObservableCollection<ItemModel>(models);
+                current.TakenModels = first.Models.Where(o => o.IsMainTile).Select(o => ItemModel.CopyFast(o, "")).ToList();
             }
             SelectedPhoto = current;
             SelectedModel = current.Models.FirstOrDefault();
@@ -278,6 +281,8 @@ namespace WatermarkDesktop.ViewModels
                 }
                 else
                 {
+                    // One shown since the main file's marks last changed keeps them as laid out on its own picture.
+                    if (watermark.TakenModels != null && ItemModel.AreItemModelListsIdentical(watermark.TakenModels, [.. mainModel.Models.Where(o => o.IsMainTile)])) continue;
                     watermark.Models = new ObservableCollection<ItemModel>(mainModel.Models);
                 }
             }

@@ -123,6 +123,7 @@ public partial class ImageWatermarkView : UserControl
 
                 var viewModel = this.DataContext as ImageWatermarkViewModel;
                 var movingItems = new List<ItemModel>();
+                viewModel.SelectedPhoto.MarkMovedByHand(viewModel.AllWatermarks.First());
                 if (viewModel.SelectedModel.TileGroup > 0)
                 {
                     movingItems = viewModel.SelectedPhoto.Models.Where(o => o.TileGroup == viewModel.SelectedModel.TileGroup).ToList();
@@ -653,6 +654,7 @@ public partial class ImageWatermarkView : UserControl
     /// </summary>
     private void HandleArrowKey(Key key, ImageWatermarkViewModel vm)
     {
+        if (vm.SelectedModel is not null) vm.SelectedPhoto.MarkMovedByHand(vm.AllWatermarks.First());
 
 
 

@@ -123,6 +123,7 @@ public partial class VideoWatermarkView : UserControl
 
             var viewModel = (this.DataContext as VideoWatermarkViewModel)!;
             var selectedModels = new List<ItemModel>();
+            viewModel.SelectedPhoto.MarkMovedByHand(viewModel.AllWatermarks.First());
 
             // This needs a selected model. PointerPressed sets it through SetSelectedModelCommand
             // before isDragging becomes true.
@@ -670,6 +671,7 @@ public partial class VideoWatermarkView : UserControl
 
     private void HandleArrowKey(Key key, VideoWatermarkViewModel vm)
     {
+        if (vm.SelectedModel is not null) vm.SelectedPhoto.MarkMovedByHand(vm.AllWatermarks.First());
         switch (key)
         {
             // Each step moves by one unit. Up and Left are negative.

@@ -351,6 +351,42 @@ public class ImageWatermarkTests : FolderTests
     }
 
     [AvaloniaFact]
+    public async Task APhotoOnlyLookedAtTakesTheFirstPhotosLaterEditsAndOneWhoseMarkIsMovedKeepsItsOwn()
+    {
+        var (vm, view) = await Editor(MakeImage("land.png", 1200, 800), MakeImage("port.png", 800, 1000), MakeImage("square.png", 1000, 1000), MakeImage("wide.png", 1000, 500));
+        var mark = await AddText(vm, view);
+        mark.Transparency = 1;
+        Named<ComboBox>(view, "TileCombo").SelectedIndex = 1;
+        await Until(() => vm.SelectedPhoto.Models.Count(o => !o.IsMainTile && o.IsTileVisible) > 4, what: "the tiles");
+        await ShowPhoto(vm, view, 1, "port.png");
+        await ShowPhoto(vm, view, 2, "square.png");
+        await Settle();
+        var tile = vm.SelectedPhoto.Models.First(o => !o.IsMainTile && o.IsTileVisible && o.XPos > 100 && o.YPos > 100);
+        var p = Named<Image>(view, "mainImage").TranslatePoint(new Point(tile.XPos + tile.Width / 2, tile.YPos + tile.Height / 2), window)!.Value;
+        window.MouseDown(p, MouseButton.Left);
+        window.MouseMove(p + new Point(-10, -10));
+        window.MouseUp(p + new Point(-10, -10), MouseButton.Left);
+        await ShowPhoto(vm, view, 3, "wide.png");
+        view.Focus();
+        window.KeyPress(Key.Right, RawInputModifiers.None, PhysicalKey.ArrowRight, null);
+        window.KeyRelease(Key.Right, RawInputModifiers.None, PhysicalKey.ArrowRight, null);
+        await ShowPhoto(vm, view, 0, "land.png");
+        await Settle();
+
+        Named<ComboBox>(view, "TileCombo").SelectedIndex = 2;
+        vm.SelectedModel.Color = Colors.Red;
+        await Settle(1500);
+        await SavePng(view);
+
+        bool Red(string name)
+        {
+            using var image = new MagickImage(Path.Combine(outDir, name));
+            return image.Histogram().Keys.Any(c => c is { R: > 180, G: < 100, B: < 100 });
+        }
+        Assert.Equal((true, true, false, false), (Red("land.png"), Red("port.png"), Red("square.png"), Red("wide.png")));
+    }
+
+    [AvaloniaFact]
     public async Task RemovingThePhotoOnScreenShowsTheNextWithTheLayoutAndDropsItsWatermarks()
     {
         var (vm, view) = await Editor(MakeImage("first.png", 600, 400), MakeImage("second.jpg", 400, 600), MakeImage("third.png", 500, 500));

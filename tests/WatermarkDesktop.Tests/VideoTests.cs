@@ -653,6 +653,8 @@ public class VideoTests() : FolderTests("videos")
         List<double> shown;
         using (var picture = SKBitmap.Decode(shot))
             shown = RowStarts(picture, new Rect(image.TranslatePoint(new Point(0, 0), window)!.Value, image.Bounds.Size));
+        // The first video shown again, the portrait keeps its own layout of the same marks.
+        await Show(window, view, 0);
         await RenderMp4(window, view);
 
         using var frame = Frame(Path.Combine(outDir, "tall.mp4"), 0.5);
@@ -667,6 +669,30 @@ public class VideoTests() : FolderTests("videos")
         var (window, view, editor) = await EditorWithText("ONE", MakeVideo("a.mp4", 1), MakeVideo("b.mp4", 1));
         await Show(window, view, 1);
         await AddTextOnFirstAndShowSecond(window, view, editor);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task AVideoOnlyLookedAtStillFollowsTheFirstAndOneWhoseMarkIsMovedKeepsItsOwn()
+    {
+        var (window, view, editor) = await EditorWithText("SYNC", [.. WideAndTall(), MakeVideo("c.mp4", 1), MakeVideo("d.mp4", 1)]);
+        view.FindControl<ComboBox>("tilingBox")!.SelectedIndex = 1;
+        await Until(() => editor.SelectedPhoto.Models.Count(m => m.TileGroup > 0) == 513, what: "tiling");
+        await Show(window, view, 1);
+        await Show(window, view, 2);
+        static bool Inside(ItemModel m) => !m.IsMainTile && m.IsTileVisible && m.XPos > 50 && m.YPos > 50;
+        await Until(() => editor.SelectedPhoto.Models.Any(Inside), what: "the tiles");
+        var tile = editor.SelectedPhoto.Models.First(Inside);
+        var from = view.GetVisualDescendants().OfType<Border>().First(b => b.Name == "border" && b.DataContext == tile).TranslatePoint(new Point(5, 5), window)!.Value;
+        window.MouseDown(from, MouseButton.Left);
+        window.MouseMove(from + new Point(-10, -10));
+        window.MouseUp(from + new Point(-10, -10), MouseButton.Left);
+        await Show(window, view, 3);
+        view.Focus();
+        window.KeyPress(Key.Right, RawInputModifiers.None, PhysicalKey.ArrowRight, null);
+        window.KeyRelease(Key.Right, RawInputModifiers.None, PhysicalKey.ArrowRight, null);
+        await Show(window, view, 0);
+        Assert.Equal([false, true, true], editor.AllWatermarks.Skip(1).Select(o => o.IsManual));
         window.Close();
     }
 
