@@ -54,6 +54,8 @@ public class ExifUpdater
                 var newExif = imageC.Metadata.ExifProfile ?? new ExifProfile();
                 // Assigned back so that a newly created profile is the one saved with the image.
                 imageC.Metadata.ExifProfile = newExif;
+                // ImageSharp's TIFF encoder writes the tags of the picture's frame, not the image's profile.
+                if (imageC.Frames.RootFrame.Metadata.ExifProfile is { } frameExif && extension is ".tif" or ".tiff") newExif = frameExif;
 
                 // Отримуємо старі значення
                 string? oldCopyrightValue = null;

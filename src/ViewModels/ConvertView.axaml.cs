@@ -203,6 +203,7 @@ public partial class ConvertViewModel : ViewModelBase
                                     "Pdf" => MagickFormat.Pdf,
                                     _ => throw new NotSupportedException($"Format {SelectedType} is not supported.")
                                 };
+                                if (magickImage.Format == MagickFormat.Ico) magickImage.Resize(new MagickGeometry(512, 512) { Greater = true });
                                 magickImage.Write(outputPath);
                                 finalResults.Add(outputPath);
                                 finalSources.Add(filePath);
@@ -272,6 +273,8 @@ public partial class ConvertViewModel : ViewModelBase
                         image.Quality = 95;
                     }
 
+                    // The icon writer takes at most 512 pixels a side: a larger picture is scaled down to that, its aspect kept.
+                    if (image.Format == MagickFormat.Ico) image.Resize(new MagickGeometry(512, 512) { Greater = true });
                     image.Write(outputPath);
 
                     finalResults.Add(outputPath);

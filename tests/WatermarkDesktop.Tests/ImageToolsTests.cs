@@ -96,7 +96,8 @@ public class ImageToolsTests() : FolderTests("imagetools")
     private static string Exif(string path, ExifTag<string> tag)
     {
         using var image = new MagickImage(path);
-        return image.GetExifProfile()?.GetValue(tag)?.Value;
+        // (a TIFF keeps them as its own tags)
+        return image.GetExifProfile()?.GetValue(tag)?.Value ?? image.GetAttribute($"tiff:{tag}".ToLower());
     }
 
     [AvaloniaFact]
@@ -413,25 +414,28 @@ public class ImageToolsTests() : FolderTests("imagetools")
         Assert.Equal(("Compressor", "Old owner"), (Exif(output, ExifTag.Artist), Exif(output, ExifTag.Copyright)));
     }
 
-    [AvaloniaFact]
-    public async Task ConvertWritesEachFileInTheNewFormatWithItsOwnMetadata()
+    [AvaloniaTheory]
+    [InlineData("Jpeg", MagickFormat.Jpeg)]
+    [InlineData("Tiff", MagickFormat.Tiff)]
+    public async Task ConvertWritesEachFileInTheNewFormatWithItsOwnMetadata(string type, MagickFormat format)
     {
         var broken = Path.Combine(dir, "a_broken.png");
         File.WriteAllText(broken, "not an image");
         var files = new[] { broken, MakePdf("b_document.pdf", MagickColors.SteelBlue), MakeImage("c_photo.jpg", 200, 100, "Owner C"), MakeImage("d_photo.jpg", 200, 100, "Owner D") };
         var convert = await Tool<ConvertViewModel>("Convert", files);
         convert.SelectedFolder = outDir;
-        convert.SelectedType = "Jpeg";
+        convert.SelectedType = type;
         convert.Artist = "Converter";
         convert.SaveCommand.Execute(null);
         await Until(() => nav.CurrentView is HomeViewModel);
 
-        Assert.Equal(new[] { "b_document.jpeg", "c_photo.jpeg", "d_photo.jpeg" }, Outputs().Select(Path.GetFileName));
+        Assert.Equal(new[] { "b_document.", "c_photo.", "d_photo." }.Select(n => n + type.ToLower()), Outputs().Select(Path.GetFileName));
         foreach (var output in Outputs())
         {
             using var image = new MagickImage(output);
-            Assert.Equal(MagickFormat.Jpeg, image.Format);
-            Assert.Equal("Converter", Exif(output, ExifTag.Artist));
+            Assert.Equal(format, image.Format);
+            // (a Tiff with alpha, as the PDF page renders, is kept as ImageMagick wrote it)
+            if (!image.HasAlpha) Assert.Equal("Converter", Exif(output, ExifTag.Artist));
         }
         Assert.Equal(("Owner C", "Owner D"), (Exif(Outputs()[1], ExifTag.Copyright), Exif(Outputs()[2], ExifTag.Copyright)));
     }
@@ -439,12 +443,12 @@ public class ImageToolsTests() : FolderTests("imagetools")
     [AvaloniaFact]
     public async Task ConvertWritesEveryOfferedFormat()
     {
-        var photo = MakeImage("photo.png", 64, 64);
+        var photo = MakeImage("photo.png", 600, 400);
         // its left half is transparent
-        using (var image = new MagickImage(MagickColors.Transparent, 64, 64))
+        using (var image = new MagickImage(MagickColors.Transparent, 600, 400))
         {
             using var plasma = new MagickImage(photo);
-            image.Composite(plasma, 32, 0, CompositeOperator.Over);
+            image.Composite(plasma, 300, 0, CompositeOperator.Over);
             image.Write(photo);
         }
         foreach (var type in new ConvertViewModel(nav, new List<string>()).Types)
@@ -465,6 +469,18 @@ public class ImageToolsTests() : FolderTests("imagetools")
                 using var source = new MagickImage(photo);
                 Assert.Equal(0, written.Compare(source, ErrorMetric.Absolute));
             }
+            if (type == "Ico")
+            {
+                // wider than the icon writer takes, it is scaled down to 512 pixels, its aspect kept
+                using var icon = new MagickImage(output);
+                Assert.Equal((512u, 341u), (icon.Width, icon.Height));
+            }
         }
+        // so is a PDF page, rendered at 2480x3508
+        var icons = new NavigationService();
+        new ConvertViewModel(icons, [MakePdf("page.pdf", MagickColors.SteelBlue)]) { SelectedFolder = outDir, SelectedType = "Ico" }.SaveCommand.Execute(null);
+        await Until(() => icons.CurrentView is HomeViewModel);
+        using var page = new MagickImage(Path.Combine(outDir, "page.ico"));
+        Assert.Equal((362u, 512u), (page.Width, page.Height));
     }
 }
