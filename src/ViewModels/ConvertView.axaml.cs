@@ -203,7 +203,7 @@ public partial class ConvertViewModel : ViewModelBase
                                     "Pdf" => MagickFormat.Pdf,
                                     _ => throw new NotSupportedException($"Format {SelectedType} is not supported.")
                                 };
-                                if (magickImage.Format == MagickFormat.Ico) magickImage.Resize(new MagickGeometry(512, 512) { Greater = true });
+                                if (magickImage.Format == MagickFormat.Ico) magickImage.Resize(new MagickGeometry(256, 256) { Greater = true });
                                 magickImage.Write(outputPath);
                                 finalResults.Add(outputPath);
                                 finalSources.Add(filePath);
@@ -273,8 +273,9 @@ public partial class ConvertViewModel : ViewModelBase
                         image.Quality = 95;
                     }
 
-                    // The icon writer takes at most 512 pixels a side: a larger picture is scaled down to that, its aspect kept.
-                    if (image.Format == MagickFormat.Ico) image.Resize(new MagickGeometry(512, 512) { Greater = true });
+                    // An icon holds at most 256 pixels a side (a byte each in its directory; readers refuse a larger one, the
+                    // icon writer one over 512): a larger picture is scaled down to that, its aspect kept.
+                    if (image.Format == MagickFormat.Ico) image.Resize(new MagickGeometry(256, 256) { Greater = true });
                     image.Write(outputPath);
 
                     finalResults.Add(outputPath);

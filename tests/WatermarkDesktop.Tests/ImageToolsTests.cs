@@ -471,9 +471,9 @@ public class ImageToolsTests() : FolderTests("imagetools")
             }
             if (type == "Ico")
             {
-                // wider than the icon writer takes, it is scaled down to 512 pixels, its aspect kept
+                // wider than an icon holds, it is scaled down to 256 pixels, its aspect kept
                 using var icon = new MagickImage(output);
-                Assert.Equal((512u, 341u), (icon.Width, icon.Height));
+                Assert.Equal((256u, 171u), (icon.Width, icon.Height));
             }
         }
         // so is a PDF page, rendered at 2480x3508
@@ -481,6 +481,6 @@ public class ImageToolsTests() : FolderTests("imagetools")
         new ConvertViewModel(icons, [MakePdf("page.pdf", MagickColors.SteelBlue)]) { SelectedFolder = outDir, SelectedType = "Ico" }.SaveCommand.Execute(null);
         await Until(() => icons.CurrentView is HomeViewModel);
         using var page = new MagickImage(Path.Combine(outDir, "page.ico"));
-        Assert.Equal((362u, 512u), (page.Width, page.Height));
+        Assert.Equal((181u, 256u), (page.Width, page.Height));
     }
 }
