@@ -216,10 +216,10 @@ namespace WatermarkDesktop.ViewModels
                 return;
             }
 
-            // If the main file's layout differs from newFileName's in its main-tile items, that
-            // file is flagged manual so it is no longer overwritten by later syncs.
             // A video only looked at has its marks laid out on its own picture: where they stand is not compared.
             if (newFirst != null && ItemModel.AreItemModelListsAlike([.. first!.Models.Where(o => o.IsMainTile)], [.. newFirst.Models.Where(o => o.IsMainTile)])) newFirst = null;
+            // If the main file's layout differs from newFileName's in its main-tile items, that
+            // file is flagged manual so it is no longer overwritten by later syncs.
             if (newFirst != null && !newFirst.IsManual && !ItemModel.AreItemModelListsIdentical([.. first!.Models.Where(o => o.IsMainTile)], [.. newFirst!.Models.Where(o => o.IsMainTile)]))
             {
                 newFirst.IsManual = true;
