@@ -680,6 +680,9 @@ public partial class VideoWatermarkView : UserControl
             case Key.Left: vm.MoveXCommand.Execute(-1); break;
             case Key.Right: vm.MoveXCommand.Execute(1); break;
         }
+        // A nudge is kept as a drag's release keeps it: its place becomes the borders that a card
+        // press, the sync and the save read.
+        SaveSize();
     }
 
     private async void Grid_PointerPressed_3(object? sender, PointerPressedEventArgs e)

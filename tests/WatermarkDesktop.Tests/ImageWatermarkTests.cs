@@ -243,6 +243,11 @@ public class ImageWatermarkTests : FolderTests
     {
         var (vm, view) = await Editor(MakeImage("first.png", 600, 400), MakeImage("second.jpg", 400, 600));
         var mark = await AddText(vm, view);
+        view.Focus();
+        window.KeyPress(Key.Right, RawInputModifiers.None, PhysicalKey.ArrowRight, null);
+        await Settle(200);
+        window.KeyRelease(Key.Right, RawInputModifiers.None, PhysicalKey.ArrowRight, null);
+        var nudged = mark.XPos;
         await ShowPhoto(vm, view, 1, "second.jpg");
         var copy = Assert.Single(vm.SelectedPhoto.Models);
         Assert.NotSame(mark, copy);
@@ -252,6 +257,8 @@ public class ImageWatermarkTests : FolderTests
         await ShowPhoto(vm, view, 0, "first.png");
         Assert.True(vm.AllWatermarks[1].IsManual);
         Assert.Equal("Sample", vm.SelectedPhoto.Models.Single().Text);
+        // the first photo's mark, nudged with the arrow keys, stands where the nudge left it
+        Assert.Equal(nudged, vm.SelectedPhoto.Models.Single().XPos, 0.5);
 
         view.GetVisualDescendants().OfType<TextBox>().Single(t => t.Watermark == "File name").Text = "sec";
         await Settle(200);

@@ -727,6 +727,11 @@ public class VideoTests() : FolderTests("videos")
         window.MouseMove(from + new Point(1000, 1000));
         window.MouseUp(from + new Point(1000, 1000), MouseButton.Left);
         await Until(() => corner.VAlignment == VerticalWatermarkAlignment.Bottom && corner.HAlignment == HorizontalWatermarkAlignment.Right, what: "the corner");
+        // then nudged left with the arrow keys
+        view.Focus();
+        window.KeyPress(Key.Left, RawInputModifiers.None, PhysicalKey.ArrowLeft, null);
+        for (var end = DateTime.Now.AddMilliseconds(200); DateTime.Now < end; await Task.Delay(20)) Dispatcher.UIThread.RunJobs();
+        window.KeyRelease(Key.Left, RawInputModifiers.None, PhysicalKey.ArrowLeft, null);
         var before = (Math.Round(corner.XPos), Math.Round(corner.YPos));
         await Show(window, view, 1);
         await Show(window, view, 0);
