@@ -309,6 +309,9 @@ public partial class CropViewModel : ViewModelBase
         // First throws if the photo is no longer in FilePaths, and the lookup for its CropModel
         // below throws the same way. A picture whose model is still being built cannot be removed
         // yet.
+        // So the photo stays in both lists, with no exception, until its model is there.
+        if (!CropModels.Any(p => p.Path == photo.FilePath))
+            return;
         var photoIndex = FilePaths.First(p => p.FilePath == photo.FilePath);
         FilePaths.Remove(photoIndex);
         LeftFilePaths.Remove(photoIndex);
@@ -320,6 +323,8 @@ public partial class CropViewModel : ViewModelBase
         CropModels.Remove(photoPath);
         // With no pictures left, MainPath becomes null.
         MainPath = LeftFilePaths.FirstOrDefault()?.FilePath!;
+        // The photo now shown gets its model selected, so the ratio, circle and corner buttons act on it.
+        SelectedModel = CropModels.FirstOrDefault(p => p.Path == MainPath)!;
 
     }
 

@@ -152,6 +152,8 @@ namespace WatermarkDesktop.ViewModels
 
             Width = 800.ToString();
             WidthValue = 800;
+            // The height box shows the 800 that HeightValue passes on, as the width box does.
+            Height = 800.ToString();
         }
 
         /// <summary>

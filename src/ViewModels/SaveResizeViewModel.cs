@@ -117,6 +117,13 @@ namespace WatermarkDesktop.ViewModels
                 // The work runs off the UI thread so the window stays responsive while the files
                 // are processed.
                 await Task.Run(() => ProcessResizeAsync());
+                // A file that was not read or written leaves Progress below Max: the user is told,
+                // and the screen stays instead of going home as if every file were saved.
+                if (Progress < Max)
+                {
+                    Libraries.MessengerBox.Show($"{Max - Progress} of {Max} files could not be saved.", "Error");
+                    return;
+                }
 
                 // The one second pause leaves the full progress bar visible before the screen
                 // navigates home.
@@ -251,13 +258,17 @@ namespace WatermarkDesktop.ViewModels
                         if (File.Exists(targetPath))
                             targetPath = Path.Combine(SelectedFolder, baseName + "_resized." + ext);
 
-                        ImageConverter.ConvertFromPng(outTempPath, targetPath, ext, new ImageConverter.ConvertOptions
+                        // ConvertFromPng returns null for a file it could not write; it is not counted.
+                        string written =
+                            ImageConverter.ConvertFromPng(outTempPath, targetPath, ext, new ImageConverter.ConvertOptions
                         {
                             Quality = finalQuality,
                             Copyright = finalCopyright,
                             Artist = finalArtist,
                             Software = ""
                         });
+                        if (written == null)
+                            continue;
                         
                         // Progress is bound to the UI, so it is changed on the UI thread. This
                         // method itself runs on a pool thread.

@@ -72,7 +72,9 @@ public partial class CropView : UserControl
                 double newHeight = Math.Max(50, _startHeight + delta.Y);
 
                 // Keep the aspect ratio while staying within the parent's bounds
-                if (vm.SelectedModel.Thicknesses.Take(8).Any(t => t == true) || isShift || vm.SelectedModel.IsCircle || vm.SelectedModel.IsKeep)
+                // (the first nine presets are ratios, 1:1 to 10:16)
+                bool keepRatio = vm.SelectedModel.Thicknesses.Take(9).Any(t => t == true) || isShift || vm.SelectedModel.IsCircle || vm.SelectedModel.IsKeep;
+                if (keepRatio)
                 {
                     // The ratio is taken from the size at press time, so it stays fixed for the
                     // whole drag.
@@ -120,14 +122,17 @@ public partial class CropView : UserControl
                 if (double.IsNaN(rectTop)) rectTop = 0;
 
                 // Ensure the scaled rectangle doesn't go outside the parent's bounds
+                // (a kept ratio shrinks the other side with it)
                 if (rectLeft + newWidth > mainImage.Bounds.Width)
                 {
                     newWidth = mainImage.Bounds.Width - rectLeft;
+                    if (keepRatio) newHeight = newWidth * _startHeight / _startWidth;
                 }
 
                 if (rectTop + newHeight > mainImage.Bounds.Height)
                 {
                     newHeight = mainImage.Bounds.Height - rectTop;
+                    if (keepRatio) newWidth = newHeight * _startWidth / _startHeight;
                 }
 
                 // Update the dimensions

@@ -203,6 +203,21 @@ public class ImageToolsTests() : FolderTests("imagetools")
                 Assert.Equal((w, h), (m.WantedWidth, m.WantedHeight));
         }
 
+        // A ratio preset, 10:16 too, holds while the corner is pulled, also when the frame, moved to the photo's right
+        // edge, is pulled past it.
+        var handle = view.FindControl<Border>("ResizeHandleCorner")!;
+        Click(window, Button(view, "10:16"));
+        await Task.Delay(200);
+        Dispatcher.UIThread.RunJobs();
+        var start = handle.TranslatePoint(new Point(8, 8), window)!.Value;
+        Drag(window, start, start - new Vector(100, 20));
+        Assert.Equal(10d / 16d, crop.SelectedModel.CropWidth / crop.SelectedModel.CropHeight, 0.01);
+        var inside = frame.TranslatePoint(new Point(20, 20), window)!.Value;
+        Drag(window, inside, inside + new Vector(2000, 0));
+        start = handle.TranslatePoint(new Point(8, 8), window)!.Value;
+        Drag(window, start, start + new Vector(300, 300));
+        Assert.Equal(10d / 16d, crop.SelectedModel.CropWidth / crop.SelectedModel.CropHeight, 0.01);
+
         var custom = view.GetVisualDescendants().OfType<TextBox>().Single(t => t.PlaceholderText == "16:9 or 800x600");
         custom.Text = "5:4";
         await Task.Delay(200);
@@ -223,8 +238,7 @@ public class ImageToolsTests() : FolderTests("imagetools")
         Assert.Equal((2400d, 2000d), (crop.SelectedModel.CropWidth, crop.SelectedModel.CropHeight));
         view.Focus();
         window.KeyPress(Key.LeftShift, RawInputModifiers.Shift, PhysicalKey.ShiftLeft, null);
-        var handle = view.FindControl<Border>("ResizeHandleCorner")!;
-        var start = handle.TranslatePoint(new Point(8, 8), window)!.Value;
+        start = handle.TranslatePoint(new Point(8, 8), window)!.Value;
         Drag(window, start, start - new Vector(200, 20), RawInputModifiers.Shift);
         Assert.True(crop.SelectedModel.CropWidth < 2000);
         Assert.Equal(2400d / 2000d, crop.SelectedModel.CropWidth / crop.SelectedModel.CropHeight, 1);
@@ -301,6 +315,10 @@ public class ImageToolsTests() : FolderTests("imagetools")
         var a = MakeImage("alpha.png", 400, 400);
         var b = MakeImage("beta.png", 800, 400);
         var crop = await Tool<CropViewModel>("Crop", a, b);
+        // A photo whose crop model is still being built stays in both lists until it is there.
+        Assert.Empty(crop.CropModels);
+        await crop.RemovePhotoCommand.ExecuteAsync(crop.FilePaths[1]);
+        Assert.Equal((2, 2), (crop.FilePaths.Count, crop.LeftFilePaths.Count));
         var (window, view) = Show(crop);
         await Until(() => crop.CropModels.Count == 2 && crop.SelectedModel != null);
 
@@ -318,6 +336,10 @@ public class ImageToolsTests() : FolderTests("imagetools")
         await crop.RemovePhotoCommand.ExecuteAsync(crop.FilePaths.Single(p => p.FilePath == b));
         Assert.Equal(new[] { a }, crop.FilePaths.Select(p => p.FilePath));
         Assert.Equal(a, crop.MainPath);
+        // the ratio buttons act on the photo shown now
+        Click(window, Button(view, "16:9"));
+        await Until(() => crop.SelectedModel.IsSet);
+        Assert.Equal((a, 1.78), (crop.SelectedModel.Path, Math.Round(crop.SelectedModel.CropWidth / crop.SelectedModel.CropHeight, 2)));
 
         Click(window, Button(view, "Clear all"));
         Assert.IsType<ImageSelectionViewModel>(nav.CurrentView);
@@ -347,6 +369,8 @@ public class ImageToolsTests() : FolderTests("imagetools")
     {
         var photo = MakeImage("photo.jpg", 1000, 500, "Old owner");
         var resize = await Tool<ResizeViewModel>("Resize", photo);
+        // the height box shows the height that is passed on
+        Assert.Equal(resize.HeightValue.ToString(), resize.Height);
         resize.SelectedType = "Exact width";
         resize.Width = "400";
         await resize.GoToResizeCommand.ExecuteAsync(null);
@@ -379,6 +403,26 @@ public class ImageToolsTests() : FolderTests("imagetools")
         using var output = new MagickImage(Assert.Single(Outputs()));
         Assert.Equal(("photo.Png", MagickFormat.Png), (Path.GetFileName(output.FileName), output.Format));
         Assert.Equal((expectedWidth, expectedHeight), (output.Width, output.Height));
+    }
+
+    [AvaloniaFact]
+    public async Task AResizeThatCannotWriteAFileSaysSoAndStaysOnItsScreen()
+    {
+        var broken = Path.Combine(dir, "broken.png");
+        File.WriteAllText(broken, "not an image");
+        var photo = MakeImage("photo.png", 1000, 500);
+        // one file not read, then one the icon writer refuses (600 pixels wide, more than an icon holds)
+        foreach (var (files, type, written) in new[] { (new List<string> { broken, photo }, "Png", 1), (new List<string> { photo }, "Ico", 0) })
+        {
+            var save = new SaveResizeViewModel(nav, files, 600, 300, 100, "Exact width") { SelectedFolder = outDir, SelectedType = type };
+            nav.Navigate(save);
+            save.SaveCommand.Execute(null);
+            await Until(() => save.ButtonName == "Save");
+            Assert.Equal(written, save.Progress);
+            Assert.Same(save, nav.CurrentView);
+        }
+        using var output = new MagickImage(Path.Combine(outDir, "photo.Png"));
+        Assert.Equal((600u, 300u), (output.Width, output.Height));
     }
 
     [AvaloniaFact]
