@@ -145,6 +145,9 @@ namespace WatermarkDesktop.ViewModels
                     ButtonName = "Save";
                     IsButtonEnabled = true;
                     ProgressVisibility = false;
+                    // (the fields come back for another try, when a failed file keeps the screen)
+                    ShowArtist = true;
+                    ShowMetadata = true;
                 });
             }
         }

@@ -420,6 +420,7 @@ public class ImageToolsTests() : FolderTests("imagetools")
             await Until(() => save.ButtonName == "Save");
             Assert.Equal(written, save.Progress);
             Assert.Same(save, nav.CurrentView);
+            Assert.True(save.ShowArtist && save.ShowMetadata);
         }
         using var output = new MagickImage(Path.Combine(outDir, "photo.Png"));
         Assert.Equal((600u, 300u), (output.Width, output.Height));
