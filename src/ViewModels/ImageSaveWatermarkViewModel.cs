@@ -600,6 +600,10 @@ namespace WatermarkDesktop.ViewModels
         {
             try
             {
+                // Without a target folder, nothing is processed and the UI is left as it is.
+                if (string.IsNullOrEmpty(SelectedFolder))
+                    return;
+
                 await Dispatcher.UIThread.InvokeAsync(() =>
                 {
                     ButtonName = "Running...";
@@ -1236,8 +1240,6 @@ namespace WatermarkDesktop.ViewModels
                 streamWriter.Write(json);
 
             }
-
-            _navigationService.Navigate(new MainViewModel(_navigationService));
         }
 
         [RelayCommand]

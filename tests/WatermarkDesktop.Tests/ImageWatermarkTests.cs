@@ -481,6 +481,34 @@ public class ImageWatermarkTests : FolderTests
     }
 
     [AvaloniaFact]
+    public async Task TheSaveWaitsForAFolderAndGoesHomeOnce()
+    {
+        var (vm, view) = await Editor(MakeImage("nofolder.png", 300, 200));
+        await AddText(vm, view);
+        Click(Button(view, "Export"));
+        await Until(() => nav.CurrentView is ImageSaveWatermarkViewModel, what: "the save screen");
+        var save = (ImageSaveWatermarkViewModel)nav.CurrentView;
+        await Settle();
+        var apply = window.GetVisualDescendants().OfType<TextBlock>().First(t => t.Text == "Apply watermarks").FindAncestorOfType<Border>()!;
+
+        // no folder picked: nothing is written (the paths would start at the file system's root) and the screen stays
+        Click(apply);
+        await Settle(1500);
+        Assert.Same(save, nav.CurrentView);
+        Assert.Empty(Directory.GetFiles("/", "nofolder*"));
+
+        // a folder and no format: the photo keeps its own; the main screen comes once, from the UI thread
+        var homes = new List<bool>();
+        nav.PropertyChanged += (_, _) => homes.Add(Dispatcher.UIThread.CheckAccess());
+        save.SelectedFolder = outDir;
+        Click(apply);
+        await Until(() => nav.CurrentView is MainViewModel, 60000, "the save");
+        await Settle(1500);
+        Assert.Equal(new[] { "nofolder.png" }, Directory.GetFiles(outDir).Select(Path.GetFileName));
+        Assert.Equal(new[] { true }, homes);
+    }
+
+    [AvaloniaFact]
     public async Task TrialKeepsTheLastThreeSavedTemplatesAndTheFormatFollowsTheChoice()
     {
         var png = MakeImage("a.png", 200, 100);
