@@ -216,6 +216,9 @@ namespace WatermarkDesktop.ViewModels
         [RelayCommand]
         private async Task OpenEditPopup()
         {
+            // With no mark selected there is no text to edit.
+            if (SelectedModel is null)
+                return;
             if (SelectedModel.IsImage)
                 return;
             IsEditOpen = !IsEditOpen;

@@ -212,7 +212,7 @@ public partial class ImageWatermarkViewModel : ViewModelBase
         private void StartThumbnailLoader()
         {
                 // This runs off the UI thread until _thumbCts is cancelled. It picks one photo
-                // without an ImageSource at a time and polls every 50 ms when none is left.
+                // without a thumbnail at a time and polls every 50 ms when none is left.
                 _ = Task.Run(async () =>
                 {
                     while (!_thumbCts.IsCancellationRequested)
@@ -224,7 +224,7 @@ public partial class ImageWatermarkViewModel : ViewModelBase
                         await _loaderSemaphore.WaitAsync();
                         try
                         {
-                            file = FilePaths.FirstOrDefault(x => x.ImageSource == null);
+                            file = FilePaths.FirstOrDefault(x => x.CachedFilePath == null);
                         }
                         finally
                         {
@@ -238,8 +238,9 @@ public partial class ImageWatermarkViewModel : ViewModelBase
                         }
 
                         // Thumbnails are requested at 192 with 50 as the second setting. A null
-                        // result means the photo is tried again on the next pass.
+                        // result shows the photo's own file instead, so the loop goes on to the next.
                         var bitmap = SelectedImagesViewModel.EnsureThumbnail(file.FilePath, 192, 50);
+                        bitmap ??= file.FilePath;
                         if (bitmap is { })
                         {
                             var leftItem = LeftFilePaths.FirstOrDefault(x => x.FilePath == file.FilePath);

@@ -165,6 +165,9 @@ public class ImageWatermarkTests : FolderTests
         Click(Button(view, "Delete watermark"));
         await Settle(200);
         Assert.Empty(vm.SelectedPhoto.Models);
+        // with no mark selected there is nothing to edit
+        await vm.OpenEditPopupCommand.ExecuteAsync(null);
+        Assert.False(vm.IsEditOpen);
     }
 
     [AvaloniaFact]
