@@ -71,7 +71,7 @@ public partial class ImageWatermarkViewModel : ViewModelBase
                 else {
                     item.XPos = imageInfo.XPos + imageInfo.Width - item.XBorder * imageInfo.Width - item.Width;
                 }
-                if (item.VAlignment == VerticalWatermarkAlignment.Top || item.VAlignment == VerticalWatermarkAlignment.Center) {
+                if (item.VAlignment == VerticalWatermarkAlignment.Top) {
                     item.YPos = imageInfo.YPos + item.YBorder * imageInfo.Height;
                 }
                 else if (item.VAlignment == VerticalWatermarkAlignment.Center) {
@@ -96,7 +96,7 @@ public partial class ImageWatermarkViewModel : ViewModelBase
                 else {
                     item.XPos = imageInfo.XPos + imageInfo.Width - item.XBorder * imageInfo.Width - item.Width;
                 }
-                if (item.VAlignment == VerticalWatermarkAlignment.Top || item.VAlignment == VerticalWatermarkAlignment.Center) {
+                if (item.VAlignment == VerticalWatermarkAlignment.Top) {
                     item.YPos = imageInfo.YPos + item.YBorder * imageInfo.Height;
                 }
                 else if (item.VAlignment == VerticalWatermarkAlignment.Center) {

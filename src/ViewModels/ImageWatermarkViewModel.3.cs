@@ -141,7 +141,7 @@ public partial class ImageWatermarkViewModel : ViewModelBase
                 {
                     item.XPos = info.XPos + info.Width - (item.XBorder) * info.Width - item.Width;
                 }
-                if (item.VAlignment == VerticalWatermarkAlignment.Top || item.VAlignment == VerticalWatermarkAlignment.Center)
+                if (item.VAlignment == VerticalWatermarkAlignment.Top)
                 {
                     item.YPos = info.YPos + (item.YBorder) * info.Height;
                 }

@@ -225,6 +225,10 @@ public class ImageWatermarkTests : FolderTests
         var cards = Named<ItemsControl>(view, "StartTemplatesList").GetVisualDescendants().OfType<Border>().Where(b => b.Width == 175).ToList();
         Assert.Equal(vm.StartTemplates.Count, cards.Count);
         Assert.True(cards.Count >= 4);
+        // a vertically centred mark stands in the middle of its 100 high card (its height is measured once drawn)
+        var centred = vm.StartTemplates[2].Single(m => m.Text == "PREVIEW");
+        Assert.Equal(VerticalWatermarkAlignment.Center, centred.VAlignment);
+        Assert.Equal(50, centred.YPos + centred.Height / 2, tolerance: 2.5);
 
         Click(cards[0]);
         await Until(() => vm.SelectedPhoto.Models.Any(m => m.Text == "© Your Name" && m.IsTileVisible), what: "the template");
@@ -239,6 +243,10 @@ public class ImageWatermarkTests : FolderTests
         var popupCards = Named<ItemsControl>(view, "TemplatesList").GetVisualDescendants().OfType<Border>().Where(b => b.Width == 175).ToList();
         Click(popupCards[2]);
         await Until(() => vm.SelectedPhoto.Models.Any(m => m.Text == "PREVIEW"), what: "the popup template");
+        // its vertically centred mark stands about the photo's middle, where the save draws it
+        await Settle(2500);
+        var preview = vm.SelectedPhoto.Models.Single(m => m.Text == "PREVIEW");
+        Assert.Equal(image.Bounds.Height / 2, preview.YPos + preview.Height / 2, tolerance: image.Bounds.Height / 20);
     }
 
     [AvaloniaFact]
