@@ -165,6 +165,9 @@ public class ImageWatermarkTests : FolderTests
         Click(Button(view, "Delete watermark"));
         await Settle(200);
         Assert.Empty(vm.SelectedPhoto.Models);
+        // with no mark selected there is nothing to edit
+        await vm.OpenEditPopupCommand.ExecuteAsync(null);
+        Assert.False(vm.IsEditOpen);
     }
 
     [AvaloniaFact]
@@ -222,6 +225,10 @@ public class ImageWatermarkTests : FolderTests
         var cards = Named<ItemsControl>(view, "StartTemplatesList").GetVisualDescendants().OfType<Border>().Where(b => b.Width == 175).ToList();
         Assert.Equal(vm.StartTemplates.Count, cards.Count);
         Assert.True(cards.Count >= 4);
+        // a vertically centred mark stands in the middle of its 100 high card (its height is measured once drawn)
+        var centred = vm.StartTemplates[2].Single(m => m.Text == "PREVIEW");
+        Assert.Equal(VerticalWatermarkAlignment.Center, centred.VAlignment);
+        Assert.Equal(50, centred.YPos + centred.Height / 2, tolerance: 2.5);
 
         Click(cards[0]);
         await Until(() => vm.SelectedPhoto.Models.Any(m => m.Text == "© Your Name" && m.IsTileVisible), what: "the template");
@@ -236,6 +243,10 @@ public class ImageWatermarkTests : FolderTests
         var popupCards = Named<ItemsControl>(view, "TemplatesList").GetVisualDescendants().OfType<Border>().Where(b => b.Width == 175).ToList();
         Click(popupCards[2]);
         await Until(() => vm.SelectedPhoto.Models.Any(m => m.Text == "PREVIEW"), what: "the popup template");
+        // its vertically centred mark stands about the photo's middle, where the save draws it
+        await Settle(2500);
+        var preview = vm.SelectedPhoto.Models.Single(m => m.Text == "PREVIEW");
+        Assert.Equal(image.Bounds.Height / 2, preview.YPos + preview.Height / 2, tolerance: image.Bounds.Height / 20);
     }
 
     [AvaloniaFact]
@@ -478,6 +489,34 @@ public class ImageWatermarkTests : FolderTests
         _ = new HomeViewModel(nav);
         var template = Assert.Single(Singleton.FullSavedTemplates);
         Assert.Equal("MARK", Assert.Single(template).Text);
+    }
+
+    [AvaloniaFact]
+    public async Task TheSaveWaitsForAFolderAndGoesHomeOnce()
+    {
+        var (vm, view) = await Editor(MakeImage("nofolder.png", 300, 200));
+        await AddText(vm, view);
+        Click(Button(view, "Export"));
+        await Until(() => nav.CurrentView is ImageSaveWatermarkViewModel, what: "the save screen");
+        var save = (ImageSaveWatermarkViewModel)nav.CurrentView;
+        await Settle();
+        var apply = window.GetVisualDescendants().OfType<TextBlock>().First(t => t.Text == "Apply watermarks").FindAncestorOfType<Border>()!;
+
+        // no folder picked: nothing is written (the paths would start at the file system's root) and the screen stays
+        Click(apply);
+        await Settle(1500);
+        Assert.Same(save, nav.CurrentView);
+        Assert.Empty(Directory.GetFiles("/", "nofolder*"));
+
+        // a folder and no format: the photo keeps its own; the main screen comes once, from the UI thread
+        var homes = new List<bool>();
+        nav.PropertyChanged += (_, _) => homes.Add(Dispatcher.UIThread.CheckAccess());
+        save.SelectedFolder = outDir;
+        Click(apply);
+        await Until(() => nav.CurrentView is MainViewModel, 60000, "the save");
+        await Settle(1500);
+        Assert.Equal(new[] { "nofolder.png" }, Directory.GetFiles(outDir).Select(Path.GetFileName));
+        Assert.Equal(new[] { true }, homes);
     }
 
     [AvaloniaFact]
