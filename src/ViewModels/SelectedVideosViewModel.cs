@@ -111,6 +111,7 @@ public partial class SelectedVideosViewModel : ViewModelBase
                 // Looks the item up in VisibleFilePaths, so a file removed before its turn comes
                 // yields null here.
                 var item = VisibleFilePaths.FirstOrDefault(x => x.FilePath == file);
+                if (item == null) return;
                 if (item.CachedFilePath == null)
                 {
                     var data = await FFmpegHelper.ExtractPreviewImageToMemoryFast(file);
@@ -159,6 +160,8 @@ public partial class SelectedVideosViewModel : ViewModelBase
             var visibleItem = VisibleFilePaths[i];
 
             var data = await FFmpegHelper.ExtractPreviewImageToMemoryFast(item.FilePath);
+            // A video with no frame to take keeps no preview, and the rest of the range still gets theirs.
+            if (data == null) continue;
 
             var tempFile = AppPaths.TempFile(Path.GetFileName(item.FilePath) + ".jpg");
             File.WriteAllBytes(tempFile, data);

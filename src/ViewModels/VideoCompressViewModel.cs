@@ -84,7 +84,7 @@ public partial class VideoCompressViewModel : ViewModelBase
                     ProgressPercent = Math.Clamp(Math.Round(Singleton.Progress, 2), 0d, 100d);
                 });
                 // Polls every half second, which bounds how often the UI thread is interrupted.
-                await Task.Delay(500);
+                await Task.Delay(500, token);
             }
         }
         catch
@@ -142,6 +142,9 @@ public partial class VideoCompressViewModel : ViewModelBase
         foreach (var file in _files)
         {
             var ffmpeg = FFmpegLocator.FFmpeg;
+            // The poller is handed this file's own token, cancelled once the file is done.
+            using var poll = new CancellationTokenSource();
+            _cts = poll.Token;
             try
             {
                 // Started without await so it runs alongside the encode below. It is started again
@@ -181,7 +184,7 @@ public partial class VideoCompressViewModel : ViewModelBase
             catch (Exception ex)
             {
             }
-           
+            poll.Cancel();
         }
     }
     /// <summary>

@@ -172,6 +172,8 @@ public partial class VideoConvertViewModel : ViewModelBase
                 IsWorking = false;
                 ProgressVisibility = false;
             });
+            // The last file's poll loop stops with the batch.
+            _cts.Cancel();
         }
     }
 
@@ -196,7 +198,7 @@ public partial class VideoConvertViewModel : ViewModelBase
 
                 _cts = new CancellationTokenSource();
                 // Not awaited on purpose; the poll loop runs alongside the conversion until the
-                // next file or nothing cancels it.
+                // next file or the end of the batch cancels it.
                 ProcessFileAsync(_cts.Token);
 
                 // An empty SelectedType falls back to the source file's own extension,

@@ -28,6 +28,7 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using WatermarkDesktop.Interfaces;
+using WatermarkDesktop.Libraries;
 using WatermarkDesktop.Models;
 using WatermarkDesktop.Services;
 using ImageMagick;
@@ -752,8 +753,16 @@ namespace WatermarkDesktop.ViewModels
 					_navigationService.Navigate(new MainViewModel(_navigationService));
 				});
 			}
-			catch (Exception)
+			catch (Exception ex)
 			{
+				// The screen is given back and the failure shown, so the user can try again or leave.
+				await Dispatcher.UIThread.InvokeAsync(() =>
+				{
+					ButtonName = "Apply watermarks";
+					IsButtonEnabled = true;
+					IsWorking = false;
+				});
+				MessengerBox.Show(ex.Message, "Error");
 			}
 		}
 
@@ -779,6 +788,9 @@ namespace WatermarkDesktop.ViewModels
 				ProgressPercent = 0;
 				// The overlay is drawn on the UI thread: the marks' gradient brushes belong to it.
 				List<string> paths = await Dispatcher.UIThread.InvokeAsync(() => CreateVideo(file));
+				// A video whose overlay could not be made (one with no picture, a mark that cannot be drawn) is
+				// left out, as a failed file is by compress and convert, and the others go on.
+				if (paths == null) continue;
 				var outPath = paths[1];
 				var photoName = paths[2];
 
@@ -854,12 +866,7 @@ namespace WatermarkDesktop.ViewModels
 					}
 					string encoderOptions = string.Empty;
 
-					// WebM, MPEG and Ogg hold neither H.264 nor the copied audio, so ffmpeg picks their own codecs.
-					if (FFmpegHelper.NeedsOwnCodecs(filePath))
-					{
-						encoderOptions = $"-b:v {bitrateStr}M -pix_fmt yuv420p -threads 0 -metadata:s:v rotate=0";
-					}
-					else if (encoder == "h264_nvenc")
+					if (encoder == "h264_nvenc")
 					{
 						// Each hardware encoder needs its own options; all output yuv420p, copy
 						// the audio and reset the rotate tag because the filter has already
@@ -886,6 +893,11 @@ namespace WatermarkDesktop.ViewModels
 					{
 						encoderOptions =
 							$"-c:v libx264 -preset veryfast -b:v {bitrateStr}M -maxrate {bitrateStr}M -pix_fmt yuv420p -c:a copy -threads 0 -metadata:s:v rotate=0";
+					}
+					// WebM, MPEG and Ogg hold neither H.264 nor the copied audio, so ffmpeg picks their own codecs.
+					if (FFmpegHelper.NeedsOwnCodecs(filePath))
+					{
+						encoderOptions = $"-b:v {bitrateStr}M -pix_fmt yuv420p -threads 0 -metadata:s:v rotate=0";
 					}
 
 					var psi = new ProcessStartInfo
@@ -959,7 +971,7 @@ namespace WatermarkDesktop.ViewModels
 				{
 				}
 				// Runs even if ffmpeg failed so overlay files don't pile up; the CreateVideo
-				// result is still used, though, so its null would throw earlier.
+				// result is still used, though: a null one has left the file out earlier.
 				File.Delete(photoName);
 				currentIndex++;
 				await Dispatcher.UIThread.InvokeAsync(async () =>

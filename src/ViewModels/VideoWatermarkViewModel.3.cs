@@ -256,6 +256,8 @@ public partial class VideoWatermarkViewModel : ViewModelBase
             if (file.ImageSource is null)
             {
                 using var ms = new MemoryStream(await FFmpegHelper.ExtractPreviewImageToMemory(file.FilePath)!);
+                // A video with no frame to take (ffmpeg writes nothing) keeps no preview: a Bitmap of nothing throws.
+                if (ms.Length == 0) continue;
                 Bitmap bitmap = new(ms);
                 file.CachedFilePath = AppPaths.TempFile($"{Path.GetFileName(file.FilePath)}.jpg");
                 File.WriteAllBytes(file.CachedFilePath, ms.ToArray());

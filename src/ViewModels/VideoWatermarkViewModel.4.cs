@@ -24,6 +24,8 @@ public partial class VideoWatermarkViewModel : ViewModelBase
         // Only the main-tile items of the chosen template are placed. The rest of a tile group is
         // rebuilt by CreateTiling below, so copies are not taken from the template.
         var item = new List<ItemModel>(Singleton.FullTemplates[tuple.Item2].Where(o => o.IsMainTile));
+        // The marks are clones of the template's items, as in the image editor, so the template stays as it was saved.
+        item = item.Select(o => ItemModel.CopyFast(o, "")).ToList();
 
         foreach (var o in item)
         {

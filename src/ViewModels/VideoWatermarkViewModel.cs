@@ -296,7 +296,10 @@ namespace WatermarkDesktop.ViewModels
 
         async void SetMain()
         {
-            MainPath = FilePaths[0].CachedFilePath;
+            // An exception would leave this async void method past the constructor's catch, so an
+            // empty list is passed over here and throws at AllWatermarks.First() instead.
+            if (FilePaths.Count > 0)
+                MainPath = FilePaths[0].CachedFilePath;
         }
     }
 }

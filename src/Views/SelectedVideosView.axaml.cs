@@ -19,7 +19,8 @@ public partial class SelectedVideosView : UserControl
 
 
         // Previews load when the pointer is released over the scroll viewer.
-        scroll.AddHandler(PointerReleasedEvent, ScrollViewer_PointerReleased, RoutingStrategies.Bubble);
+        // Also where the scroll bar's thumb or a button has handled the release.
+        scroll.AddHandler(PointerReleasedEvent, ScrollViewer_PointerReleased, RoutingStrategies.Bubble, true);
 
     }
 

@@ -562,6 +562,7 @@ public partial class VideoWatermarkView : UserControl
         {
             // This assumes the change added at least one item. If nothing was added, index 0
             // throws.
+            if (e.AddedItems.Count == 0) return;
             var fontFamily = e.AddedItems[0] as string;
             (this.DataContext as VideoWatermarkViewModel).Font = fontFamily;
         }

@@ -49,6 +49,14 @@ public class VideoTests() : FolderTests("videos")
         return path;
     }
 
+    /// <summary>An MP4 that holds a sine tone and no picture.</summary>
+    private string MakeSound(string name)
+    {
+        var path = Path.Combine(dir, name);
+        Run("ffmpeg", "-v", "error", "-y", "-f", "lavfi", "-i", "sine=duration=1", "-c:a", "aac", path);
+        return path;
+    }
+
     private static string Probe(string path, string entries, string stream = null)
     {
         var args = new List<string> { "-v", "error" };
@@ -737,6 +745,56 @@ public class VideoTests() : FolderTests("videos")
         await Show(window, view, 0);
         // The first video's marks are copies of its own again, placed on its picture.
         Assert.Equal(before, (Math.Round(editor.SelectedPhoto.Models[0].XPos), Math.Round(editor.SelectedPhoto.Models[0].YPos)));
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task AVideoWithNoPictureIsPassedOverAndAFailedRenderGivesTheScreenBack()
+    {
+        var clip = MakeVideo("clip.mp4", 1);
+        var review = await Review("Watermark", clip, MakeSound("voice.mp4"));
+        await Until(() => review.FilePaths[0].CachedFilePath != null, what: "the thumbnail");
+        // The view loads the shown previews again on a release over the list: the sound has none to take.
+        await review.LoadPreview(0, 1);
+        Assert.Null(review.FilePaths[1].CachedFilePath);
+        // The render leaves the sound out and writes the video.
+        await review.NextStepCommand.ExecuteAsync(null);
+        var (window, view) = ShowEditor();
+        await Until(() => view.FindControl<Image>("mainImage")!.Bounds.Width > 0, what: "the preview");
+        await RenderMp4(window, view);
+        Assert.Equal(new[] { "clip.mp4" }, Outputs());
+
+        // A logo gone before the save (its template cannot be written): the screen is usable again.
+        var (logoWindow, logoView, editor) = await EditorWithText("LOGO", clip);
+        var logo = Path.Combine(dir, "logo.png");
+        using (var bitmap = new SKBitmap(170, 100)) { bitmap.Erase(SKColors.Red); File.WriteAllBytes(logo, bitmap.Encode(SKEncodedImageFormat.Png, 100).ToArray()); }
+        editor.SelectedPhoto.Models.Add(new ItemModel { ImagePath = logo, IsImage = true, IsText = false, Size = 100, Transparency = 1, IsMainTile = true, IsTileVisible = true });
+        Dispatcher.UIThread.RunJobs();
+        Click(logoWindow, Button(logoView, "Next step"));
+        await Until(() => nav.CurrentView is VideoSaveWatermarkViewModel, what: "the save screen");
+        logoWindow.Close();
+        var save = (VideoSaveWatermarkViewModel)nav.CurrentView;
+        File.Delete(logo);
+        save.SelectedFolder = Directory.CreateDirectory(Path.Combine(outDir, "logo")).FullName;
+        save.SelectedType = "Mp4";
+        save.IsSavingTemplate = true;
+        save.SaveCommand.Execute(null);
+        await Until(() => save.ButtonName == "Running...", what: "the render");
+        await Until(() => save.IsButtonEnabled && !save.IsWorking, what: "the screen back");
+        Assert.Same(save, nav.CurrentView);
+        Assert.Equal("Apply watermarks", save.ButtonName);
+    }
+
+    [AvaloniaFact]
+    public async Task AnEmptiedListOpensTheEditorWithNoVideo()
+    {
+        var review = await Review("Watermark", MakeVideo("e.mp4", 1));
+        await review.ClearAllCommand.ExecuteAsync(null);
+        await review.NextStepCommand.ExecuteAsync(null);
+        var editor = Assert.IsType<VideoWatermarkViewModel>(nav.CurrentView);
+        var (window, _) = ShowEditor();
+        for (var end = DateTime.Now.AddMilliseconds(1000); DateTime.Now < end; await Task.Delay(20)) Dispatcher.UIThread.RunJobs();
+        Assert.Empty(editor.AllWatermarks);
         window.Close();
     }
 }
