@@ -460,6 +460,15 @@ public class VideoTests() : FolderTests("videos")
         Assert.Equal(new[] { "a.webm", "b.webm" }, Outputs());
         Assert.Equal("Source owner", Probe(Path.Combine(outDir, "a.webm"), "format_tags=copyright"));
         Assert.Equal("vp9", Probe(Path.Combine(outDir, "b.webm"), "stream=codec_name", "v:0"));
+        await AssertPollersStopped(() => compress.ProgressPercent);
+    }
+
+    /// <summary>No progress poller of a finished batch still reads the shared progress.</summary>
+    private static async Task AssertPollersStopped(Func<double> percent)
+    {
+        Singleton.Progress = 42;
+        for (var end = DateTime.Now.AddMilliseconds(1200); DateTime.Now < end; await Task.Delay(20)) Dispatcher.UIThread.RunJobs();
+        Assert.NotEqual(42, percent());
     }
 
     [AvaloniaFact]
@@ -486,6 +495,7 @@ public class VideoTests() : FolderTests("videos")
             Assert.NotEmpty(Probe(Path.Combine(outDir, file), "stream=codec_name", "v:0"));
         }
         Assert.Equal("Convert test", Probe(Path.Combine(outDir, "a.mkv"), "format_tags=copyright").ToString());
+        await AssertPollersStopped(() => convert.ProgressPercent);
     }
 
     [AvaloniaFact]
@@ -783,6 +793,24 @@ public class VideoTests() : FolderTests("videos")
         await Until(() => save.IsButtonEnabled && !save.IsWorking, what: "the screen back");
         Assert.Same(save, nav.CurrentView);
         Assert.Equal("Apply watermarks", save.ButtonName);
+    }
+
+    [AvaloniaFact]
+    public async Task AStartTemplateAppliedTwiceGivesCopiesOfItsMarks()
+    {
+        await Tool<VideoWatermarkViewModel>("Watermark", MakeVideo("s.mp4", 1));
+        var (window, view) = ShowEditor();
+        await Until(() => view.FindControl<Image>("mainImage")!.Bounds.Width > 0, what: "the preview");
+        var editor = (VideoWatermarkViewModel)nav.CurrentView;
+        for (int i = 1; i <= 2; i++)
+        {
+            Click(window, Button(view, "Templates"));
+            PressFirstCard(window, view, "startTemplatesList");
+            await Until(() => editor.SelectedPhoto.Models.Count == i && !editor.SetStartTemplateCommand.IsRunning, what: "the template");
+        }
+        Assert.NotSame(editor.SelectedPhoto.Models[0], editor.SelectedPhoto.Models[1]);
+        Assert.DoesNotContain(editor.SelectedPhoto.Models, Singleton.FullTemplates[0].Contains);
+        window.Close();
     }
 
     [AvaloniaFact]
