@@ -369,8 +369,9 @@ namespace WatermarkDesktop.ViewModels
             }
             sb.Append($"-movflags use_metadata_tags ");
             sb.Append($"\"{outputPath}\"");
-            // The result is ignored, so a failed compression does not throw, unlike ConvertVideo.
-            await RunFfmpeg(ffmpegPath, sb.ToString(), inputPath);
+            // A failed compression throws, as ConvertVideo does, so the caller does not count the file.
+            if (!await RunFfmpeg(ffmpegPath, sb.ToString(), inputPath))
+                throw new Exception("FFmpeg could not compress the file.");
         }
 
         public static string GetCopyrightOrEmpty(string inputPath)

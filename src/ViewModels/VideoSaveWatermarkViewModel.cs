@@ -788,9 +788,9 @@ namespace WatermarkDesktop.ViewModels
 				ProgressPercent = 0;
 				// The overlay is drawn on the UI thread: the marks' gradient brushes belong to it.
 				List<string> paths = await Dispatcher.UIThread.InvokeAsync(() => CreateVideo(file));
-				// A video whose overlay could not be made (one with no picture, a mark that cannot be drawn) is
-				// left out, as a failed file is by compress and convert, and the others go on.
-				if (paths == null) continue;
+				// A video whose overlay could not be made (one with no picture, a mark that cannot be drawn) stops
+				// the batch with a message that names it.
+				if (paths == null) throw new Exception($"The watermarks could not be drawn on {Path.GetFileName(file)}.");
 				var outPath = paths[1];
 				var photoName = paths[2];
 
@@ -822,6 +822,8 @@ namespace WatermarkDesktop.ViewModels
 					filePath = (postfix) + curTarget.ToLower();
 				}
 
+				// ffmpeg's exit code: a file it could not write stops the batch, as a failed overlay does.
+				int exitCode = 0;
 				try
 				{
 					var ssfs = "";
@@ -965,14 +967,15 @@ namespace WatermarkDesktop.ViewModels
 					process.Start();
 					process.BeginErrorReadLine();
 					await process.WaitForExitAsync(_cts.Token);
-
+					exitCode = process.ExitCode;
 				}
 				catch (Exception)
 				{
 				}
 				// Runs even if ffmpeg failed so overlay files don't pile up; the CreateVideo
-				// result is still used, though: a null one has left the file out earlier.
+				// result is still used, though, so its null would throw earlier.
 				File.Delete(photoName);
+				if (exitCode != 0) throw new Exception($"ffmpeg could not write {Path.GetFileName(filePath)}.");
 				currentIndex++;
 				await Dispatcher.UIThread.InvokeAsync(async () =>
 				{

@@ -19,8 +19,7 @@ public partial class SelectedVideosView : UserControl
 
 
         // Previews load when the pointer is released over the scroll viewer.
-        // Also where the scroll bar's thumb or a button has handled the release.
-        scroll.AddHandler(PointerReleasedEvent, ScrollViewer_PointerReleased, RoutingStrategies.Bubble, true);
+        scroll.AddHandler(PointerReleasedEvent, ScrollViewer_PointerReleased, RoutingStrategies.Bubble);
 
     }
 

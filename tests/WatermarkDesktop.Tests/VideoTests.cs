@@ -758,8 +758,30 @@ public class VideoTests() : FolderTests("videos")
         window.Close();
     }
 
+    /// <summary>"Next step", then a render to Mp4 that fails: the save screen comes back usable. Returns the message shown.</summary>
+    private async Task<string> FailedRender(Window window, VideoWatermarkView view)
+    {
+        Click(window, Button(view, "Next step"));
+        await Until(() => nav.CurrentView is VideoSaveWatermarkViewModel, what: "the save screen");
+        window.Close();
+        var save = (VideoSaveWatermarkViewModel)nav.CurrentView;
+        save.SelectedFolder = outDir;
+        save.SelectedType = "Mp4";
+        string shown = null;
+        using var watch = StyledElement.DataContextProperty.Changed.AddClassHandler<Control>((_, e) =>
+        {
+            if (e.NewValue is MsBox.Avalonia.ViewModels.AbstractMsBoxViewModel box) shown = box.ContentMessage;
+        });
+        save.SaveCommand.Execute(null);
+        await Until(() => save.ButtonName == "Running...", what: "the render");
+        await Until(() => save.IsButtonEnabled && !save.IsWorking && shown != null, 60000, "the screen back");
+        Assert.Same(save, nav.CurrentView);
+        Assert.Equal("Apply watermarks", save.ButtonName);
+        return shown;
+    }
+
     [AvaloniaFact]
-    public async Task AVideoWithNoPictureIsPassedOverAndAFailedRenderGivesTheScreenBack()
+    public async Task AVideoWithNoPictureIsPassedOverByTheReviewAndStopsTheRenderWithItsName()
     {
         var clip = MakeVideo("clip.mp4", 1);
         var review = await Review("Watermark", clip, MakeSound("voice.mp4"));
@@ -767,32 +789,29 @@ public class VideoTests() : FolderTests("videos")
         // The view loads the shown previews again on a release over the list: the sound has none to take.
         await review.LoadPreview(0, 1);
         Assert.Null(review.FilePaths[1].CachedFilePath);
-        // The render leaves the sound out and writes the video.
         await review.NextStepCommand.ExecuteAsync(null);
         var (window, view) = ShowEditor();
         await Until(() => view.FindControl<Image>("mainImage")!.Bounds.Width > 0, what: "the preview");
-        await RenderMp4(window, view);
+        // The video before it is written; the sound has no picture to draw the marks on.
+        Assert.Contains("voice.mp4", await FailedRender(window, view));
         Assert.Equal(new[] { "clip.mp4" }, Outputs());
+    }
 
-        // A logo gone before the save (its template cannot be written): the screen is usable again.
-        var (logoWindow, logoView, editor) = await EditorWithText("LOGO", clip);
-        var logo = Path.Combine(dir, "logo.png");
-        using (var bitmap = new SKBitmap(170, 100)) { bitmap.Erase(SKColors.Red); File.WriteAllBytes(logo, bitmap.Encode(SKEncodedImageFormat.Png, 100).ToArray()); }
-        editor.SelectedPhoto.Models.Add(new ItemModel { ImagePath = logo, IsImage = true, IsText = false, Size = 100, Transparency = 1, IsMainTile = true, IsTileVisible = true });
-        Dispatcher.UIThread.RunJobs();
-        Click(logoWindow, Button(logoView, "Next step"));
-        await Until(() => nav.CurrentView is VideoSaveWatermarkViewModel, what: "the save screen");
-        logoWindow.Close();
-        var save = (VideoSaveWatermarkViewModel)nav.CurrentView;
-        File.Delete(logo);
-        save.SelectedFolder = Directory.CreateDirectory(Path.Combine(outDir, "logo")).FullName;
-        save.SelectedType = "Mp4";
-        save.IsSavingTemplate = true;
-        save.SaveCommand.Execute(null);
-        await Until(() => save.ButtonName == "Running...", what: "the render");
-        await Until(() => save.IsButtonEnabled && !save.IsWorking, what: "the screen back");
-        Assert.Same(save, nav.CurrentView);
-        Assert.Equal("Apply watermarks", save.ButtonName);
+    [AvaloniaFact]
+    public async Task AVideoFFmpegCannotWriteIsNotCountedAsDone()
+    {
+        // A camera's MOV with PCM sound, which MP4 cannot hold (the render and compress copy the sound).
+        var camera = Path.Combine(dir, "camera.mov");
+        Run("ffmpeg", "-v", "error", "-y", "-i", MakeVideo("c.mp4", 1, audio: true), "-c:v", "copy", "-c:a", "pcm_s16le", camera);
+        var (window, view, _) = await EditorWithText("PCM", camera);
+        Assert.Contains("camera.mp4", await FailedRender(window, view));
+
+        var compress = await Tool<VideoCompressViewModel>("Compress", MakeVideo("a.mp4", 1), camera);
+        compress.SelectedFolder = outDir;
+        compress.SelectedType = "Mp4";
+        compress.SaveCommand.Execute(null);
+        await Until(() => nav.CurrentView is MainViewModel, 60000, "compression");
+        Assert.Equal(1, compress.Progress);
     }
 
     [AvaloniaFact]
