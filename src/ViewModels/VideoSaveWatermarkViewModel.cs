@@ -772,6 +772,8 @@ namespace WatermarkDesktop.ViewModels
 			double maxHeightRes = Tuple.Item3;
 			var firstRes = await FFmpegHelper.GetResolution(fileNames.First());
 			maxHeightRes = PreviewHeight(firstRes);
+			// A run again after a failed one (another folder, say) chains from its own first file.
+			past = null;
 			// Sets the starting text scale from the first file; CreateVideo chains it for each
 			// file after that.
 			ratioHeight = firstRes.Height / (float)maxHeightRes;
