@@ -28,6 +28,7 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using WatermarkDesktop.Interfaces;
+using WatermarkDesktop.Libraries;
 using WatermarkDesktop.Models;
 using WatermarkDesktop.Services;
 using ImageMagick;
@@ -752,8 +753,16 @@ namespace WatermarkDesktop.ViewModels
 					_navigationService.Navigate(new MainViewModel(_navigationService));
 				});
 			}
-			catch (Exception)
+			catch (Exception ex)
 			{
+				// The screen is given back and the failure shown, so the user can try again or leave.
+				await Dispatcher.UIThread.InvokeAsync(() =>
+				{
+					ButtonName = "Apply watermarks";
+					IsButtonEnabled = true;
+					IsWorking = false;
+				});
+				MessengerBox.Show(ex.Message, "Error");
 			}
 		}
 
@@ -763,6 +772,8 @@ namespace WatermarkDesktop.ViewModels
 			double maxHeightRes = Tuple.Item3;
 			var firstRes = await FFmpegHelper.GetResolution(fileNames.First());
 			maxHeightRes = PreviewHeight(firstRes);
+			// A run again after a failed one (another folder, say) chains from its own first file.
+			past = null;
 			// Sets the starting text scale from the first file; CreateVideo chains it for each
 			// file after that.
 			ratioHeight = firstRes.Height / (float)maxHeightRes;
@@ -779,6 +790,9 @@ namespace WatermarkDesktop.ViewModels
 				ProgressPercent = 0;
 				// The overlay is drawn on the UI thread: the marks' gradient brushes belong to it.
 				List<string> paths = await Dispatcher.UIThread.InvokeAsync(() => CreateVideo(file));
+				// A video whose overlay could not be made (one with no picture, a mark that cannot be drawn) stops
+				// the batch with a message that names it.
+				if (paths == null) throw new Exception($"The watermarks could not be drawn on {Path.GetFileName(file)}.");
 				var outPath = paths[1];
 				var photoName = paths[2];
 
@@ -810,6 +824,8 @@ namespace WatermarkDesktop.ViewModels
 					filePath = (postfix) + curTarget.ToLower();
 				}
 
+				// ffmpeg's exit code: a file it could not write stops the batch, as a failed overlay does.
+				int exitCode = 0;
 				try
 				{
 					var ssfs = "";
@@ -854,12 +870,7 @@ namespace WatermarkDesktop.ViewModels
 					}
 					string encoderOptions = string.Empty;
 
-					// WebM, MPEG and Ogg hold neither H.264 nor the copied audio, so ffmpeg picks their own codecs.
-					if (FFmpegHelper.NeedsOwnCodecs(filePath))
-					{
-						encoderOptions = $"-b:v {bitrateStr}M -pix_fmt yuv420p -threads 0 -metadata:s:v rotate=0";
-					}
-					else if (encoder == "h264_nvenc")
+					if (encoder == "h264_nvenc")
 					{
 						// Each hardware encoder needs its own options; all output yuv420p, copy
 						// the audio and reset the rotate tag because the filter has already
@@ -886,6 +897,11 @@ namespace WatermarkDesktop.ViewModels
 					{
 						encoderOptions =
 							$"-c:v libx264 -preset veryfast -b:v {bitrateStr}M -maxrate {bitrateStr}M -pix_fmt yuv420p -c:a copy -threads 0 -metadata:s:v rotate=0";
+					}
+					// WebM, MPEG and Ogg hold neither H.264 nor the copied audio, so ffmpeg picks their own codecs.
+					if (FFmpegHelper.NeedsOwnCodecs(filePath))
+					{
+						encoderOptions = $"-b:v {bitrateStr}M -pix_fmt yuv420p -threads 0 -metadata:s:v rotate=0";
 					}
 
 					var psi = new ProcessStartInfo
@@ -953,7 +969,7 @@ namespace WatermarkDesktop.ViewModels
 					process.Start();
 					process.BeginErrorReadLine();
 					await process.WaitForExitAsync(_cts.Token);
-
+					exitCode = process.ExitCode;
 				}
 				catch (Exception)
 				{
@@ -961,6 +977,7 @@ namespace WatermarkDesktop.ViewModels
 				// Runs even if ffmpeg failed so overlay files don't pile up; the CreateVideo
 				// result is still used, though, so its null would throw earlier.
 				File.Delete(photoName);
+				if (exitCode != 0) throw new Exception($"ffmpeg could not write {Path.GetFileName(filePath)}.");
 				currentIndex++;
 				await Dispatcher.UIThread.InvokeAsync(async () =>
 				{

@@ -49,6 +49,14 @@ public class VideoTests() : FolderTests("videos")
         return path;
     }
 
+    /// <summary>An MP4 that holds a sine tone and no picture.</summary>
+    private string MakeSound(string name)
+    {
+        var path = Path.Combine(dir, name);
+        Run("ffmpeg", "-v", "error", "-y", "-f", "lavfi", "-i", "sine=duration=1", "-c:a", "aac", path);
+        return path;
+    }
+
     private static string Probe(string path, string entries, string stream = null)
     {
         var args = new List<string> { "-v", "error" };
@@ -452,6 +460,15 @@ public class VideoTests() : FolderTests("videos")
         Assert.Equal(new[] { "a.webm", "b.webm" }, Outputs());
         Assert.Equal("Source owner", Probe(Path.Combine(outDir, "a.webm"), "format_tags=copyright"));
         Assert.Equal("vp9", Probe(Path.Combine(outDir, "b.webm"), "stream=codec_name", "v:0"));
+        await AssertPollersStopped(() => compress.ProgressPercent);
+    }
+
+    /// <summary>No progress poller of a finished batch still reads the shared progress.</summary>
+    private static async Task AssertPollersStopped(Func<double> percent)
+    {
+        Singleton.Progress = 42;
+        for (var end = DateTime.Now.AddMilliseconds(1200); DateTime.Now < end; await Task.Delay(20)) Dispatcher.UIThread.RunJobs();
+        Assert.NotEqual(42, percent());
     }
 
     [AvaloniaFact]
@@ -478,6 +495,7 @@ public class VideoTests() : FolderTests("videos")
             Assert.NotEmpty(Probe(Path.Combine(outDir, file), "stream=codec_name", "v:0"));
         }
         Assert.Equal("Convert test", Probe(Path.Combine(outDir, "a.mkv"), "format_tags=copyright").ToString());
+        await AssertPollersStopped(() => convert.ProgressPercent);
     }
 
     [AvaloniaFact]
@@ -737,6 +755,93 @@ public class VideoTests() : FolderTests("videos")
         await Show(window, view, 0);
         // The first video's marks are copies of its own again, placed on its picture.
         Assert.Equal(before, (Math.Round(editor.SelectedPhoto.Models[0].XPos), Math.Round(editor.SelectedPhoto.Models[0].YPos)));
+        window.Close();
+    }
+
+    /// <summary>"Next step", then a render to Mp4 that fails: the save screen comes back usable. Returns the message shown.</summary>
+    private async Task<string> FailedRender(Window window, VideoWatermarkView view)
+    {
+        Click(window, Button(view, "Next step"));
+        await Until(() => nav.CurrentView is VideoSaveWatermarkViewModel, what: "the save screen");
+        window.Close();
+        var save = (VideoSaveWatermarkViewModel)nav.CurrentView;
+        save.SelectedFolder = outDir;
+        save.SelectedType = "Mp4";
+        string shown = null;
+        using var watch = StyledElement.DataContextProperty.Changed.AddClassHandler<Control>((_, e) =>
+        {
+            if (e.NewValue is MsBox.Avalonia.ViewModels.AbstractMsBoxViewModel box) shown = box.ContentMessage;
+        });
+        save.SaveCommand.Execute(null);
+        await Until(() => save.ButtonName == "Running...", what: "the render");
+        await Until(() => save.IsButtonEnabled && !save.IsWorking && shown != null, 60000, "the screen back");
+        Assert.Same(save, nav.CurrentView);
+        Assert.Equal("Apply watermarks", save.ButtonName);
+        return shown;
+    }
+
+    [AvaloniaFact]
+    public async Task AVideoWithNoPictureIsPassedOverByTheReviewAndStopsTheRenderWithItsName()
+    {
+        var clip = MakeVideo("clip.mp4", 1);
+        var review = await Review("Watermark", clip, MakeSound("voice.mp4"));
+        await Until(() => review.FilePaths[0].CachedFilePath != null, what: "the thumbnail");
+        // The view loads the shown previews again on a release over the list: the sound has none to take.
+        await review.LoadPreview(0, 1);
+        Assert.Null(review.FilePaths[1].CachedFilePath);
+        await review.NextStepCommand.ExecuteAsync(null);
+        var (window, view) = ShowEditor();
+        await Until(() => view.FindControl<Image>("mainImage")!.Bounds.Width > 0, what: "the preview");
+        // The video before it is written; the sound has no picture to draw the marks on.
+        Assert.Contains("voice.mp4", await FailedRender(window, view));
+        Assert.Equal(new[] { "clip.mp4" }, Outputs());
+    }
+
+    [AvaloniaFact]
+    public async Task AVideoFFmpegCannotWriteIsNotCountedAsDone()
+    {
+        // A camera's MOV with PCM sound, which MP4 cannot hold (the render and compress copy the sound).
+        var camera = Path.Combine(dir, "camera.mov");
+        Run("ffmpeg", "-v", "error", "-y", "-i", MakeVideo("c.mp4", 1, audio: true), "-c:v", "copy", "-c:a", "pcm_s16le", camera);
+        var (window, view, _) = await EditorWithText("PCM", camera);
+        Assert.Contains("camera.mp4", await FailedRender(window, view));
+
+        var compress = await Tool<VideoCompressViewModel>("Compress", MakeVideo("a.mp4", 1), camera);
+        compress.SelectedFolder = outDir;
+        compress.SelectedType = "Mp4";
+        compress.SaveCommand.Execute(null);
+        await Until(() => nav.CurrentView is MainViewModel, 60000, "compression");
+        Assert.Equal(1, compress.Progress);
+    }
+
+    [AvaloniaFact]
+    public async Task AStartTemplateAppliedTwiceGivesCopiesOfItsMarks()
+    {
+        await Tool<VideoWatermarkViewModel>("Watermark", MakeVideo("s.mp4", 1));
+        var (window, view) = ShowEditor();
+        await Until(() => view.FindControl<Image>("mainImage")!.Bounds.Width > 0, what: "the preview");
+        var editor = (VideoWatermarkViewModel)nav.CurrentView;
+        for (int i = 1; i <= 2; i++)
+        {
+            Click(window, Button(view, "Templates"));
+            PressFirstCard(window, view, "startTemplatesList");
+            await Until(() => editor.SelectedPhoto.Models.Count == i && !editor.SetStartTemplateCommand.IsRunning, what: "the template");
+        }
+        Assert.NotSame(editor.SelectedPhoto.Models[0], editor.SelectedPhoto.Models[1]);
+        Assert.DoesNotContain(editor.SelectedPhoto.Models, Singleton.FullTemplates[0].Contains);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task AnEmptiedListOpensTheEditorWithNoVideo()
+    {
+        var review = await Review("Watermark", MakeVideo("e.mp4", 1));
+        await review.ClearAllCommand.ExecuteAsync(null);
+        await review.NextStepCommand.ExecuteAsync(null);
+        var editor = Assert.IsType<VideoWatermarkViewModel>(nav.CurrentView);
+        var (window, _) = ShowEditor();
+        for (var end = DateTime.Now.AddMilliseconds(1000); DateTime.Now < end; await Task.Delay(20)) Dispatcher.UIThread.RunJobs();
+        Assert.Empty(editor.AllWatermarks);
         window.Close();
     }
 }
