@@ -720,6 +720,7 @@ namespace WatermarkDesktop.ViewModels
 				if (string.IsNullOrEmpty(SelectedFolder)) return;
 				// Run without awaiting so the UI command returns at once; errors are swallowed
 				// inside.
+				// (None escapes: a failure there gives the screen back and is shown in a message.)
 				_ = SaveVideoFireAndForgetAsync();
 			}
 			catch

@@ -560,9 +560,10 @@ public partial class VideoWatermarkView : UserControl
     {
         if (sender is ComboBox comboBox)
         {
+            // A cleared selection adds nothing, and is passed over.
+            if (e.AddedItems.Count == 0) return;
             // This assumes the change added at least one item. If nothing was added, index 0
             // throws.
-            if (e.AddedItems.Count == 0) return;
             var fontFamily = e.AddedItems[0] as string;
             (this.DataContext as VideoWatermarkViewModel).Font = fontFamily;
         }
