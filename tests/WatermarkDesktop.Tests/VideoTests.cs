@@ -212,8 +212,8 @@ public class VideoTests() : FolderTests("videos")
         window.Close();
     }
 
-    /// <summary>"Next step" from the editor, then the render to Mp4 in the out folder, back to the main screen.</summary>
-    private async Task RenderMp4(Window window, VideoWatermarkView view, Action<VideoSaveWatermarkViewModel> set = null)
+    /// <summary>"Next step" from the editor to the save screen, set to render Mp4 into the out folder.</summary>
+    private async Task<VideoSaveWatermarkViewModel> SaveScreenForMp4(Window window, VideoWatermarkView view)
     {
         Click(window, Button(view, "Next step"));
         await Until(() => nav.CurrentView is VideoSaveWatermarkViewModel, what: "the save screen");
@@ -221,6 +221,13 @@ public class VideoTests() : FolderTests("videos")
         var save = (VideoSaveWatermarkViewModel)nav.CurrentView;
         save.SelectedFolder = outDir;
         save.SelectedType = "Mp4";
+        return save;
+    }
+
+    /// <summary>"Next step" from the editor, then the render to Mp4 in the out folder, back to the main screen.</summary>
+    private async Task RenderMp4(Window window, VideoWatermarkView view, Action<VideoSaveWatermarkViewModel> set = null)
+    {
+        var save = await SaveScreenForMp4(window, view);
         set?.Invoke(save);
         save.SaveCommand.Execute(null);
         await Until(() => nav.CurrentView is MainViewModel, 60000, "the render");
@@ -761,12 +768,7 @@ public class VideoTests() : FolderTests("videos")
     /// <summary>"Next step", then a render to Mp4 that fails: the save screen comes back usable. Returns the message shown.</summary>
     private async Task<string> FailedRender(Window window, VideoWatermarkView view)
     {
-        Click(window, Button(view, "Next step"));
-        await Until(() => nav.CurrentView is VideoSaveWatermarkViewModel, what: "the save screen");
-        window.Close();
-        var save = (VideoSaveWatermarkViewModel)nav.CurrentView;
-        save.SelectedFolder = outDir;
-        save.SelectedType = "Mp4";
+        var save = await SaveScreenForMp4(window, view);
         string shown = null;
         using var watch = StyledElement.DataContextProperty.Changed.AddClassHandler<Control>((_, e) =>
         {
