@@ -55,6 +55,7 @@ public partial class VideoWatermarkView : UserControl
             ((ISupportInitialize)textBlock).BeginInit();
             // Children added later draw on top, so the shadow copy, added after the main text,
             // covers it wherever the two overlap.
+            // (Its ZIndex, set below, puts it under the main text instead, whose colour then shows.)
             grid.Children.Add(textBlock);
             textBlock.Bind(TextBlock.FontFamilyProperty, new Binding("Text.FontFamily"));
             textBlock.Bind(TextBlock.TextDecorationsProperty, new Binding("IsUnderlined")
@@ -77,6 +78,7 @@ public partial class VideoWatermarkView : UserControl
             var shadowTextBlock = new TextBlock();
             ((ISupportInitialize)shadowTextBlock).BeginInit();
             grid.Children.Add(shadowTextBlock);
+            shadowTextBlock.ZIndex = -1;
             shadowTextBlock.Bind(TextBlock.FontFamilyProperty, new Binding("Text.FontFamily"));
             shadowTextBlock.Bind(TextBlock.TextDecorationsProperty, new Binding("IsUnderlined")
             {
