@@ -9,7 +9,6 @@ namespace WatermarkDesktop.Model { }
 namespace WatermarkDesktop.Views.PropertyControls { }
 namespace WatermarkDesktop.ViewModel { }
 namespace WatermarkDesktop.Tools { }
-namespace WatermarkDesktop.Libraries { }
 namespace WatermarkDesktop.Libraries.Toaster { }
 namespace WatermarkDesktop.IRs { }
 namespace WatermarkDesktop.Extension { }
