@@ -36,7 +36,7 @@ namespace WatermarkDesktop.ViewModels
         }
 
         [RelayCommand]
-        async Task NavigateToHome()
+        async Task GoHome()
         {
 
             _navigationService.Navigate(new MainViewModel(_navigationService));

@@ -55,7 +55,7 @@ namespace WatermarkDesktop.ViewModels
             _navigationService.Navigate(new MainViewModel(_navigationService));
         }
         [RelayCommand]
-        async Task NavigateToBack()
+        async Task GoBack()
         {
             _navigationService.Navigate(new ActivationEmailViewModel(_navigationService));
         }

@@ -9,13 +9,13 @@ namespace WatermarkDesktop.ViewModels
     public partial class ActivationPricingViewModel : ViewModelBase
     {
         [ObservableProperty]
-        private bool selected1 = true;
+        private bool isBasicPlanSelected = true;
 
         [ObservableProperty]
-        private bool selected2;
+        private bool isAnnualPlanSelected;
 
         [ObservableProperty]
-        private bool selected3;
+        private bool isLifetimePlanSelected;
 
         private readonly INavigationService _navigationService;
         public ActivationPricingViewModel(INavigationService navigationService)
@@ -24,26 +24,26 @@ namespace WatermarkDesktop.ViewModels
         }
 
         [RelayCommand]
-        async Task NavigateToHome()
+        async Task GoHome()
         {
             _navigationService.Navigate(new MainViewModel(_navigationService));
         }
 
         [RelayCommand]
-        async Task NavigateToEmail()
+        async Task BuyPremium()
         {
             // Checks run in order, so if more than one flag were true the last one wins, e.g.
-            // Selected1 and Selected3 give role 3.
-            if (Selected1)
+            // IsBasicPlanSelected and IsLifetimePlanSelected give role 3.
+            if (IsBasicPlanSelected)
             {
                 Singleton.Role = 1;
             }
-            if (Selected2)
+            if (IsAnnualPlanSelected)
             {
                 Singleton.Role = 2;
             }
 
-            if (Selected3)
+            if (IsLifetimePlanSelected)
             {
                 Singleton.Role = 3;
             }

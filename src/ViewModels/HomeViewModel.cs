@@ -17,7 +17,7 @@ namespace WatermarkDesktop.ViewModels
     public partial class HomeViewModel : ViewModelBase
     {
         [ObservableProperty]
-        private bool isButtonActive = true;
+        private bool canSelectFormat = true;
 
         [ObservableProperty]
         private bool isNotActivated = Singleton.IsNotActivated;

@@ -231,9 +231,9 @@ public class ShellTests(LicensingServer server)
         var main = new MainViewModel(nav);
         await Until(() => main.IsNotActivated, what: "the licence check");
         var pricing = new ActivationPricingViewModel(nav);
-        pricing.Selected1 = false;
-        pricing.Selected2 = true;
-        await pricing.NavigateToEmailCommand.ExecuteAsync(null);
+        pricing.IsBasicPlanSelected = false;
+        pricing.IsAnnualPlanSelected = true;
+        await pricing.BuyPremiumCommand.ExecuteAsync(null);
         Assert.Equal(2, Singleton.Role);
         var email = Assert.IsType<ActivationEmailViewModel>(nav.CurrentView);
 
@@ -255,11 +255,11 @@ public class ShellTests(LicensingServer server)
         await Until(() => server.Logged("/api/activation/pay/buyer@example.com/2", "402"), 5000, "the stand-in's log");
         Assert.False(Singleton.IsActivated);
 
-        await pay.NavigateToBackCommand.ExecuteAsync(null);
+        await pay.GoBackCommand.ExecuteAsync(null);
         Assert.IsType<ActivationEmailViewModel>(nav.CurrentView);
         await pricing.NavigateToActivationCommand.ExecuteAsync(null);
         Assert.IsType<ActivationViewModel>(nav.CurrentView);
-        foreach (var home in new[] { pricing.NavigateToHomeCommand, email.NavigateToHomeCommand, pay.NavigateToHomeCommand })
+        foreach (var home in new[] { pricing.GoHomeCommand, email.GoHomeCommand, pay.NavigateToHomeCommand })
         {
             nav.Navigate(pricing);
             await home.ExecuteAsync(null);
