@@ -26,11 +26,10 @@ using WatermarkDesktop.ViewModels;
 using WatermarkDesktop.WattermarkFunctions;
 using static WatermarkDesktop.ViewModels.MainViewModel;
 using Point = SixLabors.ImageSharp.Point;
-using ApplicationBase = Avalonia.Controls.Window;
 
 namespace WatermarkDesktop.Views;
 
-public partial class MainWindow : ApplicationBase
+public partial class MainWindow : Window
 {
     public MainWindow()
     {
