@@ -22,7 +22,7 @@ namespace WatermarkDesktop.ViewModels
         }
 
         [RelayCommand]
-        async Task NavigateToHome()
+        async Task Home()
         {
             _navigationService.Navigate(new MainViewModel(_navigationService));
         }

@@ -179,7 +179,7 @@ namespace WatermarkDesktop.ViewModels
         }
 
         [RelayCommand]
-        private async Task NavigateToMain()
+        private async Task NavigateHome()
         {
             _navigationService.Navigate(new MainViewModel(_navigationService));
         }

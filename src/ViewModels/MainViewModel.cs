@@ -104,7 +104,7 @@ public partial class MainViewModel : ViewModelBase
     }
 
     [RelayCommand]
-    private async Task Mail()
+    private async Task NavigateContact()
     {
         Process.Start(new ProcessStartInfo { FileName = $"mailto:support@photomark.example", UseShellExecute = true });
     }

@@ -155,7 +155,7 @@ public class ShellTests(LicensingServer server)
         await home.NavigateToVideoSelectionCommand.ExecuteAsync(null);
         Assert.IsType<VideoSelectionViewModel>(nav.CurrentView);
         Assert.False(Singleton.IsPhoto);
-        await home.NavigateToMainCommand.ExecuteAsync(null);
+        await home.NavigateHomeCommand.ExecuteAsync(null);
         Assert.IsType<MainViewModel>(nav.CurrentView);
     }
 
