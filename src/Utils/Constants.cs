@@ -8,7 +8,7 @@ namespace WatermarkDesktop.Utils
     public static class Constants
     {
         /// <summary>
-        /// The main screen the window opened on; it holds the window (Wind) and shows the update window.
+        /// The main screen the window opened on; it holds the window (Window) and shows the update window.
         /// </summary>
         public static MainViewModel MainVM { get; set; }
     }

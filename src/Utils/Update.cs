@@ -8,7 +8,7 @@ namespace WatermarkDesktop.Utils
     public static class Update
     {
         /// <summary>
-        /// The newer version the last check found; MainViewModel.SetCard shows it.
+        /// The newer version the last check found; MainViewModel.ShowUpdateWindow shows it.
         /// </summary>
         public static UpdateInfo Available { get; private set; }
 

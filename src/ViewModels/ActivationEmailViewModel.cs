@@ -13,7 +13,7 @@ namespace WatermarkDesktop.ViewModels
     public partial class ActivationEmailViewModel : ViewModelBase
     {
         [ObservableProperty]
-        private string button1Text = "Send code to a provided email";
+        private string sendCodeButtonText = "Send code to a provided email";
 
         [ObservableProperty]
         private string button2Text = "Send code again";
@@ -68,7 +68,7 @@ namespace WatermarkDesktop.ViewModels
             {
                 await WatermarkWorker.SendCode(Email);
                 IsButtonEnabled = true;
-                Button1Text = "Verify email";
+                SendCodeButtonText = "Verify email";
                 IsHit = true;
             }
         }

@@ -44,22 +44,22 @@ namespace WatermarkDesktop.ViewModels
         /// <summary>
         /// The program's main window, set when it opens; the clipboard is reached through it.
         /// </summary>
-        public Window Wind { get; set; }
+        public Window Window { get; set; }
 
         /// <summary>
         /// Shows the update window for the version Update.CheckUpdate found, over the main window.
         /// The check runs on a background thread, so the window is made on the UI thread.
         /// </summary>
-        public async Task SetCard()
+        public async Task ShowUpdateWindow()
         {
-            await Dispatcher.UIThread.InvokeAsync(() => new UpdateWindow(new UpdateWindowViewModel(Update.Available)).ShowDialog(Wind));
+            await Dispatcher.UIThread.InvokeAsync(() => new UpdateWindow(new UpdateWindowViewModel(Update.Available)).ShowDialog(Window));
         }
 
         [RelayCommand]
         public async Task Copy()
         {
             var text = Ann.Text;
-            await TopLevel.GetTopLevel(Constants.MainVM.Wind).Clipboard.SetTextAsync(text);
+            await TopLevel.GetTopLevel(Constants.MainVM.Window).Clipboard.SetTextAsync(text);
             // The copied-notice flag is shown for two seconds and then cleared, without blocking
             // the command.
             await Task.Run(async () =>

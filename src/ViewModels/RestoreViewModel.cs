@@ -23,7 +23,7 @@ public partial class RestoreViewModel : ViewModelBase
     }
 
     /// <summary>
-    /// The source generator turns this into NavigateToHomeCommand for the view to bind.
+    /// The view's Home button runs this through NavigateToHomeCommand (RestoreViewModel.Email.cs).
     /// </summary>
     [RelayCommand]
     private async Task NavigateToHome1()

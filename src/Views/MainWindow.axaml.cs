@@ -45,7 +45,7 @@ public partial class MainWindow : Window
         // Runs once the window opens, because DataContext (a MainWindowViewModel, set after
         // construction) has by then navigated to the main screen; the cast throws if it is not a MainViewModel.
         Constants.MainVM = (MainViewModel)((MainWindowViewModel)DataContext)._navigationService.CurrentView;
-        Constants.MainVM.Wind = this;
+        Constants.MainVM.Window = this;
 
         // A version the user chose to skip suppresses the update check entirely.
         if(Info.SkipVersion == Assembly.GetExecutingAssembly().GetName().Version.ToString()) 
@@ -56,7 +56,7 @@ public partial class MainWindow : Window
         {
             if (await Update.CheckUpdate())
             {
-                await Constants.MainVM.SetCard();
+                await Constants.MainVM.ShowUpdateWindow();
             }
         });
     }

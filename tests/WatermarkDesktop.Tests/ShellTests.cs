@@ -106,7 +106,7 @@ public class ShellTests(LicensingServer server)
         var view = window.GetVisualDescendants().OfType<MainView>().Single();
         var vm = Assert.IsType<MainViewModel>(view.DataContext);
         Assert.Same(vm, Constants.MainVM);
-        Assert.Same(window, vm.Wind);
+        Assert.Same(window, vm.Window);
         Assert.Equal(WindowState.Maximized, window.WindowState);
 
         await Until(() => vm.IsNotActivated);
@@ -239,7 +239,7 @@ public class ShellTests(LicensingServer server)
 
         email.Email = "buyer@example.com";
         await email.SendCodeCommand.ExecuteAsync(null);
-        Assert.Equal("Verify email", email.Button1Text);
+        Assert.Equal("Verify email", email.SendCodeButtonText);
         var code = server.CodeFor("buyer@example.com");
 
         email.Code = code == "000000" ? "111111" : "000000";
