@@ -50,10 +50,9 @@ public partial class VideoWatermarkViewModel : ViewModelBase
         // A new group id is taken before any branch runs, including removal, so ids only ever
         // grow; SetTemplate relies on the highest TileGroup being the newest group.
         Singleton.TileId++;
-        var firstItem = SelectedModel;
-        var oldTile = firstItem.TileGroup;
-        firstItem.TileGroup = Singleton.TileId;
-        firstItem.XBorder = -0.25;
+        var oldTile = SelectedModel.TileGroup;
+        SelectedModel.TileGroup = Singleton.TileId;
+        SelectedModel.XBorder = -0.25;
 
         if (index == 0)
         {

@@ -418,7 +418,7 @@ public partial class VideoWatermarkView : UserControl
     private void Image_SizeChanged(object? sender, SizeChangedEventArgs args)
     {
         var item = sender as Image;
-        var model = (item as StyledElement)?.DataContext as ItemModel;
+        var model = item?.DataContext as ItemModel;
         if (model == null)
             return;
 
@@ -432,7 +432,7 @@ public partial class VideoWatermarkView : UserControl
     private void TextBlock_SizeChanged(object? sender, SizeChangedEventArgs args)
     {
         var item = sender as TextBlock;
-        var model = (item as StyledElement)?.DataContext as ItemModel;
+        var model = item?.DataContext as ItemModel;
         if (model == null)
             return;
         // An image mark's width comes from its Image (Image_SizeChanged), not from its empty text boxes.
@@ -503,7 +503,7 @@ public partial class VideoWatermarkView : UserControl
         if (border != null)
         {
             var viewModel = this.DataContext as VideoWatermarkViewModel;
-            var photo = (border as StyledElement).DataContext as TPhoto;
+            var photo = border.DataContext as TPhoto;
             viewModel.ShowDeleteButtonCommand.Execute(photo);
         }
     }
@@ -514,7 +514,7 @@ public partial class VideoWatermarkView : UserControl
         if (border != null)
         {
             var viewModel = this.DataContext as VideoWatermarkViewModel;
-            var photo = (border as StyledElement).DataContext as TPhoto;
+            var photo = border.DataContext as TPhoto;
             viewModel.HideDeleteButtonCommand.Execute(photo);
         }
     }
@@ -750,7 +750,7 @@ public partial class VideoWatermarkView : UserControl
         var border = sender as Border;
         if (border != null)
         {
-            var model = (border as StyledElement)?.DataContext as ItemModel;
+            var model = border?.DataContext as ItemModel;
             if (model != null)
             {
                 _startSize = model.Size;
@@ -765,7 +765,7 @@ public partial class VideoWatermarkView : UserControl
             var border = sender as Border;
             if (border != null)
             {
-                var model = (border as StyledElement)?.DataContext as ItemModel;
+                var model = border?.DataContext as ItemModel;
                 if (model != null)
                 {
                     var currentPoint = e.GetPosition(null);
