@@ -65,7 +65,6 @@ public partial class VideoWatermarkViewModel : ViewModelBase
 
         if (index == 1 || index == 2)
         {
-            var tile = SelectedModel.TileGroup;
             foreach (var item in SelectedPhoto.Models.Where(e => e.TileGroup == oldTile && oldTile > 0 && e != SelectedModel).ToList())
                 SelectedPhoto.Models.Remove(item);
             // Resetting to -1 before assigning the new id means the value changes twice, so the
