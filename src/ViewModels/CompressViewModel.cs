@@ -32,15 +32,15 @@ public partial class CompressViewModel : ViewModelBase
     [ObservableProperty]
     private bool isActivated = Singleton.IsActivated;
     [ObservableProperty]
-    private bool isButtonEnabled = true;
+    private bool canCompress = true;
     [ObservableProperty]
     private string endDate = Singleton.EndDate;
     [ObservableProperty]
     private int progress;
     [ObservableProperty]
-    private int max;
+    private int totalCount;
     [ObservableProperty]
-    private bool progressVisibility;
+    private bool isProcessing;
     [ObservableProperty]
     private int quality = 100;
     [ObservableProperty]
@@ -186,7 +186,7 @@ public partial class CompressViewModel : ViewModelBase
         FilesSize = $"Apprx. {Math.Round((double)totalEstimatedSize / 1024d / 1024d, 2)} MB";
     }
     [RelayCommand]
-    private void Save()
+    private void Compress()
     {
         // Kick off background work
         _ = SaveFireAndForgetAsync();
@@ -202,11 +202,11 @@ public partial class CompressViewModel : ViewModelBase
                 return;
             await Dispatcher.UIThread.InvokeAsync(() =>
             {
-                Max = _files.Count;
+                TotalCount = _files.Count;
                 Progress = 0;
                 ButtonName = "Running...";
-                IsButtonEnabled = false;
-                ProgressVisibility = true;
+                CanCompress = false;
+                IsProcessing = true;
                 ShowArtist = false;
                 ShowMetadata = false;
             });
@@ -233,8 +233,8 @@ public partial class CompressViewModel : ViewModelBase
             Dispatcher.UIThread.Post(() =>
             {
                 ButtonName = "Save";
-                IsButtonEnabled = true;
-                ProgressVisibility = false;
+                CanCompress = true;
+                IsProcessing = false;
             });
         }
     }
@@ -310,7 +310,7 @@ public partial class CompressViewModel : ViewModelBase
                 await Dispatcher.UIThread.InvokeAsync(async () =>
                 {
                     // Incremented once per successfully written file, so Progress can end below
-                    // Max when files fail.
+                    // TotalCount when files fail.
                     Progress++;
                 });
 

@@ -23,15 +23,15 @@ public partial class ConvertViewModel : ViewModelBase
 
     [ObservableProperty] private int progress;
 
-    [ObservableProperty] private int max;
+    [ObservableProperty] private int totalCount;
 
-    [ObservableProperty] private bool progressVisibility;
+    [ObservableProperty] private bool isConverting;
 
     [ObservableProperty] private string buttonName = "Apply watermarks";
 
     [ObservableProperty] private bool isActivated = Singleton.IsActivated;
 
-    [ObservableProperty] private bool isButtonEnabled = true;
+    [ObservableProperty] private bool canConvert = true;
 
     [ObservableProperty] private string endDate = Singleton.EndDate;
 
@@ -79,7 +79,7 @@ public partial class ConvertViewModel : ViewModelBase
     }
 
     [RelayCommand]
-    private void Save()
+    private void Convert()
     {
         // The task is not awaited; errors are swallowed inside SaveFireAndForgetAsync, so the
         // command returns at once.
@@ -101,12 +101,12 @@ public partial class ConvertViewModel : ViewModelBase
             await Dispatcher.UIThread.InvokeAsync(() =>
             {
                 ButtonName = "Running...";
-                IsButtonEnabled = false;
-                ProgressVisibility = true;
+                CanConvert = false;
+                IsConverting = true;
                 ShowArtist = false;
                 ShowMetadata = false;
                 Progress = 0;
-                Max = _files.Count;
+                TotalCount = _files.Count;
             });
             await Task.Run(ProcessImagesAsync);
 
@@ -115,8 +115,8 @@ public partial class ConvertViewModel : ViewModelBase
                 // After a run the button reads "Save" rather than its starting text, and the
                 // artist and caption fields stay hidden.
                 ButtonName = "Save";
-                IsButtonEnabled = true;
-                ProgressVisibility = false;
+                CanConvert = true;
+                IsConverting = false;
             });
         }
         catch (Exception)
@@ -133,9 +133,9 @@ public partial class ConvertViewModel : ViewModelBase
         // Any requested quality above 80 is written as 85, so 81 to 100 all give 85, while 80 or
         // below is passed through unchanged, e.g. 60 stays 60.
         int finalQuality = Quality > 80 ? 85 : Quality;
-        // Max is set again from the worker thread; it matches the value already set on the UI
+        // TotalCount is set again from the worker thread; it matches the value already set on the UI
         // thread before the run.
-        Max = _files.Count;
+        TotalCount = _files.Count;
 
         foreach (var filePath in _files)
         {

@@ -404,7 +404,7 @@ namespace WatermarkDesktop.ViewModels
         [ObservableProperty] private string buttonName = "Apply watermarks";
 
         [ObservableProperty] private bool isActivated = Singleton.IsActivated;
-        [ObservableProperty] private bool isButtonEnabled = true;
+        [ObservableProperty] private bool canSave = true;
         [ObservableProperty] private string endDate = Singleton.EndDate;
 
         /// <summary>
@@ -427,7 +427,7 @@ namespace WatermarkDesktop.ViewModels
 
             // The progress bar counts one step per input file, so its maximum is the number of
             // paths.
-            Max = tuple.Item1.Count;
+            TotalCount = tuple.Item1.Count;
 
             // Changing Quality or SelectedType starts a new size estimate.
             this.PropertyChanged += ChangeProperty;
@@ -450,7 +450,7 @@ namespace WatermarkDesktop.ViewModels
         }
 
         [ObservableProperty] private int progress;
-        [ObservableProperty] private int max;
+        [ObservableProperty] private int totalCount;
         [ObservableProperty] private bool progressVisibility = false;
         [ObservableProperty] private bool isWorking = false;
 
@@ -607,7 +607,7 @@ namespace WatermarkDesktop.ViewModels
                 await Dispatcher.UIThread.InvokeAsync(() =>
                 {
                     ButtonName = "Running...";
-                    IsButtonEnabled = false;
+                    CanSave = false;
                     ShowArtist = false;
                     ShowMetadata = false;
                     IsWorking = true;

@@ -27,12 +27,12 @@ public partial class SaveCropViewModel : ViewModelBase
     [ObservableProperty] private string buttonName = "Apply crop";
     [ObservableProperty] private string artist;
     [ObservableProperty] private bool isActivated = Singleton.IsActivated;
-    [ObservableProperty] private bool isButtonEnabled = true;
+    [ObservableProperty] private bool canApply = true;
     [ObservableProperty] private string endDate = Singleton.EndDate;
     [ObservableProperty] private int progress;
-    [ObservableProperty] private int max;
+    [ObservableProperty] private int totalCount;
     [ObservableProperty] private int quality = 100;
-    [ObservableProperty] private bool progressVisibility;
+    [ObservableProperty] private bool isProcessing;
     [ObservableProperty] private bool isNotActivated = Singleton.IsNotActivated;
     [ObservableProperty] private string selectedFolder = string.Empty;
     [ObservableProperty] private bool showArtist = true;
@@ -192,7 +192,7 @@ public partial class SaveCropViewModel : ViewModelBase
     }
 
     [RelayCommand]
-    private void Save()
+    private void ApplyCrop()
     {
         // The command returns at once so the UI thread is not blocked; SaveFireAndForgetAsync
         // catches all of its own errors.
@@ -211,11 +211,11 @@ public partial class SaveCropViewModel : ViewModelBase
             }
             await Dispatcher.UIThread.InvokeAsync(() =>
             {
-                Max = _files.Count;
+                TotalCount = _files.Count;
                 Progress = 0;
                 ButtonName = "Running...";
-                IsButtonEnabled = false;
-                ProgressVisibility = true;
+                CanApply = false;
+                IsProcessing = true;
                 ShowArtist = false;
                 ShowMetadata = false;
             });
@@ -242,8 +242,8 @@ public partial class SaveCropViewModel : ViewModelBase
             Dispatcher.UIThread.Post(() =>
             {
                 ButtonName = "Save";
-                IsButtonEnabled = true;
-                ProgressVisibility = false;
+                CanApply = true;
+                IsProcessing = false;
             });
         }
     }
@@ -254,7 +254,7 @@ public partial class SaveCropViewModel : ViewModelBase
         // Any quality above 80 is lowered to 85 (100 gives 85), and lower values pass through
         // unchanged (60 stays 60).
         int finalQuality = Quality > 80 ? 85 : Quality;
-        Max = _files.Count;
+        TotalCount = _files.Count;
         foreach (var file in _files)
         {
             try
@@ -334,7 +334,7 @@ public partial class SaveCropViewModel : ViewModelBase
 
 
                 // Progress counts only files that were saved. A file that throws is skipped
-                // without a step, so Progress can end below Max.
+                // without a step, so Progress can end below TotalCount.
                 await Dispatcher.UIThread.InvokeAsync(async () =>
                 {
                     Progress++;

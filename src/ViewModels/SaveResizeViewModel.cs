@@ -38,15 +38,15 @@ namespace WatermarkDesktop.ViewModels
         [ObservableProperty] private string artist;
         [ObservableProperty] private string buttonName = "Apply resize";
         [ObservableProperty] private bool isActivated = Singleton.IsActivated;
-        [ObservableProperty] private bool isButtonEnabled = true;
+        [ObservableProperty] private bool canResize = true;
         [ObservableProperty] private string endDate = Singleton.EndDate;
         double _width;
         double _height;
         double _percentage;
         List<string> _files = new List<string>();
         [ObservableProperty] private int progress;
-        [ObservableProperty] private int max;
-        [ObservableProperty] private bool progressVisibility;
+        [ObservableProperty] private int totalCount;
+        [ObservableProperty] private bool isBusy;
         [ObservableProperty] private int quality = 100;
         [ObservableProperty] private bool isNotActivated = Singleton.IsNotActivated;
         string _resizeType = string.Empty;
@@ -89,7 +89,7 @@ namespace WatermarkDesktop.ViewModels
             return;
         }
         [RelayCommand]
-        void Save()
+        void Resize()
         {
             // The task is discarded on purpose. SaveFireAndForgetAsync catches its own exceptions,
             // so nothing escapes this command.
@@ -105,11 +105,11 @@ namespace WatermarkDesktop.ViewModels
 
                 await Dispatcher.UIThread.InvokeAsync(() =>
                 {
-                    Max = _files.Count;
+                    TotalCount = _files.Count;
                     Progress = 0;
                     ButtonName = "Running...";
-                    IsButtonEnabled = false;
-                    ProgressVisibility = true;
+                    CanResize = false;
+                    IsBusy = true;
                     ShowArtist = false;
                     ShowMetadata = false;
                 });
@@ -117,11 +117,11 @@ namespace WatermarkDesktop.ViewModels
                 // The work runs off the UI thread so the window stays responsive while the files
                 // are processed.
                 await Task.Run(() => ProcessResizeAsync());
-                // A file that was not read or written leaves Progress below Max: the user is told,
+                // A file that was not read or written leaves Progress below TotalCount: the user is told,
                 // and the screen stays instead of going home as if every file were saved.
-                if (Progress < Max)
+                if (Progress < TotalCount)
                 {
-                    Libraries.MessengerBox.Show($"{Max - Progress} of {Max} files could not be saved.", "Error");
+                    Libraries.MessengerBox.Show($"{TotalCount - Progress} of {TotalCount} files could not be saved.", "Error");
                     return;
                 }
 
@@ -143,8 +143,8 @@ namespace WatermarkDesktop.ViewModels
                 Dispatcher.UIThread.Post(() =>
                 {
                     ButtonName = "Save";
-                    IsButtonEnabled = true;
-                    ProgressVisibility = false;
+                    CanResize = true;
+                    IsBusy = false;
                     // (the fields come back for another try, when a failed file keeps the screen)
                     ShowArtist = true;
                     ShowMetadata = true;
@@ -157,7 +157,7 @@ namespace WatermarkDesktop.ViewModels
             // 70.
             int finalQuality = Quality > 80 ? 85 : Quality;
 
-            Max = _files.Count;
+            TotalCount = _files.Count;
             foreach (var path in _files)
             {
                 // A failure on one file skips only that file. The loop goes on with the rest, and
@@ -169,7 +169,7 @@ namespace WatermarkDesktop.ViewModels
                     using var fs = File.OpenRead(tempPath);
                     using var src = SKBitmap.Decode(fs);
                     // A file Skia cannot decode is skipped without touching Progress, so Progress
-                    // can end below Max.
+                    // can end below TotalCount.
                     if (src == null)
                         continue;
 

@@ -165,7 +165,7 @@ public class ImageToolsTests() : FolderTests("imagetools")
         save.SelectedFolder = outDir;
         save.SelectedType = "Jpeg";
         save.Metadata = "© Crop test";
-        save.SaveCommand.Execute(null);
+        save.ApplyCropCommand.Execute(null);
         // The saves end on the main screen, a second after the last file: it empties the temp folder, which must not
         // happen in the next test, amid the thumbnails it makes there.
         await Until(() => nav.CurrentView is MainViewModel);
@@ -252,7 +252,7 @@ public class ImageToolsTests() : FolderTests("imagetools")
         var save = Assert.IsType<SaveCropViewModel>(nav.CurrentView);
         save.SelectedFolder = outDir;
         save.SelectedType = "Png";
-        save.SaveCommand.Execute(null);
+        save.ApplyCropCommand.Execute(null);
         await Until(() => nav.CurrentView is MainViewModel);
         window.Close();
         return new MagickImage(Path.Combine(outDir, Path.GetFileNameWithoutExtension(photo) + ".Png"));
@@ -379,7 +379,7 @@ public class ImageToolsTests() : FolderTests("imagetools")
         save.SelectedFolder = outDir;
         save.SelectedType = "Webp";
         save.Artist = "Resizer";
-        save.SaveCommand.Execute(null);
+        save.ResizeCommand.Execute(null);
         await Until(() => nav.CurrentView is MainViewModel);
 
         using var output = new MagickImage(Path.Combine(outDir, "photo.Webp"));
@@ -396,7 +396,7 @@ public class ImageToolsTests() : FolderTests("imagetools")
     {
         var photo = MakeImage("photo.png", 1000, 500);
         var save = new SaveResizeViewModel(nav, new List<string> { photo }, width, height, 25, mode) { SelectedFolder = outDir };
-        save.SaveCommand.Execute(null);
+        save.ResizeCommand.Execute(null);
         await Until(() => nav.CurrentView is MainViewModel);
 
         // Kept source format: "photo.Png", not "photo..png".
@@ -416,7 +416,7 @@ public class ImageToolsTests() : FolderTests("imagetools")
         {
             var save = new SaveResizeViewModel(nav, files, 600, 300, 100, "Exact width") { SelectedFolder = outDir, SelectedType = type };
             nav.Navigate(save);
-            save.SaveCommand.Execute(null);
+            save.ResizeCommand.Execute(null);
             await Until(() => save.ButtonName == "Save");
             Assert.Equal(written, save.Progress);
             Assert.Same(save, nav.CurrentView);
@@ -434,7 +434,7 @@ public class ImageToolsTests() : FolderTests("imagetools")
         {
             var save = new SaveResizeViewModel(nav, new List<string> { photo }, 50, 50, 100, "Exact width") { SelectedFolder = outDir, SelectedType = "Png" };
             nav.Navigate(save);
-            save.SaveCommand.Execute(null);
+            save.ResizeCommand.Execute(null);
             await Until(() => nav.CurrentView is MainViewModel);
         }
 
@@ -451,7 +451,7 @@ public class ImageToolsTests() : FolderTests("imagetools")
 
         compress.SelectedFolder = outDir;
         compress.Artist = "Compressor";
-        compress.SaveCommand.Execute(null);
+        compress.CompressCommand.Execute(null);
         await Until(() => nav.CurrentView is MainViewModel);
 
         var output = Path.Combine(outDir, "photo.jpeg");
@@ -471,7 +471,7 @@ public class ImageToolsTests() : FolderTests("imagetools")
         convert.SelectedFolder = outDir;
         convert.SelectedType = type;
         convert.Artist = "Converter";
-        convert.SaveCommand.Execute(null);
+        convert.ConvertCommand.Execute(null);
         await Until(() => nav.CurrentView is HomeViewModel);
 
         Assert.Equal(new[] { "b_document.", "c_photo.", "d_photo." }.Select(n => n + type.ToLower()), Outputs().Select(Path.GetFileName));
@@ -501,7 +501,7 @@ public class ImageToolsTests() : FolderTests("imagetools")
             var folder = Directory.CreateDirectory(Path.Combine(outDir, type)).FullName;
             var done = new NavigationService();
             var convert = new ConvertViewModel(done, new List<string> { photo }) { SelectedFolder = folder, SelectedType = type };
-            convert.SaveCommand.Execute(null);
+            convert.ConvertCommand.Execute(null);
             await Until(() => done.CurrentView is HomeViewModel);
 
             var output = Assert.Single(Directory.GetFiles(folder));
@@ -523,7 +523,7 @@ public class ImageToolsTests() : FolderTests("imagetools")
         }
         // so is a PDF page, rendered at 2480x3508
         var icons = new NavigationService();
-        new ConvertViewModel(icons, [MakePdf("page.pdf", MagickColors.SteelBlue)]) { SelectedFolder = outDir, SelectedType = "Ico" }.SaveCommand.Execute(null);
+        new ConvertViewModel(icons, [MakePdf("page.pdf", MagickColors.SteelBlue)]) { SelectedFolder = outDir, SelectedType = "Ico" }.ConvertCommand.Execute(null);
         await Until(() => icons.CurrentView is HomeViewModel);
         using var page = new MagickImage(Path.Combine(outDir, "page.ico"));
         Assert.Equal((181u, 256u), (page.Width, page.Height));
