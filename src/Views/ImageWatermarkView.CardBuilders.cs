@@ -18,11 +18,11 @@ namespace WatermarkDesktop.Views
 {
     public partial class ImageWatermarkView : UserControl
     {
-        private partial class XamlClosure_3
+        private partial class CardBuilders
         {
             private static readonly IBrush DeleteBrush = new ImmutableSolidColorBrush(0xFFEF4444u);
 
-            public static Control Build_9(ImageWatermarkView view)
+            public static Control BuildPhotoCard(ImageWatermarkView view)
             {
                 var border = new Border
                 {
@@ -99,7 +99,7 @@ namespace WatermarkDesktop.Views
             /// <summary>
             /// Panel for the item list: three equal-width columns, wrapping to new rows.
             /// </summary>
-            public static Panel Build_10(ImageWatermarkView view)
+            public static Panel BuildTemplatesPanel(ImageWatermarkView view)
             {
                 return new UniformGrid
                 {
@@ -107,7 +107,7 @@ namespace WatermarkDesktop.Views
                 };
             }
 
-            public static Control Build_11(ImageWatermarkView view)
+            public static Control BuildTemplateCard(ImageWatermarkView view)
             {
                 var grid = new Grid
                 {
@@ -132,20 +132,20 @@ namespace WatermarkDesktop.Views
                     Mode = BindingMode.TwoWay,
                     UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged
                 });
-                items.ItemsPanel = new FuncTemplate<Panel>(() => Build_12(view));
-                items.ItemTemplate = new FuncDataTemplate<object>((item, scope) => Build_13(view));
+                items.ItemsPanel = new FuncTemplate<Panel>(() => BuildTemplateCanvas(view));
+                items.ItemTemplate = new FuncDataTemplate<object>((item, scope) => BuildTemplateLayer(view));
                 border.Child = items;
 
                 return grid;
             }
 
-            public static Control Build_13(ImageWatermarkView view) => view.BuildWatermarkLayer(null, new NameScope());
+            public static Control BuildTemplateLayer(ImageWatermarkView view) => view.BuildWatermarkLayer(null, new NameScope());
 
             /// <summary>
             /// A Canvas places children only by their attached positions, so items here do not
             /// flow.
             /// </summary>
-            public static Panel Build_12(ImageWatermarkView view)
+            public static Panel BuildTemplateCanvas(ImageWatermarkView view)
             {
                 return new Canvas
                 {

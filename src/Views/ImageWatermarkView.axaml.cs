@@ -42,9 +42,9 @@ public partial class ImageWatermarkView : UserControl
         DataContextChanged += (_, _) => { if (DataContext is ImageWatermarkViewModel vm) vm.MeasureMainImage = MeasureMainImage; };
         WatermarkItems.ItemsPanel = CanvasItemsPanelTemplate;
         WatermarkItems.ItemTemplate = new FuncDataTemplate<object>(BuildWatermarkItem);
-        PhotosList.ItemTemplate = new FuncDataTemplate<object>((_, _) => XamlClosure_3.Build_9(this));
-        TemplatesList.ItemsPanel = new FuncTemplate<Panel?>(() => XamlClosure_3.Build_10(this));
-        TemplatesList.ItemTemplate = new FuncDataTemplate<object>((_, _) => XamlClosure_3.Build_11(this));
+        PhotosList.ItemTemplate = new FuncDataTemplate<object>((_, _) => CardBuilders.BuildPhotoCard(this));
+        TemplatesList.ItemsPanel = new FuncTemplate<Panel?>(() => CardBuilders.BuildTemplatesPanel(this));
+        TemplatesList.ItemTemplate = new FuncDataTemplate<object>((_, _) => CardBuilders.BuildTemplateCard(this));
         StartTemplatesList.ItemsPanel = new FuncTemplate<Panel?>(CreateThreeColumnItemsPanel);
         StartTemplatesList.ItemTemplate = new FuncDataTemplate<object>((_, _) => CreateImagePreviewItem());
         SavedTemplatesList.ItemsPanel = new FuncTemplate<Panel?>(CreatePresetColumnsPanel);
