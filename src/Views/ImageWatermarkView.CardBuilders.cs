@@ -117,7 +117,7 @@ namespace WatermarkDesktop.Views
                 var border = new Border
                 {
                     CornerRadius = new CornerRadius(8),
-                    Background = new ImmutableSolidColorBrush(0xFFF4F4F5u),
+                    Background = PreviewCardBrush,
                     Height = 100,
                     Width = 175
                 };
