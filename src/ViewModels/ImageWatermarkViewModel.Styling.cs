@@ -542,7 +542,7 @@ public partial class ImageWatermarkViewModel : ViewModelBase
     }
 
     [RelayCommand]
-    private async Task RemoveWatemark()
+    private async Task RemoveWatermark()
     {
         // A tiled model removes its whole tile group, while a model without a group removes only
         // itself.

@@ -195,7 +195,7 @@ public partial class ImageWatermarkView : UserControl
         edit.CornerRadius = new CornerRadius(5);
         grid.Children.Add(edit);
 
-        var delete = BuildActionButton(1, "RemoveWatemarkCommand", LightColor, "bin.png");
+        var delete = BuildActionButton(1, "RemoveWatermarkCommand", LightColor, "bin.png");
         delete.Margin = new Thickness(10, 0, 0, 0);
         grid.Children.Add(delete);
 

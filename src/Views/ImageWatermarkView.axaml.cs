@@ -331,7 +331,7 @@ public partial class ImageWatermarkView : UserControl
     }
     private void Border_Tapped_11(object sender, TappedEventArgs e)
     {
-        (this.DataContext as ImageWatermarkViewModel).RemoveWatemarkCommand.Execute(e);
+        (this.DataContext as ImageWatermarkViewModel).RemoveWatermarkCommand.Execute(e);
     }
     /// <summary>
     /// Width is pushed back from the rendered control because the model does not know the laid-out
