@@ -20,7 +20,7 @@ public partial class ImageWatermarkView : UserControl
     /// by Angle, which stacks two text layers and a picture. All bindings are relative to the
     /// item's data context.
     /// </summary>
-    private Control BuildWatermarkItem()
+    private Control BuildWatermarkOverlay()
     {
         var border = new Border
         {
