@@ -482,7 +482,7 @@ namespace WatermarkDesktop.ViewModels
             return ((int)image.Width, (int)image.Height);
         }
 
-        [ObservableProperty] private bool isSavingTemplate = false;
+        [ObservableProperty] private bool saveAsTemplate = false;
 
         /// <summary>
         /// Maps a type name to a Skia encoder. Any name not listed, including "Jpeg" and the empty
@@ -1167,7 +1167,7 @@ namespace WatermarkDesktop.ViewModels
                 });
             }
 
-            if (IsSavingTemplate)
+            if (SaveAsTemplate)
             {
                 string path = AppPaths.SavedTemplates;
 

@@ -459,7 +459,7 @@ public class ImageWatermarkTests : FolderTests
         save.Metadata += "Owner";
         save.Artist = "Artist";
         save.Software = "Tool";
-        save.IsSavingTemplate = true;
+        save.SaveAsTemplate = true;
         save.SelectedType = null;
         save.SaveCommand.Execute(null);
         await Until(() => nav.CurrentView is MainViewModel, 60000, "the save");
@@ -532,7 +532,7 @@ public class ImageWatermarkTests : FolderTests
             {
                 SelectedFolder = Directory.CreateDirectory(Path.Combine(outDir, text)).FullName,
                 SelectedType = type,
-                IsSavingTemplate = true,
+                SaveAsTemplate = true,
             };
             save.SaveCommand.Execute(null);
             await Until(() => nav.CurrentView is MainViewModel && Directory.GetFiles(save.SelectedFolder).Length == 1, 60000, "the save");
