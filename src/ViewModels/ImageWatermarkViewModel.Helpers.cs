@@ -226,8 +226,6 @@ namespace WatermarkDesktop.ViewModels
                         };
                     }
 
-                    var test = AppPaths.FontFile($"{SelectedModel.Font.Name}/{path}");
-
                     // The bold and italic toggles are shown only if the family's folder actually
                     // has those style files.
                     if (!File.Exists(AppPaths.FontFile($"{SelectedModel.Font.Name}/Bold.otf")))
@@ -291,8 +289,6 @@ namespace WatermarkDesktop.ViewModels
                     if (model.IsBold)
                         path = "Bold.otf";
                 }
-
-                var test = AppPaths.FontFile($"{model.Font.Name}/{path}");
 
                 if (!File.Exists(AppPaths.FontFile($"{model.Font.Name}/Bold.otf")))
                 {
