@@ -166,12 +166,12 @@ namespace WatermarkDesktop.ViewModels
             {
                 // A TileGroup above zero marks a tiled set, and every model in that group is
                 // removed together. A zero or negative value removes only the selected model.
-                var textTile = SelectedModel.TileGroup;
-                if (textTile > 0)
+                var tileGroup = SelectedModel.TileGroup;
+                if (tileGroup > 0)
                 {
                     // The list is copied with ToList before removing, so the collection isn't
                     // changed while it is being enumerated.
-                    var models = SelectedPhoto.Models.Where(o => o.TileGroup == textTile).Where(o => o.TileGroup > 0).ToList();
+                    var models = SelectedPhoto.Models.Where(o => o.TileGroup == tileGroup).Where(o => o.TileGroup > 0).ToList();
                     foreach (var model in models)
                     {
                         SelectedPhoto.Models.Remove(model);
