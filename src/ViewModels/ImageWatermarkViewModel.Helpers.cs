@@ -255,12 +255,12 @@ namespace WatermarkDesktop.ViewModels
                     // because Avalonia resolves an asset font by the family name stored in the
                     // file.
                     string newFamilyName = FontNames.FromFile(AppPaths.FontFile($"{SelectedModel.Font.Name}/{path.Split("/").Last()}"));
-                    var newSurce = $"avares://WatermarkDesktop/Assets/Fonts/{SelectedModel.Font.Name}/{path}#{newFamilyName}";
-                    new Avalonia.Media.FontFamily(newSurce);
+                    var fontSource = $"avares://WatermarkDesktop/Assets/Fonts/{SelectedModel.Font.Name}/{path}#{newFamilyName}";
+                    new Avalonia.Media.FontFamily(fontSource);
                     // The face goes into a font object of this mark's own: the one it holds is the
                     // font list's, shared by every mark in that font.
                     SelectedModel.Font = new TFont { Name = SelectedModel.Font.Name, EmptyPath = SelectedModel.Font.EmptyPath };
-                    SelectedModel.Font.Path = new Avalonia.Media.FontFamily(newSurce);
+                    SelectedModel.Font.Path = new Avalonia.Media.FontFamily(fontSource);
                     SelectedModel.FontFamily = path;
                 }
             }
@@ -314,9 +314,9 @@ namespace WatermarkDesktop.ViewModels
                 }
 
                 string newFamilyName = FontNames.FromFile(AppPaths.FontFile($"{model.Font.Name}/{path.Split("/").Last()}"));
-                var newSurce = $"avares://WatermarkDesktop/Assets/Fonts/{model.Font.Name}/{path}#{newFamilyName}";
-                new Avalonia.Media.FontFamily(newSurce);
-                model.Font.Path = new Avalonia.Media.FontFamily(newSurce);
+                var fontSource = $"avares://WatermarkDesktop/Assets/Fonts/{model.Font.Name}/{path}#{newFamilyName}";
+                new Avalonia.Media.FontFamily(fontSource);
+                model.Font.Path = new Avalonia.Media.FontFamily(fontSource);
                 model.FontFamily = path;
             }
             catch { }
