@@ -166,12 +166,12 @@ namespace WatermarkDesktop.ViewModels
             {
                 // A TileGroup above zero marks a tiled set, and every model in that group is
                 // removed together. A zero or negative value removes only the selected model.
-                var textTile = SelectedModel.TileGroup;
-                if (textTile > 0)
+                var tileGroup = SelectedModel.TileGroup;
+                if (tileGroup > 0)
                 {
                     // The list is copied with ToList before removing, so the collection isn't
                     // changed while it is being enumerated.
-                    var models = SelectedPhoto.Models.Where(o => o.TileGroup == textTile).Where(o => o.TileGroup > 0).ToList();
+                    var models = SelectedPhoto.Models.Where(o => o.TileGroup == tileGroup).Where(o => o.TileGroup > 0).ToList();
                     foreach (var model in models)
                     {
                         SelectedPhoto.Models.Remove(model);
@@ -226,8 +226,6 @@ namespace WatermarkDesktop.ViewModels
                         };
                     }
 
-                    var test = AppPaths.FontFile($"{SelectedModel.Font.Name}/{path}");
-
                     // The bold and italic toggles are shown only if the family's folder actually
                     // has those style files.
                     if (!File.Exists(AppPaths.FontFile($"{SelectedModel.Font.Name}/Bold.otf")))
@@ -257,12 +255,12 @@ namespace WatermarkDesktop.ViewModels
                     // because Avalonia resolves an asset font by the family name stored in the
                     // file.
                     string newFamilyName = FontNames.FromFile(AppPaths.FontFile($"{SelectedModel.Font.Name}/{path.Split("/").Last()}"));
-                    var newSurce = $"avares://WatermarkDesktop/Assets/Fonts/{SelectedModel.Font.Name}/{path}#{newFamilyName}";
-                    new Avalonia.Media.FontFamily(newSurce);
+                    var fontSource = $"avares://WatermarkDesktop/Assets/Fonts/{SelectedModel.Font.Name}/{path}#{newFamilyName}";
+                    new Avalonia.Media.FontFamily(fontSource);
                     // The face goes into a font object of this mark's own: the one it holds is the
                     // font list's, shared by every mark in that font.
                     SelectedModel.Font = new TFont { Name = SelectedModel.Font.Name, EmptyPath = SelectedModel.Font.EmptyPath };
-                    SelectedModel.Font.Path = new Avalonia.Media.FontFamily(newSurce);
+                    SelectedModel.Font.Path = new Avalonia.Media.FontFamily(fontSource);
                     SelectedModel.FontFamily = path;
                 }
             }
@@ -292,8 +290,6 @@ namespace WatermarkDesktop.ViewModels
                         path = "Bold.otf";
                 }
 
-                var test = AppPaths.FontFile($"{model.Font.Name}/{path}");
-
                 if (!File.Exists(AppPaths.FontFile($"{model.Font.Name}/Bold.otf")))
                 {
                     IsBoldVisible = false;
@@ -318,9 +314,9 @@ namespace WatermarkDesktop.ViewModels
                 }
 
                 string newFamilyName = FontNames.FromFile(AppPaths.FontFile($"{model.Font.Name}/{path.Split("/").Last()}"));
-                var newSurce = $"avares://WatermarkDesktop/Assets/Fonts/{model.Font.Name}/{path}#{newFamilyName}";
-                new Avalonia.Media.FontFamily(newSurce);
-                model.Font.Path = new Avalonia.Media.FontFamily(newSurce);
+                var fontSource = $"avares://WatermarkDesktop/Assets/Fonts/{model.Font.Name}/{path}#{newFamilyName}";
+                new Avalonia.Media.FontFamily(fontSource);
+                model.Font.Path = new Avalonia.Media.FontFamily(fontSource);
                 model.FontFamily = path;
             }
             catch { }
