@@ -32,20 +32,20 @@ public partial class VideoCompressViewModel : ViewModelBase
 {
 
     [ObservableProperty] private string buttonName = "Apply watermarks";
-    [ObservableProperty] private int progress;
-    [ObservableProperty] private int max;
+    [ObservableProperty] private int processedCount;
+    [ObservableProperty] private int totalCount;
     [ObservableProperty] private bool isActivated = Singleton.IsActivated;
-    [ObservableProperty] private bool isButtonEnabled = true;
+    [ObservableProperty] private bool canCompress = true;
     [ObservableProperty] private string endDate = Singleton.EndDate;
     [ObservableProperty] private bool progressVisibility;
     [ObservableProperty] private int quality = 100;
     [ObservableProperty] private bool isNotActivated = Singleton.IsNotActivated;
-    [ObservableProperty] private string selectedFolder = string.Empty;
-    [ObservableProperty] private bool isWorking;
+    [ObservableProperty] private string outputFolder = string.Empty;
+    [ObservableProperty] private bool isProcessing;
     [ObservableProperty] private string copyright = "";
-    [ObservableProperty] private ObservableCollection<string> types = new() { "Mp4", "Avi", "Mkv", "Mov", "Wmv", "Flv", "Webm", "Mpeg", "Mpg", "Ogv" };
-    [ObservableProperty] private ObservableCollection<string> compressTypes = new() { "No compress", "High", "Medium", "Low" };
-    [ObservableProperty] private string selectedType = "";
+    [ObservableProperty] private ObservableCollection<string> formats = new() { "Mp4", "Avi", "Mkv", "Mov", "Wmv", "Flv", "Webm", "Mpeg", "Mpg", "Ogv" };
+    [ObservableProperty] private ObservableCollection<string> compressOptions = new() { "No compress", "High", "Medium", "Low" };
+    [ObservableProperty] private string selectedFormat = "";
     [ObservableProperty] private string selectedCompress = "No compress";
     [ObservableProperty] private double progressPercent;
     
@@ -93,7 +93,7 @@ public partial class VideoCompressViewModel : ViewModelBase
     }
 
     [RelayCommand]
-    private void Save()
+    private void Compress()
     {
         _ = SaveFireAndForgetAsync();
     }
@@ -103,14 +103,14 @@ public partial class VideoCompressViewModel : ViewModelBase
         try
         {
             // Without a folder nothing starts and the UI is left unchanged.
-            if (string.IsNullOrEmpty(SelectedFolder)) return;
+            if (string.IsNullOrEmpty(OutputFolder)) return;
 
             // Prepare UI
             await Dispatcher.UIThread.InvokeAsync(() =>
             {
-                Max = _files.Count;
-                Progress = 0;
-                IsWorking = true;
+                TotalCount = _files.Count;
+                ProcessedCount = 0;
+                IsProcessing = true;
                 ProgressVisibility = true;
             });
 
@@ -132,7 +132,7 @@ public partial class VideoCompressViewModel : ViewModelBase
             // Runs on success and on failure, so the button state and progress bar always reset.
             Dispatcher.UIThread.Post(() =>
             {
-                IsWorking = false;
+                IsProcessing = false;
                 ProgressVisibility = false;
             });
         }
@@ -159,12 +159,12 @@ public partial class VideoCompressViewModel : ViewModelBase
                 if (SelectedCompress == "Low") contsant = 20;
                 // With no type chosen, the source extension is kept and lower-cased, so "Clip.MOV"
                 // yields ".mov".
-                var extention = string.IsNullOrEmpty(SelectedType)
+                var extention = string.IsNullOrEmpty(SelectedFormat)
                     ? "." + file.Split(".").Last().ToLower()
-                    : "." + SelectedType.ToLower();
+                    : "." + SelectedFormat.ToLower();
                 // The base name is cut at the first dot, so "my.trip.mp4" with type Avi becomes
                 // "my.avi" in the chosen folder.
-                var output = Path.Combine(SelectedFolder, Path.GetFileName(file).Split(".").First() + extention);
+                var output = Path.Combine(OutputFolder, Path.GetFileName(file).Split(".").First() + extention);
                 string copyright = "";
                 if (string.IsNullOrEmpty(Copyright))
                 {
@@ -177,9 +177,9 @@ public partial class VideoCompressViewModel : ViewModelBase
                 await FFmpegHelper.Compress(ffmpeg, file, output, contsant,copyright);
                 
                 // Only reached when the encode returns. A failed file is skipped silently, so
-                // Progress can end below Max.
+                // ProcessedCount can end below TotalCount.
                 currentIndex++;
-                Dispatcher.UIThread.Post(() => Progress++);
+                Dispatcher.UIThread.Post(() => ProcessedCount++);
             }
             catch (Exception ex)
             {
@@ -239,7 +239,7 @@ public partial class VideoCompressViewModel : ViewModelBase
 
             var path = folder.Last().TryGetLocalPath();
 
-            SelectedFolder = path;
+            OutputFolder = path;
         }
         catch
         {
@@ -247,7 +247,7 @@ public partial class VideoCompressViewModel : ViewModelBase
     }
 
     [RelayCommand]
-    private async Task AddC()
+    private async Task AddCopyright()
     {
         // Each call prepends another "© ", so pressing twice gives "© © text".
         Copyright = "© " + Copyright;

@@ -42,7 +42,7 @@ public partial class VideoConvertViewModel : ViewModelBase
     [ObservableProperty] private bool progressVisibility;
     [ObservableProperty] private bool isActivated = Singleton.IsActivated;
 
-    [ObservableProperty] private bool isWorking;
+    [ObservableProperty] private bool isConverting;
 
     [ObservableProperty] private bool isButtonEnabled = true;
 
@@ -56,7 +56,7 @@ public partial class VideoConvertViewModel : ViewModelBase
 
 
 
-    [ObservableProperty] private ObservableCollection<string> types = new()
+    [ObservableProperty] private ObservableCollection<string> formats = new()
     {
         "Mp4",
         "Avi",
@@ -70,7 +70,7 @@ public partial class VideoConvertViewModel : ViewModelBase
         "Ogv"
     };
 
-    [ObservableProperty] private string selectedType = "Mp4";
+    [ObservableProperty] private string selectedFormat = "Mp4";
     private int currentIndex = 0;
     private CancellationTokenSource _cts = new();
 
@@ -81,7 +81,7 @@ public partial class VideoConvertViewModel : ViewModelBase
     }
 
     [RelayCommand]
-    private async Task AddC()
+    private async Task AddCopyright()
     {
         // Prepends the mark each time it is run, so repeated use stacks several marks.
         Copyright = "© " + this.Copyright;
@@ -122,7 +122,7 @@ public partial class VideoConvertViewModel : ViewModelBase
     }
 
     [RelayCommand]
-    private void Save()
+    private void Convert()
     {
         SaveFireAndForgetAsync();
     }
@@ -132,7 +132,7 @@ public partial class VideoConvertViewModel : ViewModelBase
         try
         {
             // Nothing starts until both a target type and an output folder are chosen.
-            if (string.IsNullOrEmpty(SelectedType) || string.IsNullOrEmpty(SelectedFolder))
+            if (string.IsNullOrEmpty(SelectedFormat) || string.IsNullOrEmpty(SelectedFolder))
             {
                 return;
             }
@@ -141,7 +141,7 @@ public partial class VideoConvertViewModel : ViewModelBase
             {
                 Max = _files.Count;
                 Progress = 0;
-                IsWorking = true;
+                IsConverting = true;
                 ProgressVisibility = true;
             });
 
@@ -169,7 +169,7 @@ public partial class VideoConvertViewModel : ViewModelBase
             // cleared.
             Dispatcher.UIThread.Post(() =>
             {
-                IsWorking = false;
+                IsConverting = false;
                 ProgressVisibility = false;
             });
             // The last file's poll loop stops with the batch.
@@ -201,9 +201,9 @@ public partial class VideoConvertViewModel : ViewModelBase
                 // next file or the end of the batch cancels it.
                 ProcessFileAsync(_cts.Token);
 
-                // An empty SelectedType falls back to the source file's own extension,
+                // An empty SelectedFormat falls back to the source file's own extension,
                 // lower-cased, e.g. "clip.MOV" keeps ".mov".
-                var fileExtension = string.IsNullOrEmpty(SelectedType) ? "." + source.Split(".").Last().ToLower() : "." + SelectedType.ToLower();
+                var fileExtension = string.IsNullOrEmpty(SelectedFormat) ? "." + source.Split(".").Last().ToLower() : "." + SelectedFormat.ToLower();
                 // Only the text before the first dot is kept as the base name, so "trip.part1.mp4"
                 // becomes "trip" plus the new extension, and files sharing that prefix write to
                 // the same output path.

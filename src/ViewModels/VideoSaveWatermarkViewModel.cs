@@ -43,7 +43,7 @@ namespace WatermarkDesktop.ViewModels
 	{
 		private readonly INavigationService _navigationService;
 		[ObservableProperty]
-		int progress;
+		int processedCount;
 		private Tuple<List<string>, List<CustomItemModel>, double, double> Tuple { get; set; }
 		private CancellationTokenSource _cts = new();
 		[ObservableProperty]
@@ -76,9 +76,9 @@ namespace WatermarkDesktop.ViewModels
 		bool isNotActivated = Singleton.IsNotActivated;
 		#endregion
 		[ObservableProperty]
-		string buttonName = "Apply watermarks";
+		string saveButtonText = "Apply watermarks";
 		[ObservableProperty]
-		bool isButtonEnabled = true;
+		bool canSave = true;
 		[ObservableProperty]
 		int quality = 100;
 		[ObservableProperty]
@@ -735,11 +735,11 @@ namespace WatermarkDesktop.ViewModels
 			{
 				await Dispatcher.UIThread.InvokeAsync(() =>
 				{
-					ButtonName = "Running...";
-					IsButtonEnabled = false;
+					SaveButtonText = "Running...";
+					CanSave = false;
 					IsWorking = true;
 					ProgressVisibility = true;
-					Progress = 0;
+					ProcessedCount = 0;
 					ProgressPercent = 0;
 				});
 
@@ -759,8 +759,8 @@ namespace WatermarkDesktop.ViewModels
 				// The screen is given back and the failure shown, so the user can try again or leave.
 				await Dispatcher.UIThread.InvokeAsync(() =>
 				{
-					ButtonName = "Apply watermarks";
-					IsButtonEnabled = true;
+					SaveButtonText = "Apply watermarks";
+					CanSave = true;
 					IsWorking = false;
 				});
 				MessengerBox.Show(ex.Message, "Error");
@@ -982,7 +982,7 @@ namespace WatermarkDesktop.ViewModels
 				currentIndex++;
 				await Dispatcher.UIThread.InvokeAsync(async () =>
 				{
-					Progress += 1;
+					ProcessedCount += 1;
 
 
 				});
@@ -1039,7 +1039,7 @@ namespace WatermarkDesktop.ViewModels
 		}
 
 		[RelayCommand]
-		private async Task AddC()
+		private async Task AddCopyright()
 		{
 			Copyright = "© " + Copyright;
 		}

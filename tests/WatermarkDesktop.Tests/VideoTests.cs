@@ -189,7 +189,7 @@ public class VideoTests() : FolderTests("videos")
         save.SaveCommand.Execute(null);
         for (var end = DateTime.Now.AddMilliseconds(1000); DateTime.Now < end; await Task.Delay(20)) Dispatcher.UIThread.RunJobs();
         Assert.False(save.IsWorking);
-        Assert.True(save.IsButtonEnabled);
+        Assert.True(save.CanSave);
 
         save.SelectedFolder = outDir;
         save.SelectedType = "Mp4";
@@ -456,11 +456,11 @@ public class VideoTests() : FolderTests("videos")
         var a = MakeVideo("a.mp4", 2, audio: true, copyright: "Source owner");
         var b = MakeVideo("b.mp4", 1);
         var compress = await Tool<VideoCompressViewModel>("Compress", a, b);
-        compress.SelectedFolder = outDir;
-        compress.SelectedType = "Webm";
+        compress.OutputFolder = outDir;
+        compress.SelectedFormat = "Webm";
         compress.SelectedCompress = "High";
         compress.Copyright = "";
-        compress.SaveCommand.Execute(null);
+        compress.CompressCommand.Execute(null);
         await Until(() => nav.CurrentView is MainViewModel, 60000, "compression");
 
         // WebM holds no H.264, so ffmpeg picks its own codecs; the source formats go through libx264 (CompressPresetsSetTheCrf).
@@ -485,17 +485,17 @@ public class VideoTests() : FolderTests("videos")
         // H.264 without audio can be copied into MPEG by ffmpeg, which then holds no video
         var b = MakeVideo("b.mkv", 1);
         var convert = await Tool<VideoConvertViewModel>("Convert", a, b);
-        foreach (var type in convert.Types)
+        foreach (var type in convert.Formats)
         {
             convert.SelectedFolder = outDir;
-            convert.SelectedType = type;
+            convert.SelectedFormat = type;
             convert.Copyright = "Convert test";
-            convert.SaveCommand.Execute(null);
+            convert.ConvertCommand.Execute(null);
             await Until(() => nav.CurrentView is MainViewModel, 60000, $"conversion to {type}");
             nav.Navigate(convert);
         }
 
-        Assert.Equal(convert.Types.SelectMany(t => new[] { "a.", "b." }.Select(n => n + t.ToLower())).Order(StringComparer.Ordinal), Outputs());
+        Assert.Equal(convert.Formats.SelectMany(t => new[] { "a.", "b." }.Select(n => n + t.ToLower())).Order(StringComparer.Ordinal), Outputs());
         foreach (var file in Outputs())
         {
             Assert.Equal(1.0, double.Parse(Probe(Path.Combine(outDir, file), "format=duration"), System.Globalization.CultureInfo.InvariantCulture), 0);
@@ -512,11 +512,11 @@ public class VideoTests() : FolderTests("videos")
         foreach (var (preset, crf) in new[] { ("No compress", 18), ("High", 25), ("Medium", 22), ("Low", 20) })
         {
             var compress = await Tool<VideoCompressViewModel>("Compress", a);
-            compress.SelectedFolder = Directory.CreateDirectory(Path.Combine(outDir, preset)).FullName;
+            compress.OutputFolder = Directory.CreateDirectory(Path.Combine(outDir, preset)).FullName;
             compress.SelectedCompress = preset;
-            compress.SaveCommand.Execute(null);
+            compress.CompressCommand.Execute(null);
             await Until(() => nav.CurrentView is MainViewModel, 60000, "compression");
-            var encoded = System.Text.Encoding.Latin1.GetString(File.ReadAllBytes(Path.Combine(compress.SelectedFolder, "a.mp4")));
+            var encoded = System.Text.Encoding.Latin1.GetString(File.ReadAllBytes(Path.Combine(compress.OutputFolder, "a.mp4")));
             Assert.Contains($"crf={crf}.0", encoded);
         }
     }
@@ -775,10 +775,10 @@ public class VideoTests() : FolderTests("videos")
             if (e.NewValue is MsBox.Avalonia.ViewModels.AbstractMsBoxViewModel box) shown = box.ContentMessage;
         });
         save.SaveCommand.Execute(null);
-        await Until(() => save.ButtonName == "Running...", what: "the render");
-        await Until(() => save.IsButtonEnabled && !save.IsWorking && shown != null, 60000, "the screen back");
+        await Until(() => save.SaveButtonText == "Running...", what: "the render");
+        await Until(() => save.CanSave && !save.IsWorking && shown != null, 60000, "the screen back");
         Assert.Same(save, nav.CurrentView);
-        Assert.Equal("Apply watermarks", save.ButtonName);
+        Assert.Equal("Apply watermarks", save.SaveButtonText);
         return shown;
     }
 
@@ -809,11 +809,11 @@ public class VideoTests() : FolderTests("videos")
         Assert.Contains("camera.mp4", await FailedRender(window, view));
 
         var compress = await Tool<VideoCompressViewModel>("Compress", MakeVideo("a.mp4", 1), camera);
-        compress.SelectedFolder = outDir;
-        compress.SelectedType = "Mp4";
-        compress.SaveCommand.Execute(null);
+        compress.OutputFolder = outDir;
+        compress.SelectedFormat = "Mp4";
+        compress.CompressCommand.Execute(null);
         await Until(() => nav.CurrentView is MainViewModel, 60000, "compression");
-        Assert.Equal(1, compress.Progress);
+        Assert.Equal(1, compress.ProcessedCount);
     }
 
     [AvaloniaFact]
