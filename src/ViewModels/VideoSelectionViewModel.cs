@@ -45,7 +45,7 @@ public partial class VideoSelectionViewModel : ViewModelBase
 
 
     [RelayCommand]
-    private async Task SelectFiles()
+    private async Task SelectVideos()
     {
         var topLevel = TopLevel.GetTopLevel((Application.Current.ApplicationLifetime as ClassicDesktopStyleApplicationLifetime)?.MainWindow);
 
