@@ -26,9 +26,9 @@ namespace WatermarkDesktop.Views;
 
 public partial class VideoWatermarkView : UserControl
 {
-    private partial class XamlClosure_7
+    private partial class CardBuilders
     {
-        public static object Build_8(IServiceProvider b)
+        public static Control BuildVideoCard(IServiceProvider b)
         {
             var root = (VideoWatermarkView)((IRootObjectProvider)b.GetService(typeof(IRootObjectProvider))!).RootObject;
 
@@ -89,13 +89,13 @@ public partial class VideoWatermarkView : UserControl
             return border;
         }
 
-        public static object Build_9(IServiceProvider b)
+        public static Panel BuildTemplatesPanel(IServiceProvider b)
         {
             // Stored watermarks are laid out three per row.
             return new UniformGrid { Columns = 3 };
         }
 
-        public static object Build_10(IServiceProvider b)
+        public static Control BuildTemplateCard(IServiceProvider b)
         {
             var root = (VideoWatermarkView)((IRootObjectProvider)b.GetService(typeof(IRootObjectProvider))!).RootObject;
 
@@ -119,13 +119,13 @@ public partial class VideoWatermarkView : UserControl
                 UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged
             });
             // The Canvas gives no automatic layout, so any positions come from the item template.
-            items.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)Build_11(b));
-            items.ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)Build_12(b));
+            items.ItemsPanel = new FuncTemplate<Panel?>(() => BuildTemplateCanvas(b));
+            items.ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildTemplateLayer(b));
 
             return grid;
         }
 
-        public static object Build_11(IServiceProvider b)
+        public static Panel BuildTemplateCanvas(IServiceProvider b)
         {
             return new Canvas
             {

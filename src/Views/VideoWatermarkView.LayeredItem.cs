@@ -15,7 +15,7 @@ namespace WatermarkDesktop.Views {
     /// </summary>
     public partial class VideoWatermarkView : global::Avalonia.Controls.UserControl
     {
-        private partial class XamlClosure_7
+        private partial class CardBuilders
         {
             /// <summary>
             /// Builds the watermark preview: a centred Border moved by X/Y, holding a Grid rotated

@@ -137,12 +137,12 @@ public partial class VideoWatermarkView : UserControl
 
     private Control BuildDirectionGlyph() => BuildPreviewElement();
 
-    private partial class XamlClosure_7
+    private partial class CardBuilders
     {
-        public static object Build_12(IServiceProvider b) => ((VideoWatermarkView)((IRootObjectProvider)b.GetService(typeof(IRootObjectProvider))!).RootObject).BuildPreviewElement();
+        public static Control BuildTemplateLayer(IServiceProvider b) => ((VideoWatermarkView)((IRootObjectProvider)b.GetService(typeof(IRootObjectProvider))!).RootObject).BuildPreviewElement();
     }
 
-    // Hands the view to the XamlClosure_7 builders, which look their root up through IRootObjectProvider.
+    // Hands the view to the CardBuilders methods, which look their root up through IRootObjectProvider.
     private sealed class RootObjectProvider(VideoWatermarkView view) : IServiceProvider, IRootObjectProvider
     {
         public object RootObject => view;

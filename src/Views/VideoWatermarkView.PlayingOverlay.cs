@@ -14,7 +14,7 @@ namespace WatermarkDesktop.Views;
 
 public partial class VideoWatermarkView : UserControl
 {
-    private partial class XamlClosure_7
+    private partial class CardBuilders
     {
         public static object? Build_21(IServiceProvider param)
         {

@@ -28,9 +28,9 @@ public partial class VideoWatermarkView : UserControl
         var provider = new RootObjectProvider(this);
         canvasItems.ItemsPanel = new FuncTemplate<Panel?>(BuildCanvasPanel);
         canvasItems.ItemTemplate = WatermarkItemTemplate;
-        leftFiles.ItemTemplate = new FuncDataTemplate<TPhoto>((_, _) => (Control)XamlClosure_7.Build_8(provider));
-        templatesList.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)XamlClosure_7.Build_9(provider));
-        templatesList.ItemTemplate = new FuncDataTemplate<List<ItemModel>>((_, _) => (Control)XamlClosure_7.Build_10(provider));
+        leftFiles.ItemTemplate = new FuncDataTemplate<TPhoto>((_, _) => CardBuilders.BuildVideoCard(provider));
+        templatesList.ItemsPanel = new FuncTemplate<Panel?>(() => CardBuilders.BuildTemplatesPanel(provider));
+        templatesList.ItemTemplate = new FuncDataTemplate<List<ItemModel>>((_, _) => CardBuilders.BuildTemplateCard(provider));
         startTemplatesList.ItemsPanel = new FuncTemplate<Panel?>(BuildThreeColumnPanel);
         startTemplatesList.ItemTemplate = new FuncDataTemplate<List<ItemModel>>((_, _) => BuildPreviewTile());
         savedTemplatesList.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)BuildDirectionGridPanel());
