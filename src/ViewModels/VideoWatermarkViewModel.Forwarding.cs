@@ -48,7 +48,7 @@ namespace WatermarkDesktop.ViewModels
         [RelayCommand]
         async Task SetFontFamilyForTemplate(ItemModel model)
         {
-            await AddFont2(model);
+            await AddFont(model);
         }
 
         public async Task UpdateTiling(double width, double height, int index)

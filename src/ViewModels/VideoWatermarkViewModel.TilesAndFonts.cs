@@ -558,7 +558,7 @@ public partial class VideoWatermarkViewModel : ViewModelBase
     /// Same face selection as AddFont, but for a given item. Font must be set: there is no
     /// fallback, so a null Font lands in the catch.
     /// </summary>
-    public async Task AddFont2(ItemModel model)
+    public async Task AddFont(ItemModel model)
     {
         try
         {
