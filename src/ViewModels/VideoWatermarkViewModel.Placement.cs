@@ -71,7 +71,7 @@ public partial class VideoWatermarkViewModel : ViewModelBase
             // property raises change notifications on both assignments.
             SelectedModel.TileGroup = -1;
             SelectedModel.TileGroup = Singleton.TileId;
-            SelectedModel.IsDiagonal = index == 1 ? false : true;
+            SelectedModel.IsDiagonal = index != 1;
             // A fixed 512 copies are made so the pattern can cover the frame; each copy gets its
             // own TileId from 0 to 511.
             for (int i = 0; i < 512; i++)
