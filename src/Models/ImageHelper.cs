@@ -22,6 +22,9 @@ namespace WatermarkDesktop.Models
         public static void DrawWatermarkText(SKCanvas canvas, string text, float x, float y, float rotation, SKTypeface typeface, float textSize, SKColor color,
     byte alpha, bool isBold, bool isItalic, bool isUnderline, float underlineThickness, float underlineOffset, float cheight, SKColor? shadowColor = null, float shadowBlur = 0, float shadowOffsetX = 0, float shadowOffsetY = 0, float shadowOpacity = 0)
         {
+            // The typeface is the face file of the mark's style (Bold.otf, Italic.otf), drawn as the editor
+            // shows it: no bold or slant is added on top.
+            isBold = isItalic = false;
             using (var paint = new SKPaint
             {
                 Color = color.WithAlpha(alpha),
@@ -121,6 +124,9 @@ namespace WatermarkDesktop.Models
         public static void DrawWatermarkText(SKCanvas canvas, string text, float x, float y, float rotation, SKTypeface typeface, float textSize, SKShader color,
     byte alpha, bool isBold, bool isItalic, bool isUnderline, float underlineThickness, float underlineOffset, float cheight, SKColor? shadowColor = null, float shadowBlur = 0, float shadowOffsetX = 0, float shadowOffsetY = 0, float shadowOpacity = 0)
         {
+            // The typeface is the face file of the mark's style (Bold.otf, Italic.otf), drawn as the editor
+            // shows it: no bold or slant is added on top.
+            isBold = isItalic = false;
             using (var paint = new SKPaint
             {
                 Shader = color,

@@ -106,7 +106,11 @@ public partial class MainViewModel : ViewModelBase
     [RelayCommand]
     private async Task NavigateContact()
     {
-        Process.Start(new ProcessStartInfo { FileName = $"mailto:support@photomark.example", UseShellExecute = true });
+        try
+        {
+            Process.Start(new ProcessStartInfo { FileName = $"mailto:support@photomark.example", UseShellExecute = true });
+        }
+        catch { }
     }
 
     [RelayCommand]

@@ -196,6 +196,9 @@ public partial class SelectedVideosViewModel : ViewModelBase
     [RelayCommand]
     private async Task NextStep()
     {
+        if (FilePaths.Count == 0)
+            return;
+
         // The message box only informs; it does not return, so navigation still goes ahead.
         if (Singleton.IsChecked == false)
         {

@@ -689,6 +689,8 @@ public partial class VideoWatermarkViewModel : ViewModelBase
     [RelayCommand]
     private async Task SelectionEffectChanged()
     {
+        // The list rebinds to each newly selected mark: one with no gradient keeps its colour.
+        if (SelectedModel.SelectedGradient is null) return;
         SelectedModel.IsText = false;
         SelectedModel.IsImage = false;
         SelectedModel.IsGradientSelected = true;

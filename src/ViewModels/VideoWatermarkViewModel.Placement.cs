@@ -257,8 +257,10 @@ public partial class VideoWatermarkViewModel : ViewModelBase
                 // A video with no frame to take (ffmpeg writes nothing) keeps no preview: a Bitmap of nothing throws.
                 if (ms.Length == 0) continue;
                 Bitmap bitmap = new(ms);
-                file.CachedFilePath = AppPaths.TempFile($"{Path.GetFileName(file.FilePath)}.jpg");
-                File.WriteAllBytes(file.CachedFilePath, ms.ToArray());
+                // The file's card loads the picture as soon as the path is set, so it is written first.
+                var cached = AppPaths.TempFile($"{Path.GetFileName(file.FilePath)}.jpg");
+                File.WriteAllBytes(cached, ms.ToArray());
+                file.CachedFilePath = cached;
                 var __file = LeftFilePaths.FirstOrDefault(o => o.FilePath == file.FilePath);
                 file.ImageSource = bitmap;
                 __file.ImageSource = bitmap;

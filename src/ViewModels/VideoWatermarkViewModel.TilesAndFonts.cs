@@ -545,6 +545,9 @@ public partial class VideoWatermarkViewModel : ViewModelBase
 
                 new FontFamily(fullName);
 
+                // The face goes into a font object of this mark's own: the one it holds is the
+                // font list's, shared by every mark in that font.
+                SelectedModel.Font = new TFont { Name = SelectedModel.Font.Name, EmptyPath = SelectedModel.Font.EmptyPath };
                 SelectedModel.Font.Path = new FontFamily(fullName);
                 SelectedModel.FontFamily = style;
             }

@@ -187,6 +187,25 @@ public class ImageWatermarkTests : FolderTests
     }
 
     [AvaloniaFact]
+    public async Task ABoldItalicMarkIsSavedAsWideAsTheEditorShowsIt()
+    {
+        var (vm, view) = await Editor(MakeImage("a.png", 1200, 800));
+        var mark = await AddText(vm, view);
+        mark.Text = "MARK";
+        mark.Color = Colors.Red;
+        mark.Transparency = 1;
+        Click(Button(view, "B"));
+        Click(Button(view, "I"));
+        await Until(() => mark.Font.Path?.ToString().Contains("BoldItalic.otf") == true, what: "the bold italic face");
+        await Settle();
+        // the text's own width, inside the box's padding of 30 % of the size on each side, scaled to the photo
+        var shown = (mark.Width - 0.6 * mark.Size) * 800 / Named<Image>(view, "mainImage").Bounds.Height;
+        await SavePng(view);
+        var (left, _, right, _) = RedBounds(Path.Combine(outDir, "a.png"));
+        Assert.True(Math.Abs(right - left - shown) < shown * 0.04, $"{right - left} px wide in the file, {shown:0} in the editor");
+    }
+
+    [AvaloniaFact]
     public async Task TilingLaysTheMarkAcrossThePhotoAndNoTileRemovesIt()
     {
         var (vm, view) = await Editor(MakeImage("a.png", 1200, 800));

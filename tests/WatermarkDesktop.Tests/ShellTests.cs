@@ -139,6 +139,11 @@ public class ShellTests(LicensingServer server)
         Assert.IsType<ActivationViewModel>(nav.CurrentView);
         // "How to Use" tells the user the guide is in development.
         await AssertMessageBox(() => main.ShowCommand.ExecuteAsync(null));
+        // With no program to open mail links, the contact button does nothing.
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", Path.GetTempPath());
+        try { await main.NavigateContactCommand.ExecuteAsync(null); }
+        finally { Environment.SetEnvironmentVariable("PATH", path); }
     }
 
     [AvaloniaFact]

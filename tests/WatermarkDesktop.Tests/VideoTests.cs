@@ -835,15 +835,34 @@ public class VideoTests() : FolderTests("videos")
     }
 
     [AvaloniaFact]
-    public async Task AnEmptiedListOpensTheEditorWithNoVideo()
+    public async Task AnEmptiedListStaysOnTheReview()
     {
         var review = await Review("Watermark", MakeVideo("e.mp4", 1));
         await review.ClearAllCommand.ExecuteAsync(null);
         await review.NextStepCommand.ExecuteAsync(null);
-        var editor = Assert.IsType<VideoWatermarkViewModel>(nav.CurrentView);
-        var (window, _) = ShowEditor();
-        for (var end = DateTime.Now.AddMilliseconds(1000); DateTime.Now < end; await Task.Delay(20)) Dispatcher.UIThread.RunJobs();
-        Assert.Empty(editor.AllWatermarks);
+        Assert.Same(review, nav.CurrentView);
+    }
+
+    [AvaloniaFact]
+    public async Task AGradientOrABoldFacePickedForOneMarkStaysOnIt()
+    {
+        var (window, view, editor) = await EditorWithText("STYLE", MakeVideo("m.mp4", 1));
+        var style = editor.SelectedModel;
+        view.FindControl<ComboBox>("gradientsBox")!.SelectedIndex = 1;
+        Dispatcher.UIThread.RunJobs();
+        Assert.True(style.IsGradientSelected);
+        // The next text, selected as it is added, keeps its colour.
+        await Until(() => !editor.CreateTextCommand.IsRunning, what: "the first text");
+        await editor.CreateTextCommand.ExecuteAsync(null);
+        var other = editor.SelectedModel;
+        Assert.NotSame(style, other);
+        Assert.False(other.IsGradientSelected);
+        // Bold and italic on it: the first, in the same font, keeps its regular face, and the box still shows the font.
+        Click(window, Button(view, "B"));
+        Click(window, Button(view, "I"));
+        await Until(() => other.Font.Path?.ToString().Contains("BoldItalic.otf") == true, what: "the bold italic face");
+        Assert.Contains("Regular.otf", style.Font.Path.ToString());
+        Assert.Equal("Bhiranni", Assert.IsType<TFont>(view.FindControl<ComboBox>("fontsBox")!.SelectedItem).Name);
         window.Close();
     }
 }
