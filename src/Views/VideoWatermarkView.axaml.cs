@@ -525,8 +525,12 @@ public partial class VideoWatermarkView : UserControl
         {
             viewModel1.IsFontChanged = true;
             // The box shows the mark's font by name (a bold or italic mark holds a font object of its own);
-            // a font picked in it becomes the mark's.
-            if ((sender as ComboBox)?.SelectedItem is TFont picked && viewModel1.SelectedModel is { } mark && mark.Font?.Name != picked.Name) mark.Font = picked;
+            // a font picked in it becomes the mark's, in the face of the mark's bold and italic, as the render draws it.
+            if ((sender as ComboBox)?.SelectedItem is TFont picked && viewModel1.SelectedModel is { } mark && mark.Font?.Name != picked.Name)
+            {
+                mark.Font = picked;
+                viewModel1.SetFontFamilyCommand.Execute(e);
+            }
             // The font work runs on the thread pool, away from the UI thread.
             _ = Task.Run(async () =>
             {

@@ -862,7 +862,13 @@ public class VideoTests() : FolderTests("videos")
         Click(window, Button(view, "I"));
         await Until(() => other.Font.Path?.ToString().Contains("BoldItalic.otf") == true, what: "the bold italic face");
         Assert.Contains("Regular.otf", style.Font.Path.ToString());
-        Assert.Equal("Bhiranni", Assert.IsType<TFont>(view.FindControl<ComboBox>("fontsBox")!.SelectedItem).Name);
+        var fonts = view.FindControl<ComboBox>("fontsBox")!;
+        Assert.Equal("Bhiranni", Assert.IsType<TFont>(fonts.SelectedItem).Name);
+        // Another font picked for it shows that font's bold italic face at once, as the render draws it.
+        fonts.SelectedItem = fonts.Items.OfType<TFont>().First(f => f.Name == "Times New Roman");
+        Dispatcher.UIThread.RunJobs();
+        Assert.Contains("Times New Roman/BoldItalic.otf", other.Font.Path.ToString());
+        Assert.Contains("Bhiranni/Regular.otf", style.Font.Path.ToString());
         window.Close();
     }
 }
