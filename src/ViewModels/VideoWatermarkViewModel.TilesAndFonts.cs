@@ -118,7 +118,9 @@ public partial class VideoWatermarkViewModel : ViewModelBase
                 TPhoto p = new TPhoto { FilePath = selected, IsVisible = false };
                 FilePaths.Add(p);
                 LeftFilePaths.Add(p);
-                AllWatermarks.Add(new CustomItemModel { FilePath = selected });
+                // A video deleted from the list and added again keeps the one entry it has, so the marks shown for it are the ones its file draws.
+                if (!AllWatermarks.Any(o => o.FilePath == selected))
+                    AllWatermarks.Add(new CustomItemModel { FilePath = selected });
             }
 
             SetPreview();

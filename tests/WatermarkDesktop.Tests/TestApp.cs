@@ -1,5 +1,8 @@
+using System.Reflection;
 using Avalonia;
+using Avalonia.Controls.Platform;
 using Avalonia.Headless;
+using Avalonia.Platform.Storage;
 using ImageMagick;
 using WatermarkDesktop;
 using WatermarkDesktop.Models;
@@ -18,7 +21,8 @@ public static class TestApp
     public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<App>()
         .UseSkia()
         .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false })
-        .WithInterFont();
+        .WithInterFont()
+        .With(DispatchProxy.Create<IStorageProviderFactory, Picker>());
 
     /// <summary>
     /// Lets the UI thread run until the condition holds (the program starts much of its work without awaiting it).
@@ -47,6 +51,29 @@ public static class TestApp
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(root, "data")).FullName);
         AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { Directory.Delete(root, true); } catch (IOException) { } };
     }
+}
+
+/// <summary>
+/// The file picker that the headless platform lacks: every top level's picker hands back the files a test has named in
+/// <see cref="Files"/>, as a user picks them in the program's dialog.
+/// </summary>
+public class Picker : DispatchProxy
+{
+    public static string[] Files = [];
+    private Uri path;
+
+    protected override object Invoke(MethodInfo method, object[] args) => method.Name switch
+    {
+        "CreateProvider" => Create<IStorageProvider, Picker>(),
+        "OpenFilePickerAsync" => Task.FromResult<IReadOnlyList<IStorageFile>>(Files.Select(f =>
+        {
+            var file = Create<IStorageFile, Picker>();
+            ((Picker)(object)file).path = new Uri(f);
+            return file;
+        }).ToList()),
+        "get_Path" => path,
+        _ => throw new NotSupportedException(method.Name),
+    };
 }
 
 /// <summary>

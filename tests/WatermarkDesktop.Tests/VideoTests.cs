@@ -1,6 +1,8 @@
 using System.Diagnostics;
+using System.Reflection;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
@@ -592,6 +594,39 @@ public class VideoTests() : FolderTests("videos")
         await Show(window, view, 1);
         Assert.False(editor.AllWatermarks[1].IsManual);
         Assert.Equal(2, editor.SelectedPhoto.Models.Count);
+    }
+
+    [AvaloniaFact]
+    public async Task AVideoDeletedAndAddedAgainKeepsTheMarksShownForIt()
+    {
+        var clips = WideAndTall();
+        var (window, view, editor) = await EditorWithText("MARK", clips[0], clips[1], MakeVideo("square.mp4", 1));
+        await editor.RemovePhotoCommand.ExecuteAsync(editor.FilePaths[1]);
+        // "Add videos" opens the picker of the program's main window, and the deleted video is picked again. The
+        // headless session has no lifetime and takes none once set up, so this window is made the main one for the step.
+        Picker.Files = [clips[1]];
+        var lifetime = typeof(Application).GetField("_applicationLifetime", BindingFlags.NonPublic | BindingFlags.Instance)!;
+        lifetime.SetValue(Application.Current, new ClassicDesktopStyleApplicationLifetime { MainWindow = window });
+        try
+        {
+            Click(window, view.GetVisualDescendants().OfType<TextBlock>().First(t => t.Text == "Add videos"));
+            await Until(() => editor.FilePaths.Count == 3 && editor.LeftFilePaths[2].ImageSource != null, what: "the video added again");
+        }
+        finally { lifetime.SetValue(Application.Current, null); }
+        await Show(window, view, 2);
+        Click(window, Button(view, "Add text"));
+        await Until(() => editor.SelectedPhoto.Models.Count == 2 && editor.SelectedModel.HAlignment == HorizontalWatermarkAlignment.Left, what: "the second text");
+        editor.SelectedModel.Text = "BEE";
+
+        // Shown again after each other video, it keeps both marks, and its one entry is the one the render writes.
+        foreach (var other in new[] { 0, 1 })
+        {
+            await Show(window, view, other);
+            await Show(window, view, 2);
+            Assert.Equal(["MARK", "BEE"], editor.SelectedPhoto.Models.Select(m => m.Text));
+        }
+        Assert.Same(editor.SelectedPhoto, Assert.Single(editor.AllWatermarks, w => w.FilePath == clips[1]));
+        window.Close();
     }
 
     /// <summary>A landscape and a portrait video, grey with a little noise (so the encoder keeps a usable bitrate).</summary>
